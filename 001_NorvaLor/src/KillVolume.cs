@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace NorvaLor
+{
+    /// <summary>
+    /// It has no members, so it does nothing on its own.
+    /// </summary>
+    public class KillVolume : MonoBehaviour
+    {
+    }
+}

@@ -1,0 +1,21 @@
+namespace NorvaLor.Rig
+{
+    /// <summary>
+    /// 状态机 9 态。
+    /// </summary>
+    public enum RigState
+    {
+        /// <summary>
+        /// Grounded is value 0, so a default RigInput starts Grounded.
+        /// </summary>
+        Grounded,
+        Airborne,
+        RailSlide,
+        OnObject,
+        Bailing,
+        Tumbling,
+        Regaining,
+        GettingUp,
+        Repositioning,
+    }
+}
