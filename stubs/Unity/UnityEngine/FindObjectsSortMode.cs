@@ -1,0 +1,5 @@
+// Stand-in for UnityEngine.FindObjectsSortMode: the order of FindObjectsByType's answer.
+namespace UnityEngine
+{
+    public enum FindObjectsSortMode { None, InstanceID }
+}

@@ -1,0 +1,8 @@
+// Stand-in for UnityEngine.RuntimeInitializeLoadType: when the player calls a [RuntimeInitializeOnLoadMethod].
+namespace UnityEngine
+{
+    public enum RuntimeInitializeLoadType
+    {
+        AfterSceneLoad = 0, BeforeSceneLoad = 1, AfterAssembliesLoaded = 2, BeforeSplashScreen = 3, SubsystemRegistration = 4,
+    }
+}

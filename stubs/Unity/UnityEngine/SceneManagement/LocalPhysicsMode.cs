@@ -1,0 +1,8 @@
+// Stand-in for UnityEngine.SceneManagement.LocalPhysicsMode: whether a created scene has physics of its own.
+using System;
+
+namespace UnityEngine.SceneManagement
+{
+    [Flags]
+    public enum LocalPhysicsMode { None = 0, Physics2D = 1, Physics3D = 2 }
+}

@@ -1,0 +1,5 @@
+// Stand-in for UnityEngine.SendMessageOptions: whether SendMessage needs a receiver.
+namespace UnityEngine
+{
+    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
+}
