@@ -121,7 +121,7 @@ namespace NorvaLor.Contracts
         public void Validate(Problems p, string f)
         {
             Check.Defined(p, f + ".kind", Kind, Lists.GrantSources);
-            if (Kind == GrantSourceKind.receipt)
+            if (Kind == GrantSourceKind.Receipt)
             {
                 Check.Id(p, f + ".id", Id, ContractIds.IsReceiptId, "32 lower-case hex characters");
             }

@@ -1,0 +1,5 @@
+namespace NorvaLor.Contracts
+{
+    /// <summary>Where a campaign stands; its names are Lists.Phases.</summary>
+    public enum CampaignPhase { Scheduled, Open, TargetReached, Departed, Cancelled }
+}
