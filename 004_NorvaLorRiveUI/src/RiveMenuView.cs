@@ -318,7 +318,7 @@ namespace NorvaLor.RiveUI
         static bool MenuUp()
         {
             var flow = GameFlow.Instance;
-            return flow != null && flow.Model != null && flow.Model.Route != RouteType.Null;
+            return flow != null && flow.Model != null && flow.Model.Route != MenuRoute.Off;
         }
 
         public void Advance(float dt)

@@ -436,7 +436,7 @@ namespace NorvaLor.Services
                     && flow.Model.Street == 0 && flow.Model.StreetNight;
                 string course = ServicesSwitch.CourseOf(place != null ? place.id : null, street);
                 Place running = flow.Place;
-                bool aMap = running == Place.Sky || running == Place.Street || running == Place.Rain;
+                bool aMap = running == Place.Riding || running == Place.Paused || running == Place.Results;
                 // The course only changes while on a map. Menus keep the last one for the receipt.
                 if (aMap && course != this.course)
                 {

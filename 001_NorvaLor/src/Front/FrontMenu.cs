@@ -117,7 +117,7 @@ namespace NorvaLor.Front
             get
             {
                 GameFlow g = GameFlow.Instance;
-                if (g == null || g.Model == null || g.Place != FlowPlace.Front || g.Model.Route != MenuRoute.Main) return false;
+                if (g == null || g.Model == null || g.Place != Place.MainMenu || g.Model.Route != MenuRoute.Main) return false;
                 RunManager run = RunManager.Instance;
                 return run != null && run.Held && LocalSession.Current == null && OnlineSession.Current == null;
             }

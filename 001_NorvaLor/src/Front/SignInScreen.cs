@@ -131,7 +131,7 @@ namespace NorvaLor.Front
             if (game == null || game.Model == null || game.Stage == null) return false;
             cam = game.Stage.Camera;
             if (Film.Intro.IntroReel.Running != null) return false;
-            return game.Place == GamePlace.Menu && game.Model.Route == MenuRoute.Main;
+            return game.Place == Place.MainMenu && game.Model.Route == MenuRoute.Main;
         }
 
         static bool SignedIn { get { return AccountGate.SignedIn != null && AccountGate.SignedIn(); } }   // the real check, on the device

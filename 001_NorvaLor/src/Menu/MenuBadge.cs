@@ -331,8 +331,8 @@ namespace NorvaLor.Menu
             if (flow == null || flow.Model == null || flow.Stage == null) return false;
             cam = flow.Stage.Camera;
             if (cam == null || !cam.isActiveAndEnabled) return false;
-            return flow.Place == Screen.Menu &&
-                flow.Model.Route == MenuRoute.Main && flow.Stage.Current == MenuScreen.Main && !GameFlow.IsVeiled;
+            return flow.Place == Place.MainMenu &&
+                flow.Model.Route == MenuRoute.Main && flow.Stage.Current == MenuStage.Shot.Menu && !GameFlow.IsVeiled;
         }
 
         void LateUpdate()

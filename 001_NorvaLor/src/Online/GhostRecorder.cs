@@ -125,7 +125,7 @@ namespace NorvaLor.Online
         /// </summary>
         private void LateUpdate()
         {
-            if (!recording || run.Mode != RunManager.RunMode.Run) return;
+            if (!recording || run.Mode != RunMode.Riding) return;
             // Set one frame after the first snapshot: the wall time from that frame to this one.
             if (count == 1 && float.IsNaN(FirstFrameMs) && !double.IsNaN(firstAt))
             {

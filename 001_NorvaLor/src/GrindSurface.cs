@@ -1,0 +1,10 @@
+namespace NorvaLor
+{
+    /// <summary>What a grind line is made of.</summary>
+    public enum GrindSurface
+    {
+        Plank,
+        Metal,
+        Snow,
+    }
+}

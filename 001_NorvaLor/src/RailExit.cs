@@ -1,0 +1,11 @@
+namespace NorvaLor
+{
+    /// <summary>How a rail slide ended.</summary>
+    public enum RailExit
+    {
+        End,
+        Hop,
+        Pop,
+        Bail,
+    }
+}

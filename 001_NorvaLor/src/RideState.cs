@@ -1,0 +1,21 @@
+namespace NorvaLor
+{
+    /// <summary>
+    /// The rider's state. Tapes write it by name and parse it back, so each value prints its
+    /// first name below; the others are the names other parts use for the same state.
+    /// </summary>
+    public enum RideState
+    {
+        Grounded,
+        Buttering,
+        Airborne,
+        Grinding,
+        Bailed,
+        Rolling = Grounded,
+        Riding = Grounded,
+        Normal = Grounded,
+        Idle = Grounded,
+        Pumping = Grounded,
+        Air = Airborne,
+    }
+}
