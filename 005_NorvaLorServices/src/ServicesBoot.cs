@@ -78,7 +78,7 @@ namespace NorvaLor.Services
             // A missing answer counts as a failed run for the boards, the same as a status other
             // than Ok.
             instance.outbox.Answered += delegate(RunReceipt r, ReceiptAnswer a)
-                { boards.RunAnswered(a != null && a.Status == ReceiptStatus.Ok); };
+                { boards.RunAnswered(a != null && a.Status == ReceiptStatus.Accepted); };
 
             keeperStore = new KeeperTokenStore(
                 Application.isBatchMode || Application.isEditor ? null : Application.persistentDataPath);

@@ -268,7 +268,7 @@ namespace NorvaLor.Services
                 {
                     OnBoard(boardKey, playerId, r, answer.ReceiptId);
                     // A boarded run counts toward the campaign; an accepted count moves its revision.
-                    if (counter != null && counter.Count(playerId, r.RunId, serviceTimeMs) == CampaignCountResult.Accepted)
+                    if (counter != null && counter.Count(playerId, r.RunId, serviceTimeMs) == CountResult.Counted)
                         campaignRevision++;
                 }
                 // The progress revision moves once per accepted receipt, even one with no grant
