@@ -443,6 +443,7 @@ namespace NorvaLor.Services
                     this.course = course;
                     ReceiptHook.Assembler.CourseId = course;
                     ReceiptHook.Assembler.ChallengeId = ServicesSwitch.ChallengeOf(course);
+                    if (BoardsCache.Current != null) BoardsCache.Current.SetCourse(course);
                 }
                 bool inMenu = !aMap;
                 // Flushes once per return from a map to the menu.
