@@ -167,5 +167,23 @@ namespace UnityEngine
             foreach (GameObject go in World.GameObjects()) if (go.activeInHierarchy && go.m_Tag == tag) list.Add(go);
             return list.ToArray();
         }
+
+        // A primitive shape: its mesh (with bounds), a renderer, and the matching collider.
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            Mesh mesh = Mesh.Primitive(type);
+            go.AddComponent<MeshFilter>().sharedMesh = mesh;
+            go.AddComponent<MeshRenderer>();
+            switch (type)
+            {
+                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
+                case PrimitiveType.Capsule: go.AddComponent<CapsuleCollider>(); break;
+                case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
+                case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
+                default: go.AddComponent<MeshCollider>().sharedMesh = mesh; break;
+            }
+            return go;
+        }
     }
 }

@@ -22,6 +22,7 @@ namespace UnityEngine.SceneManagement
                 if (!go.m_Destroyed && go.transform.parent == null && go.m_Scene.m_Handle == m_Handle) roots.Add(go);
             return roots.ToArray();
         }
+        public PhysicsScene GetPhysicsScene() => new PhysicsScene { m_Handle = Physics.SceneOf(m_Handle) };
         public int rootCount => GetRootGameObjects().Length;
 
         public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;

@@ -21,12 +21,12 @@ namespace UnityEngine.SceneManagement
             if (names.Contains(sceneName)) throw new ArgumentException("A scene named '" + sceneName + "' already exists.");
             names.Add(sceneName);
             var scene = new Scene { m_Handle = names.Count - 1 };
-            CreatedScene?.Invoke(scene, parameters);
+            if ((parameters.localPhysicsMode & LocalPhysicsMode.Physics3D) != 0) localPhysics.Add(scene.m_Handle);
             return scene;
         }
 
-        // Stand-in hook: the physics stand-in gives a scene made with its own physics a scene of its own.
-        internal static event Action<Scene, CreateSceneParameters> CreatedScene;
+        // Scenes created with physics of their own (the physics stand-in keeps them apart).
+        internal static readonly HashSet<int> localPhysics = new HashSet<int>();
 
         public static void MoveGameObjectToScene(GameObject go, Scene scene)
         {

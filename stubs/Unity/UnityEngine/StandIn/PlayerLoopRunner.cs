@@ -40,7 +40,7 @@ namespace UnityEngine.StandIn
                 RuntimeInitializeLoadType.BeforeSplashScreen, RuntimeInitializeLoadType.BeforeSceneLoad,
             };
             foreach (RuntimeInitializeLoadType stage in before) Boot(boots, stage);
-            Guard(buildFirstScene);
+            Guard(() => World.LoadScene(buildFirstScene));
             Boot(boots, RuntimeInitializeLoadType.AfterSceneLoad);
 
             var wall = Stopwatch.StartNew();

@@ -96,6 +96,7 @@ namespace UnityEngine.StandIn
         // The object's activeInHierarchy flipped: wake or enable (or disable) everything below it that follows.
         internal static void Activation(GameObject go, bool nowActive)
         {
+            if (nowActive && suspended > 0) return;
             foreach (Component c in go.m_Components.ToArray())
             {
                 if (c.m_Destroyed) continue;
@@ -109,6 +110,27 @@ namespace UnityEngine.StandIn
             }
             foreach (Transform child in go.m_Transform.m_Children.ToArray())
                 if (child.m_GameObject.m_Active) Activation(child.m_GameObject, nowActive);
+        }
+
+        // The first scene, as a scene load: what is added while it is built wakes (Awake, OnEnable) only when it is
+        // complete, in execution order, then in the order it was added.
+        internal static void LoadScene(Action build)
+        {
+            suspended++;
+            try { build(); }
+            finally { suspended--; }
+            var sleeping = new List<Component>();
+            foreach (GameObject go in gameObjects.ToArray())
+                if (!go.m_Destroyed && go.activeInHierarchy)
+                    foreach (Component c in go.m_Components)
+                        if (!(c is MonoBehaviour b) || !b.m_Awoken) sleeping.Add(c);
+            sleeping.Sort((x, y) =>
+            {
+                int ox = (x as MonoBehaviour)?.m_Order ?? int.MinValue, oy = (y as MonoBehaviour)?.m_Order ?? int.MinValue;
+                if (ox != oy) return ox.CompareTo(oy);
+                return ((x as MonoBehaviour)?.m_Seq ?? 0).CompareTo((y as MonoBehaviour)?.m_Seq ?? 0);
+            });
+            foreach (Component c in sleeping) if (c.m_GameObject.activeInHierarchy) Wake(c);
         }
 
         internal static void TransformChanged(Transform t) => transformChanged?.Invoke(t);

@@ -1,0 +1,5 @@
+// Stand-in for UnityEngine.CameraType: kinds of camera.
+namespace UnityEngine
+{
+    public enum CameraType { Game = 1, SceneView = 2, Preview = 4, VR = 8, Reflection = 16 }
+}

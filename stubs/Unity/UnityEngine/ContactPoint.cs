@@ -1,0 +1,16 @@
+// Stand-in for UnityEngine.ContactPoint: a point of contact of a collision.
+namespace UnityEngine
+{
+    public struct ContactPoint
+    {
+        internal Vector3 m_Point, m_Normal;
+        internal float m_Separation;
+        internal Collider m_This, m_Other;
+
+        public Vector3 point => m_Point;
+        public Vector3 normal => m_Normal;
+        public float separation => m_Separation;
+        public Collider thisCollider => m_This;
+        public Collider otherCollider => m_Other;
+    }
+}

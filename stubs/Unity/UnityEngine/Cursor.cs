@@ -1,0 +1,9 @@
+// Stand-in for UnityEngine.Cursor: the mouse cursor state, kept.
+namespace UnityEngine
+{
+    public static class Cursor
+    {
+        public static bool visible { get; set; } = true;
+        public static CursorLockMode lockState { get; set; }
+    }
+}

@@ -1,0 +1,5 @@
+// Stand-in for UnityEngine.FullScreenMode: window modes.
+namespace UnityEngine
+{
+    public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, MaximizedWindow = 2, Windowed = 3 }
+}

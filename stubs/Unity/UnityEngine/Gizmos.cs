@@ -1,0 +1,10 @@
+// Stand-in for UnityEngine.Gizmos: editor gizmos (draw nothing).
+namespace UnityEngine
+{
+    public static class Gizmos
+    {
+        public static Color color { get; set; } = Color.white;
+        public static void DrawLine(Vector3 from, Vector3 to) { }
+        public static void DrawWireSphere(Vector3 center, float radius) { }
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for UnityEngine.InputSystem.InputActionMap: a named set of input actions.
+namespace UnityEngine.InputSystem
+{
+    public class InputActionMap
+    {
+    }
+}

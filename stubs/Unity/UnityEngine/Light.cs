@@ -1,0 +1,17 @@
+// Stand-in for UnityEngine.Light: a light (settings kept, lights nothing).
+namespace UnityEngine
+{
+    public class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
+        public float spotAngle { get; set; } = 30f;
+        public float innerSpotAngle { get; set; } = 21.8f;
+        public LightShadows shadows { get; set; }
+        public float shadowStrength { get; set; } = 1f;
+        public LightRenderMode renderMode { get; set; }
+        public int cullingMask { get; set; } = -1;
+    }
+}

@@ -1,0 +1,8 @@
+// Stand-in for UnityEngine.Networking.UnityWebRequest: a web request handed on to HttpClient.
+namespace UnityEngine.Networking
+{
+    public class UnityWebRequest
+    {
+
+    }
+}

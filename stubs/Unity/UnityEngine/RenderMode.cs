@@ -1,0 +1,5 @@
+// Stand-in for UnityEngine.RenderMode: how a canvas renders.
+namespace UnityEngine
+{
+    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+}

@@ -1,0 +1,5 @@
+// Stand-in for UnityEngine.Rendering.LightProbeUsage: light probe use of a renderer.
+namespace UnityEngine.Rendering
+{
+    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
+}

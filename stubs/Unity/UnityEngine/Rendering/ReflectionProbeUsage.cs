@@ -1,0 +1,5 @@
+// Stand-in for UnityEngine.Rendering.ReflectionProbeUsage: reflection probe use of a renderer.
+namespace UnityEngine.Rendering
+{
+    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, BlendProbesAndSkybox = 2, Simple = 3 }
+}
