@@ -201,7 +201,7 @@ namespace NorvaLor.Brands
                             var inkset = new uint[] { Hex(it.colors[0]), Hex(it.colors[1]), Hex(it.colors[2]) };
                             items.Add(new Menu.ItemDef(it.id, Kind(slotKeys[s]), it.name,
                                 Menu.ItemSource.FromBrand, start ? Menu.Unlock.None : Menu.Unlock.Inspect, false,
-                                inks: inkset, brand: b.id, style: it.style));
+                                palette: inkset, brand: b.id, style: it.style));
                         }
                 // Slot numbers follow the key index, not the list position: headphones 4, beanie
                 // 5, gloves 6, even when beanie is skipped.
@@ -246,10 +246,10 @@ namespace NorvaLor.Brands
                         uint ca = Hex(it.colors[0]), cb = Hex(it.colors[1]), cc = Hex(it.colors[2]);
                         if (kind == Menu.SlotKind.Board)
                             result.Add(new Menu.ItemDef(it.id, kind, it.name, Menu.ItemSource.FromBrand,
-                                start ? Menu.Unlock.None : Menu.Unlock.Inspect, false, trucks: new[] { ca, cb }, brand: src));
+                                start ? Menu.Unlock.None : Menu.Unlock.Inspect, false, palette: new[] { ca, cb }, brand: src));
                         else if (kind == Menu.SlotKind.Jacket)
                             result.Add(new Menu.ItemDef(it.id, kind, it.name, Menu.ItemSource.FromBrand,
-                                start ? Menu.Unlock.None : Menu.Unlock.Inspect, false, jacketTuck: ca, brand: src));
+                                start ? Menu.Unlock.None : Menu.Unlock.Inspect, false, yoke: ca, brand: src));
                         else
                             result.Add(new Menu.ItemDef(it.id, kind, it.name, Menu.ItemSource.FromBrand,
                                 start ? Menu.Unlock.None : Menu.Unlock.Inspect, false, null, 0u, new[] { ca, cb, cc }, null, src,

@@ -26,7 +26,7 @@ namespace NorvaLor.Shop
     {
         public const string Flag = "-shopShots";
 
-        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         private static void Boot()
         {
             var args = Environment.GetCommandLineArgs();

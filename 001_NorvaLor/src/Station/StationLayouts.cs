@@ -133,7 +133,7 @@ namespace NorvaLor.Station
             // The panel exists only outside batch, and so does the save in OnPanelChanged.
             if (!Application.isBatchMode)
             {
-                TuningRegistry.Register(Panel, Title, Hints, usePlayerPrefs: true, tn => OnPanelChanged());
+                TuningRegistry.Register(Panel, Title, Hints, true, tn => OnPanelChanged());
             }
         }
 
