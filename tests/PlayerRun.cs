@@ -4,6 +4,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Threading;
 
 namespace NorvaLor.Tests
 {
@@ -13,7 +14,9 @@ namespace NorvaLor.Tests
         public string Output;
         public string DataPath;
 
-        public static PlayerRun Start(string args, int timeoutSeconds = 120, string dataPath = null)
+        /// <summary>Runs the Player with <paramref name="args"/> until it quits, or until it prints a line
+        /// holding <paramref name="until"/> (then it is stopped: a run that never quits by itself).</summary>
+        public static PlayerRun Start(string args, int timeoutSeconds = 120, string dataPath = null, string until = null)
         {
             dataPath ??= TempDir();
             var info = new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "Player.dll") + "\" " + args)
@@ -25,12 +28,23 @@ namespace NorvaLor.Tests
             info.Environment["PERSISTENT_DATA_PATH"] = dataPath;
             var output = new StringBuilder();
             using var process = new Process { StartInfo = info };
-            process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+            var seen = new ManualResetEventSlim();
+            process.OutputDataReceived += (_, e) =>
+            {
+                if (e.Data == null) return;
+                lock (output) output.AppendLine(e.Data);
+                if (until != null && e.Data.Contains(until)) seen.Set();
+            };
             process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+            var exited = new ManualResetEvent(false);
+            process.EnableRaisingEvents = true;
+            process.Exited += (_, _) => exited.Set();
             process.Start();
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
-            if (!process.WaitForExit(timeoutSeconds * 1000))
+            int which = WaitHandle.WaitAny(new WaitHandle[] { exited, seen.WaitHandle }, timeoutSeconds * 1000);
+            if (which == 1) process.Kill(true);
+            else if (which == WaitHandle.WaitTimeout)
             {
                 process.Kill(true);
                 throw new TimeoutException("Player " + args + " ran past " + timeoutSeconds + " s:\n" + output);
