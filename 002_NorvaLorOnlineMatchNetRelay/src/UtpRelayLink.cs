@@ -159,6 +159,27 @@ namespace NorvaLor.Online.Match.Net.Relay
             return r >= 0 ? 0 : r;
         }
 
+        public int Receive(out int connection, out MatchChannel channel, byte[] buffer)
+        {
+            connection = -1;
+            channel = MatchChannel.Reliable;
+            if (!created) return IRelayLink.NoEvent;
+            for (;;)
+            {
+                var type = driver.PopEvent(out NetworkConnection c, out DataStreamReader r, out NetworkPipeline p);
+                if (type == NetworkEvent.Type.Empty) return IRelayLink.NoEvent;
+                // Events of a connection already disconnected here are not handed on.
+                if (!byConnection.TryGetValue(c, out connection)) continue;
+                if (type == NetworkEvent.Type.Connect) return IRelayLink.Opened;
+                if (type == NetworkEvent.Type.Disconnect) { Forget(connection); return IRelayLink.Ended; }
+                if (type != NetworkEvent.Type.Data || r.Length > buffer.Length) continue;
+                channel = p == reliable ? MatchChannel.Reliable : MatchChannel.Unreliable;
+                int n = r.Length;
+                r.ReadBytes(new System.Span<byte>(buffer, 0, n));
+                return n;
+            }
+        }
+
         public void Disconnect(int connection)
         {
             NetworkConnection c;

@@ -149,7 +149,7 @@ namespace NorvaLor.Online
 
             // The head: the neck bone, or a fallback height above the copy, lifted
             // a little further.
-            var neck = view.Skeleton.bones[(int)Skeleton.Bone.Neck];
+            var neck = view.Skeleton.bones[Rig.RigSkeleton.Neck];
             // The 0.38 lift applies in both cases, so with no neck bone the head point is 1.98
             // above the copy's origin.
             Vector3 headW = (neck != null ? neck.position : view.transform.position + Vector3.up * 1.6f)

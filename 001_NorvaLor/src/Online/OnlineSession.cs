@@ -372,7 +372,7 @@ namespace NorvaLor.Online
             PartyNext = false;
             if (party) UnityEngine.Debug.Log("[Online] this session is a PARTY (" + (hosting ? "mine: I lead it" : "a friend's") + ")");
             compat = new OnlineCompat(run);
-            if (compat.Skew != CompatSkew.None) UnityEngine.Debug.Log("[Online] my compatibility record is made different in its " + compat.Skew + " (-onlineCompatSkew, tests only)");
+            if (compat.Skew != CompatPart.None) UnityEngine.Debug.Log("[Online] my compatibility record is made different in its " + compat.Skew + " (-onlineCompatSkew, tests only)");
             RoundLengthFromArgs();
             // The match must exist before the round flow and SetMe use it.
             match = new OnlineMatch(compat, new GuidRoundIds());

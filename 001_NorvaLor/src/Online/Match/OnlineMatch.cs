@@ -102,7 +102,7 @@ namespace NorvaLor.Online.Match
 
         public bool CanStartRound => session is MatchHost host && host.CanStartRound;
 
-        public bool StartRoundAnyway() => session is MatchHost host && host.StartRound(force: true);
+        public bool StartRoundAnyway() => session is MatchHost host && host.StartRound(evenIfNotReady: true);
 
         public bool SetLobbyClock(long hostMs) => session is MatchHost host && host.SetLobbyClock(hostMs);
 

@@ -1,4 +1,5 @@
 using System;
+using NorvaLor.Online.Match;
 
 namespace NorvaLor.Online.Matchmaking
 {

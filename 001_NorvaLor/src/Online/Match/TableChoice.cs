@@ -1,0 +1,10 @@
+namespace NorvaLor.Online.Match
+{
+    /// <summary>What a rider picked on the results table.</summary>
+    public enum TableChoice
+    {
+        None,
+        RunItBack,
+        Station
+    }
+}

@@ -1,0 +1,79 @@
+// Online play: the jobs started as the README starts them, then the codecs and rules they rest on.
+using System;
+using NorvaLor.Online.Match;
+using NorvaLor.Online.Match.Net;
+using NorvaLor.Online.Matchmaking;
+using NorvaLor.Online.Party;
+using Xunit;
+
+namespace NorvaLor.Tests
+{
+    public class OnlineTests
+    {
+        static CodecError RoundTrip(MatchMessage m, out MatchMessage back)
+        {
+            var w = new WireWriter();
+            var e = MatchCodec.Encode(m, w);
+            back = null;
+            return e != CodecError.None ? e : MatchCodec.Decode(w.Buffer, 0, w.Length, out back);
+        }
+
+        [Fact]
+        public void MatchCodecKeepsWhatItSendsAndRefusesWhatItCannot()
+        {
+            var hello = new MatchMessage { Kind = MsgKind.Hello, Compat = new CompatRecord { BuildId = "b-1", CourseHash = 7 },
+                Player = new PlayerCard { Name = "ZAIN", RiderId = "rider.01", Items = new[] { "board.a" } } };
+            Assert.Equal(CodecError.None, RoundTrip(hello, out var back));
+            Assert.Equal(MsgKind.Hello, back.Kind);
+            Assert.Equal("ZAIN", back.Player.Name);
+            Assert.Equal(CompatPart.None, CompatRecord.FirstDifference(hello.Compat, back.Compat));
+
+            var w = new WireWriter();
+            MatchCodec.Encode(new MatchMessage { Kind = MsgKind.Ready, Place = 1, Ready = true }, w);
+            var bytes = new byte[w.Length + 1];
+            Array.Copy(w.Buffer, bytes, w.Length);
+            Assert.Equal(CodecError.TrailingBytes, MatchCodec.Decode(bytes, 0, bytes.Length, out _));
+            bytes[0] = 24;
+            Assert.Equal(CodecError.UnknownKind, MatchCodec.Decode(bytes, 0, w.Length, out _));
+            bytes[0] = (byte)MsgKind.Ready; bytes[1] = 2;
+            Assert.Equal(CodecError.UnknownVersion, MatchCodec.Decode(bytes, 0, w.Length, out _));
+
+            Assert.Equal(CodecError.BadValue, RoundTrip(new MatchMessage { Kind = MsgKind.Reject, RejectReason = (RejectReason)6 }, out _));
+            Assert.Equal(CodecError.None, RoundTrip(new MatchMessage { Kind = MsgKind.Reject, RejectReason = RejectReason.Incompatible, Part = CompatPart.Catalogue }, out back));
+            Assert.Equal(CompatPart.Catalogue, back.Part);
+            Assert.Equal(CodecError.BadValue, RoundTrip(new MatchMessage { Kind = MsgKind.Leave, Leave = (LeaveReason)3 }, out _));
+        }
+
+        [Fact]
+        public void LanAdvertReadsBackAndRefusesStrangers()
+        {
+            var g = new OpenGame { Mode = MatchMode.FreeForAll, Free = 3, HostParty = 2, Port = 47700, Protocol = 5, Build = 0x1122334455667788UL, Ticket = 0x00AABBCCDDEEFFUL };
+            var b = new byte[64];
+            Assert.Equal(OpenGame.Size, g.Write(b));
+            Assert.True(OpenGame.TryRead(b, OpenGame.Size, out var r));
+            Assert.Equal(g.Mode, r.Mode);
+            Assert.Equal(g.Port, r.Port);
+            Assert.Equal(g.Ticket, r.Ticket);
+            Assert.False(OpenGame.TryRead(b, OpenGame.Size + 1, out _));
+            b[5] = 2;
+            Assert.False(OpenGame.TryRead(b, OpenGame.Size, out _));
+            b[5] = 0; b[8] = 0; b[9] = 0;
+            Assert.False(OpenGame.TryRead(b, OpenGame.Size, out _));
+        }
+
+        [Fact]
+        public void InviteLinksAndShimSpecsParseOnlyWhatTheySay()
+        {
+            Assert.True(InviteLink.TryParse("keeper://join/ab12cd", false, out var code));
+            Assert.Equal("AB12CD", code);
+            Assert.False(InviteLink.TryParse("keeper://join/127.0.0.1:47700", false, out _));
+            Assert.True(InviteLink.TryParse("keeper://join/127.0.0.1:47700", true, out var at));
+            Assert.Equal("127.0.0.1:47700", at);
+            Assert.False(InviteLink.TryParse("keeper://joni/AB12CD", true, out _));
+
+            Assert.NotNull(ShimSpec.Parse("delay=50,on=Watching:2:3", out var error));
+            Assert.Null(ShimSpec.Parse("on=Title:2", out error));
+            Assert.Null(ShimSpec.Parse("on=watching:2", out error));
+        }
+    }
+}
