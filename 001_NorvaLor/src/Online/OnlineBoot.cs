@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using NorvaLor.Harness;
 using NorvaLor.Rig;
 using NorvaLor.Tapes;
 using UnityEngine;

@@ -1,5 +1,4 @@
 using System;
-using NorvaLor.Core;
 
 namespace NorvaLor.Online.Match
 {
