@@ -137,5 +137,14 @@ namespace NorvaLor.Career
             File.WriteAllText(Path.Combine(root, "career.txt"), report.ToString());
             UnityEngine.Debug.Log("[Career]\n" + report);
         }
+
+        /// <summary>-careerLogs DIR: the check, then quit (2 when the folder is not there).</summary>
+        [UnityEngine.RuntimeInitializeOnLoadMethod]
+        static void Boot()
+        {
+            if (Array.IndexOf(Environment.GetCommandLineArgs(), "-careerLogs") < 0) return;
+            try { CheckFolders(); UnityEngine.Application.Quit(); }
+            catch (ArgumentException e) { UnityEngine.Debug.LogError("[Career] " + e.Message); UnityEngine.Application.Quit(2); }
+        }
     }
 }

@@ -206,7 +206,7 @@ namespace NorvaLor.Career
                 var json = System.IO.File.ReadAllText(path);
                 // The counts come from Parse, so they show what the game keeps, which can be fewer
                 // than the file holds.
-                var problems = Problems(json, CareerBook.Jaldazo);
+                var problems = Problems(json, CareerBook.Gough);
                 var open = Parse(json);
                 yield = open.All.Count + " sponsors read, " + open.SpotContracts.Count + " spot contracts\n" +
                         (problems.Count == 0 ? "OK" : string.Join("\n", problems));
@@ -214,6 +214,15 @@ namespace NorvaLor.Career
             // The report goes both beside the file and to the log.
             System.IO.File.WriteAllText(path + ".check.txt", yield);
             Debug.Log("[Career] sponsors: " + yield);
+        }
+
+        /// <summary>-sponsorsFile PATH: the check, then quit.</summary>
+        [RuntimeInitializeOnLoadMethod]
+        static void Boot()
+        {
+            if (Array.IndexOf(Environment.GetCommandLineArgs(), "-sponsorsFile") < 0) return;
+            CheckFile();
+            Application.Quit();
         }
 
         public SponsorData Find(string id)
@@ -356,7 +365,7 @@ namespace NorvaLor.Career
         {
             var plates = new List<string>();
             // the book's last step reached: the shop's sign
-            if (CareerProgress.Ticks(CareerBook.Jaldazo, save) >= CareerBook.Jaldazo.Steps[CareerBook.Jaldazo.Steps.Count - 1].Ticks)
+            if (CareerProgress.Ticks(CareerBook.Gough, save) >= CareerBook.Gough.Steps[CareerBook.Gough.Steps.Count - 1].Ticks)
                 plates.Add(ShopSign);
             // Without sponsors or reps, only the shop sign can be earned; the loop is bounded by
             // both arrays.

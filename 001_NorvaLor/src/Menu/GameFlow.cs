@@ -11,6 +11,7 @@ using NorvaLor.Film.Intro;
 using NorvaLor.Local;
 using NorvaLor.Look;
 using NorvaLor.Places;
+using NorvaLor.Scenes;
 using NorvaLor.Station;
 using NorvaLor.Station.Walk;
 using NorvaLor.Shop;
@@ -1308,7 +1309,7 @@ public sealed partial class GameFlow : MonoBehaviour {
   /// <summary>The train intro, played until seen.</summary>
   bool GameIntro() {
     if (Model.IntroSeen(GameIntroKey)) return false;
-    if (shotsDir != null || TrainOpening.Running != null) return false;
+    if (shotsDir != null || Opening.Current != null) return false;
     // A connected rig rides at once.
     if (LocalSession.Current != null || (OnlineSessionOn != null && OnlineSessionOn())) return false;
     foreach (string a in args) {
@@ -1324,10 +1325,11 @@ public sealed partial class GameFlow : MonoBehaviour {
 
   void PlayTrain(Action<bool> after) {
     Debug.Log("[Menu] the intro: the train");
-    TrainOpening.Play(() => {
+    Opening.Play(Stage, run, () => {
       // The callback always gets true, played or skipped alike.
       after?.Invoke(true);
       if (Stage == null) return; // the scene ended under the intro
+      if (!run.Held) run.Hold(); // the opening drops the run at its end; the menu holds it again
       OpenMenu(null);
       Debug.Log("[Menu] the intro over; on the main menu");
     });
@@ -1486,6 +1488,50 @@ public sealed partial class GameFlow : MonoBehaviour {
       }
     } finally {
       wipe.Dispose();
+      capture?.Dispose();
+    }
+    Application.Quit();
+  }
+
+  /// <summary>-menuShots: a still of every screen the main menu opens and of every gear slot's
+  /// shot, each with where it keeps its subject (shots.txt) and its row in stills.csv, then quit.</summary>
+  IEnumerator Shots() {
+    Time.captureFramerate = 60;
+    Application.runInBackground = true;
+    OffscreenCapture capture = null;
+    var csv = new StringBuilder("still,shot,what\n");
+    var lines = new StringBuilder();
+    try {
+      Vector2Int size = LookViews.ParseSize(Arg("-stillSize"), new Vector2Int(1920, 1080));
+      capture = new OffscreenCapture(size.x, size.y);
+      var endOfFrame = new WaitForEndOfFrame();
+      for (int f = 0; f < 120; f++) yield return null;
+      // From RIDE in focus, each press down moves to the next screen: in, a still, back out.
+      string[] screens = { "main", "rider", "gear", "tapes", "settings" };
+      for (int i = 0; i < screens.Length; i++) {
+        if (i > 0) {
+          Press(new MenuPresses { vertical = 1 });
+          yield return null;
+          Press(new MenuPresses { confirm = true });
+        }
+        int slots = screens[i] == "gear" ? Model.SlotCount : 1;
+        for (int slot = 0; slot < slots; slot++) {
+          if (slot > 0) Press(new MenuPresses { vertical = 1 });
+          for (int f = 0; f < 40; f++) yield return null;
+          yield return endOfFrame;
+          string name = "s_" + i + "_" + screens[i] + (slots > 1 ? "_" + slot : "");
+          Shoot(capture, csv, name, screens[i].ToUpperInvariant() + ": " + Place + ", " + Model.Route);
+          lines.Append(name).Append(' ').Append(ShotLine()).Append('\n');
+        }
+        if (i > 0) {
+          Press(new MenuPresses { back = true });
+          for (int f = 0; f < 20; f++) yield return null;
+        }
+      }
+      File.WriteAllText(Path.Combine(shotsDir, "stills.csv"), csv.ToString());
+      File.WriteAllText(Path.Combine(shotsDir, "shots.txt"), lines.ToString());
+      Debug.Log("[Menu] shots done: " + (csv.ToString().Split('\n').Length - 2) + " stills in " + shotsDir);
+    } finally {
       capture?.Dispose();
     }
     Application.Quit();

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using NorvaLor.Brands;
 using NorvaLor.Career;
-using NorvaLor.Hud;
 using UnityEngine;
 
 namespace NorvaLor.Menu

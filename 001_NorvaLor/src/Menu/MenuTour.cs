@@ -909,6 +909,47 @@ namespace NorvaLor.Menu
                   + ", route " + flow.Model.Route;
         }
 
+        /// <summary>
+        /// One check of the plan (`expect`, `wait`): the first word names what is looked at, the
+        /// words after it, up to count, what it must read (true when none is given), matched
+        /// without case. The menu's own are answered here; any other name goes to Extra.
+        /// </summary>
+        bool Check(string[] args, int count, out string said)
+        {
+            string what = count > 0 ? args[0] : "";
+            string want = count > 1 ? string.Join(" ", args, 1, count - 1) : "true";
+            var flow = GameFlow.Instance;
+            var model = flow != null ? flow.Model : null;
+            var run = RunManager.Instance;
+            string actual;
+            switch (what)
+            {
+                case "route": actual = model?.Route.ToString(); break;
+                case "place": actual = flow != null ? flow.Place.ToString() : null; break;
+                case "tab": actual = model?.Tab.ToString(); break;
+                case "focus": actual = model?.MenuFocus.ToString(CultureInfo.InvariantCulture); break;
+                case "prompts": actual = model?.Prompts.ToString(); break;
+                case "name": actual = model?.Name.Shown; break;
+                case "worn": actual = model?.Worn.ToString(); break;
+                case "hudSize": actual = model?.Settings.HudSize.ToString("0", CultureInfo.InvariantCulture); break;
+                case "volume": actual = model?.Settings.Volume.ToString(CultureInfo.InvariantCulture); break;
+                case "sound": actual = model != null ? B(model.Settings.SoundOn) : null; break;
+                case "music": actual = model != null ? B(model.Settings.MusicOn) : null; break;
+                case "oldHud": actual = model != null ? B(model.Settings.OldHud) : null; break;
+                case "held": actual = run != null ? B(run.Held) : null; break;
+                case "walking": actual = flow != null && flow.Stage != null ? B(flow.Stage.Walking) : null; break;
+                case "station": actual = B(StationLook.Inside); break;
+                case "saved": actual = flow != null ? B(File.Exists(flow.SavePath)) : null; break;
+                default:
+                    if (Extra != null && Extra(what, want, out bool ok, out said)) return ok;
+                    said = "no check \"" + what + "\"";
+                    return false;
+            }
+            if (actual == null) { said = what + ": no menu"; return false; }
+            said = what + " is " + actual;
+            return string.Equals(actual, want, StringComparison.OrdinalIgnoreCase);
+        }
+
         void Report(bool ok, Step s, string said)
         {
             if (ok) passed++; else failed++;

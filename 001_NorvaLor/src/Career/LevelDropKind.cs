@@ -1,0 +1,5 @@
+namespace NorvaLor.Career
+{
+    /// <summary>What a level or season tier drops.</summary>
+    public enum LevelDropKind { Board, Lens, Jacket, Sticker }
+}
