@@ -240,7 +240,10 @@ namespace NorvaLor.Menu
             }
         }
 
-        public enum Entry { SplitScreen, Online, Street, Career, Account, AccountUnity, Discord }
+        /// <summary>The services name the account entries by their boards: Sky signs in (Discord), Street with
+        /// the Unity account, Rain is the Discord invite.</summary>
+        public enum Entry { SplitScreen, Online, Street, Career, Account, AccountUnity, Discord,
+            LeaderboardSky = Account, LeaderboardStreet = AccountUnity, LeaderboardRain = Discord }
 
         /// <summary>
         /// seenChosen is the count Take compares against; pending is -1 when no pick waits.
