@@ -78,7 +78,7 @@ namespace NorvaLor.Services
             // A missing answer counts as a failed run for the boards, the same as a status other
             // than Ok.
             instance.outbox.Answered += delegate(RunReceipt r, ReceiptAnswer a)
-                { boards.RunAnswered(a != null && a.Status == ReceiptStatus.Ok); };
+                { boards.RunAnswered(a != null && a.Status == ReceiptStatus.Accepted); };
 
             keeperStore = new KeeperTokenStore(
                 Application.isBatchMode || Application.isEditor ? null : Application.persistentDataPath);
@@ -436,7 +436,7 @@ namespace NorvaLor.Services
                     && flow.Model.Street == 0 && flow.Model.StreetNight;
                 string course = ServicesSwitch.CourseOf(place != null ? place.id : null, street);
                 Place running = flow.Place;
-                bool aMap = running == Place.Sky || running == Place.Street || running == Place.Rain;
+                bool aMap = running == Place.Riding || running == Place.Paused || running == Place.Results;
                 // The course only changes while on a map. Menus keep the last one for the receipt.
                 if (aMap && course != this.course)
                 {
