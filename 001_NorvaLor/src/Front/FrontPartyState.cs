@@ -1,10 +1,8 @@
 using System.Collections.Generic;
-using NorvaLor.Gameplay;
 using NorvaLor.Menu;
 using NorvaLor.Online;
 using NorvaLor.Online.Match;
 using NorvaLor.Online.Party;
-using NorvaLor.Settings;
 using UnityEngine;
 
 namespace NorvaLor.Front
