@@ -12,6 +12,8 @@ namespace NorvaLor
         /// NaN compares false with everything, so test for it with float.IsNaN, not ==.
         /// </summary>
         public float min, max;
+        /// <summary>What the value means, where the inspector shows it.</summary>
+        public string what;
 
         public TuningHint(string label, string unit = "", float min = float.NaN, float max = float.NaN)
         {

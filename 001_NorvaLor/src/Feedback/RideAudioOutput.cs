@@ -137,7 +137,7 @@ namespace NorvaLor.Feedback
             s.HissTopTable(AudioSettings.outputSampleRate);
             RideAudioSamples.Shared = s;
             Debug.Log($"[Feedback] recorded snow sounds: {s.Describe()}, loaded in {sw.Elapsed.TotalMilliseconds:0.0} ms; switch " +
-                      (tuning.snowSounds == RideAudioTuning.SnowSwitch.Recorded ? "recorded" : "synthesized"));
+                      (tuning.snowSounds == RideSnowSounds.Recorded ? "recorded" : "synthesized"));
         }
 
         /// <summary>One named snow clip's mono samples from the build's AudioClips; null means absent.</summary>
@@ -474,7 +474,7 @@ namespace NorvaLor.Feedback
                    $"audio_thread_qos_class 0x{qos:x}\n" +
                    $"audio_thread_managed_id {audioThreadId}\n" +
                    ModeLine +
-                   $"\nsnow_sounds {(tuning.snowSounds == RideAudioTuning.SnowSwitch.Recorded ? "recorded" : "synthesized")}" +
+                   $"\nsnow_sounds {(tuning.snowSounds == RideSnowSounds.Recorded ? "recorded" : "synthesized")}" +
                    (e != null && e.HasRecorded ? "" : " (no recordings loaded: synthesized)") + "\n" +
                    $"output_peak_dbfs {AudioMath.GainToDb(stage.Peak).ToString("0.0", inv)}\n" +
                    $"output_rms_dbfs {AudioMath.GainToDb((float)stage.Rms).ToString("0.0", inv)}\n" +

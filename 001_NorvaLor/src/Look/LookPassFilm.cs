@@ -20,6 +20,29 @@ namespace NorvaLor.Look
         private float grain;
         private float lift;
 
+        /// <summary>On: this pass adds the grain and the black floor to every station profile now and at each scene load; off: takes back what it added.</summary>
+        public override void Set(bool turnOn, LookPassContext c)
+        {
+            SceneManager.sceneLoaded -= OnScene;
+            if (turnOn)
+            {
+                grain = c.Number("film.grain", 0.3f);
+                lift = c.Number("film.lift", 0.03f);
+                on = this;
+                SceneManager.sceneLoaded += OnScene;
+                OnScene(SceneManager.GetActiveScene(), LoadSceneMode.Single);
+                return;
+            }
+            if (on == this) on = null;
+            for (int i = 0; i < stations.Count; i++)
+            {
+                if (stationAdded[i].g != null) stations[i].Remove<FilmGrain>();
+                if (stationAdded[i].l != null) stations[i].Remove<LiftGammaGain>();
+            }
+            stations.Clear();
+            stationAdded.Clear();
+        }
+
         private void OnScene(Scene s, LoadSceneMode m)
         {
             // Only the pass held in on acts, even if others remain subscribed.

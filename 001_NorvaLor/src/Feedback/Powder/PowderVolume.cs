@@ -376,6 +376,30 @@ namespace NorvaLor.Feedback.Powder
             tex.Apply(false, true);
             return tex;
         }
+        /// <summary>
+        /// What it draws with: the compute shader and the march/composite material from
+        /// Resources/Powder, the noise, the two passes and the camera hook. Without them (or
+        /// without compute support) it stays not ready and draws nothing.
+        /// </summary>
+        void OnEnable()
+        {
+            if (ready || !Supported) return;
+            cs = Resources.Load<ComputeShader>("Powder/PowderVolume");
+            var shader = Resources.Load<Shader>("Powder/PowderVolumeMarch");
+            if (cs == null || shader == null)
+            {
+                Debug.LogWarning("[Powder] volume: Resources/Powder/PowderVolume or PowderVolumeMarch missing; no volume");
+                return;
+            }
+            mat = new Material(shader) { name = "Powder volume" };
+            noise = MakeNoise(32);
+            mat.SetTexture(NoiseTexId, noise);
+            march = new MarchPass(mat);
+            composite = new CompositePass(mat);
+            RenderPipelineManager.beginCameraRendering += BeginCamera;
+            ready = true;
+        }
+
         void BeginCamera(ScriptableRenderContext ctx, Camera cam)
         {
             // Only game and scene-view cameras that have a URP renderer get the passes.
