@@ -145,7 +145,7 @@ namespace NorvaLor.Rig
             // Cleared before any early return, so a non-natural exit, a missing line or a slow
             // rider never leaves an old chain window open.
             jointUntil = float.NegativeInfinity;           // a voluntary exit never chains
-            if (ended.exit != RailExitReason.Natural) return;
+            if (ended.exit != RailExit.End) return;
             if (ended.line == null || rider.rail == null) return;
             var v = rider.Velocity;
             // Below 1 m/s there is no reliable travel direction to chain along.

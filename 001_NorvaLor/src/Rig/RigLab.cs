@@ -54,7 +54,7 @@ namespace NorvaLor.Rig
         private string[] formOnly, formOff;
         private RigProbes probes;
         private Stance stance;
-        private readonly StringBuilder traceSb = new StringBuilder();
+        private StringBuilder traceSb = new StringBuilder();
         private int traceBones, probeFailures;
         private bool selfTestPass;
         private const float HoodNeckR = 0.0594f;
@@ -613,7 +613,7 @@ namespace NorvaLor.Rig
                 StringBuilder tr = new StringBuilder();
                 // Every value the inner gates yield is forwarded, so their frame waits happen
                 // inside this coroutine.
-                inner = GarmentGates(lines, res, tr);
+                inner = RenderGates(lines, res, tr);
                 while (inner.MoveNext()) yield return inner.Current;
                 gResults.Add(res);
                 blocks.Append("TUNING ").Append(t.name).Append(string.IsNullOrEmpty(t.path) ? " (shipped presets)" : " (" + t.path + ")").Append('\n')
@@ -628,7 +628,7 @@ namespace NorvaLor.Rig
             UseTuning(tunings[0]); // leave the first tuning active
             HoodProbe();
             yield return null;
-            HoodGates();
+            HoodGatesInner(new List<string>());
             yield return null;
 
             // Skinning gates use influences, not the spring state, so one run measures them for

@@ -85,6 +85,8 @@ namespace NorvaLor.Rig
         public const float MaxSubstep = 1.0f / 120.0f;
         public const float Gravity = 9.81f;
 
+        public static float Clamp01(float x) { return Mathf.Clamp01(x); }
+
         // ---- NaN/Inf guards ------------------------------------------------
 
         public static bool IsFinite(float f)

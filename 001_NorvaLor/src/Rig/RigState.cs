@@ -10,12 +10,13 @@ namespace NorvaLor.Rig
         /// </summary>
         Grounded,
         Airborne,
-        RailSlide,
-        OnObject,
-        Bailing,
+        Grinding,
+        Buttering,
+        Bailed,
         Tumbling,
         Regaining,
         GettingUp,
         Repositioning,
+        Ground = Grounded, Riding = Grounded, Carving = Grounded, Press = Buttering,
     }
 }

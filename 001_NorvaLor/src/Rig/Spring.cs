@@ -27,7 +27,7 @@ namespace NorvaLor.Rig
         public bool carryPull;
 
         /// <summary>From stiffness, drag, gravity and radius, with default wind values and limits.</summary>
-        public SpringParams(float stiffness, float drag, float gravity, float radius)
+        public SpringParams(float stiffness, float drag, float gravity, float radius = 0f)
         {
             // A struct constructor must assign every field, so a new field has to be set in both
             // constructors.
