@@ -78,7 +78,7 @@ namespace NorvaLor.Services
             // A missing answer counts as a failed run for the boards, the same as a status other
             // than Ok.
             instance.outbox.Answered += delegate(RunReceipt r, ReceiptAnswer a)
-                { boards.RunAnswered(a != null && a.Status == ReceiptStatus.Ok); };
+                { boards.RunAnswered(a != null && a.Status == ReceiptStatus.Accepted); };
 
             keeperStore = new KeeperTokenStore(
                 Application.isBatchMode || Application.isEditor ? null : Application.persistentDataPath);
@@ -443,6 +443,7 @@ namespace NorvaLor.Services
                     this.course = course;
                     ReceiptHook.Assembler.CourseId = course;
                     ReceiptHook.Assembler.ChallengeId = ServicesSwitch.ChallengeOf(course);
+                    if (BoardsCache.Current != null) BoardsCache.Current.SetCourse(course);
                 }
                 bool inMenu = !aMap;
                 // Flushes once per return from a map to the menu.
