@@ -95,7 +95,7 @@ public sealed class LocalHud : MonoBehaviour {
       if (!Application.isBatchMode) surface.ShowOnScreen(110);
       else if (System.Array.IndexOf(System.Environment.GetCommandLineArgs(),
                                     "-localWindowProof") >= 0)
-        LocalWindowProof.Mount(surface);
+        LocalWindowProof.Mount(surface, 110);
     }
     LocalSession.Ended += Stop;
     Resize();

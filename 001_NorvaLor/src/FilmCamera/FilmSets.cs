@@ -617,7 +617,7 @@ namespace NorvaLor.FilmCamera
         /// </summary>
         public int Count => v.Count / 4;
 
-        public void Add(Vector3 p, Color c, float size, float along, float up, int pattern, bool mirror)
+        public void Add(Vector3 p, Color c, float size, float along = 0f, float up = 0f, int pattern = 0, bool mirror = false)
         {
             int b = v.Count;
             Vector2[] corners = { new Vector2(-1, -1), new Vector2(1, -1), new Vector2(1, 1), new Vector2(-1, 1) };

@@ -29,14 +29,14 @@ namespace NorvaLor.Local
         // The whole board rider, with a small readable free strip round it.
         private static readonly int[] BodyBones =
         {
-            (int)NorvaLor.Rig.RigSkeleton.Bone.Hips,
-            (int)NorvaLor.Rig.RigSkeleton.Bone.Spine,
-            NorvaLor.Rig.RigSkeleton.SideBone((int)NorvaLor.Rig.RigSkeleton.Bone.Thigh, true),
-            NorvaLor.Rig.RigSkeleton.SideBone((int)NorvaLor.Rig.RigSkeleton.Bone.Thigh, false),
-            NorvaLor.Rig.RigSkeleton.SideBone((int)NorvaLor.Rig.RigSkeleton.Bone.Shin, true),
-            NorvaLor.Rig.RigSkeleton.SideBone((int)NorvaLor.Rig.RigSkeleton.Bone.Shin, false),
-            NorvaLor.Rig.RigSkeleton.SideBone((int)NorvaLor.Rig.RigSkeleton.Bone.UpperArm, true),
-            NorvaLor.Rig.RigSkeleton.SideBone((int)NorvaLor.Rig.RigSkeleton.Bone.UpperArm, false)
+            NorvaLor.Rig.RigSkeleton.Hips,
+            NorvaLor.Rig.RigSkeleton.Spine,
+            NorvaLor.Rig.RigSkeleton.SideBone(NorvaLor.Rig.RigSkeleton.UpperLeg, true),
+            NorvaLor.Rig.RigSkeleton.SideBone(NorvaLor.Rig.RigSkeleton.UpperLeg, false),
+            NorvaLor.Rig.RigSkeleton.SideBone(NorvaLor.Rig.RigSkeleton.LowerLeg, true),
+            NorvaLor.Rig.RigSkeleton.SideBone(NorvaLor.Rig.RigSkeleton.LowerLeg, false),
+            NorvaLor.Rig.RigSkeleton.SideBone(NorvaLor.Rig.RigSkeleton.UpperArm, true),
+            NorvaLor.Rig.RigSkeleton.SideBone(NorvaLor.Rig.RigSkeleton.UpperArm, false)
         };
         public Bounds Body { get; private set; }
         public static readonly Vector2 Centre = new Vector2(0.5f, 0.44f);

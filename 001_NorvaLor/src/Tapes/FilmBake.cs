@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using NorvaLor.Feedback;
-using NorvaLor.Hits;
 using UnityEngine;
 
 namespace NorvaLor.Tapes

@@ -16,7 +16,7 @@ using Debug = UnityEngine.Debug;
 namespace NorvaLor.Tapes
 {
     /// <summary>
-    /// `-film DIR [-music PATH]`: the tape played back as a check, which must hold or nothing is
+    /// `-film DIR [-filmMusic PATH]`: the tape played back as a check, which must hold or nothing is
     /// made; the rider's poses baked on the way; then the ride rendered offscreen at thirty frames
     /// a second, cut to the music's beats. FILM.mp4, POSTER.png, SHEET.png, frames.csv, cuts.txt,
     /// FILM.json. Every failure is named, written to FILM.error, and ends the run.

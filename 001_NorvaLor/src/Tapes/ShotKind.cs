@@ -13,6 +13,7 @@ namespace NorvaLor.Tapes
         Ground,
         Follow,
         Title,
-        End
+        End,
+        Grind = Rail
     }
 }
