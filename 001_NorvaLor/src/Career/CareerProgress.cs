@@ -104,10 +104,10 @@ namespace NorvaLor.Career
             // With no season given, the first one is used.
             if (season == null) season = SeasonDef.FirstSnow;
             var rep = new RunReport();
-            // Only a completed run's met ids tick. Any other run still goes through Apply with
+            // Only a solo run's met ids tick. A local or online round still goes through Apply with
             // none, so missing step gear is still handed out.
             rep.Ticks = CareerProgress.Apply(book, save,
-                r.kind == RunSummary.Kind.Complete && r.met != null ? r.met : new string[0]);
+                r.kind == RunKind.Solo && r.met != null ? r.met : new string[0]);
             rep.Earned.AddRange(rep.Ticks.Dropped);
             // Round one gives ticks and step gear only. It skips dailies, sponsors, XP and season,
             // and leaves lastRunDay alone, so the day's first round two still counts as first of

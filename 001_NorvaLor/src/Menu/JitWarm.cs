@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Reflection;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 // Each method is compiled the first time it runs, which slows the frame after a
 // state change. This compiles them ahead, a little each frame, and never while
