@@ -437,6 +437,16 @@ namespace NorvaLor.Menu
             return u.y > 1f ? u : new Vector2(900f * w / Mathf.Max(1, h), 900f);
         }
 
+        // The logo box in pixels, from the top left. On a short artboard the box gives up its height
+        // one for one as the artboard falls below BoxFullFrom, down to BoxLeast at BoxLeastAt.
+        static Rect BoxPixels(int w, int h)
+        {
+            var u = Units(w, h);
+            float scale = h / u.y;
+            float high = Mathf.Lerp(BoxLeast, Box.height, Mathf.InverseLerp(BoxLeastAt, BoxFullFrom, u.y));
+            return new Rect(Box.x * scale, Box.y * scale, Box.width * scale, high * scale);
+        }
+
         // Where the mark is in pixels. It is fitted into the logo box from the box's left edge by its
         // measured reach and centred in height. The pose then moves and scales it. The rect it is
         // drawn into goes with it.
