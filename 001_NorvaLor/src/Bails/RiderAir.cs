@@ -220,7 +220,7 @@ namespace NorvaLor.Bails
 			// them.
 			if (rig == null || rider == null || !rig.IsBound || !rider.isActiveAndEnabled) return;
 			BailRagdoll ragdoll = BailRagdoll.For(rider);
-			if (ragdoll != null && ragdoll.State != BailState.Ridden) return;
+			if (ragdoll != null && ragdoll.State != BailRagdoll.Phase.Off) return;
 			if (rider.State == RideState.Bailed) return;
 			if (clear == null) clear = new HandsOffTrousers(rig, rider);
 			clear.Apply(Time.deltaTime);
@@ -241,7 +241,7 @@ namespace NorvaLor.Bails
 				return;
 			}
 			BailRagdoll ragdoll = BailRagdoll.For(rider);
-			if (ragdoll != null && ragdoll.State != BailState.Ridden) { w = 0f; return; }
+			if (ragdoll != null && ragdoll.State != BailRagdoll.Phase.Off) { w = 0f; return; }
 			if (rider.State == RideState.Bailed) { w = 0f; return; }
 			float dt = Time.deltaTime;
 			if (dt <= 0f) return;

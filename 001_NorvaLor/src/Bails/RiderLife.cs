@@ -164,7 +164,7 @@ namespace NorvaLor.Bails
             BailRagdoll ragdoll = BailRagdoll.For(rider);
             // During a bail nothing is layered, and any running glance is dropped so it doesn't
             // resume partway through.
-            if ((ragdoll != null && ragdoll.State != BailPhase.Riding) || rider.State == RideState.Bailed) { glanceT = -1f; return; }
+            if ((ragdoll != null && ragdoll.State != BailRagdoll.Phase.Off) || rider.State == RideState.Bailed) { glanceT = -1f; return; }
 
             skel = rig.Skeleton;
             Transform[] b = skel.bones;

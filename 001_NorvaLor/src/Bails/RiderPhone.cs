@@ -170,7 +170,7 @@ namespace NorvaLor.Bails
             if (!riding) { if (State != Step.Away) Hide(); return; }
             var bail = BailRagdoll.For(rider);
             // Setting demoAt to -2 ends the demo for this component. Nothing here sets it back.
-            if ((bail != null && bail.State != BailRagdoll.BailState.Understood) || rider.State == RideState.Bailed)
+            if ((bail != null && bail.State != BailRagdoll.Phase.Off) || rider.State == RideState.Bailed)
             { if (State != Step.Away) Hide(); demoAt = -2f; return; }
 
             // demoAt is -1 before the demo take, the run time when it took the phone, and -2 once

@@ -1,0 +1,5 @@
+namespace NorvaLor
+{
+    /// <summary>Which cloth numbers FabricTuning started from: the measured ones or lively.json.</summary>
+    public enum GarmentTuningChoice { Measured, Lively }
+}

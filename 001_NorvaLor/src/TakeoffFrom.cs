@@ -1,0 +1,5 @@
+namespace NorvaLor
+{
+    /// <summary>Where an air took off from.</summary>
+    public enum TakeoffFrom { Ground, Rail, Butter }
+}
