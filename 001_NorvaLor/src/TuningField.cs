@@ -99,7 +99,7 @@ namespace NorvaLor
                                        : Section.Target;
 
         /// The value as the field itself holds it (float, int, bool, colour or enum).
-        public object Raw => field.GetValue(Holder);
+        public object Raw => this.field.GetValue(Holder);
 
         /// The value as the slider sees it: floats as-is, ints and enums as
         /// their number, bools as 0/1, colours as their packed word.
