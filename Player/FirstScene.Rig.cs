@@ -1,7 +1,8 @@
-// The rider's rig, as the scene held it: a RiderRig (with its BoardRig and SpringChains) over a blank
-// placeholder skeleton, read from the ride by a RiderMotionSampler, that carries the bone names the rig binds, at the mannequin rest of
-// RigSkeleton.FillMannequinRest, a placeholder board with its centre, nose and tail bones, a two-bone
-// hood chain, and the chains.json text the scene baked into SpringChains (no garment chains named).
+// The rider's rig, as the scene held it: a RiderRig (with its BoardRig and SpringChains, reading the ride
+// through a RiderMotionSampler) over a blank placeholder skeleton that carries the bone names the rig binds,
+// at the mannequin rest of RigSkeleton.FillMannequinRest, a placeholder board with its centre, nose and tail
+// bones, a two-bone hood chain, and the chains.json text the scene baked into SpringChains (no garment
+// chains named).
 using NorvaLor.Rig;
 using UnityEngine;
 
