@@ -581,6 +581,21 @@ namespace NorvaLor.Menu
             if (playing != null) text[filmTitle] = TapeShelf.FilmTitle(playing);
         }
 
+        /// <summary>The station's screen: on, stepped back, the focus (on foot, the case he stands
+        /// at), the title and hint of that item, the best run kept, and the lines' words.</summary>
+        void BuildStation()
+        {
+            var m = model;
+            flag[stationOn] = m.Route == MenuRoute.Station;
+            flag[stationBack] = m.StationBack;
+            int at = m.StationWalk ? (m.StationLooking ? m.StationOn : m.StationOffer) : m.StationFocus;
+            number[stationFocus] = at;
+            text[stationTitle] = m.StationWalk || !m.StationBack ? WalkTitle(m.StationWalk ? at : -1) : StationTitles[m.StationOn];
+            text[stationHint] = at >= 0 && at < StationHints.Length ? StationHints[at] : "";
+            text[stationLine] = m.StationBest ?? MenuModel.NoStationBest;
+            text[stationSub] = StationSubWords;
+        }
+
         /// <summary>The index of the slot of the Board kind, or -1.</summary>
         int BoardSlot()
         {
