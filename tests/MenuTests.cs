@@ -1,0 +1,23 @@
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace NorvaLor.Tests
+{
+    public class MenuTests
+    {
+        [Fact]
+        public void CareerLogsAreCheckedAgainstTheBook()
+        {
+            string dir = PlayerRun.TempDir();
+            Directory.CreateDirectory(Path.Combine(dir, "run1"));
+            File.WriteAllLines(Path.Combine(dir, "run1", "events.log"), new[] {
+                "10.0 z=30 v=8 RAIL_START id=1 slide=Boardslide spot=barrier", "10.5 z=31 v=8 TRICK Boardslide +300 family=Rail",
+                "11.0 z=32 v=8 BANKED 300", "12.0 z=40 v=8 END finish" });
+            var run = PlayerRun.Start("-batchmode -careerLogs " + dir);
+            Assert.True(run.ExitCode == 0, run.Output);
+            Assert.Equal("run1: spot.barrier.1", File.ReadLines(Path.Combine(dir, "career.txt")).First());
+            Assert.Equal(2, PlayerRun.Start("-batchmode -careerLogs " + Path.Combine(dir, "none")).ExitCode);
+        }
+    }
+}
