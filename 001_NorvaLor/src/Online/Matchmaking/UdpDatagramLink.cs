@@ -21,7 +21,7 @@ namespace NorvaLor.Online.Matchmaking
         {
             // The default target uses DefaultPort, not bindPort, so a link bound elsewhere still
             // sends to the default port.
-            this.target = target ?? new IPEndPoint(IPAddress.Broadcast, DefaultPort);
+            this.target = target ?? new IPEndPoint(BroadcastAddress, DefaultPort);
             socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             socket.EnableBroadcast = true;
             // Set before Bind, because the option only affects binds made after it.
@@ -32,6 +32,10 @@ namespace NorvaLor.Online.Matchmaking
             // before reading.
             socket.Blocking = false;
         }
+
+        /// <summary>The global broadcast, unless the NORVALOR_LAN_BROADCAST setting names another
+        /// address (127.255.255.255 keeps the adverts on this machine).</summary>
+        static IPAddress BroadcastAddress => IPAddress.TryParse(Environment.GetEnvironmentVariable("NORVALOR_LAN_BROADCAST"), out var a) ? a : IPAddress.Broadcast;
 
         /// <summary>The port actually bound (differs from DefaultPort when
         /// an ephemeral one is bound).</summary>
