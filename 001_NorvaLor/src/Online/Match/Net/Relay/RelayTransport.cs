@@ -18,6 +18,7 @@ namespace NorvaLor.Online.Match.Net.Relay
         readonly Func<IRelayLink> makeLink;
         readonly RelaySettings S;
         readonly List<Peer> peers = new List<Peer>();
+        readonly List<Peer> lingering = new List<Peer>();
         readonly byte[] rx = new byte[DirectWire.MaxFrame + 1];
         byte[] tx = new byte[DirectWire.MaxFrame + 1];
 
@@ -149,13 +150,18 @@ namespace NorvaLor.Online.Match.Net.Relay
                     if (closed) return;
                 }
             foreach (var p in peers.ToArray()) if (p.Open) Flush(p);
+            foreach (var p in lingering.ToArray())
+            {
+                Bye(p);
+                if (now >= p.LingerUntil) { lingering.Remove(p); link.Disconnect(p.Id); }
+            }
             for (int i = 0; i < S.MaxEventsPerTick && !closed && State != RelayState.Failed; i++)
             {
                 int n = link.Receive(out int c, out MatchChannel ch, rx);
                 if (n == IRelayLink.NoEvent) break;
                 if (n == IRelayLink.Opened) { Opened(c); continue; }
                 var p = Find(c);
-                if (n == IRelayLink.Ended) { if (p != null) End(p, RelayReason.TimedOut, "the connection ended without a goodbye"); else if (!IsHost && State == RelayState.Connecting) Fail(RelayReason.AllocationFull, "the connection was refused"); continue; }
+                if (n == IRelayLink.Ended) { lingering.RemoveAll(x => x.Id == c); if (p != null) End(p, RelayReason.TimedOut, "the connection ended without a goodbye"); else if (!IsHost && State == RelayState.Connecting) Fail(RelayReason.AllocationFull, "the connection was refused"); continue; }
                 if (p == null) continue;
                 Stats.BytesReceived += n;
                 if (n >= 1 && rx[0] == FrameData)
@@ -250,6 +256,8 @@ namespace NorvaLor.Online.Match.Net.Relay
             return true;
         }
 
+        /// <summary>Says goodbye and lets the connection linger, so what is queued before the
+        /// goodbye (a Reject, a Leave) still reaches the far end before the link drops it.</summary>
         public void Disconnect(int peer)
         {
             var p = Find(peer);
@@ -257,12 +265,17 @@ namespace NorvaLor.Online.Match.Net.Relay
             Bye(p);
             p.Open = false;
             peers.Remove(p);
-            link.Disconnect(p.Id);
+            p.LingerUntil = now + S.DisconnectLingerMs;
+            lingering.Add(p);
         }
 
-        void Bye(Peer p)
+        /// <summary>Sends what waits, then the goodbye, once; true when the goodbye went.</summary>
+        bool Bye(Peer p)
         {
-            if (!Black) { Flush(p); Write(p, MatchChannel.Reliable, FrameBye, tx, 0, 0); }
+            if (p.ByeSent || Black) return p.ByeSent;
+            Flush(p);
+            p.ByeSent = p.Queue.Count == 0 && Write(p, MatchChannel.Reliable, FrameBye, tx, 0, 0);
+            return p.ByeSent;
         }
 
         /// <summary>Says goodbye to every peer, lets the link carry it, and releases the link. A
@@ -273,12 +286,15 @@ namespace NorvaLor.Online.Match.Net.Relay
             if (link != null && State != RelayState.Failed)
             {
                 foreach (var p in peers) if (p.Open) Bye(p);
+                foreach (var p in lingering) Bye(p);
                 if (!Black) link.Update();
                 foreach (var p in peers) link.Disconnect(p.Id);
+                foreach (var p in lingering) link.Disconnect(p.Id);
                 if (!Black) link.Update();
             }
             closed = true;
             peers.Clear();
+            lingering.Clear();
             Release();
             if (State != RelayState.Failed) State = RelayState.Closed;
         }
@@ -313,6 +329,7 @@ namespace NorvaLor.Online.Match.Net.Relay
             LastReason = reason;
             LastDetail = detail ?? "";
             peers.Clear();
+            lingering.Clear();
             Release();
             Failed?.Invoke(reason, LastDetail);
         }
@@ -329,6 +346,8 @@ namespace NorvaLor.Online.Match.Net.Relay
             public bool Open;
             public readonly Queue<byte[]> Queue = new Queue<byte[]>();
             public int Queued;
+            public bool ByeSent;
+            public long LingerUntil;
         }
     }
 }
