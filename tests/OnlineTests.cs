@@ -75,5 +75,51 @@ namespace NorvaLor.Tests
             Assert.Null(ShimSpec.Parse("on=Title:2", out error));
             Assert.Null(ShimSpec.Parse("on=watching:2", out error));
         }
+
+        sealed class Compat : ICompatibilitySource
+        {
+            public CompatRecord Current { get; } = new CompatRecord { BuildId = "t", CourseHash = 1 };
+        }
+
+        [Fact]
+        public void LoopbackMatchSeatsOneRacesAndTurnsTheRestAway()
+        {
+            var net = new LoopbackNetwork(7);
+            var all = new System.Collections.Generic.List<OnlineMatch>();
+            OnlineMatch Side(string name, Compat c, bool host)
+            {
+                var m = new OnlineMatch(c, new SeededRoundIds((ulong)all.Count + 1));
+                m.SetPlayer(name, "rider.01", new string[0]);
+                all.Add(m);
+                if (host) m.Host(net.CreateHost(), 0);
+                else { var t = net.CreateGuest(); m.Join(t, 0); net.Connect(t); }
+                return m;
+            }
+            long now = 0;
+            void Run(Func<bool> until) { for (long end = now + 20000; now < end && !until(); now += 10) { net.Pump(now); foreach (var m in all) m.Tick(now); } }
+            var h = Side("HOST", new Compat(), true);
+            var g = Side("GUEST", new Compat(), false);
+            Run(() => g.Phase == MatchPhase.Station && h.OtherPresent && g.ClockSynced);
+            Assert.Equal(MatchPhase.Station, g.Phase);
+
+            var third = Side("THIRD", new Compat(), false);
+            var odd = new Compat();
+            odd.Current.CourseHash = 2;
+            var stranger = Side("ODD", odd, false);
+            Run(() => !third.InSession && !stranger.InSession);
+            Assert.Equal(RejectReason.Full, third.RejectReason);
+            Assert.Equal(RejectReason.Incompatible, stranger.RejectReason);
+            Assert.Equal(CompatPart.Course, stranger.RejectPart);
+
+            h.SetReady(true); g.SetReady(true);
+            Run(() => h.AllReady);
+            Assert.True(h.StartRound());
+            Run(() => h.MayRide && g.MayRide);
+            h.ReportFinish(true, true, 4200, 61000);
+            g.ReportFinish(true, true, 3900, 60500);
+            Run(() => g.Results != null && h.Results != null);
+            Assert.Equal(MatchOutcome.Win, g.Results.Outcome);
+            Assert.Equal(0, g.Results.Winner);
+        }
     }
 }

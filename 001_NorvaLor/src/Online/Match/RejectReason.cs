@@ -1,13 +1,13 @@
 namespace NorvaLor.Online.Match
 {
-    /// <summary>Why a host turned a guest away; ProtocolOnly is the codec's bound.</summary>
+    /// <summary>Why a host turned a guest away; ProtocolOnly is the codec's bound. The acceptance probe says SessionFull for Full.</summary>
     public enum RejectReason : byte
     {
         None,
         Full,
-        SessionFull,
         InRound,
         Incompatible,
-        ProtocolOnly
+        ProtocolOnly,
+        SessionFull = Full
     }
 }
