@@ -122,7 +122,7 @@ public sealed class LocalHud : MonoBehaviour {
     for (int i = 0; i < 2; i++) {
       feeds[i].Keys.SetFamily(ControlFamilyReader.FamilyOf(
         session.Players[i].input.LocalDevice));
-      binders[i].Frame(UiClock.Now);
+      binders[i].Frame(UiClock.Now, 0f);
       // Canvases are switched only on a mismatch: enabled while the round runs, disabled once it
       // is complete.
       if (surfaces[i].Canvas != null && surfaces[i].Canvas.enabled == session.Complete) {
