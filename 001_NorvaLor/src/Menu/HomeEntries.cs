@@ -210,7 +210,7 @@ namespace NorvaLor.Menu
                     if (!(LocalRules.Device(0) is Gamepad))
                     { Say(NeedsPad); return; }
                     Debug.Log("[Menu] SPLIT SCREEN from the main menu");
-                    LocalSession.Begin(duel: false);
+                    LocalSession.Begin(false);
                     break;
                 case Entry.Online:
                     // Opens the party straight away.

@@ -97,10 +97,10 @@ namespace NorvaLor.Scenes
             t.TapeBand(px, W, H, Mathf.RoundToInt(H * 0.56f), Mathf.RoundToInt(H * 0.08f),
                 "A GAME FOR SNOWBOARDERS", inter, f * 5);
             string place = "GOUGH ST.  SAN FRANCISCO";
-            // The third Measure argument matches darken, so centring uses the same width that Text
+            // The third Measure argument matches tracking, so centring uses the same width that Text
             // draws.
             t.Text(px, W, H, place, inter, (W - t.Measure(place, inter, 3)) / 2,
-                Mathf.RoundToInt(H * 0.75f), FilmTitles.Paper, darken: 3);
+                Mathf.RoundToInt(H * 0.75f), FilmTitles.Paper, tracking: 3);
         }
 
         private static void End(FilmTitles t, byte[] px, int W, int H, int f)
@@ -118,12 +118,12 @@ namespace NorvaLor.Scenes
             // high that is 173 + 259 + 76 = 508.
             t.Text(px, W, H, to, interTall, (W - t.Measure(to, interTall, 6)) / 2,
                 Mathf.RoundToInt(H * 0.16f) + bold + Mathf.RoundToInt(H * 0.07f),
-                FilmTitles.Paper, darken: 6);
+                FilmTitles.Paper, tracking: 6);
             t.TapeBand(px, W, H, Mathf.RoundToInt(H * 0.62f), Mathf.RoundToInt(H * 0.07f),
                 "WHAT EVEN MATTERS?", interHead, f * 4);
             string end = "ONE STREET. ONE RUN. DROP IN.";
             t.Text(px, W, H, end, interHead, (W - t.Measure(end, interHead, 3)) / 2,
-                Mathf.RoundToInt(H * 0.82f), FilmTitles.Paper, darken: 3);
+                Mathf.RoundToInt(H * 0.82f), FilmTitles.Paper, tracking: 3);
         }
     }
 }

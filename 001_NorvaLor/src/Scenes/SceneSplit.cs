@@ -50,7 +50,7 @@ namespace NorvaLor.Scenes
             Time.captureFramerate = 60;
             yield return null;
 
-            LocalSession session = LocalSession.Begin(start: true);
+            LocalSession session = LocalSession.Begin(test: true);
             // This waits up to 600 frames for the players and a nonzero RunId on the second one.
             // After that it proceeds even if the RunId is still 0.
             for (int tries = 0; session != null && (session.Players == null || session.Players[1].RunId == 0)
@@ -90,7 +90,7 @@ namespace NorvaLor.Scenes
                 for (int e = 0; e < 2; e++)
                 {
                     Camera cam = session.Cameras[e];
-                    Texture2D view = cap[e].Render(cam, srgb: false);
+                    Texture2D view = cap[e].Render(cam, false);
                     Rect rc = cam.rect;
                     // Camera rects and texture pixels both start bottom-left, so the rect origin
                     // maps straight to pixels.

@@ -30,7 +30,7 @@ namespace NorvaLor.Station
         public static readonly Dictionary<string, TuningHint> Hints
             = new Dictionary<string, TuningHint>
         {
-            ["newStation"] = new TuningHint("station", "NEW STATION", "Civic station on (the blockout back, its numbers and its light), off for Gough Street (the build's numbers and its light) - saved beside the look store, valid on start or restart."),
+            ["newStation"] = new TuningHint("NEW STATION") { what = "Civic station on (the blockout back, its numbers and its light), off for Gough Street (the build's numbers and its light) - saved beside the look store, valid on start or restart." },
         };
 
         // The layout the command line names - "today" or "civic", or null.
