@@ -19,5 +19,16 @@ namespace NorvaLor.Tests
             Assert.Equal("run1: spot.barrier.1", File.ReadLines(Path.Combine(dir, "career.txt")).First());
             Assert.Equal(2, PlayerRun.Start("-batchmode -careerLogs " + Path.Combine(dir, "none")).ExitCode);
         }
+
+        [Fact]
+        public void ASponsorFileIsCheckedBesideItself()
+        {
+            string path = Path.Combine(PlayerRun.TempDir(), "sponsors.json");
+            File.WriteAllText(path, "{\"version\":2,\"sponsors\":[]}");
+            var run = PlayerRun.Start("-batchmode -sponsorsFile " + path);
+            Assert.True(run.ExitCode == 0, run.Output);
+            var said = File.ReadAllLines(path + ".check.txt");
+            Assert.Equal(new[] { "0 sponsors read, 0 spot contracts", "version 2, expected 1" }, said.Take(2));
+        }
     }
 }
