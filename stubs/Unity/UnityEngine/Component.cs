@@ -24,6 +24,11 @@ namespace UnityEngine
         public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
         public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
+        public Component GetComponent(string type)
+        {
+            foreach (Component c in m_GameObject.m_Components) if (!c.m_Destroyed && c.GetType().Name == type) return c;
+            return null;
+        }
         public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
         public bool TryGetComponent(Type type, out Component component) => m_GameObject.TryGetComponent(type, out component);
         public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();

@@ -18,8 +18,14 @@ namespace UnityEngine.StandIn
         internal static event Action FixedStep;
         internal static event Action EndOfFrame;
 
+        static MainThreadContext context;
+        // Stand-in hook: input devices update at the start of each frame.
+        internal static event Action EarlyUpdate;
+
         public static int Run(Assembly[] assemblies, Action buildFirstScene)
         {
+            context = new MainThreadContext();
+            SynchronizationContext.SetSynchronizationContext(context);
             var boots = new List<(RuntimeInitializeLoadType type, MethodInfo method)>();
             foreach (Assembly a in assemblies)
             {
@@ -79,6 +85,7 @@ namespace UnityEngine.StandIn
         static void Frame()
         {
             Time.NextFrame();
+            Guard(() => EarlyUpdate?.Invoke());
             World.RunStarts();
 
             if (Time.timeScale > 0f)
@@ -98,6 +105,7 @@ namespace UnityEngine.StandIn
 
             World.RunStarts();
             World.Broadcast("Update");
+            context.RunPending();
             Coroutines.Run(Coroutines.Wait.NextFrame);
             World.Broadcast("LateUpdate");
             Guard(() => EndOfFrame?.Invoke());

@@ -1,0 +1,9 @@
+// Stand-in for UnityEngine.InputSystem.InputSettings: input settings, kept.
+namespace UnityEngine.InputSystem
+{
+    public class InputSettings
+    {
+        public enum BackgroundBehavior { ResetAndDisableNonBackgroundDevices = 0, ResetAndDisableAllDevices = 1, IgnoreFocus = 2 }
+        public BackgroundBehavior backgroundBehavior { get; set; }
+    }
+}
