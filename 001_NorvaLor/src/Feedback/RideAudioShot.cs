@@ -24,5 +24,8 @@ namespace NorvaLor.Feedback
         Bonk,
         Ratchet,
         Reset,
+        // The local proof's names: the takeoff's pop and a solid landing.
+        Jump = Pop,
+        Plant = LandSolid,
     }
 }
