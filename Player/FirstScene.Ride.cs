@@ -1,7 +1,6 @@
 // The first scene's ride part, built in code (the scene file is not written): a blank placeholder
 // course, the run object "Run" (with its Autopilot), the rider "Rider", the main camera "Main Camera", Hud and TuningPanel,
-// wired as the scene held them. Each object is built inactive and switched on once its fields are set,
-// as a scene's objects get their fields before Awake.
+// wired as the scene held them (the stand-in wakes the scene's objects once it is built).
 using NorvaLor;
 using UnityEngine;
 
@@ -36,11 +35,11 @@ namespace NorvaLor.Player
 
         static partial void BuildRun()
         {
-            var runGo = Inactive("Run");
-            var riderGo = Inactive("Rider");
-            var camGo = Inactive("Main Camera");
-            var hudGo = Inactive("Hud");
-            var panelGo = Inactive("TuningPanel");
+            var runGo = new GameObject("Run");
+            var riderGo = new GameObject("Rider");
+            var camGo = new GameObject("Main Camera");
+            var hudGo = new GameObject("Hud");
+            var panelGo = new GameObject("TuningPanel");
 
             // The rider: a body that rolls on the ground through physics, frictionless, upright.
             riderGo.layer = LayerMask.NameToLayer("Rider");
@@ -101,15 +100,6 @@ namespace NorvaLor.Player
             panel.run = run;
             panel.rider = rider;
             panel.cameraRig = cameraRig;
-
-            foreach (var go in new[] { runGo, riderGo, camGo, hudGo, panelGo }) go.SetActive(true);
-        }
-
-        static GameObject Inactive(string name)
-        {
-            var go = new GameObject(name);
-            go.SetActive(false);
-            return go;
         }
 
         static GameObject Box(string name, int layer, Vector3 position, Quaternion rotation, Vector3 size, bool trigger)
