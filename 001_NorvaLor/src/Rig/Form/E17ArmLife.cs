@@ -5,8 +5,8 @@ namespace NorvaLor.Rig.Form
 {
     /// <summary>
     /// E17 arm life on the snow: on the ground the hands drift toward toe-side or heel-side offsets
-    /// with the lean (lead and trail arm each), lead into a turn by its rate, and sway a little,
-    /// relaxing over e17Response. Offsets are in the body frame (x right of the toe side, y up,
+    /// with the lean (lead and trail arm each) and lead into a turn by its rate, relaxing over
+    /// e17Response. Offsets are in the body frame (x right of the toe side, y up,
     /// z forward), metres.
     /// </summary>
     [Preserve]
@@ -16,9 +16,8 @@ namespace NorvaLor.Rig.Form
         public override FormStage Stages { get { return FormStage.ArmGoals; } }
 
         private readonly Vector3[] offset = new Vector3[2];
-        private float swayPhase;
 
-        public override void Reset(FormContext ctx) { offset[0] = offset[1] = Vector3.zero; swayPhase = 0f; }
+        public override void Reset(FormContext ctx) { offset[0] = offset[1] = Vector3.zero; }
 
         public override void Run(FormStage stage, FormContext ctx)
         {
@@ -27,8 +26,6 @@ namespace NorvaLor.Rig.Form
             float lean = Mathf.Clamp(ctx.phi / Mathf.Max(1f, t.e17LeanRef), -1f, 1f);
             float phase = Mathf.Clamp(ctx.input.yawRate * Mathf.Rad2Deg / Mathf.Max(1f, t.e17PhaseRateRef), -1f, 1f)
                 * RigMath.Smoothstep(t.e17PhaseLeanFrom, t.e17PhaseLeanTo, Mathf.Abs(ctx.phi));
-            swayPhase = Mathf.Repeat(swayPhase + ctx.dt * t.e17SwayHz, 1f);
-            float sway = t.e17SwayAmp * Mathf.Sin(swayPhase * 2f * Mathf.PI);
             float k = ctx.snap ? 1f : 1f - Mathf.Exp(-ctx.dt / Mathf.Max(1e-3f, t.e17Response));
             Vector3 toe = ctx.fRight * ctx.toeSign;
             for (int si = 0; si < 2; si++)
@@ -36,8 +33,7 @@ namespace NorvaLor.Rig.Form
                 if (ctx.armOnLocator[si]) continue;
                 bool lead = si == 0;
                 Vector3 edge = lean >= 0f ? (lead ? t.e17LeadToe : t.e17TrailToe) : (lead ? t.e17LeadHeel : t.e17TrailHeel);
-                Vector3 target = (edge * Mathf.Abs(lean) + (lead ? t.e17LeadPhase : t.e17TrailPhase) * phase
-                    + new Vector3(0f, 0f, lead ? sway : -sway)) * ground;
+                Vector3 target = (edge * Mathf.Abs(lean) + (lead ? t.e17LeadPhase : t.e17TrailPhase) * phase) * ground;
                 offset[si] = Vector3.Lerp(offset[si], target, k);
                 ctx.armGoal[si] += toe * offset[si].x + ctx.fUp * offset[si].y + ctx.fForward * offset[si].z;
             }
