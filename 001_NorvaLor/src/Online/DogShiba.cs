@@ -535,6 +535,7 @@ namespace NorvaLor.Online
             Table,
             Words,
             Quick,
+            Closed = None,
         }
 
         public Screen Show;

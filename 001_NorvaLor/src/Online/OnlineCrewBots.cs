@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 using NorvaLor.Online.Match;
 using NorvaLor.Online.Match.Net;
 

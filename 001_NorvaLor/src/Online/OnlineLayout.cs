@@ -41,7 +41,8 @@ namespace NorvaLor.Online
         {
             MainMenu,
             Station,
-            Round
+            Round,
+            Menu = MainMenu
         }
 
         public enum Slot
@@ -53,7 +54,10 @@ namespace NorvaLor.Online
             Versus,
             Round,
             Table,
-            ReadyUp
+            ReadyUp,
+            // PanelBuild's names: the line under the count, and the words at the foot.
+            Who = Versus,
+            Arc = Words
         }
 
         /// <summary>

@@ -188,7 +188,7 @@ namespace NorvaLor.Online
             Wearing = wearing ?? "";
             var cat = GearCatalogue.FirstBuild;
             var wardrobe = new RiderWardrobe(transform);
-            wardrobe.Wear(cat, Loadout.FromSaved(cat, Wearing.Split(',')));
+            wardrobe.Wear(cat, Loadout.FromSaved(cat, Wearing.Split(','), null));
         }
 
         void OnDestroy()

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace NorvaLor.Online
 {
     /// <summary>How a rider is being read, which changes which of his fields mean anything.</summary>
-    public enum SnapshotMode : byte { Absent = 0, OnFoot = 1, Riding = 2 }
+    public enum SnapshotMode : byte { Absent = 0, OnFoot = 1, Riding = 2, Hidden = Absent, None = Absent }
 
     /// <summary>
     /// One rider at one moment, reduced to what every player needs to redraw him.

@@ -213,7 +213,7 @@ namespace NorvaLor.Online
         }
 
         /// <summary>What <see cref="Sample"/> found, in order of how clean it was.</summary>
-        public enum Sampled { None, Before, Interpolated, Extrapolated, Held, Stale }
+        public enum Sampled { None, Before, Interpolated, Extrapolated, Held, Stale, Empty = None }
     }
 
     /// <summary>

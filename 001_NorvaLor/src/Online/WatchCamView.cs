@@ -4,6 +4,7 @@ using System.Globalization;
 using NorvaLor.Look;
 using NorvaLor.Online.Match;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 
