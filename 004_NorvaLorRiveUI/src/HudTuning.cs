@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Text;
 using NorvaLor.Look;
 using Rive;
+using File = System.IO.File;
 using UnityEngine;
 using UnityEngine.UI;
 

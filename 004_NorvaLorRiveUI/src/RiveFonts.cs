@@ -4,6 +4,7 @@ using System.IO;
 using System.Text;
 using NorvaLor.Look;
 using Rive;
+using File = System.IO.File;
 using UnityEngine;
 
 namespace NorvaLor.RiveUI

@@ -667,6 +667,14 @@ namespace NorvaLor.RiveUI
             surface.Dispose();
         }
 
+        // With no Rive HUD layer up, the game's own HUD draws all of it.
+        private IEnumerator NoHud()
+        {
+            yield return null;
+            Note("NOHUD rive layer " + (RiveHudLayer.Instance != null ? "up" : "none")
+                + "; the game's HUD " + (Hud.RiveHudUp ? "draws the debug line only" : "draws all of it"));
+        }
+
         private static int Differing(byte[] a, byte[] b)
         {
             int count = 0;
