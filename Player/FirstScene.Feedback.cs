@@ -22,10 +22,8 @@ namespace NorvaLor.Player
             source.run = run;
             feedback.SetActive(true);
 
-            camera.SetActive(false);
-            var output = camera.AddComponent<RideAudioOutput>();
-            output.source = source;
-            camera.SetActive(true);
+            // Its Awake finds the source (the scene's only one) before this line sets it.
+            camera.AddComponent<RideAudioOutput>().source = source;
 
             var track = new GameObject("Snow track");
             track.SetActive(false);
