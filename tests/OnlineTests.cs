@@ -1,7 +1,11 @@
 // Online play: the jobs started as the README starts them, then the codecs and rules they rest on.
 using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using NorvaLor.Online.Match;
 using NorvaLor.Online.Match.Net;
+using NorvaLor.Online.Match.Net.Relay;
 using NorvaLor.Online.Matchmaking;
 using NorvaLor.Online.Party;
 using Xunit;
@@ -120,6 +124,83 @@ namespace NorvaLor.Tests
             Run(() => g.Results != null && h.Results != null);
             Assert.Equal(MatchOutcome.Win, g.Results.Outcome);
             Assert.Equal(0, g.Results.Winner);
+        }
+
+        // The relay's service and link as the tests see them: one room, its code, frames handed across in memory.
+        sealed class Rooms : IRelayServices
+        {
+            public Task SignInAsync(string profile) => Task.CompletedTask;
+            public Task<RelayGrant> HostAsync(int n) => Task.FromResult(new RelayGrant { JoinCode = "ROOM42" });
+            public Task<RelayGrant> JoinAsync(string code) => code == "ROOM42" ? Task.FromResult(new RelayGrant { JoinCode = code })
+                : throw new RelayCallException(RelayReason.CodeUnknown, "no such room");
+        }
+
+        sealed class Wire : IRelayLink
+        {
+            static Wire host;
+            readonly Dictionary<int, Wire> far = new Dictionary<int, Wire>();
+            readonly Queue<(int c, int n, MatchChannel ch, byte[] b)> inbox = new Queue<(int, int, MatchChannel, byte[])>();
+            readonly Queue<int> waiting = new Queue<int>();
+            int me = 1;
+            public bool Start(RelayGrant g, bool isHost, out string error)
+            {
+                error = "";
+                if (isHost) { host = this; return true; }
+                me = host.far.Count + 1; host.far[me] = this; host.waiting.Enqueue(me);
+                far[1] = host; inbox.Enqueue((1, IRelayLink.Opened, 0, null));
+                return true;
+            }
+            public void Update() { }
+            public RelayLinkStatus Status => RelayLinkStatus.Connected;
+            public int Accept() => waiting.Count > 0 ? waiting.Dequeue() : -1;
+            public int Send(int c, MatchChannel ch, byte[] d, int o, int n)
+            {
+                if (!far.TryGetValue(c, out var to)) return -1;
+                to.inbox.Enqueue((me, n, ch, d.AsSpan(o, n).ToArray()));
+                return 0;
+            }
+            public int Receive(out int c, out MatchChannel ch, byte[] buf)
+            {
+                c = -1; ch = 0;
+                if (inbox.Count == 0) return IRelayLink.NoEvent;
+                var e = inbox.Dequeue();
+                c = e.c; ch = e.ch;
+                e.b?.CopyTo(buf, 0);
+                return e.n;
+            }
+            public void Disconnect(int c) { if (far.Remove(c, out var to)) to.inbox.Enqueue((me, IRelayLink.Ended, 0, null)); }
+            public int MaxPayload(MatchChannel ch) => 1023;
+        }
+
+        [Fact]
+        public void RelayTransportJoinsByCodeAndTellsALeaverFromAFailure()
+        {
+            RelayTransport New() => new RelayTransport(new Rooms(), () => new Wire());
+            var h = New();
+            var g = New();
+            var lost = new List<RelayReason>();
+            h.PeerLost += (p, why, d) => lost.Add(why);
+            var heard = new List<string>();
+            h.Received += (p, ch, b, o, n) => heard.Add(ch + " " + System.Text.Encoding.ASCII.GetString(b, o, n));
+            Assert.True(h.StartHost(0));
+            for (long t = 0; t < 5000 && h.JoinCode.Length == 0; t += 10) { Thread.Sleep(1); h.Tick(t); }
+            Assert.Equal("ROOM42", h.JoinCode);
+            Assert.True(g.StartJoin(h.JoinCode, 0));
+            for (long t = 0; t < 5000 && g.State != RelayState.Open; t += 10) { Thread.Sleep(1); g.Tick(t); h.Tick(t); }
+            Assert.Equal(1, h.PeerCount);
+            g.Send(1, MatchChannel.Reliable, new byte[] { (byte)'h', (byte)'i' }, 0, 2);
+            g.Close();
+            h.Tick(6000);
+            Assert.Equal(new[] { "Reliable hi" }, heard);
+            Assert.Equal(new[] { RelayReason.Left }, lost);
+            Assert.Equal(1, RelayTransport.OpenLinks);
+
+            Assert.False(New().StartJoin("no", 0));
+            var stranger = New();
+            stranger.StartJoin("NOSUCH", 0);
+            for (long t = 0; t < 5000 && stranger.State != RelayState.Failed; t += 10) { Thread.Sleep(1); stranger.Tick(t); }
+            Assert.Equal(RelayReason.CodeUnknown, stranger.LastReason);
+            h.Close();
         }
     }
 }
