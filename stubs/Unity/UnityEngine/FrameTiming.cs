@@ -1,7 +1,12 @@
-// Stand-in for UnityEngine.FrameTiming: one frame's timings (here: zero).
+// Stand-in for UnityEngine.FrameTiming: one frame's timings.
 namespace UnityEngine
 {
     public struct FrameTiming
     {
+        public double cpuFrameTime;
+        public double cpuMainThreadFrameTime;
+        public double cpuRenderThreadFrameTime;
+        public double gpuFrameTime;
+        public ulong frameStartTimestamp;
     }
 }

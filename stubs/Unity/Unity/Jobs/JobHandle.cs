@@ -1,8 +1,9 @@
-// Stand-in for Unity.Jobs.JobHandle: a job handle (jobs run at once here).
+// Stand-in for Unity.Jobs.JobHandle: a scheduled job (the work is done when it is scheduled here).
 namespace Unity.Jobs
 {
     public struct JobHandle
     {
-
+        public bool IsCompleted => true;
+        public void Complete() { }
     }
 }

@@ -18,7 +18,7 @@ namespace UnityEngine.InputSystem
         public static event Action<InputDevice, InputDeviceChange> onDeviceChange;
         public static IObservable<InputControl> onAnyButtonPress => s_AnyButton;
 
-        static InputSystem() { StandIn.PlayerLoopRunner.EarlyUpdate += Update; }
+        static InputSystem() { StandIn.PlayerLoopRunner.EarlyUpdate += () => { if (settings.updateMode != InputSettings.UpdateMode.ProcessEventsManually) Update(); }; }
 
         public static TDevice AddDevice<TDevice>(string name = null) where TDevice : InputDevice, new()
         {

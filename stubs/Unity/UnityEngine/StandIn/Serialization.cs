@@ -32,7 +32,7 @@ namespace UnityEngine.StandIn
                     Array.Sort(declared, (a, b) => a.MetadataToken.CompareTo(b.MetadataToken));
                     foreach (FieldInfo f in declared)
                     {
-                        if (f.IsInitOnly || f.IsLiteral || (f.Attributes & FieldAttributes.NotSerialized) != 0) continue;
+                        if (f.IsInitOnly || f.IsLiteral || f.IsDefined(typeof(NonSerializedAttribute), false)) continue;
                         if (!f.IsPublic && !f.IsDefined(typeof(SerializeField), false) && !(IsUnityStruct(t) && !f.Name.StartsWith("<", StringComparison.Ordinal))) continue;
                         if (!IsSerializableType(f.FieldType)) continue;
                         list.Add(f);
@@ -296,7 +296,7 @@ namespace UnityEngine.StandIn
                 foreach (FieldInfo f in t.GetFields(Declared))
                 {
                     if (f.IsLiteral) continue;
-                    if (!engine && (f.IsInitOnly || (f.Attributes & FieldAttributes.NotSerialized) != 0 || (!f.IsPublic && !f.IsDefined(typeof(SerializeField), false)) || !IsSerializableType(f.FieldType))) continue;
+                    if (!engine && (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute), false) || (!f.IsPublic && !f.IsDefined(typeof(SerializeField), false)) || !IsSerializableType(f.FieldType))) continue;
                     f.SetValue(to, Copy(f.GetValue(from), map, engine));
                 }
             }

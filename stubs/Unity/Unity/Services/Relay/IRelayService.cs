@@ -1,0 +1,14 @@
+// Stand-in for Unity.Services.Relay.IRelayService: the relay calls.
+using System;
+using System.Threading.Tasks;
+using Unity.Services.Relay.Models;
+
+namespace Unity.Services.Relay
+{
+    public interface IRelayService
+    {
+        Task<Allocation> CreateAllocationAsync(int maxConnections, string region = null);
+        Task<string> GetJoinCodeAsync(Guid allocationId);
+        Task<JoinAllocation> JoinAllocationAsync(string joinCode);
+    }
+}

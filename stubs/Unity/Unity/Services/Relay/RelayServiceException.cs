@@ -1,0 +1,11 @@
+// Stand-in for Unity.Services.Relay.RelayServiceException: a relay call that failed, with its reason.
+using Unity.Services.Core;
+
+namespace Unity.Services.Relay
+{
+    public class RelayServiceException : RequestFailedException
+    {
+        public RelayExceptionReason Reason { get; }
+        public RelayServiceException(RelayExceptionReason reason, string message) : base((int)reason, message) { Reason = reason; }
+    }
+}
