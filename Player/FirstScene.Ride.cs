@@ -10,7 +10,7 @@ namespace NorvaLor.Player
     {
         // The home street runs down +z; the autopilot's lane line and stills are hard-wired to its z
         // values (0 to about 250).
-        const float Slope = 6f, Length = 280f, Width = 40f, FinishAt = 250f;
+        const float Slope = 7f, Length = 280f, Width = 40f, FinishAt = 250f;
         static readonly Quaternion Tilt = Quaternion.Euler(Slope, 0f, 0f);
         static Transform mainSpawn, padSpawn, slopeSpawn;
 
