@@ -233,7 +233,7 @@ namespace NorvaLor.Front
                 // The face letter is the first UTF-16 character of the name. A null or empty name
                 // shows "?".
                 ButtonIcon face = new ButtonIcon { Shape = IconShape.Face, Sign = FaceSign.Letter, Legend = string.IsNullOrEmpty(r.Name) ? "?" : r.Name.Substring(0, 1) };
-                float nx = PanelIcons.Lay(list, new[] { face }, left, cy, mark, nameCap, Mathf.Max(1f, Mathf.Round(1.6f * u)), m) + 16f * u;
+                float nx = PanelIcons.Lay(list, new[] { face }, left, cy, mark, nameCap, Mathf.Max(1f, Mathf.Round(1.6f * u)), m, 0, -1) + 16f * u;
                 nx = Text(list, r.Name, 17f, nx, cy, r.Me ? Paper : new Color32(255, 255, 255, 238), false, u, m) + 12f * u;
                 if (r.Me) nx = Text(list, "YOU", 10f, nx, cy, Faint, false, u, m) + 14f * u;
                 if (r.Leader) nx = Text(list, "LEADER", 10f, nx, cy, Faint, false, u, m) + 14f * u;
@@ -252,7 +252,7 @@ namespace NorvaLor.Front
             {
                 float cy = y + rowH * 0.5f;
                 ButtonIcon plus = new ButtonIcon { Shape = IconShape.Face, Sign = FaceSign.Letter, Legend = "+" };
-                float nx = PanelIcons.Lay(list, new[] { plus }, left, cy, mark, nameCap, Mathf.Max(1f, Mathf.Round(1.1f * u)), m) + 16f * u;
+                float nx = PanelIcons.Lay(list, new[] { plus }, left, cy, mark, nameCap, Mathf.Max(1f, Mathf.Round(1.1f * u)), m, 0, -1) + 16f * u;
                 int open = 8 - s.Riders.Length;
                 Text(list, open + (open == 1 ? " OPEN SEAT" : " OPEN SEATS") + (s.Riders.Length == 1 ? " — INVITE A FRIEND TO RIDE WITH YOU" : ""), HintCap, nx, cy, Faint, false, u, m);
                 y += rowH;

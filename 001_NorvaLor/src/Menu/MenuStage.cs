@@ -506,7 +506,7 @@ namespace NorvaLor.Menu
         }
         private void ApplyRack()
         {
-            if (rig.board != null) rig.board.Apply(rackPos, rackRot);
+            if (rig.board != null) rig.board.Apply(rackPos, rackRot, 0f, 0f);
             else if (rig.BoardRoot != null) rig.BoardRoot.SetPositionAndRotation(rackPos, rackRot);
         }
 
@@ -658,7 +658,7 @@ namespace NorvaLor.Menu
                 if (walkPose.StepsPerSecond > WalkCadenceMax) WalkCadenceMax = walkPose.StepsPerSecond;
             if (haveRack)
             {
-                if (rig.board != null) rig.board.Apply(rackPos, rackRot);
+                if (rig.board != null) rig.board.Apply(rackPos, rackRot, 0f, 0f);
                 else if (rig.BoardRoot != null) rig.BoardRoot.SetPositionAndRotation(rackPos, rackRot);
             }
             if (rig.springs != null && dt > 0) rig.springs.Simulate(dt);
