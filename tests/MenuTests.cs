@@ -1,5 +1,8 @@
+using System;
 using System.IO;
 using System.Linq;
+using NorvaLor.Career;
+using NorvaLor.Menu;
 using Xunit;
 
 namespace NorvaLor.Tests
@@ -29,6 +32,19 @@ namespace NorvaLor.Tests
             Assert.True(run.ExitCode == 0, run.Output);
             var said = File.ReadAllLines(path + ".check.txt");
             Assert.Equal(new[] { "0 sponsors read, 0 spot contracts", "version 2, expected 1" }, said.Take(2));
+        }
+
+        [Fact]
+        public void OnlyASoloRunsChallengesTickWhileEveryKindPaysXpIntoTheSave()
+        {
+            foreach (var kind in new[] { RunKind.Solo, RunKind.Local })
+            {
+                var save = new MenuSave();
+                var r = CareerRun.Apply(CareerBook.Gough, save, new RunSummary { kind = kind, met = new[] { "spot.barrier.1" }, landed = 3,
+                    bankedPoints = 2000, countedPoints = 2000 }, new DateTime(2026, 12, 1, 12, 0, 0));
+                Assert.Equal(kind == RunKind.Solo, CareerProgress.HasTick(save, "spot.barrier.1"));
+                Assert.True(r.Xp.Total > 0 && save.xp == r.Xp.Total && save.seasonXp == r.Xp.Total && save.dailyIds.Length == 3);
+            }
         }
     }
 }
