@@ -3,5 +3,9 @@ namespace Rive
 {
     public class EmbeddedAssetReference
     {
+        public string Name { get; internal set; }
+        public uint Id { get; internal set; }
+        public EmbeddedAssetType AssetType { get; internal set; }
+        public int EmbeddededBytesSize { get; internal set; }
     }
 }

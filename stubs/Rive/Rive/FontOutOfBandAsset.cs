@@ -1,7 +1,7 @@
 // Stand-in for Rive.FontOutOfBandAsset: a font handed to a Rive file from outside.
 namespace Rive
 {
-    public class FontOutOfBandAsset : EmbeddedAssetReference
+    public class FontOutOfBandAsset : OutOfBandAsset
     {
     }
 }

@@ -1,7 +1,10 @@
-// Stand-in for Rive.ViewModelInstanceTriggerProperty: a trigger property of a view-model instance, with its value.
+// Stand-in for Rive.ViewModelInstanceTriggerProperty: a trigger of a view-model instance (fired triggers are counted).
 namespace Rive
 {
-    public class ViewModelInstanceTriggerProperty
+    public sealed class ViewModelInstanceTriggerProperty
     {
+        public int TriggerCount { get; private set; }
+        public event System.Action OnTriggered;
+        public void Trigger() { TriggerCount++; OnTriggered?.Invoke(); }
     }
 }

@@ -1,7 +1,10 @@
 // Stand-in for Rive.ViewModelPropertyData: a view-model property's name and type.
 namespace Rive
 {
-    public class ViewModelPropertyData
+    public sealed class ViewModelPropertyData
     {
+        public string Name { get; }
+        public ViewModelDataType Type { get; }
+        internal ViewModelPropertyData(string name, ViewModelDataType type) { Name = name; Type = type; }
     }
 }

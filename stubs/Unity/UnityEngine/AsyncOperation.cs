@@ -8,8 +8,10 @@ namespace UnityEngine
         bool m_Done;
         Action<AsyncOperation> m_Completed;
 
-        public bool isDone => m_Done;
-        public float progress => m_Done ? 1f : 0f;
+        public bool isDone { get { if (!m_Done) Poll(); return m_Done; } }
+        public float progress => isDone ? 1f : 0f;
+        // Stand-in hook: an operation finishing elsewhere completes here, on the asking thread.
+        internal virtual void Poll() { }
         public bool allowSceneActivation { get; set; } = true;
         public int priority { get; set; }
 

@@ -1,8 +1,7 @@
 // Stand-in for UnityEngine.Audio.AudioMixerGroup: an audio mixer group (kept).
 namespace UnityEngine.Audio
 {
-    public class AudioMixerGroup : UnityEngine.Object
+    public class AudioMixerGroup : Object
     {
-
     }
 }

@@ -1,11 +1,15 @@
 // Stand-in for UnityEngine.UI.Graphic: the base of UI graphics (kept, draws nothing).
-using UnityEngine;
-
 namespace UnityEngine.UI
 {
     public class Graphic : MonoBehaviour
     {
+        public Color color { get; set; } = Color.white;
+        public Material material { get; set; }
+        public bool raycastTarget { get; set; } = true;
+        public RectTransform rectTransform => transform as RectTransform;
         public virtual Texture mainTexture => null;
+        public void SetVerticesDirty() { }
+        public void SetAllDirty() { }
         protected virtual void OnPopulateMesh(VertexHelper vh) { }
     }
 }

@@ -1,7 +1,10 @@
-// Stand-in for UnityEngine.UI.RawImage: a UI raw texture image (kept, draws nothing).
+// Stand-in for UnityEngine.UI.RawImage: a UI image of a texture (kept, draws nothing).
 namespace UnityEngine.UI
 {
     public class RawImage : MaskableGraphic
     {
+        public Texture texture { get; set; }
+        public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
+        public override Texture mainTexture => texture;
     }
 }
