@@ -3,11 +3,12 @@ using System;
 namespace NorvaLor.Feedback
 {
     /// <summary>
-    /// The ride sound rendered away from the device: one call a frame steps the model, hands its
-    /// frame and shots to an engine of its own and renders that frame's share of samples into a
-    /// sink, a scratch buffer at a time. The share is the frame's dt at the rate, or exactly
-    /// rate / captureFps in capture mode; the fraction carries to the next frame, so no sample is
-    /// lost or doubled over a take.
+    /// The ride sound rendered away from the device, as the device would hear it: one call a
+    /// frame renders the frame's share of samples (what the engine plays while the frame runs,
+    /// under the last frame's target) into a sink, a scratch buffer at a time, then steps the
+    /// model at the frame's end and hands its frame and shots to the engine for what follows. The
+    /// share is the frame's dt at the rate, or exactly rate / captureFps in capture mode; the
+    /// fraction carries to the next frame, so no sample is lost or doubled over a take.
     /// </summary>
     public sealed class RideAudioOffline
     {
@@ -33,10 +34,6 @@ namespace NorvaLor.Feedback
 
         public void RenderFrame(in RideFeedbackInput input, float[] scratch, IAudioSink sink)
         {
-            var fr = RideAudioModel.Step(ref state, in input, tuning, triggers);
-            LastFrame = fr;
-            Engine.SetFrame(in fr, SamplesRendered / (double)rate);
-            for (int k = 0; k < triggers.Count; k++) Engine.Trigger(in triggers.items[k]);
             owed += captureFps > 0 ? rate / (double)captureFps : Math.Max(0f, AudioMath.Finite(input.dt, 0f)) * (double)rate;
             int frames = (int)owed;
             owed -= frames;
@@ -49,6 +46,10 @@ namespace NorvaLor.Feedback
                 frames -= n;
                 SamplesRendered += n;
             }
+            var fr = RideAudioModel.Step(ref state, in input, tuning, triggers);
+            LastFrame = fr;
+            Engine.SetFrame(in fr, SamplesRendered / (double)rate);
+            for (int k = 0; k < triggers.Count; k++) Engine.Trigger(in triggers.items[k]);
         }
     }
 }
