@@ -11,6 +11,7 @@ namespace UnityEngine
         public GUIStyle window { get; set; } = new GUIStyle();
         public GUIStyle horizontalSlider { get; set; } = new GUIStyle();
         public GUIStyle horizontalSliderThumb { get; set; } = new GUIStyle();
+        public GUIStyle verticalScrollbar { get; set; } = new GUIStyle();
         public Font font { get; set; }
     }
 }

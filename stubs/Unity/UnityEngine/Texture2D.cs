@@ -123,6 +123,8 @@ namespace UnityEngine
             for (int i = 0; i < result.Length; i++) result[i] = Read(i);
             return result;
         }
+        public Color32[] GetPixels32(int miplevel) => GetPixels32();
+        public void SetPixels32(Color32[] colors, int miplevel) => SetPixels32(colors);
         public void SetPixels32(Color32[] colors)
         {
             for (int i = 0; i < Math.Min(colors.Length, m_Width * m_Height); i++) Write(i, colors[i]);

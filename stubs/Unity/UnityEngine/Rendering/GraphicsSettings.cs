@@ -3,7 +3,7 @@ namespace UnityEngine.Rendering
 {
     public static class GraphicsSettings
     {
-        public static RenderPipelineAsset currentRenderPipeline { get; set; } = ScriptableObject.CreateInstance<RenderPipelineAsset>();
+        public static RenderPipelineAsset currentRenderPipeline { get; set; } = ScriptableObject.CreateInstance<Universal.UniversalRenderPipelineAsset>();
         public static RenderPipelineAsset defaultRenderPipeline { get => currentRenderPipeline; set => currentRenderPipeline = value; }
     }
 }
