@@ -3,5 +3,19 @@ namespace UnityEngine.Rendering
 {
     public class VolumeParameter<T>
     {
+        public T value;
+        public bool overrideState;
+
+        public VolumeParameter(T value = default, bool overrideState = false)
+        {
+            this.value = value;
+            this.overrideState = overrideState;
+        }
+
+        public void Override(T x)
+        {
+            overrideState = true;
+            value = x;
+        }
     }
 }

@@ -1,9 +1,9 @@
 // Stand-in for UnityEngine.Rendering.Universal.LensDistortion: URP lens distortion settings on a volume (kept, applied by no one).
-using UnityEngine;
-
 namespace UnityEngine.Rendering.Universal
 {
     public class LensDistortion : VolumeComponent
     {
+        public VolumeParameter<float> intensity = new VolumeParameter<float>(0f);
+        public VolumeParameter<float> scale = new VolumeParameter<float>(1f);
     }
 }
