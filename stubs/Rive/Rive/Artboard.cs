@@ -12,8 +12,8 @@ namespace Rive
         public string Name => m_Data.name;
         public float Width => m_Data.width;
         public float Height => m_Data.height;
-        public int StateMachineCount => m_Data.stateMachines.Count;
-        public string StateMachineName(int index) => m_Data.stateMachines[index];
+        public uint StateMachineCount => (uint)m_Data.stateMachines.Count;
+        public string StateMachineName(uint index) => m_Data.stateMachines[(int)index];
         public ViewModel DefaultViewModel => new ViewModel(m_File, m_Data);
         public string GetTextRunValue(string runName) => m_Data.texts.TryGetValue(runName, out string v) ? v : null;
         public bool SetTextRunValue(string runName, string value)

@@ -6,6 +6,6 @@ namespace Rive
         public string Name { get; internal set; }
         public uint Id { get; internal set; }
         public EmbeddedAssetType AssetType { get; internal set; }
-        public int EmbeddededBytesSize { get; internal set; }
+        public uint EmbeddededBytesSize { get; internal set; }
     }
 }

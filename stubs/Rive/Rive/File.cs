@@ -35,7 +35,7 @@ namespace Rive
             internal readonly Dictionary<string, string> texts = new Dictionary<string, string>();
         }
 
-        public int ArtboardCount => m_Artboards.Count;
+        public uint ArtboardCount => (uint)m_Artboards.Count;
         public int ViewModelCount => m_Artboards.Count;
         public IReadOnlyList<ViewModelEnumData> ViewModelEnums => m_Enums;
         public IReadOnlyList<EmbeddedAssetReference> EmbeddedAssets => m_Assets;
@@ -82,7 +82,7 @@ namespace Rive
                         if (p.Length < 4) throw new FormatException("line " + line + ": asset KIND NAME BYTES");
                         EmbeddedAssetType kind = Enum.Parse<EmbeddedAssetType>(p[1], true);
                         EmbeddedAssetReference a = kind == EmbeddedAssetType.Font ? new FontEmbeddedAssetReference() : new EmbeddedAssetReference();
-                        a.AssetType = kind; a.Name = p[2]; a.Id = (uint)f.m_Assets.Count; a.EmbeddededBytesSize = int.Parse(p[3], CultureInfo.InvariantCulture);
+                        a.AssetType = kind; a.Name = p[2]; a.Id = (uint)f.m_Assets.Count; a.EmbeddededBytesSize = uint.Parse(p[3], CultureInfo.InvariantCulture);
                         f.m_Assets.Add(a);
                         break;
                     default:
@@ -110,7 +110,7 @@ namespace Rive
             return f;
         }
 
-        public Artboard Artboard(int index) => index >= 0 && index < m_Artboards.Count ? new Artboard(this, m_Artboards[index]) : null;
+        public Artboard Artboard(uint index) => index < m_Artboards.Count ? new Artboard(this, m_Artboards[(int)index]) : null;
         public Artboard Artboard(string name)
         {
             ArtboardData a = m_Artboards.Find(x => x.name == name);

@@ -4,7 +4,7 @@ namespace Rive
     public sealed class StateMachine
     {
         public string Name { get; }
-        public int InputCount => 0;
+        public uint InputCount() => 0;
         public ViewModelInstance ViewModelInstance { get; internal set; }
         public float Time { get; private set; }
 

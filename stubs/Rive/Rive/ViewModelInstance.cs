@@ -8,9 +8,11 @@ namespace Rive
     public sealed class ViewModelInstance
     {
         readonly Dictionary<string, object> m_Properties = new Dictionary<string, object>();
+        public string ViewModelName { get; }
 
         internal ViewModelInstance(File file, File.ArtboardData data)
         {
+            ViewModelName = data.viewModel ?? data.name;
             foreach (var p in data.properties)
             {
                 object prop;

@@ -21,6 +21,7 @@ namespace UnityEngine
         public bool allowHDR { get; set; } = true;
         public bool allowMSAA { get; set; } = true;
         public float depth { get; set; }
+    public bool postProcessEnabled { get; set; }
         public CameraType cameraType { get; set; } = CameraType.Game;
 
         public int pixelWidth => Mathf.RoundToInt((targetTexture != null ? targetTexture.width : Screen.width) * rect.width);
@@ -68,7 +69,9 @@ namespace UnityEngine
         // Draws nothing: the target is left as cleared.
         public void Render()
         {
-            if (targetTexture != null && clearFlags != CameraClearFlags.Nothing && clearFlags != CameraClearFlags.Depth) targetTexture.Fill(backgroundColor);
+            UnityEngine.Rendering.RenderPipelineManager.Begin(this);
+        if (targetTexture != null && clearFlags != CameraClearFlags.Nothing && clearFlags != CameraClearFlags.Depth) targetTexture.Fill(backgroundColor);
+        UnityEngine.Rendering.RenderPipelineManager.End(this);
         }
 
         Vector3 ToCamera(Vector3 world) => Quaternion.Inverse(transform.rotation) * (world - transform.position);

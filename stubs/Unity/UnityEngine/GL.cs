@@ -14,6 +14,7 @@ namespace UnityEngine
         public static void PushMatrix() { }
         public static void PopMatrix() { }
         public static void LoadPixelMatrix() { }
+    public static void LoadPixelMatrix(float left, float right, float bottom, float top) { }
         public static void LoadOrtho() { }
         public static void Begin(int mode) { }
         public static void End() { }

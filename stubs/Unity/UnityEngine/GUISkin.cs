@@ -9,7 +9,8 @@ namespace UnityEngine
         public GUIStyle textField { get; set; } = new GUIStyle();
         public GUIStyle toggle { get; set; } = new GUIStyle();
         public GUIStyle window { get; set; } = new GUIStyle();
-        public GUIStyle horizontalSlider { get; set; } = new GUIStyle();
+        public GUIStyle verticalScrollbar { get; set; } = new GUIStyle();
+    public GUIStyle horizontalSlider { get; set; } = new GUIStyle();
         public GUIStyle horizontalSliderThumb { get; set; } = new GUIStyle();
         public Font font { get; set; }
     }

@@ -12,7 +12,12 @@ namespace UnityEngine
         public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) => Blit(source, dest);
         public static void Blit(Texture source, Material mat) { }
 
-        public static void CopyTexture(Texture src, Texture dst)
+        // One face or slice and mip of a texture into another's: the level-0 pixels are copied here.
+    public static void CopyTexture(Texture src, int srcElement, int srcMip, Texture dst, int dstElement, int dstMip)
+    {
+        if (srcMip == 0 && dstMip == 0 && !(src is Cubemap) && !(dst is Cubemap)) CopyTexture(src, dst);
+    }
+    public static void CopyTexture(Texture src, Texture dst)
         {
             if (dst is RenderTexture rt) rt.CopyFrom(src);
             else if (dst is Texture2D t && src is Texture2D s && s.m_Data.Length == t.m_Data.Length) System.Array.Copy(s.m_Data, t.m_Data, s.m_Data.Length);

@@ -19,6 +19,7 @@ namespace UnityEngine
         public void SetMatrix(int nameID, Matrix4x4 value) => props[nameID] = value;
         public void SetTexture(string name, Texture value) => props[Shader.PropertyToID(name)] = value;
         public void SetTexture(int nameID, Texture value) => props[nameID] = value;
+        public void SetTexture(int nameID, UnityEngine.Rendering.RTHandle value) => props[nameID] = value?.rt;
         public float GetFloat(int nameID) => props.TryGetValue(nameID, out object v) && v is float f ? f : 0f;
         public Vector4 GetVector(int nameID) => props.TryGetValue(nameID, out object v) && v is Vector4 f ? f : Vector4.zero;
     }

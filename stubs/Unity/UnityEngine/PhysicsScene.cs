@@ -7,6 +7,10 @@ namespace UnityEngine
         internal int m_Handle;
 
         public bool IsValid() => true;
+        public static bool operator ==(PhysicsScene a, PhysicsScene b) => a.m_Handle == b.m_Handle;
+        public static bool operator !=(PhysicsScene a, PhysicsScene b) => a.m_Handle != b.m_Handle;
+        public override bool Equals(object other) => other is PhysicsScene s && s.m_Handle == m_Handle;
+        public override int GetHashCode() => m_Handle;
         public void Simulate(float step) => Physics.Step(step, m_Handle);
 
         public int OverlapSphere(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction)

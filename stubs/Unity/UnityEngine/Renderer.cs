@@ -49,6 +49,7 @@ namespace UnityEngine
         }
 
         public void SetPropertyBlock(MaterialPropertyBlock properties) { m_Block = properties; }
+    public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) { m_Block = properties; }
         public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.CopyFrom(m_Block); }
     }
 }

@@ -117,6 +117,20 @@ namespace UnityEngine
             for (int j = 0; j < blockHeight; j++)
                 for (int i = 0; i < blockWidth; i++) SetPixel(x + i, y + j, colors[j * blockWidth + i]);
         }
+        public Color32[] GetPixels32(int miplevel) => GetPixels32();
+        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
+        {
+            var result = new Color[blockWidth * blockHeight];
+            for (int j = 0; j < blockHeight; j++)
+                for (int i = 0; i < blockWidth; i++) result[j * blockWidth + i] = GetPixel(x + i, y + j);
+            return result;
+        }
+        public void SetPixels32(Color32[] colors, int miplevel) { if (miplevel == 0) SetPixels32(colors); }
+        public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors)
+        {
+            for (int j = 0; j < blockHeight; j++)
+                for (int i = 0; i < blockWidth; i++) SetPixel(x + i, y + j, colors[j * blockWidth + i]);
+        }
         public Color32[] GetPixels32()
         {
             var result = new Color32[m_Width * m_Height];

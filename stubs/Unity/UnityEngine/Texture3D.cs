@@ -14,5 +14,6 @@ namespace UnityEngine
         public void SetPixelData<T>(T[] data, int mipLevel, int sourceDataStartIndex = 0) where T : struct { }
     public void Apply() { }
         public void Apply(bool updateMipmaps) { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 }

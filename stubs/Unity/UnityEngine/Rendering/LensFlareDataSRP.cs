@@ -1,9 +1,8 @@
 // Stand-in for UnityEngine.Rendering.LensFlareDataSRP: lens flare data, kept.
-using UnityEngine;
-
 namespace UnityEngine.Rendering
 {
     public class LensFlareDataSRP : ScriptableObject
     {
+        public LensFlareDataElementSRP[] elements = new LensFlareDataElementSRP[0];
     }
 }

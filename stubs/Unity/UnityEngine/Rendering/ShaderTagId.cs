@@ -3,5 +3,7 @@ namespace UnityEngine.Rendering
 {
     public struct ShaderTagId
     {
+        public string name { get; }
+        public ShaderTagId(string name) { this.name = name; }
     }
 }

@@ -1,9 +1,9 @@
 // Stand-in for UnityEngine.Rendering.VolumeComponent: the base of volume settings, kept.
-using UnityEngine;
-
 namespace UnityEngine.Rendering
 {
     public class VolumeComponent : ScriptableObject
     {
+        public bool active { get; set; } = true;
+    public virtual bool IsActive() => active;
     }
 }

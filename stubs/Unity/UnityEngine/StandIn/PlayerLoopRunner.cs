@@ -84,12 +84,12 @@ namespace UnityEngine.StandIn
 
         static void Frame()
         {
-            Time.NextFrame();
-            Guard(() => EarlyUpdate?.Invoke());
-            World.RunStarts();
-
-            if (Time.timeScale > 0f)
+            LowLevel.PlayerLoop.Phase(0, Time.NextFrame);
+            LowLevel.PlayerLoop.Phase(1, () => Guard(() => EarlyUpdate?.Invoke()));
+            LowLevel.PlayerLoop.Phase(2, () =>
             {
+                World.RunStarts();
+                if (Time.timeScale <= 0f) return;
                 while (Time.m_FixedTime + Time.fixedDeltaTime <= Time.m_Time + 1e-7)
                 {
                     Time.m_InFixedTimeStep = true;
@@ -101,16 +101,21 @@ namespace UnityEngine.StandIn
                     Coroutines.Run(Coroutines.Wait.Fixed);
                     Time.m_InFixedTimeStep = false;
                 }
-            }
-
-            World.RunStarts();
-            World.Broadcast("Update");
-            context.RunPending();
-            Coroutines.Run(Coroutines.Wait.NextFrame);
-            World.Broadcast("LateUpdate");
-            Guard(() => EndOfFrame?.Invoke());
-            Coroutines.Run(Coroutines.Wait.EndOfFrame);
-            World.RunDestroys();
+            });
+            LowLevel.PlayerLoop.Phase(3, World.RunStarts);
+            LowLevel.PlayerLoop.Phase(4, () =>
+            {
+                World.Broadcast("Update");
+                context.RunPending();
+                Coroutines.Run(Coroutines.Wait.NextFrame);
+            });
+            LowLevel.PlayerLoop.Phase(5, () => World.Broadcast("LateUpdate"));
+            LowLevel.PlayerLoop.Phase(6, () =>
+            {
+                Guard(() => EndOfFrame?.Invoke());
+                Coroutines.Run(Coroutines.Wait.EndOfFrame);
+                World.RunDestroys();
+            });
         }
     }
 }

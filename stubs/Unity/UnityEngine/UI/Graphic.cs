@@ -9,6 +9,8 @@ namespace UnityEngine.UI
         public RectTransform rectTransform => transform as RectTransform;
         public virtual Texture mainTexture => null;
         public void SetVerticesDirty() { }
+        public virtual void SetMaterialDirty() { }
+        protected static Texture2D s_WhiteTexture => Texture2D.whiteTexture;
         public void SetAllDirty() { }
         protected virtual void OnPopulateMesh(VertexHelper vh) { }
     }

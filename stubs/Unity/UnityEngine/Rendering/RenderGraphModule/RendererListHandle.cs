@@ -3,5 +3,6 @@ namespace UnityEngine.Rendering.RenderGraphModule
 {
     public struct RendererListHandle
     {
+        public bool IsValid() => false;
     }
 }

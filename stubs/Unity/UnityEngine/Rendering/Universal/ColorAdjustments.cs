@@ -1,9 +1,12 @@
 // Stand-in for UnityEngine.Rendering.Universal.ColorAdjustments: URP color adjustments settings on a volume (kept, applied by no one).
-using UnityEngine;
-
 namespace UnityEngine.Rendering.Universal
 {
-    public class ColorAdjustments : VolumeComponent
+    public sealed class ColorAdjustments : VolumeComponent
     {
+        public VolumeParameter<float> postExposure = new VolumeParameter<float>(0f);
+        public VolumeParameter<float> contrast = new VolumeParameter<float>(0f);
+        public VolumeParameter<float> saturation = new VolumeParameter<float>(0f);
+        public VolumeParameter<Color> colorFilter = new VolumeParameter<Color>(Color.white);
+        public VolumeParameter<float> hueShift = new VolumeParameter<float>(0f);
     }
 }

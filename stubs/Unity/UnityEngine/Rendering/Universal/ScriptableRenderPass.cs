@@ -1,8 +1,12 @@
-// Stand-in for UnityEngine.Rendering.Universal.ScriptableRenderPass: a URP render pass (recorded by no one).
+// Stand-in for UnityEngine.Rendering.Universal.ScriptableRenderPass: a URP render pass (enqueued, recorded by no one).
 namespace UnityEngine.Rendering.Universal
 {
-    public class ScriptableRenderPass
+    public abstract class ScriptableRenderPass
     {
+        public RenderPassEvent renderPassEvent { get; set; } = RenderPassEvent.AfterRenderingOpaques;
+        public ProfilingSampler profilingSampler { get; set; } = new ProfilingSampler("pass");
+        public bool requiresIntermediateTexture { get; set; }
+        public void ConfigureInput(ScriptableRenderPassInput passInput) { }
         public virtual void RecordRenderGraph(RenderGraphModule.RenderGraph renderGraph, ContextContainer frameData) { }
     }
 }

@@ -1,9 +1,8 @@
 // Stand-in for UnityEngine.Rendering.Universal.ScriptableRendererData: URP renderer data, kept.
-using UnityEngine;
-
 namespace UnityEngine.Rendering.Universal
 {
     public class ScriptableRendererData : ScriptableObject
     {
+        public System.Collections.Generic.List<ScriptableRendererFeature> rendererFeatures { get; } = new System.Collections.Generic.List<ScriptableRendererFeature>();
     }
 }

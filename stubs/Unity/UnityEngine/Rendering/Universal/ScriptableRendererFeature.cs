@@ -1,9 +1,11 @@
-// Stand-in for UnityEngine.Rendering.Universal.ScriptableRendererFeature: a URP renderer feature (adds passes; nothing renders them).
-using UnityEngine;
-
+// Stand-in for UnityEngine.Rendering.Universal.ScriptableRendererFeature: a URP renderer feature (kept).
 namespace UnityEngine.Rendering.Universal
 {
-    public class ScriptableRendererFeature : ScriptableObject
+    public abstract class ScriptableRendererFeature : ScriptableObject
     {
+        public bool isActive { get; private set; } = true;
+        public void SetActive(bool active) => isActive = active;
+        public abstract void Create();
+        public abstract void AddRenderPasses(ScriptableRenderer renderer, ref RenderingData renderingData);
     }
 }

@@ -1,0 +1,11 @@
+// Stand-in for UnityEngine.GradientAlphaKey: an alpha key of a gradient.
+namespace UnityEngine
+{
+    [System.Serializable]
+    public struct GradientAlphaKey
+    {
+        public float alpha;
+        public float time;
+        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
+    }
+}

@@ -1,0 +1,9 @@
+// Stand-in for UnityEngine.Rendering.Universal.UniversalLightData: the frame's lights.
+namespace UnityEngine.Rendering.Universal
+{
+    public class UniversalLightData : ContextItem
+    {
+        public int mainLightIndex { get; set; } = -1;
+        public override void Reset() { }
+    }
+}
