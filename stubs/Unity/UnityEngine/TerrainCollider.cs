@@ -3,5 +3,6 @@ namespace UnityEngine
 {
     public class TerrainCollider : Collider
     {
+        public TerrainData terrainData { get; set; }
     }
 }

@@ -15,6 +15,10 @@ namespace UnityEngine.SceneManagement
 
         public static Scene GetActiveScene() => active;
 
+        public static event Events.UnityAction<Scene, LoadSceneMode> sceneLoaded;
+        // The first scene, built by the start, counts as loaded once it is built.
+        internal static void RaiseLoaded() => sceneLoaded?.Invoke(active, LoadSceneMode.Single);
+
         public static Scene CreateScene(string sceneName) => CreateScene(sceneName, new CreateSceneParameters());
         public static Scene CreateScene(string sceneName, CreateSceneParameters parameters)
         {

@@ -47,6 +47,7 @@ namespace UnityEngine.StandIn
             };
             foreach (RuntimeInitializeLoadType stage in before) Boot(boots, stage);
             Guard(() => World.LoadScene(buildFirstScene));
+            Guard(SceneManagement.SceneManager.RaiseLoaded);
             Boot(boots, RuntimeInitializeLoadType.AfterSceneLoad);
 
             var wall = Stopwatch.StartNew();

@@ -4,5 +4,6 @@ namespace UnityEngine.Rendering.RenderGraphModule
     public struct RasterGraphContext
     {
         public RasterCommandBuffer cmd;
+        public TextureUVOrigin GetTextureUVOrigin(ref TextureHandle textureHandle) => TextureUVOrigin.BottomLeft;
     }
 }

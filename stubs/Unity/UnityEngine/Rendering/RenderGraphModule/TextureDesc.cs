@@ -10,10 +10,13 @@ namespace UnityEngine.Rendering.RenderGraphModule
         public DepthBits depthBufferBits;
         public MSAASamples msaaSamples;
         public bool clearBuffer;
+        public bool bindTextureMS;
+        public Experimental.Rendering.GraphicsFormat format;
         public Color clearColor;
         public FilterMode filterMode;
         public TextureWrapMode wrapMode;
         public TextureDesc(int width, int height) : this() { this.width = width; this.height = height; }
+        public TextureDesc(int width, int height, bool dynamicResolution, bool xrReady) : this(width, height) { }
         public TextureDesc(RenderTextureDescriptor input) : this() { width = input.width; height = input.height; }
     }
 }

@@ -11,6 +11,7 @@ namespace UnityEngine.Rendering.Universal
         public VolumeParameter<float> streaksIntensity = new VolumeParameter<float>(1f);
         public VolumeParameter<float> streaksLength = new VolumeParameter<float>(0.5f);
         public VolumeParameter<float> streaksThreshold = new VolumeParameter<float>(0.25f);
+        public VolumeParameter<int> bloomMip = new VolumeParameter<int>(1);
         public VolumeParameter<float> chromaticAbberationIntensity = new VolumeParameter<float>(0.5f);
     }
 }
