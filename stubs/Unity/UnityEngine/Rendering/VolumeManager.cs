@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Rendering.VolumeManager: holds the stack of volume settings in force.
+// Stand-in for UnityEngine.Rendering.VolumeManager: the volume stack (kept, nothing blends).
 namespace UnityEngine.Rendering
 {
     public sealed class VolumeManager

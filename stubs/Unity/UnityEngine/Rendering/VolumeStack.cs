@@ -1,18 +1,13 @@
-// Stand-in for UnityEngine.Rendering.VolumeStack: the settings in force, here those of the enabled global volume of the highest priority that has the component.
+// Stand-in for UnityEngine.Rendering.VolumeStack: the blended volume settings (defaults here).
 namespace UnityEngine.Rendering
 {
-    public class VolumeStack
+    public sealed class VolumeStack
     {
+        readonly System.Collections.Generic.Dictionary<System.Type, VolumeComponent> m_Components = new System.Collections.Generic.Dictionary<System.Type, VolumeComponent>();
         public T GetComponent<T>() where T : VolumeComponent
         {
-            T best = null;
-            float at = float.NegativeInfinity;
-            foreach (Volume v in Volume.All)
-            {
-                if (!v.isActiveAndEnabled || !v.isGlobal || v.weight <= 0f || v.priority < at || v.profileRef == null) continue;
-                if (v.profileRef.TryGet(out T c)) { best = c; at = v.priority; }
-            }
-            return best;
+            if (!m_Components.TryGetValue(typeof(T), out VolumeComponent c)) m_Components[typeof(T)] = c = ScriptableObject.CreateInstance<T>();
+            return (T)c;
         }
     }
 }

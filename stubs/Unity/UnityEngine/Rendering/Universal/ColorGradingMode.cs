@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.Rendering.Universal.ColorGradingMode: URP's colour grading modes.
+// Stand-in for UnityEngine.Rendering.Universal.ColorGradingMode: color grading range.
 namespace UnityEngine.Rendering.Universal
 {
-    public enum ColorGradingMode { LowDynamicRange, HighDynamicRange }
+    public enum ColorGradingMode { LowDynamicRange = 0, HighDynamicRange = 1 }
 }

@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.Rendering.Universal.DepthOfFieldMode: URP's depth of field modes.
+// Stand-in for UnityEngine.Rendering.Universal.DepthOfFieldMode: depth of field modes.
 namespace UnityEngine.Rendering.Universal
 {
-    public enum DepthOfFieldMode { Off, Gaussian, Bokeh }
+    public enum DepthOfFieldMode { Off = 0, Gaussian = 1, Bokeh = 2 }
 }

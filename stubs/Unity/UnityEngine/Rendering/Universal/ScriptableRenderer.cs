@@ -1,12 +1,11 @@
-// Stand-in for UnityEngine.Rendering.Universal.ScriptableRenderer: a camera's renderer; passes queued on it are kept for the frame and drawn by no one.
+// Stand-in for UnityEngine.Rendering.Universal.ScriptableRenderer: a camera's renderer: passes enqueued for the frame (kept, run by no one).
 using System.Collections.Generic;
 
 namespace UnityEngine.Rendering.Universal
 {
     public class ScriptableRenderer
     {
-        readonly List<ScriptableRenderPass> queued = new List<ScriptableRenderPass>();
-
-        public void EnqueuePass(ScriptableRenderPass pass) => queued.Add(pass);
+        internal readonly List<ScriptableRenderPass> m_Passes = new List<ScriptableRenderPass>();
+        public void EnqueuePass(ScriptableRenderPass pass) => m_Passes.Add(pass);
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.Rendering.Universal.TonemappingMode: URP's tonemapping modes.
+// Stand-in for UnityEngine.Rendering.Universal.TonemappingMode: tonemapping curves.
 namespace UnityEngine.Rendering.Universal
 {
-    public enum TonemappingMode { None, Neutral, ACES }
+    public enum TonemappingMode { None = 0, Neutral = 1, ACES = 2 }
 }
