@@ -117,6 +117,13 @@ namespace UnityEngine
             public float rotation { get; set; }
             public float angularVelocity { get; set; }
             public uint randomSeed { get; set; }
+
+            /// <summary>The size now: the start size through the size-over-lifetime curve at this age.</summary>
+            public float GetCurrentSize(ParticleSystem system)
+            {
+                float age = startLifetime > 0f ? 1f - remainingLifetime / startLifetime : 0f;
+                return system.sizeOverLifetime.enabled ? startSize * system.sizeOverLifetime.size.Evaluate(age) : startSize;
+            }
         }
 
         public struct EmitParams
@@ -239,6 +246,9 @@ namespace UnityEngine
             public bool enabled { get; set; }
             public int numTilesX { get; set; } = 1;
             public int numTilesY { get; set; } = 1;
+            public ParticleSystemAnimationMode mode { get; set; }
+            public ParticleSystemAnimationType animation { get; set; }
+            public int cycleCount { get; set; } = 1;
             public MinMaxCurve frameOverTime { get; set; } = 0f;
         }
     }
