@@ -97,7 +97,7 @@ namespace NorvaLor.Feedback.Powder
             data = ScriptableObject.CreateInstance<LensFlareDataSRP>();
             data.name = "Powder flare";
             var warm = new Color(1f, 0.9f, 0.76f);
-            var cool = new Color(0.82f, 0.9f, 1f), mint = new Color(0.7f, 1f, 0.92f), rose = new Color(1f, 0.82f, 0.86f);
+            Color cool = new Color(0.82f, 0.9f, 1f), mint = new Color(0.7f, 1f, 0.92f), rose = new Color(1f, 0.82f, 0.86f);
             // the ghosts: three rounded hexagons along the axis through the screen centre and a
             // small warm disc past them
             var ghostElements = new[]
