@@ -11,6 +11,8 @@ namespace NorvaLor
         Airborne,
         Grinding,
         Bailed,
+        // The solo proof's finish (007 LocalProof); the ride itself ends in the run's Results.
+        Win,
         Rolling = Grounded,
         Riding = Grounded,
         Normal = Grounded,
