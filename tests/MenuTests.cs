@@ -46,5 +46,25 @@ namespace NorvaLor.Tests
                 Assert.True(r.Xp.Total > 0 && save.xp == r.Xp.Total && save.seasonXp == r.Xp.Total && save.dailyIds.Length == 3);
             }
         }
+
+        [Theory]
+        [InlineData("-menuShots", "shots.txt")]
+        [InlineData("-menuStoryboard", "sent.txt")]
+        [InlineData("-stationStills", "station-stills.txt")]
+        public void TheStillsPassesWriteTheirFilesAndQuit(string flag, string file)
+        {
+            string dir = PlayerRun.TempDir();
+            var run = PlayerRun.Start("-batchmode " + flag + " " + dir + " -stillSize 64x36", 240);
+            Assert.True(run.ExitCode == 0, run.Output);
+            Assert.True(File.Exists(Path.Combine(dir, "stills.csv")) && File.ReadAllText(Path.Combine(dir, file)).Length > 0, run.Output);
+        }
+
+        [Fact]
+        public void ATourThatCannotStartSaysSoAndQuitsTwo()
+        {
+            var run = PlayerRun.Start("-batchmode -menuKeys no-such-plan.txt");
+            Assert.Equal(2, run.ExitCode);
+            Assert.EndsWith("RESULT FAIL\n", File.ReadAllText(Path.Combine(run.DataPath, "menukeys", "result.txt")));
+        }
     }
 }

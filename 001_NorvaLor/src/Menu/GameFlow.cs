@@ -384,6 +384,7 @@ public sealed partial class GameFlow : MonoBehaviour {
       if (!StationWanted) {
         Say("FAIL no station in this session");
         pass = false;
+        Application.Quit(); // the files are written on the way out; the Quit below is not reached
         yield break;
       }
       // Two kept runs give the board something to show: a clean one (4620, 41.3 s) and one with a
