@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Linq;
 using NorvaLor.Tapes;
 using UnityEngine;
 using Xunit;
@@ -47,6 +49,35 @@ namespace NorvaLor.Tests
         {
             string text = Sample().Write();
             Assert.Throws<FormatException>(() => Tape.Parse(text.Replace(from, to)));
+        }
+
+        [Fact]
+        public void RiddenRunIsTapedAndItsReplayIsCheckedBitForBit()
+        {
+            string dir = PlayerRun.TempDir();
+            PlayerRun.Start("-batchmode -noMenu -autopilot -recordTapes " + dir);
+            string tape = Assert.Single(Directory.GetFiles(dir, "tape_*_run1_*.tape"));
+            var lines = File.ReadAllLines(tape);
+            Assert.Equal("NKTAPE 2", lines[0]);
+            Assert.Equal("end", lines[^1]);
+            string Replay(string file, int code, string said)
+            {
+                Assert.Equal(code, PlayerRun.Start($"-batchmode -tape {file} -tapeOut {dir}").ExitCode);
+                Assert.StartsWith(said, File.ReadAllText(Path.Combine(dir, "replay.txt")));
+                return file;
+            }
+            Replay(tape, 0, "SAME");
+
+            // The steer of the third input line turned hard right.
+            int at = Array.FindIndex(lines, l => l.StartsWith("input ")) + 3;
+            var f = lines[at].Split(' ');
+            f[2] = f[2] == "1" ? "-1" : "1";
+            lines[at] = string.Join(" ", f);
+            File.WriteAllLines(Path.Combine(dir, "changed.tape"), lines);
+            Replay(Path.Combine(dir, "changed.tape"), 1, "DIFFERS");
+
+            File.WriteAllText(Path.Combine(dir, "junk.tape"), "not a tape");
+            Replay(Path.Combine(dir, "junk.tape"), 2, "UNREADABLE");
         }
     }
 }
