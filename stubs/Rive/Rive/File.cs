@@ -1,6 +1,6 @@
 // Stand-in for Rive.File: a Rive file. The stand-in reads the plainest text the project ships in place of a
 // .riv (UTF-8, one statement a line, '#' starts a comment line, fields split on spaces, a last text field takes
-// the rest of the line):
+// the rest of the line; a first line "RIVE" is the header a .riv starts with):
 //   artboard NAME WIDTH HEIGHT          an artboard; what follows belongs to it
 //   statemachine NAME                   a state machine of the artboard
 //   viewmodel NAME                      the artboard's default view model (named after the artboard if absent)
@@ -64,7 +64,7 @@ namespace Rive
             {
                 line++;
                 string l = raw.Trim();
-                if (l.Length == 0 || l[0] == '#') continue;
+                if (l.Length == 0 || l[0] == '#' || (line == 1 && l == "RIVE")) continue;
                 string[] p = l.Split(' ', 4, StringSplitOptions.RemoveEmptyEntries);
                 string Rest(int i) => i < p.Length ? string.Join(" ", p, i, p.Length - i) : "";
                 switch (p[0])
