@@ -10,8 +10,13 @@ namespace UnityEngine
         public int ascent => (int)(fontSize * 0.8f);
         public static event System.Action<Font> textureRebuilt;
 
-        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new Font(fontnames.Length > 0 ? fontnames[0] : "") { fontSize = size };
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size };
+        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => CreateDynamicFontFromOSFont(fontnames.Length > 0 ? fontnames[0] : "", size);
+        // A dynamic font's glyph atlas: a blank texture, as no glyph is rasterised.
+        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname)
+        {
+            fontSize = size,
+            material = new Material(Shader.Find("GUI/Text Shader")) { mainTexture = new Texture2D(256, 256, TextureFormat.RGBA32, false) },
+        };
 
         public void RequestCharactersInTexture(string characters, int size, FontStyle style) { }
         public bool GetCharacterInfo(char ch, out CharacterInfo info, int size, FontStyle style)
