@@ -1,21 +1,16 @@
-// Stand-in for UnityEngine.LODGroup: levels of detail, kept (the renderer that would pick among them is not rebuilt).
+// Stand-in for UnityEngine.LODGroup: levels of detail of an object (kept; all drawn by no one).
 namespace UnityEngine
 {
     public class LODGroup : Component
     {
-        LOD[] lods = new LOD[0];
-
-        float size = 1f;
-
-        public void SetLODs(LOD[] lods) => this.lods = (LOD[])lods.Clone();
-        public void RecalculateBounds()
-        {
-            var b = new Bounds();
-            bool any = false;
-            foreach (LOD l in lods)
-                foreach (Renderer r in l.renderers ?? new Renderer[0])
-                    if (r != null) { if (any) b.Encapsulate(r.bounds); else b = r.bounds; any = true; }
-            if (any) size = Mathf.Max(b.size.x, Mathf.Max(b.size.y, b.size.z));
-        }
+        LOD[] m_Lods = new LOD[0];
+        public int lodCount => m_Lods.Length;
+        public bool enabled { get; set; } = true;
+        public Vector3 localReferencePoint { get; set; }
+        public float size { get; set; } = 1f;
+        public void SetLODs(LOD[] lods) => m_Lods = (LOD[])lods.Clone();
+        public LOD[] GetLODs() => (LOD[])m_Lods.Clone();
+        public void RecalculateBounds() { }
+        public void ForceLOD(int index) { }
     }
 }

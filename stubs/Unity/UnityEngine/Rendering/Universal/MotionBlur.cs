@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine.Rendering.Universal.MotionBlur: URP motion blur settings on a volume (kept, applied by no one).
 namespace UnityEngine.Rendering.Universal
 {
-    public class MotionBlur : VolumeComponent
+    public sealed class MotionBlur : VolumeComponent
     {
         public VolumeParameter<MotionBlurMode> mode = new VolumeParameter<MotionBlurMode>(MotionBlurMode.CameraOnly);
         public VolumeParameter<MotionBlurQuality> quality = new VolumeParameter<MotionBlurQuality>(MotionBlurQuality.Low);

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Rendering.Universal.UniversalRenderPipelineAsset: URP's pipeline settings, kept (nothing is rendered).
+// Stand-in for UnityEngine.Rendering.Universal.UniversalRenderPipelineAsset: the URP settings (kept).
 namespace UnityEngine.Rendering.Universal
 {
     public class UniversalRenderPipelineAsset : RenderPipelineAsset
@@ -7,5 +7,6 @@ namespace UnityEngine.Rendering.Universal
         public UpscalingFilterSelection upscalingFilter { get; set; }
         public int msaaSampleCount { get; set; } = 1;
         public bool supportsHDR { get; set; } = true;
+        public float shadowDistance { get; set; } = 50f;
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine.Rendering.Universal.Vignette: URP vignette settings on a volume (kept, applied by no one).
 namespace UnityEngine.Rendering.Universal
 {
-    public class Vignette : VolumeComponent
+    public sealed class Vignette : VolumeComponent
     {
         public VolumeParameter<Color> color = new VolumeParameter<Color>(Color.black);
         public VolumeParameter<Vector2> center = new VolumeParameter<Vector2>(new Vector2(0.5f, 0.5f));
