@@ -1,4 +1,5 @@
-// The rider's rig, as the scene held it: a RiderRig (with its BoardRig and SpringChains) over a blank placeholder skeleton that carries the bone names the rig binds,
+// The rider's rig, as the scene held it: a RiderRig (with its BoardRig and SpringChains, reading the ride
+// through a RiderMotionSampler) over a blank placeholder skeleton that carries the bone names the rig binds,
 // at the mannequin rest of RigSkeleton.FillMannequinRest, a placeholder board with its centre, nose and tail
 // bones, a two-bone hood chain, and the chains.json text the scene baked into SpringChains (no garment
 // chains named).
@@ -46,7 +47,10 @@ namespace NorvaLor.Player
             var springs = go.AddComponent<SpringChains>();
             springs.skeletonRoot = character;
             springs.garmentJson = ChainsJson;
+            // The rig reads the ride through the sampler, which finds the rider's RiderController above it.
+            var sampler = go.AddComponent<RiderMotionSampler>();
             var rig = go.AddComponent<RiderRig>();
+            rig.inputSource = sampler;
             rig.characterRoot = character;
             rig.board = board;
             rig.springs = springs;
