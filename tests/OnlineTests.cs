@@ -1,6 +1,7 @@
 // Online play: the jobs started as the README starts them, then the codecs and rules they rest on.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using NorvaLor.Online.Match;
@@ -14,6 +15,27 @@ namespace NorvaLor.Tests
 {
     public class OnlineTests
     {
+        [Fact]
+        public void RelayProbeHostAndGuestPassThroughTheRelay()
+        {
+            string dir = PlayerRun.TempDir(), code = Path.Combine(dir, "code"), facts = Path.Combine(dir, "host.txt");
+            var host = Task.Run(() => PlayerRun.Start("-batchmode -relayProbe host \"" + code + "\" -relayProbeOut \"" + facts + "\"", 240, dir));
+            for (int i = 0; i < 1200 && !File.Exists(code); i++) Thread.Sleep(100);
+            var guest = PlayerRun.Start("-batchmode -relayProbe guest " + File.ReadAllText(code).Trim(), 240, dir);
+            Assert.True(guest.ExitCode == 0, guest.Output);
+            Assert.True(host.Result.ExitCode == 0, host.Result.Output);
+            Assert.Contains("FACT two rounds (one rematch) played, 2 tables | PASS", File.ReadAllText(facts));
+        }
+
+        [Fact]
+        public void AcceptProbeEndsWithItsCount()
+        {
+            string dir = PlayerRun.TempDir(), f = Path.Combine(dir, "accept.txt");
+            var r = PlayerRun.Start("-batchmode -onlineAcceptProbe long -acceptWaitS 1 -acceptIdleS 1 -acceptSoakS 1 -onlineAcceptOut \"" + f + "\"", 240, dir);
+            Assert.True(r.ExitCode == 0, r.Output);
+            Assert.Matches("DONE [1-9][0-9]* passed, 0 failed\n$", File.ReadAllText(f));
+        }
+
         static CodecError RoundTrip(MatchMessage m, out MatchMessage back)
         {
             var w = new WireWriter();
