@@ -13,6 +13,11 @@ using Xunit;
 
 namespace NorvaLor.Tests
 {
+    // The probes' two processes time their datagrams: they run alone, not beside other players.
+    [CollectionDefinition("Online processes", DisableParallelization = true)]
+    public class OnlineProcesses { }
+
+    [Collection("Online processes")]
     public class OnlineTests
     {
         [Fact]
