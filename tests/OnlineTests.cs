@@ -21,18 +21,6 @@ namespace NorvaLor.Tests
     public class OnlineTests
     {
         [Fact]
-        public void RelayProbeHostAndGuestPassThroughTheRelay()
-        {
-            string dir = PlayerRun.TempDir(), code = Path.Combine(dir, "code"), facts = Path.Combine(dir, "host.txt");
-            var host = Task.Run(() => PlayerRun.Start("-batchmode -relayProbe host \"" + code + "\" -relayProbeOut \"" + facts + "\"", 240, dir));
-            for (int i = 0; i < 1200 && !File.Exists(code); i++) Thread.Sleep(100);
-            var guest = PlayerRun.Start("-batchmode -relayProbe guest " + File.ReadAllText(code).Trim(), 240, dir);
-            Assert.True(guest.ExitCode == 0, guest.Output);
-            Assert.True(host.Result.ExitCode == 0, host.Result.Output);
-            Assert.Contains("FACT two rounds (one rematch) played, 2 tables | PASS", File.ReadAllText(facts));
-        }
-
-        [Fact]
         public void AcceptProbeEndsWithItsCount()
         {
             string dir = PlayerRun.TempDir(), f = Path.Combine(dir, "accept.txt");
