@@ -1,11 +1,15 @@
-// Stand-in for UnityEngine.LOD: a level of detail: its screen height and renderers.
+// Stand-in for UnityEngine.LOD: one level of a LODGroup (the screen height it shows down to, and its renderers).
 namespace UnityEngine
 {
     public struct LOD
     {
         public float screenRelativeTransitionHeight;
-        public float fadeTransitionWidth;
         public Renderer[] renderers;
-        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers) { this.screenRelativeTransitionHeight = screenRelativeTransitionHeight; fadeTransitionWidth = 0f; this.renderers = renderers; }
+
+        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers)
+        {
+            this.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
+            this.renderers = renderers;
+        }
     }
 }

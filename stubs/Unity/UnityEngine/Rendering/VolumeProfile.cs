@@ -9,17 +9,22 @@ namespace UnityEngine.Rendering
 
         public T Add<T>(bool overrides = false) where T : VolumeComponent
         {
-            if (Has<T>()) throw new System.InvalidOperationException("Component already exists in the volume");
             var c = CreateInstance<T>();
+            c.SetAllOverrides(overrides);
             components.Add(c);
             return c;
         }
+
+        public void Remove<T>() where T : VolumeComponent => components.RemoveAll(c => c is T);
+
         public bool Has<T>() where T : VolumeComponent => components.Exists(c => c is T);
+
         public bool TryGet<T>(out T component) where T : VolumeComponent
         {
-            component = components.Find(c => c is T) as T;
-            return component != null;
+            foreach (VolumeComponent c in components)
+                if (c is T t) { component = t; return true; }
+            component = null;
+            return false;
         }
-        public void Remove<T>() where T : VolumeComponent => components.RemoveAll(c => c is T);
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.Rendering.Universal.AntialiasingMode: camera anti-aliasing.
+// Stand-in for UnityEngine.Rendering.Universal.AntialiasingMode: URP's camera anti-aliasing modes.
 namespace UnityEngine.Rendering.Universal
 {
-    public enum AntialiasingMode { None = 0, FastApproximateAntialiasing = 1, SubpixelMorphologicalAntiAliasing = 2, TemporalAntiAliasing = 3 }
+    public enum AntialiasingMode { None, SubpixelMorphologicalAntiAliasing }
 }

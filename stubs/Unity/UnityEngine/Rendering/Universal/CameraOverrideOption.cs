@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.Rendering.Universal.CameraOverrideOption: a camera setting taken from the pipeline or set.
+// Stand-in for UnityEngine.Rendering.Universal.CameraOverrideOption: a camera's override of a pipeline setting.
 namespace UnityEngine.Rendering.Universal
 {
-    public enum CameraOverrideOption { Off = 0, On = 1, UsePipelineSettings = 2 }
+    public enum CameraOverrideOption { Off, On, UsePipelineSettings }
 }

@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.Rendering.Universal.ColorGradingMode: color grading range.
+// Stand-in for UnityEngine.Rendering.Universal.ColorGradingMode: URP's colour grading modes.
 namespace UnityEngine.Rendering.Universal
 {
-    public enum ColorGradingMode { LowDynamicRange = 0, HighDynamicRange = 1 }
+    public enum ColorGradingMode { LowDynamicRange, HighDynamicRange }
 }

@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine.Rendering.Universal.DepthOfField: URP depth of field settings on a volume (kept, applied by no one).
 namespace UnityEngine.Rendering.Universal
 {
-    public sealed class DepthOfField : VolumeComponent
+    public class DepthOfField : VolumeComponent
     {
         public VolumeParameter<DepthOfFieldMode> mode = new VolumeParameter<DepthOfFieldMode>(DepthOfFieldMode.Off);
         public VolumeParameter<float> gaussianStart = new VolumeParameter<float>(10f);
@@ -13,6 +13,5 @@ namespace UnityEngine.Rendering.Universal
         public VolumeParameter<float> focalLength = new VolumeParameter<float>(50f);
         public VolumeParameter<int> bladeCount = new VolumeParameter<int>(5);
         public VolumeParameter<float> bladeCurvature = new VolumeParameter<float>(1f);
-        public VolumeParameter<float> bladeRotation = new VolumeParameter<float>(0f);
     }
 }

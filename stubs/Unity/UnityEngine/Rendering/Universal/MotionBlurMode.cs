@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.Rendering.Universal.MotionBlurMode: motion blur sources.
+// Stand-in for UnityEngine.Rendering.Universal.MotionBlurMode: URP's motion blur modes.
 namespace UnityEngine.Rendering.Universal
 {
-    public enum MotionBlurMode { CameraOnly = 0, CameraAndObjects = 1 }
+    public enum MotionBlurMode { CameraOnly, CameraAndObjects }
 }
