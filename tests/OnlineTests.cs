@@ -1,6 +1,7 @@
 // Online play: the jobs started as the README starts them, then the codecs and rules they rest on.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using NorvaLor.Online.Match;
@@ -12,8 +13,22 @@ using Xunit;
 
 namespace NorvaLor.Tests
 {
+    // The probes' two processes time their datagrams: they run alone, not beside other players.
+    [CollectionDefinition("Online processes", DisableParallelization = true)]
+    public class OnlineProcesses { }
+
+    [Collection("Online processes")]
     public class OnlineTests
     {
+        [Fact]
+        public void AcceptProbeEndsWithItsCount()
+        {
+            string dir = PlayerRun.TempDir(), f = Path.Combine(dir, "accept.txt");
+            var r = PlayerRun.Start("-batchmode -onlineAcceptProbe long -acceptWaitS 1 -acceptIdleS 1 -acceptSoakS 1 -onlineAcceptOut \"" + f + "\"", 240, dir);
+            Assert.True(r.ExitCode == 0, r.Output);
+            Assert.Matches("DONE [1-9][0-9]* passed, 0 failed\n$", File.ReadAllText(f));
+        }
+
         static CodecError RoundTrip(MatchMessage m, out MatchMessage back)
         {
             var w = new WireWriter();
