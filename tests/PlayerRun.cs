@@ -5,6 +5,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Threading;
+using Xunit;
+
+// The jobs start Players and the online tests time datagrams: one test at a time keeps them to their clocks.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace NorvaLor.Tests
 {

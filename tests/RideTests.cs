@@ -17,9 +17,9 @@ namespace NorvaLor.Tests
         [Fact]
         public void APlainRunIsRiddenToTheFinish()
         {
-            // -noMenu rides one run and stays on its results, as the player does; the log is read when the time is up.
-            var e = Assert.Throws<TimeoutException>(() => PlayerRun.Start("-batchmode -noMenu", 40));
-            Assert.Matches(@"\[Run\] finished key=[0-9a-f]{32} steps=\d+\.\.\d+ ticks=[1-9]\d*", e.Message);
+            // -noMenu rides one run and stays on its results, as the player does: it is stopped once the run ends.
+            var run = PlayerRun.Start("-batchmode -noMenu", 120, until: "[Run] finished");
+            Assert.Matches(@"\[Run\] finished key=[0-9a-f]{32} steps=\d+\.\.\d+ ticks=[1-9]\d*", run.Output);
         }
 
         [Fact]
