@@ -4,13 +4,8 @@ namespace UnityEngine
     public class LODGroup : Component
     {
         LOD[] m_Lods = new LOD[0];
-        public int lodCount => m_Lods.Length;
-        public bool enabled { get; set; } = true;
-        public Vector3 localReferencePoint { get; set; }
         public float size { get; set; } = 1f;
         public void SetLODs(LOD[] lods) => m_Lods = (LOD[])lods.Clone();
-        public LOD[] GetLODs() => (LOD[])m_Lods.Clone();
         public void RecalculateBounds() { }
-        public void ForceLOD(int index) { }
     }
 }
