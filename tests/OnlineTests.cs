@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using NorvaLor.Online.Match;
@@ -27,6 +28,104 @@ namespace NorvaLor.Tests
             var r = PlayerRun.Start("-batchmode -onlineAcceptProbe long -acceptWaitS 1 -acceptIdleS 1 -acceptSoakS 1 -onlineAcceptOut \"" + f + "\"", 240, dir);
             Assert.True(r.ExitCode == 0, r.Output);
             Assert.Matches("DONE [1-9][0-9]* passed, 0 failed\n$", File.ReadAllText(f));
+        }
+
+        [Fact]
+        public void DirectMatchRidesARoundAndAJoinWithNobodyThereSaysWhy()
+        {
+            string port = Path.Combine(PlayerRun.TempDir(), "port");
+            var host = Task.Run(() => PlayerRun.Start("-batchmode -host 0 -onlineRobot -onlinePortFile \"" + port + "\"", 240, until: "FACT other gone"));
+            string at = "127.0.0.1:" + Written(port);
+            var guest = PlayerRun.Start("-batchmode -onlineRobot -onlineRobotLeaveAfter 30 -join " + at, 180);
+            Assert.True(guest.ExitCode == 0, guest.Output);
+            Assert.Contains("FACT my result: finished", guest.Output);
+            Assert.Contains("FACT my result: finished", host.Result.Output);
+            Assert.Contains("the connection failed: ConnectRefused", PlayerRun.Start("-batchmode -onlineRobot -join " + at, 120).Output);
+        }
+
+        [Fact]
+        public void CrewBotsJoinTheHostRideTheSeshAndEnd()
+        {
+            var r = PlayerRun.Start("-batchmode -host 0 -onlineCrewBots 3 -onlineCrewMode ffa -onlineRobot -seshSeconds 10", 180);
+            Assert.True(r.ExitCode == 0, r.Output);
+            Assert.Contains("CREW table 1 of 1 (FREE FOR ALL, 4 entries)", r.Output);
+        }
+
+        // Two Players on one menu tour (keys on its virtual keyboard, checks, quit 0 when they hold); the
+        // second starts once the first has written a file matching bAfter under DIR.
+        static PlayerRun[] Pair(string args, string steps, string bAfter = null)
+        {
+            string dir = PlayerRun.TempDir(), tour = Path.Combine(dir, "tour.txt");
+            File.WriteAllText(tour, steps);
+            Task<PlayerRun> Side(string s) => Task.Run(() => PlayerRun.Start("-batchmode " + args.Replace("DIR", dir) + " -menuKeys \"" + tour + "\" \"" + Path.Combine(dir, s) + "\"", 180));
+            var a = Side("a");
+            for (int i = 0; i < 1200 && bAfter != null && Directory.GetFiles(dir, bAfter, SearchOption.AllDirectories).Length == 0; i++) Thread.Sleep(100);
+            return Task.WhenAll(a, Side("b")).Result;
+        }
+
+        [Fact]
+        public void LanQuickMatchPairsTwoPlayersByTheirAdverts()
+        {
+            Environment.SetEnvironmentVariable("NORVALOR_LAN_BROADCAST", "127.255.255.255");
+            var r = Pair("-onlineRobot", "2 press o\n2.3 press downArrow\n2.6 press downArrow\n2.9 press downArrow\n3.2 press enter\n4 wait online phase Riding 90r\n5 end\n");
+            Assert.True(r[0].ExitCode == 0 && r[1].ExitCode == 0, r[0].Output + r[1].Output);
+            Assert.Matches("quick match: found after [0-9]+ ms: joining 127.0.0.1:[0-9]+", r[0].Output + r[1].Output);
+        }
+
+        [Fact]
+        public void PartyFindMatchFollowsTheLobbyTheOtherListed()
+        {
+            var r = Pair("-host 0 -party -lobbyDir \"DIR/lobbies\"", "1 wait online phase Station 60r\n2 press f\n3 wait online party 2 60r\n4 end\n", "*.lobby");
+            Assert.True(r[0].ExitCode == 0 && r[1].ExitCode == 0, r[0].Output + r[1].Output);
+            Assert.Contains("FACT find match: my lobby is listed (1 in, 7 free)", r[0].Output);
+            Assert.Contains("FACT find match: a lobby with room (1 in, 7 free); the party follows", r[1].Output);
+        }
+
+        [Fact]
+        public void InviteLinkJoinsTheHostAndAMalformedOneIsRefused()
+        {
+            string port = Path.Combine(PlayerRun.TempDir(), "port");
+            var host = Task.Run(() => PlayerRun.Start("-batchmode -host 0 -party -onlinePortFile \"" + port + "\"", 180, until: "FACT other joined"));
+            var guest = PlayerRun.Start("-batchmode -deepLink keeper://join/127.0.0.1:" + Written(port), 120, until: "FACT other joined");
+            Assert.Contains("FACT invite link: joining the party at this Mac's address", guest.Output);
+            Assert.Contains("(I am the host", host.Result.Output);
+            Assert.Contains("an invite link was refused: 16 characters", PlayerRun.Start("-batchmode -deepLink keeper://join/AB", 120, until: "invite link").Output);
+        }
+
+        [Fact]
+        public void RelayProbeHostAndGuestPassThroughTheRelay()
+        {
+            string dir = PlayerRun.TempDir(), code = Path.Combine(dir, "code"), facts = Path.Combine(dir, "host.txt");
+            var host = Task.Run(() => PlayerRun.Start("-batchmode -relayProbe host \"" + code + "\" -relayProbeOut \"" + facts + "\"", 240, dir));
+            var guest = PlayerRun.Start("-batchmode -relayProbe guest " + Written(code).Trim(), 240, dir);
+            Assert.True(guest.ExitCode == 0, guest.Output);
+            Assert.True(host.Result.ExitCode == 0, host.Result.Output);
+            Assert.Contains("FACT two rounds (one rematch) played, 2 tables | PASS", File.ReadAllText(facts));
+        }
+
+        [Fact]
+        public void AFinishedRunLeavesAGhostThatReplays()
+        {
+            var run = PlayerRun.Start("-batchmode -autopilot -recordTapes", 120);
+            string ghost = Directory.GetFiles(Path.Combine(run.DataPath, "Tapes"), "*.ghost").Single(), csv = Path.Combine(run.DataPath, "m.csv");
+            Assert.True(File.Exists(Path.ChangeExtension(ghost, ".tape")));
+            Assert.Equal(0, PlayerRun.Start("-batchmode -autopilot -ghost \"" + ghost + "\" -ghostMeasureCsv \"" + csv + "\"", 120).ExitCode);
+            Assert.True(File.ReadAllLines(csv).Length > 100);
+        }
+
+        [Fact]
+        public void OnlinePanelSheetWritesItsLogAndQuits()
+        {
+            string dir = Path.Combine(PlayerRun.TempDir(), "sheet");
+            var r = PlayerRun.Start("-batchmode -onlinePanelSheet \"" + dir + "\" -stillSize 32x18", 180);
+            Assert.True(r.ExitCode == 0, r.Output);
+            Assert.StartsWith("fixture stills at 32x18, main menu up\n", File.ReadAllText(Path.Combine(dir, "fixture.txt")));
+        }
+
+        static string Written(string file)
+        {
+            for (int i = 0; i < 1200; i++, Thread.Sleep(100)) if (File.Exists(file) && File.ReadAllText(file) is { Length: > 0 } s) return s;
+            throw new TimeoutException("nothing in " + file);
         }
 
         static CodecError RoundTrip(MatchMessage m, out MatchMessage back)
