@@ -199,45 +199,99 @@ namespace NorvaLor.Tests
             public CompatRecord Current { get; } = new CompatRecord { BuildId = "t", CourseHash = 1 };
         }
 
-        [Fact]
-        public void LoopbackMatchSeatsOneRacesAndTurnsTheRestAway()
+        // Matches on the in-memory network, every side ticked on one clock.
+        sealed class Loop
         {
-            var net = new LoopbackNetwork(7);
-            var all = new System.Collections.Generic.List<OnlineMatch>();
-            OnlineMatch Side(string name, Compat c, bool host)
+            readonly LoopbackNetwork net = new LoopbackNetwork(7);
+            readonly List<OnlineMatch> all = new List<OnlineMatch>();
+            long now;
+            public OnlineMatch Side(string name, bool host = false, Compat c = null)
             {
-                var m = new OnlineMatch(c, new SeededRoundIds((ulong)all.Count + 1));
+                var m = new OnlineMatch(c ?? new Compat(), new SeededRoundIds((ulong)all.Count + 1));
                 m.SetPlayer(name, "rider.01", new string[0]);
                 all.Add(m);
                 if (host) m.Host(net.CreateHost(), 0);
                 else { var t = net.CreateGuest(); m.Join(t, 0); net.Connect(t); }
                 return m;
             }
-            long now = 0;
-            void Run(Func<bool> until) { for (long end = now + 20000; now < end && !until(); now += 10) { net.Pump(now); foreach (var m in all) m.Tick(now); } }
-            var h = Side("HOST", new Compat(), true);
-            var g = Side("GUEST", new Compat(), false);
-            Run(() => g.Phase == MatchPhase.Station && h.OtherPresent && g.ClockSynced);
+            public void Run(Func<bool> until) { for (long end = now + 20000; now < end && !until(); now += 10) { net.Pump(now); foreach (var m in all) m.Tick(now); } }
+            public (OnlineMatch h, OnlineMatch g) Riding()
+            {
+                var h = Side("HOST", true);
+                var g = Side("GUEST");
+                Run(() => g.Phase == MatchPhase.Station && h.OtherPresent && g.ClockSynced);
+                h.SetReady(true); g.SetReady(true);
+                Run(() => h.AllReady);
+                Assert.True(h.StartRound());
+                Run(() => h.MayRide && g.MayRide);
+                return (h, g);
+            }
+        }
+
+        [Fact]
+        public void LoopbackMatchSeatsOneRacesAndTurnsTheRestAway()
+        {
+            var l = new Loop();
+            var h = l.Side("HOST", true);
+            var g = l.Side("GUEST");
+            l.Run(() => g.Phase == MatchPhase.Station && h.OtherPresent && g.ClockSynced);
             Assert.Equal(MatchPhase.Station, g.Phase);
 
-            var third = Side("THIRD", new Compat(), false);
+            var third = l.Side("THIRD");
             var odd = new Compat();
             odd.Current.CourseHash = 2;
-            var stranger = Side("ODD", odd, false);
-            Run(() => !third.InSession && !stranger.InSession);
+            var stranger = l.Side("ODD", false, odd);
+            l.Run(() => !third.InSession && !stranger.InSession);
             Assert.Equal(RejectReason.Full, third.RejectReason);
             Assert.Equal(RejectReason.Incompatible, stranger.RejectReason);
             Assert.Equal(CompatPart.Course, stranger.RejectPart);
 
             h.SetReady(true); g.SetReady(true);
-            Run(() => h.AllReady);
+            l.Run(() => h.AllReady);
             Assert.True(h.StartRound());
-            Run(() => h.MayRide && g.MayRide);
+            l.Run(() => h.MayRide && g.MayRide);
             h.ReportFinish(true, true, 4200, 61000);
             g.ReportFinish(true, true, 3900, 60500);
-            Run(() => g.Results != null && h.Results != null);
+            l.Run(() => g.Results != null && h.Results != null);
             Assert.Equal(MatchOutcome.Win, g.Results.Outcome);
             Assert.Equal(0, g.Results.Winner);
+        }
+
+        [Fact]
+        public void ARoundTurnsNewcomersAwayAndEndsWhenTheGuestLeaves()
+        {
+            var l = new Loop();
+            var (h, g) = l.Riding();
+            var late = l.Side("LATE");
+            l.Run(() => !late.InSession);
+            Assert.Equal(RejectReason.InRound, late.RejectReason);
+            bool aborted = false;
+            h.RoundAborted += () => aborted = true;
+            g.Leave();
+            l.Run(() => aborted);
+            Assert.Equal(MatchPhase.Station, h.Phase);
+            Assert.Equal(DisconnectReason.Left, g.LastDisconnect);
+        }
+
+        [Fact]
+        public void ASeshKeepsEachRidersBestLapAndAnEqualBestIsADraw()
+        {
+            MatchHost.SeshLengthMs = 10000;
+            try
+            {
+                var l = new Loop();
+                var (h, g) = l.Riding();
+                Assert.True(g.IsSesh);
+                Assert.True(g.ReportLap(true, true, 500, 9000));
+                Assert.True(g.ReportLap(true, true, 400, 8000));
+                Assert.True(h.ReportLap(true, true, 500, 7000));
+                l.Run(() => h.LapsOf(1) == 2);
+                Assert.True(h.FinishSesh() && g.FinishSesh());
+                l.Run(() => g.Results != null && h.Results != null);
+                Assert.Equal(MatchOutcome.Draw, g.Results.Outcome);
+                Assert.Equal(500, h.Results.Of(1).Score);
+            }
+            finally { MatchHost.SeshLengthMs = 0; }
         }
 
         // The relay's service and link as the tests see them: one room, its code, frames handed across in memory.
