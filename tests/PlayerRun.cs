@@ -23,7 +23,7 @@ namespace NorvaLor.Tests
         public static PlayerRun Start(string args, int timeoutSeconds = 120, string dataPath = null, string until = null)
         {
             dataPath ??= TempDir();
-            var info = new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "Player.dll") + "\" " + args)
+            var info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Player"), args)
             {
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,

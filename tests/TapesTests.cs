@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using NorvaLor.Tapes;
 using UnityEngine;
 using Xunit;
@@ -9,6 +10,15 @@ namespace NorvaLor.Tests
 {
     public class TapesTests
     {
+        // One short run, taped once for the film's jobs: the autopilot's script ends it after a second.
+        static readonly Lazy<string> ShortTape = new Lazy<string>(() =>
+        {
+            string dir = PlayerRun.TempDir(), script = Path.Combine(dir, "short.txt");
+            File.WriteAllText(script, "wait 1 | end\n");
+            PlayerRun.Start($"-batchmode -noMenu -autopilot script {script} -recordTapes {dir}");
+            return Assert.Single(Directory.GetFiles(dir, "tape_*.tape"));
+        });
+
         static Tape Sample()
         {
             var a = Tape.Frame(9, 0.25f, 0f, 0f, 0f);
@@ -60,6 +70,7 @@ namespace NorvaLor.Tests
             var lines = File.ReadAllLines(tape);
             Assert.Equal("NKTAPE 2", lines[0]);
             Assert.Equal("end", lines[^1]);
+            Assert.EndsWith("_" + Tape.Parse(File.ReadAllText(tape)).score + ".tape", tape);
             string Replay(string file, int code, string said)
             {
                 Assert.Equal(code, PlayerRun.Start($"-batchmode -tape {file} -tapeOut {dir}").ExitCode);
@@ -78,6 +89,76 @@ namespace NorvaLor.Tests
 
             File.WriteAllText(Path.Combine(dir, "junk.tape"), "not a tape");
             Replay(Path.Combine(dir, "junk.tape"), 2, "UNREADABLE");
+        }
+
+        [Fact]
+        public void ShortTapeIsFilmedAndItsFramesAloneAreKeptWithANote()
+        {
+            string dir = PlayerRun.TempDir(), film = Path.Combine(dir, "film"), frames = Path.Combine(dir, "frames");
+            Assert.Equal(0, PlayerRun.Start($"-batchmode -tape {ShortTape.Value} -film {film}", 300).ExitCode);
+            foreach (var f in new[] { "FILM.mp4", "POSTER.png", "SHEET.png", "frames.csv", "cuts.txt", "FILM.json" })
+                Assert.True(new FileInfo(Path.Combine(film, f)).Length > 0, f);
+            int count = int.Parse(Regex.Match(File.ReadAllText(Path.Combine(film, "FILM.json")), "\"frames\": ?(\\d+)").Groups[1].Value);
+
+            Assert.Equal(8, PlayerRun.Start($"-batchmode -tape {ShortTape.Value} -film {frames} -filmFramesOnly", 300).ExitCode);
+            Assert.StartsWith("-filmFramesOnly: the film's frames are in frames/", File.ReadAllText(Path.Combine(frames, "NOTE.txt")));
+            Assert.Equal(count, Directory.GetFiles(Path.Combine(frames, "frames"), "f_*.png").Length);
+            Assert.False(File.Exists(Path.Combine(frames, "FILM.mp4")));
+        }
+
+        [Fact]
+        public void ShelfListsTheTapeAndCutsItsFilmByStartingThePlayerItself()
+        {
+            string shelf = PlayerRun.TempDir(), name = Path.GetFileNameWithoutExtension(ShortTape.Value);
+            File.Copy(ShortTape.Value, Path.Combine(shelf, name + ".tape"));
+            var run = PlayerRun.Start("-tapesDir " + shelf, 300, until: "[Tapes] film ready");
+            Assert.Contains("[Tapes] shelf: " + name + " Waiting new", run.Output);
+            Assert.Contains("[Tapes] cutting " + name + " (film 1 this session): " + Path.Combine(AppContext.BaseDirectory, "Player") + " -batchmode", run.Output);
+            Assert.True(File.Exists(Path.Combine(shelf, "films", name, "FILM.mp4")));
+        }
+
+        [Fact]
+        public void FilmCamScriptHoldsTheCameraWhereItSays()
+        {
+            string dir = PlayerRun.TempDir(), script = Path.Combine(dir, "cam.json");
+            File.WriteAllText(script, "{\"shots\":[{\"name\":\"side\",\"t0\":0,\"t1\":5,\"keys\":[{\"t\":0,"
+                + "\"eye\":{\"at\":\"rider\",\"p\":[3,1,0]},\"aim\":{\"at\":\"rider\",\"p\":[0,1,0]}}]}]}");
+            var run = PlayerRun.Start($"-batchmode -tape {ShortTape.Value} -tapeFps 60 -filmCam {script} -lookFilm {dir} -lookFilmMode cost -lookFilmUntil 0.5");
+            Assert.Equal(0, run.ExitCode);
+            var rows = File.ReadAllLines(Path.Combine(dir, "filmcam.csv")).Skip(1).Select(l => l.Split(',')).ToArray();
+            Assert.True(rows.Length > 30);
+            // eye = rider + (3, 1, 0), aimed at rider + (0, 1, 0): columns eye x,y,z 2-4, aim 5-7, rider 10-12.
+            foreach (var r in rows)
+                for (int i = 0; i < 3; i++)
+                {
+                    float rider = float.Parse(r[10 + i]);
+                    Assert.Equal(rider + (i == 0 ? 3 : i == 1 ? 1 : 0), float.Parse(r[2 + i]), 1);
+                    Assert.Equal(rider + (i == 1 ? 1 : 0), float.Parse(r[5 + i]), 1);
+                }
+        }
+
+        [Fact]
+        public void FilmLiveWritesItsFramesUntilTheTimeAskedAndQuits()
+        {
+            string dir = PlayerRun.TempDir();
+            Assert.Equal(0, PlayerRun.Start($"-batchmode -tape {ShortTape.Value} -filmLive {dir} -filmLiveUntil 0.5").ExitCode);
+            var rows = File.ReadAllLines(Path.Combine(dir, "frames.csv")).Skip(1).Select(l => l.Split(',')).ToArray();
+            Assert.Equal(Directory.GetFiles(dir, "frame_*.jpg").Length, rows.Length);
+            Assert.Equal("0.5000", rows[^1][2]);
+        }
+
+        [Fact]
+        public void FilmerWritesThePathItsHandsFlewUntilTheEndPress()
+        {
+            string dir = PlayerRun.TempDir(), hands = Path.Combine(dir, "hands.txt"), path = Path.Combine(dir, "path.csv");
+            File.WriteAllText(hands, "0 move=0,1\n0.5 press end\n");
+            var run = PlayerRun.Start($"-batchmode -tape {ShortTape.Value} -filmer {path} -filmerInput {hands}");
+            Assert.Equal(0, run.ExitCode);
+            var rows = File.ReadAllLines(path).Skip(2).Select(l => l.Split(',').Select(float.Parse).ToArray()).ToArray();
+            Assert.Contains("[Filmer] the filmer ended the take: " + rows.Length + " samples", run.Output);
+            Assert.Equal(0.5f, rows[^1][0], 2);
+            // Walking forward (move y) moves the camera along its heading.
+            Assert.True(new Vector2(rows[^1][1] - rows[0][1], rows[^1][3] - rows[0][3]).magnitude > 0.3f);
         }
     }
 }

@@ -1047,7 +1047,7 @@ public sealed partial class GameFlow : MonoBehaviour {
       CanCut = NativeFilmEncoder.Available(out string cutterWhy)
           && Array.IndexOf(args, "-tapesNoCutter") < 0,
       Executable = Application.isEditor ? null
-          : Path.Combine(Application.dataPath, "MacOS", Application.productName),
+          : Environment.ProcessPath,
       Build = Application.isEditor ? null
           : Application.version + " " + Application.buildGUID,
     };
