@@ -18,6 +18,6 @@ namespace NorvaLor
         Normal = Grounded,
         Idle = Grounded,
         Pumping = Grounded,
-        Air = Airborne,
+        Air = Grounded, // FeedbackLab's wind gate: the steady riding whose air speed it bins
     }
 }

@@ -56,8 +56,8 @@ namespace NorvaLor.Feedback
 
         public void SetStationPiece(bool own) { StationOwn = own; }
 
-        /// <summary>A run (re)starts: the ride beat from its top.</summary>
-        public void RunStarted() { fallen = false; Starts[(int)MusicVoice.Ride]++; Position[(int)MusicVoice.Ride] = 0f; }
+        /// <summary>A run (re)starts: the ride beat from its top (a silent beat begins there at its next Step).</summary>
+        public void RunStarted() { fallen = false; if (level[(int)MusicVoice.Ride] > Off) Starts[(int)MusicVoice.Ride]++; Position[(int)MusicVoice.Ride] = 0f; }
 
         /// <summary>The run's end: the sting, once.</summary>
         public void Finished() { stingDue = true; }

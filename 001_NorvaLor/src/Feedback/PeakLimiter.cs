@@ -6,8 +6,8 @@ namespace NorvaLor.Feedback
     /// Stereo lookahead peak limiter: both channels share one gain, the peak is read on the
     /// samples and at a point between each sample and the one before it (midpoint 0.5 = halfway),
     /// the gain ramps down over the lookahead so it is in place when the peak leaves the delay,
-    /// holds while the peak passes, then recovers with the release time constant. No allocation
-    /// after construction.
+    /// holds while the peak passes, then recovers with the release time constant toward the lowest
+    /// gain the samples still in the delay need. No allocation after construction.
     /// </summary>
     public sealed class PeakLimiter
     {
@@ -17,7 +17,7 @@ namespace NorvaLor.Feedback
         readonly float ceiling;
         readonly float release;
         readonly float midpoint;
-        readonly float[] ringL, ringR;
+        readonly float[] ringL, ringR, ringNeed;
         int at;
         float prevL, prevR;
         float env = 1f, target = 1f, step;
@@ -33,6 +33,8 @@ namespace NorvaLor.Feedback
             Latency = Math.Max(1, (int)Math.Round(LookaheadMs * 0.001 * rate));
             ringL = new float[Latency];
             ringR = new float[Latency];
+            ringNeed = new float[Latency];
+            Array.Fill(ringNeed, 1f);
         }
 
         public void Process(ref float l, ref float r)
@@ -41,15 +43,24 @@ namespace NorvaLor.Feedback
             prevL = l; prevR = r;
             float m = Math.Max(Math.Max(Math.Abs(l), Math.Abs(r)), Math.Max(Math.Abs(ml), Math.Abs(mr)));
             float need = m > ceiling ? ceiling / m : 1f;
-            if (need < target) { target = need; holdLeft = Latency; step = (env - target) / Latency; }
-            else if (holdLeft > 0) holdLeft--;
-            else { if (need < env) step = (env - need) / Latency; target = need; }
-            if (env > target) env = Math.Max(target, env - step);
-            else env += (target - env) * release;
-
             float dl = ringL[at], dr = ringR[at];
-            ringL[at] = l; ringR[at] = r;
+            ringL[at] = l; ringR[at] = r; ringNeed[at] = need;
             if (++at == Latency) at = 0;
+            // A later, deeper peak never slows the ramp an earlier one in the delay still needs.
+            if (need < target) { target = need; holdLeft = Latency; step = Math.Max(step, (env - target) / Latency); }
+            else if (holdLeft > 0) holdLeft--;
+            else
+            {
+                // Past the hold: aim at the lowest need still in the delay, held until that sample leaves.
+                target = 1f;
+                for (int k = 0; k < Latency; k++)
+                {
+                    float n = ringNeed[(at + k) % Latency];
+                    if (n <= target) { target = n; holdLeft = k + 1; }
+                }
+            }
+            if (env > target) env = Math.Max(target, env - step);
+            else { env += (target - env) * release; step = 0f; }
             l = dl * env;
             r = dr * env;
         }
@@ -58,6 +69,7 @@ namespace NorvaLor.Feedback
         {
             Array.Clear(ringL, 0, ringL.Length);
             Array.Clear(ringR, 0, ringR.Length);
+            Array.Fill(ringNeed, 1f);
             at = 0; prevL = prevR = 0f;
             env = target = 1f; step = 0f; holdLeft = 0;
         }
