@@ -1170,8 +1170,7 @@ public sealed partial class GameFlow : MonoBehaviour {
     if (run.Held) {
       // Buttons are read one frame after the screen opens, and not while the
       // keys are taken, a round holds them or the game draws main.
-      bool routeButtons = shotsDir == null && Time.frameCount != openedFrame
-          && Model.Route != MenuRoute.Main;
+      bool routeButtons = shotsDir == null && Time.frameCount != openedFrame;
       if (routeButtons && KeysTaken != null && KeysTaken()) routeButtons = false;
       if (routeButtons && IsVeiled) routeButtons = false;
       if (routeButtons && Model.Route == MenuRoute.Main && MainByGame) routeButtons = false;
