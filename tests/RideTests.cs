@@ -32,6 +32,7 @@ namespace NorvaLor.Tests
             Assert.True(File.ReadLines(Path.Combine(dir, "telemetry.csv")).Count() > 10, run.Output);
             Assert.True(File.ReadLines(Path.Combine(dir, "fixed.csv")).Count() > 100, run.Output);
             Assert.Contains("END mode=Results", File.ReadAllText(Path.Combine(dir, "events.log")));
+            Assert.Contains("landing=Clean", File.ReadAllText(Path.Combine(dir, "events.log")));
         }
 
         [Fact]
