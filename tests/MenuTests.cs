@@ -48,6 +48,80 @@ namespace NorvaLor.Tests
             }
         }
 
+        [Fact]
+        public void AFinishedRunFromTheMenuPaysItsCareerIntoTheSave()
+        {
+            string dir = PlayerRun.TempDir();
+            var run = PlayerRun.Start("-batchmode -menuKeys " + Plan(dir, "0.5 press enter", "1.0 expect held false", "45 expect held false") + " " + dir, 240);
+            Assert.True(run.ExitCode == 0, run.Output);
+            Assert.Contains("[Career] Solo run 1: +", run.Output);
+            var save = MenuSave.ReadFile(Path.Combine(dir, "rider.json"), out _);
+            Assert.True(save.xp > 0 && save.dailyIds.Length == 3 && save.weeklyIds.Length == 5, File.ReadAllText(Path.Combine(dir, "rider.json")));
+        }
+
+        [Fact]
+        public void RoundOnePaysNoXpADaysFirstRunDoublesAndEachLevelDropComesOnce()
+        {
+            var save = new MenuSave();
+            var run = new RunSummary { kind = RunKind.Solo, countedPoints = 20000 };
+            var day = new DateTime(2026, 12, 1, 12, 0, 0);
+            Assert.Equal(0, CareerRun.Apply(CareerBook.Gough, save, run, day, roundTwo: false).Xp.Total);
+            var first = CareerRun.Apply(CareerBook.Gough, save, run, day);
+            var second = CareerRun.Apply(CareerBook.Gough, save, run, day.AddHours(1));
+            Assert.True(first.Xp.firstOfDay && !second.Xp.firstOfDay && first.Xp.Total == 2 * first.Xp.Subtotal && save.xp == first.Xp.Total + second.Xp.Total);
+            Assert.Equal(Enumerable.Range(2, first.LevelAfter - 1).Select(CareerLevels.DropAt), first.Earned.Take(first.LevelAfter - 1));
+            Assert.DoesNotContain(second.Earned, first.Earned.Contains);
+        }
+
+        [Fact]
+        public void DailiesFinishOnceADayTillSixAndTheNextDayDrawsThemAgain()
+        {
+            var save = new MenuSave { dailyKey = "2026-12-01", dailyIds = new[] { "d.runs-3", "d.land-6", "d.bank-1500" }, dailyProgress = new[] { 2, 0, 0 } };
+            var run = new RunSummary { kind = RunKind.Solo, landed = 6, bankedPoints = 1500, countedPoints = 1500 };
+            var done = CareerRun.Apply(CareerBook.Gough, save, run, new DateTime(2026, 12, 1, 12, 0, 0));
+            Assert.Equal((3, 900), (done.DailiesDone.Count, done.Xp.dailies));
+            var early = CareerRun.Apply(CareerBook.Gough, save, run, new DateTime(2026, 12, 2, 5, 0, 0));
+            Assert.True(early.DailiesDone.Count == 0 && !early.Xp.firstOfDay);
+            Assert.Equal(new[] { 3, 6, 1500 }, save.dailyProgress);
+            CareerRun.Apply(CareerBook.Gough, save, run, new DateTime(2026, 12, 2, 7, 0, 0));
+            Assert.Equal(CareerDailies.DrawDailies(CareerBook.Gough, "2026-12-02").ConvertAll(t => t.Id), save.dailyIds);
+        }
+
+        [Fact]
+        public void ASponsorsRepClimbsItsStepsAndEachStepsGearDropsOnce()
+        {
+            StepData Step(int rep, params string[] drop) => new StepData { rep = rep, drop = drop };
+            var sponsors = new CareerSponsors(new SponsorFile { version = 1, sponsors = new[] { new SponsorData { id = "sponsor.test",
+                steps = new[] { Step(0), Step(1, "board.a"), Step(2, "jacket.b"), Step(3), Step(4, "sticker.c") },
+                contracts = new[] { new ContractData { id = "c.land", task = "LandInRun", target = 3 }, new ContractData { id = "c.spot", spot = "barrier" } } } } });
+            var save = new MenuSave { sponsors = new[] { "sponsor.test" } };
+            var run = new RunSummary { kind = RunKind.Solo, landed = 3, met = new[] { "c.spot" } };
+            var day = new DateTime(2026, 12, 1, 12, 0, 0);
+            var first = CareerRun.Apply(CareerBook.Gough, save, run, day, sponsors: sponsors).Sponsors.Single();
+            Assert.Equal((2, 0, 2, "board.a,jacket.b"), (first.Rep, first.StepBefore, first.StepAfter, string.Join(",", first.Dropped)));
+            var second = CareerRun.Apply(CareerBook.Gough, save, run, day, sponsors: sponsors).Sponsors.Single();
+            Assert.Equal((4, 4, "sticker.c"), (save.sponsorRep[0], second.StepAfter, string.Join(",", second.Dropped)));
+        }
+
+        [Fact]
+        public void TheSaveMovesIntoItsFolderAndIsKeptThereWhileAnUnreadableOneReadsFresh()
+        {
+            string path = Path.Combine(PlayerRun.TempDir(), "rider.json");
+            new MenuSave { riderName = "ZED" }.Write(path, out _);
+            SaveLayout.On = true;
+            try
+            {
+                Assert.Equal("ZED", MenuSave.Read(path, out _).riderName);
+                new MenuSave { riderName = "AMY" }.Write(path, out _);
+                Assert.Equal("AMY", MenuSave.Read(path, out _).riderName);
+                Assert.Contains("ZED", File.ReadAllText(path));
+            }
+            finally { SaveLayout.On = false; }
+            File.WriteAllText(path, "{ not a save");
+            MenuSave.Read(path, out string why);
+            Assert.Contains("was not read", why);
+        }
+
         [Theory]
         [InlineData("-menuShots", "shots.txt")]
         [InlineData("-menuStoryboard", "sent.txt")]
