@@ -25,6 +25,15 @@ namespace UnityEngine
             material = new Material(Shader.Find("GUI/Text Shader")) { mainTexture = new Texture2D(256, 256, TextureFormat.RGBA32, false) },
         };
 
+        // Resources' loader: a font file (.ttf or .otf, as Unity imports them; no glyph is read) or the engine's own
+        // font by name loads as a dynamic font of the plain metrics above.
+        internal static Object Load(string file, string builtin)
+        {
+            string name = file ?? builtin;
+            string ext = System.IO.Path.GetExtension(name).ToLowerInvariant();
+            return ext == ".ttf" || ext == ".otf" ? CreateDynamicFontFromOSFont(System.IO.Path.GetFileNameWithoutExtension(name), 16) : null;
+        }
+
         public void RequestCharactersInTexture(string characters, int size, FontStyle style) { }
         public bool GetCharacterInfo(char ch, out CharacterInfo info, int size, FontStyle style)
         {
