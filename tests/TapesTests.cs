@@ -107,6 +107,28 @@ namespace NorvaLor.Tests
         }
 
         [Fact]
+        public void FilmOfATapeThatDoesNotHoldIsRefusedWithItsReason()
+        {
+            string dir = PlayerRun.TempDir(), tape = Path.Combine(dir, "steered.tape");
+            File.WriteAllLines(tape, File.ReadAllLines(ShortTape.Value).Select(l => l == "0 0 0 0 0 0" ? "0 0 1 0 0 0" : l));
+            Assert.Equal(1, PlayerRun.Start($"-batchmode -tape {tape} -film {dir} -filmExact").ExitCode);
+            Assert.StartsWith("1 the tape does not hold: the rider at tick 10", File.ReadAllText(Path.Combine(dir, "FILM.error")));
+            Assert.False(File.Exists(Path.Combine(dir, "FILM.mp4")));
+        }
+
+        [Fact]
+        public void ShelfKeepsTheNewestTwentyTapesNewestFirst()
+        {
+            string dir = PlayerRun.TempDir();
+            for (int i = 0; i < 21; i++)
+                File.WriteAllText(Path.Combine(dir, $"tape_20260101-0000{i:00}_run1_{i}.tape"), "ticks 50\n");
+            var shelf = new TapeShelf(dir);
+            shelf.Refresh();
+            Assert.Equal(Enumerable.Range(1, 20).Reverse(), shelf.Entries.Select(e => e.Score));
+            Assert.Equal(20, Directory.GetFiles(dir, "*.tape").Length);
+        }
+
+        [Fact]
         public void ShelfListsTheTapeAndCutsItsFilmByStartingThePlayerItself()
         {
             string shelf = PlayerRun.TempDir(), name = Path.GetFileNameWithoutExtension(ShortTape.Value);
