@@ -20,7 +20,7 @@ namespace NorvaLor.Tests
 
         /// <summary>Runs the Player with <paramref name="args"/> until it quits, or until it prints a line
         /// holding <paramref name="until"/> (then it is stopped: a run that never quits by itself).</summary>
-        public static PlayerRun Start(string args, int timeoutSeconds = 120, string dataPath = null, string until = null)
+        public static PlayerRun Start(string args, int timeoutSeconds = 120, string dataPath = null, string until = null, string certFile = null)
         {
             dataPath ??= TempDir();
             var info = new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "Player.dll") + "\" " + args)
@@ -30,6 +30,7 @@ namespace NorvaLor.Tests
                 WorkingDirectory = AppContext.BaseDirectory,
             };
             info.Environment["PERSISTENT_DATA_PATH"] = dataPath;
+            if (certFile != null) info.Environment["SSL_CERT_FILE"] = certFile;   // trusts the server stand-in's certificate
             var output = new StringBuilder();
             using var process = new Process { StartInfo = info };
             var seen = new ManualResetEventSlim();

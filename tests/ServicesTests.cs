@@ -1,3 +1,6 @@
+using System;
+using System.Diagnostics;
+using System.IO;
 using NorvaLor.Contracts;
 using NorvaLor.Services;
 using Xunit;
@@ -12,6 +15,30 @@ namespace NorvaLor.Tests
             FunctionalLayoutHash = "00112233445566ff", RulesHash = ContractVersions.Find("rules").Hash, BuildId = "dev",
             ElapsedMs = ms, BankedScore = score, Finished = true, Flags = new ReceiptFlags { Batch = batch },
         };
+
+        [Fact]
+        public void ASignedInRunIsHandedInAndAnswered_FixturesOrABadUrlStayOffline()
+        {
+            string dir = PlayerRun.TempDir(), cert = Path.Combine(dir, "cert.pem"), plan = Path.Combine(dir, "plan.txt");
+            var server = Process.Start(new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "NorvaLorServer.dll")
+                + "\" --port 0 --cert \"" + cert + "\"") { RedirectStandardOutput = true });
+            try
+            {
+                string url = server.StandardOutput.ReadLine().Substring("listening ".Length);
+                // The sign-in screen holds play until G (a Unity account) signs in; then RIDE, to the finish.
+                File.WriteAllLines(plan, new[] { "0.5 wait signIn Ask 20", "1 press g", "1.5 wait signIn none 20", "2 press enter", "3 wait place Results 90", "4 end" });
+                var run = PlayerRun.Start("-batchmode -menuKeys " + plan + " -services on -servicesUrl " + url + " -signIn required", certFile: cert);
+                Assert.True(run.ExitCode == 0, run.Output);
+                Assert.Contains("[Services] signed in with a Unity account", run.Output);
+                Assert.Contains("[Services] a run handed in: Rejected", run.Output);   // the server's answer: a batch run is not ranked
+            }
+            finally { server.Kill(); }
+
+            foreach (string n in new[] { "home", "week", "all", "friends", "feed" }) File.WriteAllText(Path.Combine(dir, n + ".json"), "{}");
+            var off = PlayerRun.Start("-batchmode -noMenu -services on -servicesUrl http://127.0.0.1/ -boardsFake " + dir, until: "[Services] off");
+            Assert.Contains("[Boards] made-up answers from " + dir, off.Output);
+            Assert.Contains("[Services] off: -servicesUrl must be https://HOST with no trailing slash", off.Output);
+        }
 
         [Fact]
         public void ServiceRanksBestRowsAndGrantsRewardsOnce()
