@@ -1,5 +1,5 @@
 // The look part of the first scene: the street look with its key light, the rider's rim and fill, and the global volume
-// whose profile the look edits (no lamps, materials or sky: art, blank).
+// whose profile the look edits (no lamps, materials or sky: art, blank); the street art switch (its pieces are art: none).
 using NorvaLor.Look;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -25,6 +25,7 @@ namespace NorvaLor.Player
             look.volume.sharedProfile = ScriptableObject.CreateInstance<VolumeProfile>();
             look.volume.sharedProfile.name = "Street";
             go.SetActive(true);
+            new GameObject("Street art").AddComponent<SampleBlockSwitch>();
         }
 
         static Light Lamp(string name, LightType type, Transform parent)

@@ -100,8 +100,9 @@ namespace NorvaLor.Tests
         [Fact]
         public void LookPassesSwitchFromTheCommandLineAndTheKeptLooksAndTheMoodIsRead()
         {
-            var run = PlayerRun.Start($"-batchmode -feedbackLab -labOnly none -labOut \"{PlayerRun.TempDir()}\" -lookPass lens,film -look bluehour", 600);
+            var run = PlayerRun.Start($"-batchmode -feedbackLab -labOnly none -labOut \"{PlayerRun.TempDir()}\" -lookPass lens,film -look bluehour -sampleBlock on", 600);
             Assert.Contains("[LookPass] on: lens,film", run.Output);
+            Assert.Contains("[Sample] NEW STREET ART ON (-sampleBlock)", run.Output);
             Assert.Contains("look.bluehour.json: look read", run.Output);
             string kept = PlayerRun.TempDir();
             File.WriteAllText(Path.Combine(kept, "looks.json"), "{\"motionBlur\": false, \"speedCamera\": true, \"depthOfField\": false, \"reflections\": false, \"skyline\": false, \"powder\": false, \"film\": true}");
