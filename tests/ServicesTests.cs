@@ -1,6 +1,11 @@
 using System;
 using System.Diagnostics;
+using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
 using NorvaLor.Contracts;
 using NorvaLor.Services;
 using Xunit;
@@ -71,6 +76,69 @@ namespace NorvaLor.Tests
             Assert.Equal(ReceiptStatus.Rejected, core.Submit("bob", Run("f1", 100, 100), 5, out changed).Status);
             Assert.Empty(core.Progress("ann").OwnedItemIds);
             Assert.Single(core.Board(core.BoardKey(Run("x", 0, 0)), 10).Rows);
+        }
+    
+        [Fact]
+        public void BoardTiesGoToTheFasterThenTheFirstPlayerIdAndAnEqualRunKeepsItsFirstRow()
+        {
+            var core = new ServiceCore();
+            bool changed;
+            core.Submit("cy", Run("c1", 900, 61000), 5, out changed);
+            core.Submit("bob", Run("b1", 900, 59500), 5, out changed);
+            core.Submit("ann", Run("a1", 900, 59500), 5, out changed);
+            string first = core.Board(core.BoardKey(Run("x", 0, 0)), 10).Rows.Find(r => r.PlayerId == "ann").ReceiptId;
+            core.Submit("ann", Run("a2", 900, 59500), 6, out changed);
+            var rows = core.Board(core.BoardKey(Run("x", 0, 0)), 2).Rows;
+            Assert.Equal(new[] { "ann", "bob" }, rows.ConvertAll(r => r.PlayerId));
+            Assert.Equal(first, rows[0].ReceiptId);
+        }
+
+        sealed class Answering : HttpMessageHandler
+        {
+            public Func<HttpRequestMessage, Task<HttpResponseMessage>> Answer;
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage q, CancellationToken c) => Answer(q);
+        }
+
+        [Fact]
+        public async Task TheOutboxKeepsWhatIsNotAnsweredAndSendsItInOrderOnTheNextFlush()
+        {
+            var core = new ServiceCore();
+            int calls = 0;
+            var http = new HttpKeeperService("keeper", "https://127.0.0.1", () => Task.FromResult("t"), new HttpClient(new Answering
+            {
+                Answer = async q => ++calls == 1 ? throw new HttpRequestException("not reached")
+                    : calls == 2 ? new HttpResponseMessage(HttpStatusCode.ServiceUnavailable)
+                    : new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(calls == 5 ? "not json"
+                        : core.Submit("ann", JsonParser.Parse(await q.Content.ReadAsStringAsync()), 5, out _).Canonical()) },
+            }));
+            var outbox = new ReceiptOutbox(http);
+            var answered = new List<string>();
+            outbox.Answered += (r, a) => answered.Add(r.RunId.Substring(0, 2) + " " + (a == null ? "unread" : a.Status.ToString()));
+            outbox.Add(Run("a1", 12000, 60000));
+            outbox.Add(Run("a1", 12000, 60000));
+            outbox.Add(Run("a3", 100, 100));
+            await outbox.Flush();
+            await outbox.Flush();
+            Assert.Equal((3, 0), (outbox.Pending, answered.Count));
+            await outbox.Flush();
+            Assert.Equal(new[] { "a1 Accepted", "a1 Duplicate", "a3 unread" }, answered);
+            Assert.Equal(0, outbox.Pending);
+        }
+
+        [Theory]
+        [InlineData("-batchmode -services on", false, "-services on in a batch run or the editor needs its own -servicesUrl (the real service is never reached by an automatic run)")]
+        [InlineData("-batchmode -services off -servicesUrl https://h/", false, "-servicesUrl must be https://HOST with no trailing slash")]
+        [InlineData("-services On", false, "-services takes on or off")]
+        [InlineData("-noMenu", false, "started with a switch (-noMenu): not a player's own start")]
+        [InlineData("-batchmode -services on -servicesUrl https://h -signIn required", true, "-services on")]
+        [InlineData("", true, "a player's own start")]
+        public void TheSwitchDecidesWhereTheServicesAre(string line, bool on, string why)
+        {
+            var args = ("Player " + line).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            var d = ServicesSwitch.Decide(args, line.Contains("-batchmode"), false);
+            Assert.Equal((on, why), (d.On, d.Why));
+            Assert.Equal(on && (line == "" || line.Contains("required")), d.SignInRequired);
+            if (line == "") Assert.Equal("https://127.0.0.1", d.Url);   // this machine, not the placeholder host
         }
     }
 }
