@@ -110,7 +110,7 @@ namespace Unity.Networking.Transport
             internal int Bind(NetworkEndpoint endpoint)
             {
                 if (socket != null) return -1;
-                socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) { Blocking = false };
+                socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) { Blocking = false, ReceiveBufferSize = 4 << 20 };
                 try { socket.Bind(new IPEndPoint(IPAddress.Loopback, endpoint.Port)); }
                 catch (SocketException) { socket.Dispose(); socket = null; return -1; }
                 if (values.relay is RelayServerData r && r.m_IsHost)
