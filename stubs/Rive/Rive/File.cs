@@ -1,7 +1,8 @@
 // Stand-in for Rive.File: a Rive file. The stand-in reads the plainest text the project ships in place of a
 // .riv (UTF-8, one statement a line, '#' starts a comment line, fields split on spaces, a last text field takes
 // the rest of the line; a first line "RIVE" is the header a .riv starts with):
-//   artboard NAME WIDTH HEIGHT          an artboard; what follows belongs to it
+//   artboard NAME WIDTH HEIGHT          an artboard; what follows belongs to it (NAME may hold spaces: the
+//                                       last two fields are the size)
 //   statemachine NAME                   a state machine of the artboard
 //   viewmodel NAME                      the artboard's default view model (named after the artboard if absent)
 //   property NAME TYPE [VALUE]          a view-model property: TYPE string|number|boolean|trigger|color|enum;
@@ -70,8 +71,9 @@ namespace Rive
                 switch (p[0])
                 {
                     case "artboard":
-                        if (p.Length < 4) throw new FormatException("line " + line + ": artboard NAME WIDTH HEIGHT");
-                        art = new ArtboardData { name = p[1], width = float.Parse(p[2], CultureInfo.InvariantCulture), height = float.Parse(p[3], CultureInfo.InvariantCulture) };
+                        string[] b = l.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                        if (b.Length < 4) throw new FormatException("line " + line + ": artboard NAME WIDTH HEIGHT");
+                        art = new ArtboardData { name = string.Join(" ", b, 1, b.Length - 3), width = float.Parse(b[^2], CultureInfo.InvariantCulture), height = float.Parse(b[^1], CultureInfo.InvariantCulture) };
                         f.m_Artboards.Add(art);
                         break;
                     case "enum":
