@@ -27,17 +27,20 @@ namespace UnityEngine
             sRGB = readWrite == RenderTextureReadWrite.sRGB;
         }
 
-        Color[] Pixels => m_Pixels ??= new Color[m_Width * m_Height];
+        internal Color[] Pixels => m_Pixels ??= new Color[m_Width * m_Height];
         public bool IsCreated() => m_Pixels != null;
         public bool Create() { _ = Pixels; return true; }
         public void Release() { m_Pixels = null; }
 
         internal Color GetPixel(int x, int y) =>
             x < 0 || y < 0 || x >= m_Width || y >= m_Height ? Color.black : Pixels[y * m_Width + x];
-        internal void Fill(Color c) { Color[] p = Pixels; for (int i = 0; i < p.Length; i++) p[i] = c; }
+        internal void Fill(Color c) => System.Array.Fill(Pixels, c);
         internal void CopyFrom(Texture source)
         {
             Color[] p = Pixels;
+            // The same size: a plain copy.
+            if (source is RenderTexture same && same.m_Width == m_Width && same.m_Height == m_Height) { System.Array.Copy(same.Pixels, p, p.Length); return; }
+            if (source is Texture2D tex && tex.width == m_Width && tex.height == m_Height) { tex.ReadRow(0, p, 0, p.Length); return; }
             for (int y = 0; y < m_Height; y++)
                 for (int x = 0; x < m_Width; x++)
                 {

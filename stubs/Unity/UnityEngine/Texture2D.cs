@@ -81,6 +81,27 @@ namespace UnityEngine
             }
         }
 
+        // Whole runs of pixels (index i on) to and from a Color array, the common formats converted in one loop.
+        internal void ReadRow(int i, Color[] dst, int at, int count)
+        {
+            if (format == TextureFormat.RGBA32)
+                for (int k = 0, o = i * 4; k < count; k++, o += 4)
+                    dst[at + k] = new Color(m_Data[o] / 255f, m_Data[o + 1] / 255f, m_Data[o + 2] / 255f, m_Data[o + 3] / 255f);
+            else for (int k = 0; k < count; k++) dst[at + k] = Read(i + k);
+        }
+        internal void WriteRow(int i, Color[] src, int at, int count)
+        {
+            int bpp = BytesPerPixel(format);
+            if (format == TextureFormat.RGBA32 || format == TextureFormat.RGB24)
+                for (int k = 0, o = i * bpp; k < count; k++, o += bpp)
+                {
+                    Color32 b = src[at + k];
+                    m_Data[o] = b.r; m_Data[o + 1] = b.g; m_Data[o + 2] = b.b;
+                    if (bpp == 4) m_Data[o + 3] = b.a;
+                }
+            else for (int k = 0; k < count; k++) Write(i + k, src[at + k]);
+        }
+
         public Color GetPixel(int x, int y)
         {
             if (m_Width == 0 || m_Height == 0) return Color.clear;
@@ -166,9 +187,16 @@ namespace UnityEngine
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
         {
             RenderTexture rt = RenderTexture.active;
+            int sx = (int)source.x, sy = (int)source.y, w = (int)source.width;
+            int x0 = Math.Max(0, -destX), x1 = Math.Min(w, m_Width - destX);
             for (int y = 0; y < (int)source.height; y++)
-                for (int x = 0; x < (int)source.width; x++)
-                    SetPixel(destX + x, destY + y, rt != null ? rt.GetPixel((int)source.x + x, (int)source.y + y) : Color.black);
+            {
+                if (destY + y < 0 || destY + y >= m_Height || x1 <= x0) continue;
+                if (rt != null && sy + y >= 0 && sy + y < rt.height && sx + x0 >= 0 && sx + x1 <= rt.width)
+                    WriteRow((destY + y) * m_Width + destX + x0, rt.Pixels, (sy + y) * rt.width + sx + x0, x1 - x0);
+                else
+                    for (int x = x0; x < x1; x++) SetPixel(destX + x, destY + y, rt != null ? rt.GetPixel(sx + x, sy + y) : Color.black);
+            }
         }
     }
 }
