@@ -54,7 +54,7 @@ namespace NorvaLor.Tests
         }
 
         [Fact]
-        public void MusicLapsRunTracedAndQuitWithTheRideSoundOff()
+        public void MusicLapsRunTracedWithTheRideSoundOffAndALiveSessionReadsThePlayersOwnPiece()
         {
             string trace = Path.Combine(PlayerRun.TempDir(), "music.csv");
             var run = PlayerRun.Start($"-batchmode -musicLaps 1 -musicTrace \"{trace}\" -audio off", 300);
@@ -67,6 +67,13 @@ namespace NorvaLor.Tests
             var rows = File.ReadAllLines(trace).Skip(1).Select(r => r.Split(',')).ToArray();
             Assert.Contains(rows, r => r[5] == "Riding" && r[6] == "0.00");
             Assert.Equal(new[] { "1", "2" }, rows.Select(r => r[8]).Distinct());
+
+            // A live session reads the player's own piece (here a 16-bit one from the game's own writer).
+            string data = Directory.CreateDirectory(Path.Combine(PlayerRun.TempDir(), "Music")).Parent.FullName;
+            using (var wav = new WavWriter(Path.Combine(data, "Music", "ride.wav"), 48000, 2, false))
+                wav.Write(Enumerable.Range(0, 96000).Select(i => 0.25f * MathF.Sin(i * 0.05f)).ToArray(), 0, 96000);
+            run = PlayerRun.Start("-noMenu", 60, data, "the local piece is ready");
+            Assert.Contains("[Music] ride: the local piece is ready, 48000 Hz, 2 ch, 1.000 s", run.Output);
         }
 
         [Fact]
