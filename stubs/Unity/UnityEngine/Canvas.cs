@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.Canvas: a UI canvas (kept, draws nothing).
 namespace UnityEngine
 {
+    [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; }

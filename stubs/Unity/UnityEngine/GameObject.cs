@@ -62,11 +62,27 @@ namespace UnityEngine
         {
             foreach (var req in (RequireComponent[])componentType.GetCustomAttributes(typeof(RequireComponent), true))
                 foreach (Type r in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-                    if (r != null && GetComponent(r) == null) AddComponent(r);
+                    if (r != null && typeof(Transform).IsAssignableFrom(r)) { if (!r.IsInstanceOfType(m_Transform)) SwapTransform(r); }
+                    else if (r != null && GetComponent(r) == null) AddComponent(r);
             Component c = World.NewComponent(this, componentType);
             m_Components.Add(c);
             World.Added(c);
             return c;
+        }
+
+        // A required transform type (a UI component's RectTransform) takes the plain Transform's place, keeping its
+        // parent, sibling index, children and pose, as Unity does; the old one counts as destroyed.
+        void SwapTransform(Type type)
+        {
+            Transform old = m_Transform, t = (Transform)World.NewComponent(this, type);
+            t.m_Parent = old.m_Parent;
+            if (old.m_Parent != null) old.m_Parent.m_Children[old.m_Parent.m_Children.IndexOf(old)] = t;
+            foreach (Transform c in old.m_Children) { c.m_Parent = t; t.m_Children.Add(c); }
+            t.SetLocalPositionAndRotation(old.localPosition, old.localRotation);
+            t.localScale = old.localScale;
+            m_Components[m_Components.IndexOf(old)] = t;
+            m_Transform = t;
+            old.m_Destroyed = true;
         }
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));

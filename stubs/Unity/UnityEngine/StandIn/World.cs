@@ -307,7 +307,7 @@ namespace UnityEngine.StandIn
 
         static GameObject CloneNode(GameObject source, Dictionary<Object, Object> map, List<(Component, Component)> pairs)
         {
-            var clone = new GameObject(source.name) { layer = source.layer, tag = source.tag, isStatic = source.isStatic };
+            var clone = new GameObject(source.name, source.m_Transform.GetType()) { layer = source.layer, tag = source.tag, isStatic = source.isStatic };
             clone.m_Active = source.m_Active;
             map[source] = clone;
             map[source.m_Transform] = clone.m_Transform;

@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.UI.CanvasScaler: a canvas's scaling settings (kept).
 namespace UnityEngine.UI
 {
+    [RequireComponent(typeof(Canvas))]
     public class CanvasScaler : MonoBehaviour
     {
         public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }

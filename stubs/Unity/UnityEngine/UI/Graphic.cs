@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.UI.Graphic: the base of UI graphics (kept, draws nothing).
 namespace UnityEngine.UI
 {
+    [RequireComponent(typeof(RectTransform))]
     public class Graphic : MonoBehaviour
     {
         public Color color { get; set; } = Color.white;
