@@ -22,6 +22,11 @@ namespace UnityEngine
             foreach (string k in source.keywords) keywords.Add(k);
         }
 
+        // Resources' loader: a material file (.mat, as Unity keeps them) loads as a plain material on the engine's lit
+        // shader; no field of it is read, as nothing draws.
+        internal static Object Load(string file, string builtin) =>
+            file != null && System.IO.Path.GetExtension(file).ToLowerInvariant() == ".mat" ? new Material(Shader.Find("Universal Render Pipeline/Lit")) : null;
+
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }

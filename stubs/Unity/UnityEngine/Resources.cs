@@ -11,7 +11,7 @@ namespace UnityEngine
 {
     public static class Resources
     {
-        internal static readonly Dictionary<Type, Func<string, string, Object>> loaders = new Dictionary<Type, Func<string, string, Object>> { [typeof(Font)] = Font.Load };
+        internal static readonly Dictionary<Type, Func<string, string, Object>> loaders = new Dictionary<Type, Func<string, string, Object>> { [typeof(Font)] = Font.Load, [typeof(Material)] = Material.Load };
         static readonly Dictionary<(string, Type), Object> loaded = new Dictionary<(string, Type), Object>();
 
         static string Root => Path.Combine(AppContext.BaseDirectory, "Resources");
