@@ -11,6 +11,7 @@ namespace NorvaLor.Player
             AddRig();
             AddFeedback();
             AddLook();
+            AddStation();
         }
 
         // FirstScene.Ride.cs: the blank placeholder course, the run object "Run", the rider "Rider",
@@ -23,5 +24,7 @@ namespace NorvaLor.Player
         static partial void AddFeedback();
         // FirstScene.Look.cs: StreetLook.
         static partial void AddLook();
+        // FirstScene.Station.cs: the placeholder station (StationRoot) and shop (ShopRoot).
+        static partial void AddStation();
     }
 }

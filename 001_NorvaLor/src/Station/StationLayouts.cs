@@ -101,7 +101,7 @@ namespace NorvaLor.Station
             }
         }
 
-        [RuntimeInitializeOnLoadMethod]
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         private static void Boot()
         {
             var argv = Environment.GetCommandLineArgs();
