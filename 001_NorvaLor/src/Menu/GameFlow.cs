@@ -1047,7 +1047,7 @@ public sealed partial class GameFlow : MonoBehaviour {
       CanCut = NativeFilmEncoder.Available(out string cutterWhy)
           && Array.IndexOf(args, "-tapesNoCutter") < 0,
       Executable = Application.isEditor ? null
-          : Path.Combine(Application.dataPath, "MacOS", Application.productName),
+          : Environment.ProcessPath,
       Build = Application.isEditor ? null
           : Application.version + " " + Application.buildGUID,
     };
@@ -1170,8 +1170,7 @@ public sealed partial class GameFlow : MonoBehaviour {
     if (run.Held) {
       // Buttons are read one frame after the screen opens, and not while the
       // keys are taken, a round holds them or the game draws main.
-      bool routeButtons = shotsDir == null && Time.frameCount != openedFrame
-          && Model.Route != MenuRoute.Main;
+      bool routeButtons = shotsDir == null && Time.frameCount != openedFrame;
       if (routeButtons && KeysTaken != null && KeysTaken()) routeButtons = false;
       if (routeButtons && IsVeiled) routeButtons = false;
       if (routeButtons && Model.Route == MenuRoute.Main && MainByGame) routeButtons = false;
