@@ -30,11 +30,17 @@ namespace NorvaLor.Tests
             try
             {
                 string url = server.StandardOutput.ReadLine().Substring("listening ".Length);
-                // The sign-in screen holds play until G (a Unity account) signs in; then RIDE, to the finish.
-                File.WriteAllLines(plan, new[] { "0.5 wait signIn Ask 20", "1 press g", "1.5 wait signIn none 20", "2 press enter", "3 wait place Results 90", "4 end" });
-                var run = PlayerRun.Start("-batchmode -menuKeys " + plan + " -services on -servicesUrl " + url + " -signIn required", certFile: cert);
+                // Another player's run is on the board first.
+                var seed = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
+                seed.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", "seed");
+                Assert.Contains("\"accepted\"", seed.PostAsync(url + "/v1/receipts", new StringContent(Run("5e", 12000, 60000).Canonical())).Result.Content.ReadAsStringAsync().Result);
+                // The sign-in screen holds play until G (a Unity account) signs in; the front page shows the home board; SESH rides to the finish.
+                File.WriteAllLines(plan, new[] { "0.5 wait signIn Ask 20", "1 press g", "1.5 wait signIn none 20", "2 shot front", "2.5 press downArrow",
+                    "3 press enter", "3.5 wait place Results 90", "4 end" });
+                var run = PlayerRun.Start("-batchmode -frontMenu -stillSize 64x36 -menuKeys " + plan + " -services on -servicesUrl " + url + " -signIn required", certFile: cert);
                 Assert.True(run.ExitCode == 0, run.Output);
                 Assert.Contains("[Services] signed in with a Unity account", run.Output);
+                Assert.True(run.Output.Contains("[Boards] the home board: 1 on top, you none"), run.Output);
                 Assert.Contains("[Services] a run handed in: Rejected", run.Output);   // the server's answer: a batch run is not ranked
             }
             finally { server.Kill(); }

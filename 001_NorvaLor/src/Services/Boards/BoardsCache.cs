@@ -288,6 +288,7 @@ namespace NorvaLor.Services.Boards
                 // every answer.
                 Set(you == "guest" || (you == null && State == BoardsState.Guest)
                     ? BoardsState.Guest : BoardsState.Ok, newAnswer: true);
+                if (v == BoardsView.Home) Debug.Log("[Boards] the home board: " + Home.Top.Count + " on top, you " + Home.YouState);
             }
             catch (Exception e)
             {
