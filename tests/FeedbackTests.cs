@@ -138,6 +138,14 @@ namespace NorvaLor.Tests
         }
 
         [Fact]
+        public void TuningHooksSetAndPutBackTheSnowFields()
+        {
+            var run = PlayerRun.Start($"-batchmode -feedbackLab -labOnly none -labOut \"{PlayerRun.TempDir()}\" -tuningSet Snow.sprayAmount=2 -tuningPutBack", 600);
+            Assert.Contains("[Tuning] -tuningSet Snow.sprayAmount 1 -> 2", run.Output);
+            Assert.Contains("[Tuning] put back Snow.sprayAmount=1" + Environment.NewLine, run.Output);
+        }
+
+        [Fact]
         public void LimiterHoldsItsCeilingAndPassesQuietSoundOnlyDelayed()
         {
             var limiter = new PeakLimiter(-2f, 120f, 48000, 0.5f);
