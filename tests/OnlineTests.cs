@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using NorvaLor.Online.Match;
@@ -27,6 +28,104 @@ namespace NorvaLor.Tests
             var r = PlayerRun.Start("-batchmode -onlineAcceptProbe long -acceptWaitS 1 -acceptIdleS 1 -acceptSoakS 1 -onlineAcceptOut \"" + f + "\"", 240, dir);
             Assert.True(r.ExitCode == 0, r.Output);
             Assert.Matches("DONE [1-9][0-9]* passed, 0 failed\n$", File.ReadAllText(f));
+        }
+
+        [Fact]
+        public void DirectMatchRidesARoundAndAJoinWithNobodyThereSaysWhy()
+        {
+            string port = Path.Combine(PlayerRun.TempDir(), "port");
+            var host = Task.Run(() => PlayerRun.Start("-batchmode -host 0 -onlineRobot -onlinePortFile \"" + port + "\"", 240, until: "FACT other gone"));
+            string at = "127.0.0.1:" + Written(port);
+            var guest = PlayerRun.Start("-batchmode -onlineRobot -onlineRobotLeaveAfter 30 -join " + at, 180);
+            Assert.True(guest.ExitCode == 0, guest.Output);
+            Assert.Contains("FACT my result: finished", guest.Output);
+            Assert.Contains("FACT my result: finished", host.Result.Output);
+            Assert.Contains("the connection failed: ConnectRefused", PlayerRun.Start("-batchmode -onlineRobot -join " + at, 120).Output);
+        }
+
+        [Fact]
+        public void CrewBotsJoinTheHostRideTheSeshAndEnd()
+        {
+            var r = PlayerRun.Start("-batchmode -host 0 -onlineCrewBots 3 -onlineCrewMode ffa -onlineRobot -seshSeconds 10", 180);
+            Assert.True(r.ExitCode == 0, r.Output);
+            Assert.Contains("CREW table 1 of 1 (FREE FOR ALL, 4 entries)", r.Output);
+        }
+
+        // Two Players on one menu tour (keys on its virtual keyboard, checks, quit 0 when they hold); the
+        // second starts once the first has written a file matching bAfter under DIR.
+        static PlayerRun[] Pair(string args, string steps, string bAfter = null)
+        {
+            string dir = PlayerRun.TempDir(), tour = Path.Combine(dir, "tour.txt");
+            File.WriteAllText(tour, steps);
+            Task<PlayerRun> Side(string s) => Task.Run(() => PlayerRun.Start("-batchmode " + args.Replace("DIR", dir) + " -menuKeys \"" + tour + "\" \"" + Path.Combine(dir, s) + "\"", 180));
+            var a = Side("a");
+            for (int i = 0; i < 1200 && bAfter != null && Directory.GetFiles(dir, bAfter, SearchOption.AllDirectories).Length == 0; i++) Thread.Sleep(100);
+            return Task.WhenAll(a, Side("b")).Result;
+        }
+
+        [Fact]
+        public void LanQuickMatchPairsTwoPlayersByTheirAdverts()
+        {
+            Environment.SetEnvironmentVariable("NORVALOR_LAN_BROADCAST", "127.255.255.255");
+            var r = Pair("-onlineRobot", "2 press o\n2.3 press downArrow\n2.6 press downArrow\n2.9 press downArrow\n3.2 press enter\n4 wait online phase Riding 90r\n5 end\n");
+            Assert.True(r[0].ExitCode == 0 && r[1].ExitCode == 0, r[0].Output + r[1].Output);
+            Assert.Matches("quick match: found after [0-9]+ ms: joining 127.0.0.1:[0-9]+", r[0].Output + r[1].Output);
+        }
+
+        [Fact]
+        public void PartyFindMatchFollowsTheLobbyTheOtherListed()
+        {
+            var r = Pair("-host 0 -party -lobbyDir \"DIR/lobbies\"", "1 wait online phase Station 60r\n2 press f\n3 wait online party 2 60r\n4 end\n", "*.lobby");
+            Assert.True(r[0].ExitCode == 0 && r[1].ExitCode == 0, r[0].Output + r[1].Output);
+            Assert.Contains("FACT find match: my lobby is listed (1 in, 7 free)", r[0].Output);
+            Assert.Contains("FACT find match: a lobby with room (1 in, 7 free); the party follows", r[1].Output);
+        }
+
+        [Fact]
+        public void InviteLinkJoinsTheHostAndAMalformedOneIsRefused()
+        {
+            string port = Path.Combine(PlayerRun.TempDir(), "port");
+            var host = Task.Run(() => PlayerRun.Start("-batchmode -host 0 -party -onlinePortFile \"" + port + "\"", 180, until: "FACT other joined"));
+            var guest = PlayerRun.Start("-batchmode -deepLink keeper://join/127.0.0.1:" + Written(port), 120, until: "FACT other joined");
+            Assert.Contains("FACT invite link: joining the party at this Mac's address", guest.Output);
+            Assert.Contains("(I am the host", host.Result.Output);
+            Assert.Contains("an invite link was refused: 16 characters", PlayerRun.Start("-batchmode -deepLink keeper://join/AB", 120, until: "invite link").Output);
+        }
+
+        [Fact]
+        public void RelayProbeHostAndGuestPassThroughTheRelay()
+        {
+            string dir = PlayerRun.TempDir(), code = Path.Combine(dir, "code"), facts = Path.Combine(dir, "host.txt");
+            var host = Task.Run(() => PlayerRun.Start("-batchmode -relayProbe host \"" + code + "\" -relayProbeOut \"" + facts + "\"", 240, dir));
+            var guest = PlayerRun.Start("-batchmode -relayProbe guest " + Written(code).Trim(), 240, dir);
+            Assert.True(guest.ExitCode == 0, guest.Output);
+            Assert.True(host.Result.ExitCode == 0, host.Result.Output);
+            Assert.Contains("FACT two rounds (one rematch) played, 2 tables | PASS", File.ReadAllText(facts));
+        }
+
+        [Fact]
+        public void AFinishedRunLeavesAGhostThatReplays()
+        {
+            var run = PlayerRun.Start("-batchmode -autopilot -recordTapes", 120);
+            string ghost = Directory.GetFiles(Path.Combine(run.DataPath, "Tapes"), "*.ghost").Single(), csv = Path.Combine(run.DataPath, "m.csv");
+            Assert.True(File.Exists(Path.ChangeExtension(ghost, ".tape")));
+            Assert.Equal(0, PlayerRun.Start("-batchmode -autopilot -ghost \"" + ghost + "\" -ghostMeasureCsv \"" + csv + "\"", 120).ExitCode);
+            Assert.True(File.ReadAllLines(csv).Length > 100);
+        }
+
+        [Fact]
+        public void OnlinePanelSheetWritesItsLogAndQuits()
+        {
+            string dir = Path.Combine(PlayerRun.TempDir(), "sheet");
+            var r = PlayerRun.Start("-batchmode -onlinePanelSheet \"" + dir + "\" -stillSize 32x18", 180);
+            Assert.True(r.ExitCode == 0, r.Output);
+            Assert.StartsWith("fixture stills at 32x18, main menu up\n", File.ReadAllText(Path.Combine(dir, "fixture.txt")));
+        }
+
+        static string Written(string file)
+        {
+            for (int i = 0; i < 1200; i++, Thread.Sleep(100)) if (File.Exists(file) && File.ReadAllText(file) is { Length: > 0 } s) return s;
+            throw new TimeoutException("nothing in " + file);
         }
 
         static CodecError RoundTrip(MatchMessage m, out MatchMessage back)
@@ -100,45 +199,99 @@ namespace NorvaLor.Tests
             public CompatRecord Current { get; } = new CompatRecord { BuildId = "t", CourseHash = 1 };
         }
 
-        [Fact]
-        public void LoopbackMatchSeatsOneRacesAndTurnsTheRestAway()
+        // Matches on the in-memory network, every side ticked on one clock.
+        sealed class Loop
         {
-            var net = new LoopbackNetwork(7);
-            var all = new System.Collections.Generic.List<OnlineMatch>();
-            OnlineMatch Side(string name, Compat c, bool host)
+            readonly LoopbackNetwork net = new LoopbackNetwork(7);
+            readonly List<OnlineMatch> all = new List<OnlineMatch>();
+            long now;
+            public OnlineMatch Side(string name, bool host = false, Compat c = null)
             {
-                var m = new OnlineMatch(c, new SeededRoundIds((ulong)all.Count + 1));
+                var m = new OnlineMatch(c ?? new Compat(), new SeededRoundIds((ulong)all.Count + 1));
                 m.SetPlayer(name, "rider.01", new string[0]);
                 all.Add(m);
                 if (host) m.Host(net.CreateHost(), 0);
                 else { var t = net.CreateGuest(); m.Join(t, 0); net.Connect(t); }
                 return m;
             }
-            long now = 0;
-            void Run(Func<bool> until) { for (long end = now + 20000; now < end && !until(); now += 10) { net.Pump(now); foreach (var m in all) m.Tick(now); } }
-            var h = Side("HOST", new Compat(), true);
-            var g = Side("GUEST", new Compat(), false);
-            Run(() => g.Phase == MatchPhase.Station && h.OtherPresent && g.ClockSynced);
+            public void Run(Func<bool> until) { for (long end = now + 20000; now < end && !until(); now += 10) { net.Pump(now); foreach (var m in all) m.Tick(now); } }
+            public (OnlineMatch h, OnlineMatch g) Riding()
+            {
+                var h = Side("HOST", true);
+                var g = Side("GUEST");
+                Run(() => g.Phase == MatchPhase.Station && h.OtherPresent && g.ClockSynced);
+                h.SetReady(true); g.SetReady(true);
+                Run(() => h.AllReady);
+                Assert.True(h.StartRound());
+                Run(() => h.MayRide && g.MayRide);
+                return (h, g);
+            }
+        }
+
+        [Fact]
+        public void LoopbackMatchSeatsOneRacesAndTurnsTheRestAway()
+        {
+            var l = new Loop();
+            var h = l.Side("HOST", true);
+            var g = l.Side("GUEST");
+            l.Run(() => g.Phase == MatchPhase.Station && h.OtherPresent && g.ClockSynced);
             Assert.Equal(MatchPhase.Station, g.Phase);
 
-            var third = Side("THIRD", new Compat(), false);
+            var third = l.Side("THIRD");
             var odd = new Compat();
             odd.Current.CourseHash = 2;
-            var stranger = Side("ODD", odd, false);
-            Run(() => !third.InSession && !stranger.InSession);
+            var stranger = l.Side("ODD", false, odd);
+            l.Run(() => !third.InSession && !stranger.InSession);
             Assert.Equal(RejectReason.Full, third.RejectReason);
             Assert.Equal(RejectReason.Incompatible, stranger.RejectReason);
             Assert.Equal(CompatPart.Course, stranger.RejectPart);
 
             h.SetReady(true); g.SetReady(true);
-            Run(() => h.AllReady);
+            l.Run(() => h.AllReady);
             Assert.True(h.StartRound());
-            Run(() => h.MayRide && g.MayRide);
+            l.Run(() => h.MayRide && g.MayRide);
             h.ReportFinish(true, true, 4200, 61000);
             g.ReportFinish(true, true, 3900, 60500);
-            Run(() => g.Results != null && h.Results != null);
+            l.Run(() => g.Results != null && h.Results != null);
             Assert.Equal(MatchOutcome.Win, g.Results.Outcome);
             Assert.Equal(0, g.Results.Winner);
+        }
+
+        [Fact]
+        public void ARoundTurnsNewcomersAwayAndEndsWhenTheGuestLeaves()
+        {
+            var l = new Loop();
+            var (h, g) = l.Riding();
+            var late = l.Side("LATE");
+            l.Run(() => !late.InSession);
+            Assert.Equal(RejectReason.InRound, late.RejectReason);
+            bool aborted = false;
+            h.RoundAborted += () => aborted = true;
+            g.Leave();
+            l.Run(() => aborted);
+            Assert.Equal(MatchPhase.Station, h.Phase);
+            Assert.Equal(DisconnectReason.Left, g.LastDisconnect);
+        }
+
+        [Fact]
+        public void ASeshKeepsEachRidersBestLapAndAnEqualBestIsADraw()
+        {
+            MatchHost.SeshLengthMs = 10000;
+            try
+            {
+                var l = new Loop();
+                var (h, g) = l.Riding();
+                Assert.True(g.IsSesh);
+                Assert.True(g.ReportLap(true, true, 500, 9000));
+                Assert.True(g.ReportLap(true, true, 400, 8000));
+                Assert.True(h.ReportLap(true, true, 500, 7000));
+                l.Run(() => h.LapsOf(1) == 2);
+                Assert.True(h.FinishSesh() && g.FinishSesh());
+                l.Run(() => g.Results != null && h.Results != null);
+                Assert.Equal(MatchOutcome.Draw, g.Results.Outcome);
+                Assert.Equal(500, h.Results.Of(1).Score);
+            }
+            finally { MatchHost.SeshLengthMs = 0; }
         }
 
         // The relay's service and link as the tests see them: one room, its code, frames handed across in memory.
