@@ -33,7 +33,7 @@ namespace NorvaLor.Tests
         public void TheRiveProofLogsFromStartToEndAndReadsBackWhatItBound()
         {
             string dir = PlayerRun.TempDir();
-            var run = PlayerRun.Start("-batchmode -riveProof " + dir, 240);
+            var run = PlayerRun.Start("-batchmode -riveProof " + dir);
             Assert.True(run.ExitCode == 0, run.Output);
             var log = File.ReadAllLines(Path.Combine(dir, "riveproof.log"));
             Assert.StartsWith("START ", log[0]);
