@@ -214,7 +214,7 @@ namespace NorvaLor.Tests
                 else { var t = net.CreateGuest(); m.Join(t, 0); net.Connect(t); }
                 return m;
             }
-            public void Run(Func<bool> until) { for (long end = now + 20000; now < end && !until(); now += 10) { net.Pump(now); foreach (var m in all) m.Tick(now); } }
+            public void Run(Func<bool> until, long ms = 20000) { for (long end = now + ms; now < end && !until(); now += 10) { net.Pump(now); foreach (var m in all) m.Tick(now); } }
             public (OnlineMatch h, OnlineMatch g) Riding()
             {
                 var h = Side("HOST", true);
@@ -274,7 +274,7 @@ namespace NorvaLor.Tests
         }
 
         [Fact]
-        public void ASeshKeepsEachRidersBestLapAndAnEqualBestIsADraw()
+        public void ASeshKeepsEachRidersBestLapBesideItsMovementAndAnEqualBestIsADraw()
         {
             MatchHost.SeshLengthMs = 10000;
             try
@@ -282,10 +282,16 @@ namespace NorvaLor.Tests
                 var l = new Loop();
                 var (h, g) = l.Riding();
                 Assert.True(g.IsSesh);
-                Assert.True(g.ReportLap(true, true, 500, 9000));
-                Assert.True(g.ReportLap(true, true, 400, 8000));
-                Assert.True(h.ReportLap(true, true, 500, 7000));
-                l.Run(() => h.LapsOf(1) == 2);
+                // the guest's movement at 20 a second leaves its laps room in the host's rate guard
+                var snap = new byte[158];
+                int n = NorvaLor.Online.SnapshotCodec.Pack(new NorvaLor.Online.RiderSnapshot(), snap, 0);
+                for (int i = 0; i < 60; i++)
+                {
+                    Assert.True(g.SendSnapshot(0, snap, 0, n));
+                    if (i == 40) Assert.True(g.ReportLap(true, true, 500, 9000) && g.ReportLap(true, true, 400, 8000) && h.ReportLap(true, true, 500, 7000));
+                    l.Run(() => false, 50);
+                }
+                Assert.Equal(2, h.LapsOf(1));
                 Assert.True(h.FinishSesh() && g.FinishSesh());
                 l.Run(() => g.Results != null && h.Results != null);
                 Assert.Equal(MatchOutcome.Draw, g.Results.Outcome);

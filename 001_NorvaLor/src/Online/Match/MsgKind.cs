@@ -1,6 +1,6 @@
 namespace NorvaLor.Online.Match
 {
-    /// <summary>Message kinds 1 to 23 in MatchCodec.MaxSize order; Move and Course are the rate classes RateLimiter names.</summary>
+    /// <summary>Message kinds 1 to 23 in MatchCodec.MaxSize order; Move (the snapshot) and Course are the rate classes RateLimiter names.</summary>
     public enum MsgKind : byte
     {
         Hello = 1,
@@ -26,7 +26,8 @@ namespace NorvaLor.Online.Match
         KeeperId,
         TimePong,
         Leave,
-        Move,
-        Course
+        Course = 25,
+        /// <summary>A rider's movement: the snapshot, under the name RateLimiter gives its class.</summary>
+        Move = Snapshot
     }
 }
