@@ -1,7 +1,7 @@
 // The feedback part of the first scene: the feedback source (rider, tracker, run) with the sound and snow tuning
-// sections, the live ride sound on the main camera beside its AudioListener (the recorded snow clips are art: none,
-// so the snow sounds are synthesized), the snow track (a mesh strip in world space) and the snow spray with its three
-// particle systems.
+// sections and the pad's rumble, the live ride sound on the main camera beside its AudioListener (the recorded snow
+// clips are art: none, so the snow sounds are synthesized), the snow track (a mesh strip in world space) and the snow
+// spray with its three particle systems.
 using NorvaLor.Feedback;
 using UnityEngine;
 
@@ -22,6 +22,7 @@ namespace NorvaLor.Player
             source.tracker = run.tracker;
             source.run = run;
             feedback.AddComponent<FeedbackTuningSections>();
+            feedback.AddComponent<RideRumble>();
             feedback.SetActive(true);
 
             // Its Awake finds the source (the scene's only one) before this line sets it.

@@ -41,6 +41,7 @@ namespace NorvaLor.Tests
             Assert.InRange(peak, 0.05f, 1f);
             Assert.True(File.ReadAllLines(Path.Combine(dir, "feedback.csv")).Length > 100);
             Assert.Contains(File.ReadAllLines(Path.Combine(dir, "levels.csv")), l => l.Contains(",Airborne,"));
+            Assert.Matches(@"\[Rumble\] [1-9]\d* frames stepped; largest asked: low 0\.\d*[1-9]", run.Output);
         }
 
         [Fact]
