@@ -137,6 +137,7 @@ namespace NorvaLor.Tests
             Assert.Contains("[Tapes] shelf: " + name + " Waiting new", run.Output);
             Assert.Contains("[Tapes] cutting " + name + " (film 1 this session): " + Path.Combine(AppContext.BaseDirectory, "Player") + " -batchmode", run.Output);
             Assert.True(File.Exists(Path.Combine(shelf, "films", name, "FILM.mp4")));
+            Assert.Contains("[Film] FILM ", File.ReadAllText(Path.Combine(shelf, "films", name, "player.log")));
         }
 
         [Fact]
