@@ -129,6 +129,26 @@ namespace NorvaLor.Tests
         }
 
         [Fact]
+        public void ShelfQueuesAFilmThatFailedToHoldOnceABuild()
+        {
+            string dir = PlayerRun.TempDir(), name = "tape_20260101-000000_run1_5";
+            File.WriteAllText(Path.Combine(dir, name + ".tape"), "ticks 50\n");
+            Directory.CreateDirectory(Path.Combine(dir, "films", name));
+            File.WriteAllText(Path.Combine(dir, "films", name, "FILM.error"), "1 " + TapeShelf.DoesNotHold + ": tick 10\n");
+            int Queued(string build)
+            {
+                int n = 0;
+                TapeShelf.Log = s => n += s.StartsWith("queued for its film: " + name) ? 1 : 0;
+                var shelf = new TapeShelf(dir) { AutoCut = true, CanCut = true, Build = build };
+                shelf.Refresh();
+                shelf.QueueWaiting();
+                return n;
+            }
+            Assert.Equal(new[] { 1, 0, 1 }, new[] { Queued("b1"), Queued("b1"), Queued("b2") });
+            Assert.Equal(new[] { "b1 " + name, "b2 " + name }, File.ReadAllLines(Path.Combine(dir, "films", TapeShelf.Retried)));
+        }
+
+        [Fact]
         public void ShelfListsTheTapeAndCutsItsFilmByStartingThePlayerItself()
         {
             string shelf = PlayerRun.TempDir(), name = Path.GetFileNameWithoutExtension(ShortTape.Value);
