@@ -76,6 +76,21 @@ namespace NorvaLor.Tests
         }
 
         [Fact]
+        public void TheIntroIsSkippedByAnyButtonAndFilmedToItsEnd()
+        {
+            string dir = PlayerRun.TempDir(), reel = Path.Combine(dir, "reel.json"), plan = Path.Combine(dir, "plan.txt");
+            File.WriteAllText(reel, "{\"shots\":[{\"name\":\"street\",\"dur\":0.3,\"eye\":[0,2,-5],\"aim\":[0,1,4]},{\"name\":\"rider\",\"dur\":3}]}");
+            File.WriteAllText(plan, "0.5 press x\n1.0 end\n");
+            var run = PlayerRun.Start($"-batchmode -intro -introReel {reel} -menuKeys {plan} {dir}");
+            Assert.Contains("[Intro] shot 2 rider", run.Output);
+            Assert.Contains("[Intro] done (skipped)", run.Output);
+            File.WriteAllText(reel, "{\"shots\":[{\"name\":\"street\",\"dur\":0.3,\"eye\":[0,2,-5],\"aim\":[0,1,4]}]}");
+            run = PlayerRun.Start($"-batchmode -intro -introReel {reel} -introClip {dir} -introTail 0");
+            Assert.True(run.ExitCode == 0, run.Output);
+            Assert.Equal(18, Directory.GetFiles(dir, "frame_*.jpg").Length);
+        }
+
+        [Fact]
         public void WearIsPhotographedAndTheBrandsFillTheMenusGear()
         {
             string dir = PlayerRun.TempDir();
