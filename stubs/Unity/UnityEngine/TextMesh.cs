@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.TextMesh: 3D text (kept, drawn by no one).
 namespace UnityEngine
 {
+    [RequireComponent(typeof(MeshRenderer))]
     public class TextMesh : Component
     {
         public string text { get; set; } = "";
