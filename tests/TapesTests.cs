@@ -137,6 +137,7 @@ namespace NorvaLor.Tests
             Assert.Contains("[Tapes] shelf: " + name + " Waiting new", run.Output);
             Assert.Contains("[Tapes] cutting " + name + " (film 1 this session): " + Path.Combine(AppContext.BaseDirectory, "Player") + " -batchmode", run.Output);
             Assert.True(File.Exists(Path.Combine(shelf, "films", name, "FILM.mp4")));
+            Assert.Contains("[Film] FILM ", File.ReadAllText(Path.Combine(shelf, "films", name, "player.log")));
         }
 
         [Fact]
@@ -157,6 +158,16 @@ namespace NorvaLor.Tests
                     Assert.Equal(rider + (i == 0 ? 3 : i == 1 ? 1 : 0), float.Parse(r[2 + i]), 1);
                     Assert.Equal(rider + (i == 1 ? 1 : 0), float.Parse(r[5 + i]), 1);
                 }
+        }
+
+        [Fact]
+        public void FilmSetBuildsTheSetsNamedAtTheirSites()
+        {
+            var run = PlayerRun.Start($"-batchmode -tape {ShortTape.Value} -filmSet coffee,stamp@0:0:80,nowhere");
+            Assert.Contains("[FilmSets] coffee: 13 bulbs", run.Output);
+            Assert.Contains("[FilmSets] built coffee at (3000.00, -20.00, -3000.00)", run.Output);
+            Assert.Contains("[FilmSets] built stamp at (0.00, 0.00, 80.00)", run.Output);
+            Assert.Contains("[FilmSets] no set called nowhere", run.Output);
         }
 
         [Fact]
