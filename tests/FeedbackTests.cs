@@ -41,6 +41,7 @@ namespace NorvaLor.Tests
             Assert.InRange(peak, 0.05f, 1f);
             Assert.True(File.ReadAllLines(Path.Combine(dir, "feedback.csv")).Length > 100);
             Assert.Contains(File.ReadAllLines(Path.Combine(dir, "levels.csv")), l => l.Contains(",Airborne,"));
+            Assert.Matches(@"\[Rumble\] [1-9]\d* frames stepped; largest asked: low 0\.\d*[1-9]", run.Output);
         }
 
         [Fact]
@@ -135,6 +136,14 @@ namespace NorvaLor.Tests
             string path = Path.Combine(PlayerRun.TempDir(), "cars.json");
             PlayerRun.Start($"-batchmode -feedbackLab -labOnly none -labOut \"{PlayerRun.TempDir()}\" -carLinesDump \"{path}\"", 600);
             Assert.StartsWith("{\"cars\": [", File.ReadAllText(path));
+        }
+
+        [Fact]
+        public void TuningHooksSetAndPutBackTheSnowFields()
+        {
+            var run = PlayerRun.Start($"-batchmode -feedbackLab -labOnly none -labOut \"{PlayerRun.TempDir()}\" -tuningSet Snow.sprayAmount=2 -tuningPutBack", 600);
+            Assert.Contains("[Tuning] -tuningSet Snow.sprayAmount 1 -> 2", run.Output);
+            Assert.Contains("[Tuning] put back Snow.sprayAmount=1" + Environment.NewLine, run.Output);
         }
 
         [Fact]

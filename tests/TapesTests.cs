@@ -129,6 +129,26 @@ namespace NorvaLor.Tests
         }
 
         [Fact]
+        public void ShelfQueuesAFilmThatFailedToHoldOnceABuild()
+        {
+            string dir = PlayerRun.TempDir(), name = "tape_20260101-000000_run1_5";
+            File.WriteAllText(Path.Combine(dir, name + ".tape"), "ticks 50\n");
+            Directory.CreateDirectory(Path.Combine(dir, "films", name));
+            File.WriteAllText(Path.Combine(dir, "films", name, "FILM.error"), "1 " + TapeShelf.DoesNotHold + ": tick 10\n");
+            int Queued(string build)
+            {
+                int n = 0;
+                TapeShelf.Log = s => n += s.StartsWith("queued for its film: " + name) ? 1 : 0;
+                var shelf = new TapeShelf(dir) { AutoCut = true, CanCut = true, Build = build };
+                shelf.Refresh();
+                shelf.QueueWaiting();
+                return n;
+            }
+            Assert.Equal(new[] { 1, 0, 1 }, new[] { Queued("b1"), Queued("b1"), Queued("b2") });
+            Assert.Equal(new[] { "b1 " + name, "b2 " + name }, File.ReadAllLines(Path.Combine(dir, "films", TapeShelf.Retried)));
+        }
+
+        [Fact]
         public void ShelfListsTheTapeAndCutsItsFilmByStartingThePlayerItself()
         {
             string shelf = PlayerRun.TempDir(), name = Path.GetFileNameWithoutExtension(ShortTape.Value);
@@ -137,6 +157,7 @@ namespace NorvaLor.Tests
             Assert.Contains("[Tapes] shelf: " + name + " Waiting new", run.Output);
             Assert.Contains("[Tapes] cutting " + name + " (film 1 this session): " + Path.Combine(AppContext.BaseDirectory, "Player") + " -batchmode", run.Output);
             Assert.True(File.Exists(Path.Combine(shelf, "films", name, "FILM.mp4")));
+            Assert.Contains("[Film] FILM ", File.ReadAllText(Path.Combine(shelf, "films", name, "player.log")));
         }
 
         [Fact]
@@ -157,6 +178,16 @@ namespace NorvaLor.Tests
                     Assert.Equal(rider + (i == 0 ? 3 : i == 1 ? 1 : 0), float.Parse(r[2 + i]), 1);
                     Assert.Equal(rider + (i == 1 ? 1 : 0), float.Parse(r[5 + i]), 1);
                 }
+        }
+
+        [Fact]
+        public void FilmSetBuildsTheSetsNamedAtTheirSites()
+        {
+            var run = PlayerRun.Start($"-batchmode -tape {ShortTape.Value} -filmSet coffee,stamp@0:0:80,nowhere");
+            Assert.Contains("[FilmSets] coffee: 13 bulbs", run.Output);
+            Assert.Contains("[FilmSets] built coffee at (3000.00, -20.00, -3000.00)", run.Output);
+            Assert.Contains("[FilmSets] built stamp at (0.00, 0.00, 80.00)", run.Output);
+            Assert.Contains("[FilmSets] no set called nowhere", run.Output);
         }
 
         [Fact]
