@@ -27,6 +27,7 @@ namespace NorvaLor.Tests
             Assert.True(run.ExitCode == 0, run.Output);
             Assert.Contains("StreamingAssets/Rive/menu.riv, artboard Menu 1600x900", run.Output);
             Assert.Contains("[Menu] the menu's file has 181 of 181 of the contract's names;", run.Output);
+            Assert.DoesNotContain("the game's sets to it are dropped", run.Output);   // every write the menu makes lands in the view model
         }
 
         [Fact]
