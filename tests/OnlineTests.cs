@@ -202,16 +202,17 @@ namespace NorvaLor.Tests
         // Matches on the in-memory network, every side ticked on one clock.
         sealed class Loop
         {
-            readonly LoopbackNetwork net = new LoopbackNetwork(7);
+            public readonly LoopbackNetwork net = new LoopbackNetwork(7);
             readonly List<OnlineMatch> all = new List<OnlineMatch>();
+            public LoopbackTransport HostT, GuestT;
             long now;
             public OnlineMatch Side(string name, bool host = false, Compat c = null)
             {
                 var m = new OnlineMatch(c ?? new Compat(), new SeededRoundIds((ulong)all.Count + 1));
                 m.SetPlayer(name, "rider.01", new string[0]);
                 all.Add(m);
-                if (host) m.Host(net.CreateHost(), 0);
-                else { var t = net.CreateGuest(); m.Join(t, 0); net.Connect(t); }
+                if (host) m.Host(HostT = net.CreateHost(), 0);
+                else { var t = GuestT = net.CreateGuest(); m.Join(t, 0); net.Connect(t); }
                 return m;
             }
             public void Run(Func<bool> until, long ms = 20000) { for (long end = now + ms; now < end && !until(); now += 10) { net.Pump(now); foreach (var m in all) m.Tick(now); } }
@@ -271,6 +272,18 @@ namespace NorvaLor.Tests
             l.Run(() => aborted);
             Assert.Equal(MatchPhase.Station, h.Phase);
             Assert.Equal(DisconnectReason.Left, g.LastDisconnect);
+        }
+
+        [Fact]
+        public void AHostRemovesAGuestThatKeepsSendingWhatDoesNotDecode()
+        {
+            var l = new Loop();
+            var h = l.Side("HOST", true);
+            var g = l.Side("GUEST");
+            l.Run(() => h.OtherPresent);
+            for (int i = 0; i < 100 && g.InSession; i++) { l.net.Inject(l.GuestT, l.HostT, MatchChannel.Reliable, new byte[] { 200, 1 }); l.Run(() => false, 100); }
+            Assert.Equal(DisconnectReason.Removed, g.LastDisconnect);
+            Assert.Equal(1, h.PlayerCount);
         }
 
         [Fact]
