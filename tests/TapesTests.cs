@@ -183,10 +183,10 @@ namespace NorvaLor.Tests
         [Fact]
         public void FilmSetBuildsTheSetsNamedAtTheirSites()
         {
-            var run = PlayerRun.Start($"-batchmode -tape {ShortTape.Value} -filmSet coffee,stamp@0:0:80,nowhere");
+            var run = PlayerRun.Start($"-batchmode -tape {ShortTape.Value} -filmSet coffee,stair20@0:0:80,nowhere");
             Assert.Contains("[FilmSets] coffee: 13 bulbs", run.Output);
             Assert.Contains("[FilmSets] built coffee at (3000.00, -20.00, -3000.00)", run.Output);
-            Assert.Contains("[FilmSets] built stamp at (0.00, 0.00, 80.00)", run.Output);
+            Assert.Contains("[FilmSets] built stair20 at (0.00, 0.00, 80.00)", run.Output);
             Assert.Contains("[FilmSets] no set called nowhere", run.Output);
         }
 
