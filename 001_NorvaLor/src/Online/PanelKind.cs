@@ -6,10 +6,11 @@ namespace NorvaLor.Online
         Panel,
         Outline,
         Label,
-        Block,
         Icon,
         Arrow,
         /// <summary>The local proofs' name for a text item.</summary>
         Text = Label,
+        /// <summary>A filled box: the menus' and markers' name for a panel chip.</summary>
+        Block = Panel,
     }
 }
