@@ -13,7 +13,8 @@ namespace NorvaLor.Tests
         public void ARoundOnThisScreenEndsIsKeptRerunsAndLeaves()
         {
             string dir = PlayerRun.TempDir();
-            var run = PlayerRun.Start("-localResultKeys " + dir, 120);
+            File.WriteAllText(Path.Combine(dir, "rider.json"), "{\"version\":3,\"introSeen\":[\"gough\"]}");   // Gough's opening seen: the ride starts at once
+            var run = PlayerRun.Start("-localResultKeys " + dir, 120, dir);
             Assert.True(run.ExitCode == 0, run.Output);
             Assert.Contains("[Local] FACT started two full riders", run.Output);
             Assert.Equal("RESULT PASS two_pad_maps=True enter_restarts_both=True escape_returns=True hud_hidden=True",

@@ -163,7 +163,7 @@ namespace NorvaLor.Tests
                 "1.8 press escape", "2.0 wait frontFocus Settings 5", "2.3 press upArrow", "2.5 press enter", "2.9 press enter",
                 "4.0 type ZED", "4.3 press enter", "4.5 press e", "4.8 press enter", "5.0 press downArrow",
                 "5.2 press enter", "5.4 press escape", "5.6 press escape", "6.0 wait frontFocus Rider 5", "6.3 press downArrow",
-                "6.5 press downArrow", "6.7 press downArrow", "7.0 press enter", "7.5 expect held false") + " " + dir + save, dataPath: dir);
+                "6.5 press downArrow", "6.7 press downArrow", "7.0 press enter", "7.3 press x", "7.5 expect held false") + " " + dir + save, dataPath: dir);
             Assert.True(first.ExitCode == 0, first.Output);
             var second = PlayerRun.Start("-batchmode -menuKeys " + Plan(dir, "0.5 expect name ZED", "0.5 expect sound false",
                 "0.5 expect worn goggles.smoke,jacket.moss-ink,board.static,headphones.none") + " " + dir + save, dataPath: dir);

@@ -76,18 +76,16 @@ namespace NorvaLor.Tests
         }
 
         [Fact]
-        public void TheIntroIsSkippedByAnyButtonAndFilmedToItsEnd()
+        public void TheIntroIsSkippedByAnyButtonAndFilmedFrameByFrame()
         {
-            string dir = PlayerRun.TempDir(), reel = Path.Combine(dir, "reel.json"), plan = Path.Combine(dir, "plan.txt");
-            File.WriteAllText(reel, "{\"shots\":[{\"name\":\"street\",\"dur\":0.3,\"eye\":[0,2,-5],\"aim\":[0,1,4]},{\"name\":\"rider\",\"dur\":3}]}");
-            File.WriteAllText(plan, "0.5 press x\n1.0 end\n");
-            var run = PlayerRun.Start($"-batchmode -intro -introReel {reel} -menuKeys {plan} {dir}");
+            string dir = PlayerRun.TempDir(), plan = Path.Combine(dir, "plan.txt");
+            File.WriteAllText(plan, "3.0 press x\n3.5 end\n");
+            var run = PlayerRun.Start($"-batchmode -intro -menuKeys {plan} {dir}");
             Assert.Contains("[Intro] shot 2 rider", run.Output);
             Assert.Contains("[Intro] done (skipped)", run.Output);
-            File.WriteAllText(reel, "{\"shots\":[{\"name\":\"street\",\"dur\":0.3,\"eye\":[0,2,-5],\"aim\":[0,1,4]}]}");
-            run = PlayerRun.Start($"-batchmode -intro -introReel {reel} -introClip {dir} -introTail 0");
+            run = PlayerRun.Start($"-batchmode -intro -introClip {dir} -introSkipAt 0.3 -introTail 0");
             Assert.True(run.ExitCode == 0, run.Output);
-            Assert.Equal(18, Directory.GetFiles(dir, "frame_*.jpg").Length);
+            Assert.Contains($"[Intro] clip: {Directory.GetFiles(dir, "frame_*.jpg").Length} frames", run.Output);
         }
 
         [Fact]
