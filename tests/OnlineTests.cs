@@ -52,12 +52,16 @@ namespace NorvaLor.Tests
         }
 
         // Two Players on one menu tour (keys on its virtual keyboard, checks, quit 0 when they hold); the
-        // second starts once the first has written a file matching bAfter under DIR.
-        static PlayerRun[] Pair(string args, string steps, string bAfter = null)
+        // second starts once the first has written a file matching bAfter under DIR; bSteps, when given, is the second's tour.
+        static PlayerRun[] Pair(string args, string steps, string bAfter = null, string bSteps = null)
         {
-            string dir = PlayerRun.TempDir(), tour = Path.Combine(dir, "tour.txt");
-            File.WriteAllText(tour, steps);
-            Task<PlayerRun> Side(string s) => Task.Run(() => PlayerRun.Start("-batchmode " + args.Replace("DIR", dir) + " -menuKeys \"" + tour + "\" \"" + Path.Combine(dir, s) + "\"", 180));
+            string dir = PlayerRun.TempDir();
+            Task<PlayerRun> Side(string s)
+            {
+                string tour = Path.Combine(dir, s + ".txt");
+                File.WriteAllText(tour, s == "b" && bSteps != null ? bSteps : steps);
+                return Task.Run(() => PlayerRun.Start("-batchmode " + args.Replace("DIR", dir) + " -menuKeys \"" + tour + "\" \"" + Path.Combine(dir, s) + "\"", 180));
+            }
             var a = Side("a");
             for (int i = 0; i < 1200 && bAfter != null && Directory.GetFiles(dir, bAfter, SearchOption.AllDirectories).Length == 0; i++) Thread.Sleep(100);
             return Task.WhenAll(a, Side("b")).Result;
@@ -67,7 +71,9 @@ namespace NorvaLor.Tests
         public void LanQuickMatchPairsTwoPlayersByTheirAdverts()
         {
             Environment.SetEnvironmentVariable("NORVALOR_LAN_BROADCAST", "127.255.255.255");
-            var r = Pair("-onlineRobot", "2 press o\n2.3 press downArrow\n2.6 press downArrow\n2.9 press downArrow\n3.2 press enter\n4 wait online phase Riding 90r\n5 end\n");
+            // The second looks once the first hosts (its port written); the guest ends on riding, the host once that round is over.
+            const string Quick = "2 press o\n2.3 press downArrow\n2.6 press downArrow\n2.9 press downArrow\n3.2 press enter\n";
+            var r = Pair("-onlineRobot -onlinePortFile \"DIR/port\"", Quick + "4 wait online rounds 1 150r\n5 end\n", "port", Quick + "4 wait online phase Riding 90r\n5 end\n");
             Assert.True(r[0].ExitCode == 0 && r[1].ExitCode == 0, r[0].Output + r[1].Output);
             Assert.Matches("quick match: found after [0-9]+ ms: joining 127.0.0.1:[0-9]+", r[0].Output + r[1].Output);
         }
@@ -75,7 +81,9 @@ namespace NorvaLor.Tests
         [Fact]
         public void PartyFindMatchFollowsTheLobbyTheOtherListed()
         {
-            var r = Pair("-host 0 -party -lobbyDir \"DIR/lobbies\"", "1 wait online phase Station 60r\n2 press f\n3 wait online party 2 60r\n4 end\n", "*.lobby");
+            // The host stays until the guest, having seen the party of 2, has gone: the last to see it ends first.
+            const string Tour = "1 wait online phase Station 60r\n2 press f\n3 wait online party 2 60r\n";
+            var r = Pair("-host 0 -party -lobbyDir \"DIR/lobbies\"", Tour + "4 wait online other none 60r\n5 end\n", "*.lobby", Tour + "4 end\n");
             Assert.True(r[0].ExitCode == 0 && r[1].ExitCode == 0, r[0].Output + r[1].Output);
             Assert.Contains("FACT find match: my lobby is listed (1 in, 7 free)", r[0].Output);
             Assert.Contains("FACT find match: a lobby with room (1 in, 7 free); the party follows", r[1].Output);
@@ -85,7 +93,7 @@ namespace NorvaLor.Tests
         public void InviteLinkJoinsTheHostAndAMalformedOneIsRefused()
         {
             string port = Path.Combine(PlayerRun.TempDir(), "port");
-            var host = Task.Run(() => PlayerRun.Start("-batchmode -host 0 -party -onlinePortFile \"" + port + "\"", 180, until: "FACT other joined"));
+            var host = Task.Run(() => PlayerRun.Start("-batchmode -host 0 -party -onlinePortFile \"" + port + "\"", 180, until: "FACT other gone"));   // once the guest, stopped, has gone
             var guest = PlayerRun.Start("-batchmode -deepLink keeper://join/127.0.0.1:" + Written(port), 120, until: "FACT other joined");
             Assert.Contains("FACT invite link: joining the party at this Mac's address", guest.Output);
             Assert.Contains("(I am the host", host.Result.Output);
