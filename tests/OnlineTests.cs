@@ -71,9 +71,9 @@ namespace NorvaLor.Tests
         public void LanQuickMatchPairsTwoPlayersByTheirAdverts()
         {
             Environment.SetEnvironmentVariable("NORVALOR_LAN_BROADCAST", "127.255.255.255");
-            // The second looks once the first hosts (its port written); the guest ends on riding, the host once that round is over.
-            const string Quick = "2 press o\n2.3 press downArrow\n2.6 press downArrow\n2.9 press downArrow\n3.2 press enter\n";
-            var r = Pair("-onlineRobot -onlinePortFile \"DIR/port\"", Quick + "4 wait online rounds 1 150r\n5 end\n", "port", Quick + "4 wait online phase Riding 90r\n5 end\n");
+            // The second looks once the first hosts (its port written); both ride, the guest ends there and the host once it has gone.
+            const string Quick = "2 press o\n2.3 press downArrow\n2.6 press downArrow\n2.9 press downArrow\n3.2 press enter\n4 wait online phase Riding 90r\n";
+            var r = Pair("-onlineRobot -onlinePortFile \"DIR/port\"", Quick + "5 wait online other none 90r\n6 end\n", "port", Quick + "5 end\n");
             Assert.True(r[0].ExitCode == 0 && r[1].ExitCode == 0, r[0].Output + r[1].Output);
             Assert.Matches("quick match: found after [0-9]+ ms: joining 127.0.0.1:[0-9]+", r[0].Output + r[1].Output);
         }
