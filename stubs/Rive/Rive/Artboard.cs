@@ -16,12 +16,6 @@ namespace Rive
         public string StateMachineName(uint index) => m_Data.stateMachines[(int)index];
         public ViewModel DefaultViewModel => new ViewModel(m_File, m_Data);
         public string GetTextRunValue(string runName) => m_Data.texts.TryGetValue(runName, out string v) ? v : null;
-        public bool SetTextRunValue(string runName, string value)
-        {
-            if (!m_Data.texts.ContainsKey(runName)) return false;
-            m_Data.texts[runName] = value;
-            return true;
-        }
         public StateMachine StateMachine(string name = null)
         {
             if (m_Data.stateMachines.Count == 0) return null;

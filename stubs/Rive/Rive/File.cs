@@ -39,7 +39,6 @@ namespace Rive
         public uint ArtboardCount => (uint)m_Artboards.Count;
         public int ViewModelCount => m_Artboards.Count;
         public IReadOnlyList<ViewModelEnumData> ViewModelEnums => m_Enums;
-        public IReadOnlyList<EmbeddedAssetReference> EmbeddedAssets => m_Assets;
 
         public static File Load(byte[] bytes, CustomAssetLoaderCallback customAssetLoaderCallback = null)
         {

@@ -14,6 +14,5 @@ namespace Rive
             return asset;
         }
         public void Load() => IsLoaded = true;
-        public void Unload() => IsLoaded = false;
     }
 }

@@ -15,6 +15,5 @@ namespace Rive
         }
 
         public bool Advance(float seconds) { Time += seconds; return true; }
-        public void BindViewModelInstance(ViewModelInstance instance) => ViewModelInstance = instance;
     }
 }

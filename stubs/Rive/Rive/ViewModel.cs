@@ -13,7 +13,6 @@ namespace Rive
         {
             get { var list = new List<ViewModelPropertyData>(); foreach (var p in m_Data.properties) list.Add(new ViewModelPropertyData(p.name, p.type)); return list; }
         }
-        public int PropertyCount => m_Data.properties.Count;
         public IReadOnlyList<string> InstanceNames => new[] { "Default" };
     }
 }

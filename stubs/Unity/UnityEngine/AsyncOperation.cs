@@ -12,7 +12,6 @@ namespace UnityEngine
         public float progress => isDone ? 1f : 0f;
         // Stand-in hook: an operation finishing elsewhere completes here, on the asking thread.
         internal virtual void Poll() { }
-        public bool allowSceneActivation { get; set; } = true;
         public int priority { get; set; }
 
         public event Action<AsyncOperation> completed

@@ -16,7 +16,6 @@ namespace UnityEngine
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
         public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
         public bool LoadAudioData() => true;
-        public bool UnloadAudioData() => true;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => Create(name, lengthSamples, channels, frequency, stream, null, null);
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback) => Create(name, lengthSamples, channels, frequency, stream, pcmreadercallback, null);

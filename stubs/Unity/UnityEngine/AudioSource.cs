@@ -12,7 +12,6 @@ namespace UnityEngine
         public bool mute { get; set; }
         public float spatialBlend { get; set; }
         public bool bypassListenerEffects { get; set; }
-        public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
 
         public bool isPlaying
         {
@@ -34,7 +33,6 @@ namespace UnityEngine
         public void Play() { if (clip != null) { m_StartedAt = Time.unscaledTime; } }
         public void Stop() { m_StartedAt = -1f; m_Time = 0f; }
         public void Pause() { m_Time = time; m_StartedAt = -1f; }
-        public void UnPause() { if (clip != null) m_StartedAt = Time.unscaledTime; }
         public void PlayOneShot(AudioClip clip) { }
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
 

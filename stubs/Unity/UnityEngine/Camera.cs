@@ -117,11 +117,6 @@ namespace UnityEngine
             Vector3 near = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane));
             return new Ray(near, near - transform.position);
         }
-        public Ray ScreenPointToRay(Vector3 position)
-        {
-            float w = targetTexture != null ? targetTexture.width : Screen.width, h = targetTexture != null ? targetTexture.height : Screen.height;
-            return ViewportPointToRay(new Vector3((position.x / w - rect.x) / rect.width, (position.y / h - rect.y) / rect.height, position.z));
-        }
         public Matrix4x4 projectionMatrix
         {
             get
@@ -130,6 +125,5 @@ namespace UnityEngine
                 return Matrix4x4.Frustum(-t * aspect, t * aspect, -t, t, nearClipPlane, farClipPlane);
             }
         }
-        public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
     }
 }

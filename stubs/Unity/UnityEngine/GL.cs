@@ -15,7 +15,6 @@ namespace UnityEngine
         public static void PopMatrix() { }
         public static void LoadPixelMatrix() { }
     public static void LoadPixelMatrix(float left, float right, float bottom, float top) { }
-        public static void LoadOrtho() { }
         public static void Begin(int mode) { }
         public static void End() { }
         public static void Vertex3(float x, float y, float z) { }

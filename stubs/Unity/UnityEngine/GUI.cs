@@ -29,7 +29,6 @@ namespace UnityEngine
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius) { }
-    public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
         public static void SetNextControlName(string name) { }
         public static string GetNameOfFocusedControl() => s_Focus;
         public static void FocusControl(string name) => s_Focus = name ?? "";

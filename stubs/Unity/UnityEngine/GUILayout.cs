@@ -15,8 +15,6 @@ namespace UnityEngine
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
         public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) { }
         public static void EndHorizontal() { }
-        public static void BeginVertical(params GUILayoutOption[] options) { }
-        public static void EndVertical() { }
         public static void Space(float pixels) { }
         public static void FlexibleSpace() { }
         public static string TextField(string text, params GUILayoutOption[] options) => text;

@@ -43,13 +43,5 @@ namespace UnityEngine
             float h = fixedHeight > 0f ? fixedHeight : lines.Length * Em * 1.2f + padding.vertical;
             return new Vector2(w, h);
         }
-        public float CalcHeight(GUIContent content, float width)
-        {
-            if (fixedHeight > 0f) return fixedHeight;
-            float perLine = System.Math.Max(1f, (width - padding.horizontal) / (Em * 0.6f));
-            int lines = 0;
-            foreach (string l in (content?.text ?? "").Split('\n')) lines += wordWrap ? System.Math.Max(1, (int)System.Math.Ceiling(l.Length / perLine)) : 1;
-            return lines * Em * 1.2f + padding.vertical;
-        }
     }
 }

@@ -171,17 +171,10 @@ namespace UnityEngine
             }
             return null;
         }
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
         public static GameObject FindGameObjectWithTag(string tag)
         {
             foreach (GameObject go in World.GameObjects()) if (go.activeInHierarchy && go.m_Tag == tag) return go;
             return null;
-        }
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var list = new List<GameObject>();
-            foreach (GameObject go in World.GameObjects()) if (go.activeInHierarchy && go.m_Tag == tag) list.Add(go);
-            return list.ToArray();
         }
 
         // A primitive shape: its mesh (with bounds), a renderer, and the matching collider.

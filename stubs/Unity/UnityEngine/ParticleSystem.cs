@@ -23,7 +23,6 @@ namespace UnityEngine
         public uint randomSeed { get; set; }
         public bool useAutoRandomSeed { get; set; } = true;
         public bool isPlaying => m_Playing;
-        public bool isStopped => !m_Playing;
         public int particleCount { get { Age(); return m_Particles.Count; } }
 
         void Age()

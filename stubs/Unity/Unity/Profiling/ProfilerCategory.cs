@@ -7,7 +7,6 @@ namespace Unity.Profiling
         ProfilerCategory(string name) { Name = name; }
         public static ProfilerCategory Render => new ProfilerCategory("Render");
         public static ProfilerCategory Memory => new ProfilerCategory("Memory");
-        public static ProfilerCategory Scripts => new ProfilerCategory("Scripts");
         public static ProfilerCategory Internal => new ProfilerCategory("Internal");
     }
 }

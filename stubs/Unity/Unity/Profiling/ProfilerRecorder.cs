@@ -33,9 +33,7 @@ namespace Unity.Profiling
         public bool Valid => m_Name != null;
         public bool IsRunning => m_Running;
         public long CurrentValue => Allocations ? GC.GetAllocatedBytesForCurrentThread() - s_FrameStart : 0;
-        public double CurrentValueAsDouble => CurrentValue;
         public long LastValue => Allocations ? s_LastFrame : 0;
-        public double LastValueAsDouble => LastValue;
         public int Count => Valid ? 1 : 0;
         public void Start() => m_Running = true;
         public void Stop() => m_Running = false;

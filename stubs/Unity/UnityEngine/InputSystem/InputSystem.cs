@@ -54,12 +54,6 @@ namespace UnityEngine.InputSystem
             device.Reset();
             onDeviceChange?.Invoke(device, InputDeviceChange.Disabled);
         }
-        public static void EnableDevice(InputDevice device)
-        {
-            if (device.enabled) return;
-            device.enabled = true;
-            onDeviceChange?.Invoke(device, InputDeviceChange.Enabled);
-        }
 
         public static void QueueStateEvent<TState>(InputDevice device, TState state, double time = -1) where TState : struct
         {

@@ -13,7 +13,6 @@ namespace Unity.Networking.Transport
 
         public int Length => m_Data?.Length ?? 0;
         public bool IsCreated => m_Data != null;
-        public int GetBytesRead() => m_Cursor?.at ?? 0;
 
         public void ReadBytes(Span<byte> data)
         {

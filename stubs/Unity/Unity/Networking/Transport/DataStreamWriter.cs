@@ -26,6 +26,5 @@ namespace Unity.Networking.Transport
             m_Buffer.length += data.Length;
             return true;
         }
-        public bool WriteByte(byte value) => WriteBytes(new ReadOnlySpan<byte>(new[] { value }));
     }
 }

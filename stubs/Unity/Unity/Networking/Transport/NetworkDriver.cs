@@ -42,7 +42,6 @@ namespace Unity.Networking.Transport
         public RelayConnectionStatus GetRelayConnectionStatus() =>
             m_Driver.values.relay == null ? RelayConnectionStatus.NotUsingRelay : m_Driver.socket == null ? RelayConnectionStatus.NotEstablished : RelayConnectionStatus.Established;
         public int Disconnect(NetworkConnection connection) => m_Driver.Disconnect(connection.m_Id);
-        public NetworkConnection.State GetConnectionState(NetworkConnection connection) => m_Driver.StateOf(connection.m_Id);
 
         public int BeginSend(NetworkPipeline pipe, NetworkConnection connection, out DataStreamWriter writer, int requiredPayloadSize = 0)
         {

@@ -11,7 +11,6 @@ namespace Unity.Networking.Transport
         public static NetworkEndpoint AnyIpv4 => new NetworkEndpoint();
         public static NetworkEndpoint LoopbackIpv4 => new NetworkEndpoint { m_Address = 0x7F000001 };
         public bool IsValid => true;
-        public NetworkEndpoint WithPort(ushort port) { NetworkEndpoint e = this; e.Port = port; return e; }
         internal IPEndPoint ToIP() => new IPEndPoint(new IPAddress(new[] { (byte)(m_Address >> 24), (byte)(m_Address >> 16), (byte)(m_Address >> 8), (byte)m_Address }), Port);
         public string Address => ToIP().ToString();
         public bool Equals(NetworkEndpoint other) => m_Address == other.m_Address && Port == other.Port;

@@ -7,9 +7,6 @@ namespace Unity.Services.Authentication
         public const int ClientNoActiveSession = 10001;
         public const int InvalidParameters = 10002;
         public const int AccountAlreadyLinked = 10003;
-        public const int AccountLinkLimitExceeded = 10004;
-        public const int ClientUnlinkExternalIdNotFound = 10005;
-        public const int ClientInvalidProfile = 10006;
         public const int InvalidSessionToken = 10007;
     }
 }

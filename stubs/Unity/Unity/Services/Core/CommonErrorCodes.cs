@@ -7,11 +7,8 @@ namespace Unity.Services.Core
         public const int TransportError = 1;
         public const int Timeout = 2;
         public const int ServiceUnavailable = 3;
-        public const int ApiMissing = 4;
-        public const int RequestRejected = 5;
         public const int TooManyRequests = 50;
         public const int InvalidToken = 51;
-        public const int TokenExpired = 52;
         public const int Forbidden = 53;
         public const int NotFound = 54;
         public const int InvalidRequest = 55;

@@ -9,7 +9,6 @@ namespace Unity.Networking.Transport.Relay
         internal bool m_IsHost;
         public string ConnectionType { get; }
         public NetworkEndpoint Endpoint => NetworkEndpoint.LoopbackIpv4;
-        public bool IsSecure => ConnectionType == "dtls" || ConnectionType == "wss";
 
         internal RelayServerData(Guid allocation, bool isHost, string connectionType)
         {
