@@ -54,6 +54,40 @@ namespace NorvaLor.Tests
             Assert.EndsWith("RESULT PASS", facts.Trim());
         }
 
+        // The experience proof: two bots ride a split round, the carve and the jump are filmed and both finish; with
+        // -localBailCase both each rider is thrown off once and BAILED shows in that rider's own half on that frame.
+        [Fact]
+        public void TheExperienceProofFilmsTheRideAndEachBail()
+        {
+            foreach (var (flag, line) in new[] { ("", "carve=True jump=True bail=False immediate=True"), (" -localBailCase both", "bail=True immediate=True") })
+            {
+                string dir = PlayerRun.TempDir();
+                var run = PlayerRun.Start("-batchmode -localExperience " + dir + flag, 180);
+                Assert.True(run.ExitCode == 0, run.Output);
+                string facts = File.ReadAllText(Path.Combine(dir, "facts.txt"));
+                Assert.StartsWith("RESULT PASS", facts);
+                Assert.Contains(line, facts);
+            }
+        }
+
+        // The chosen-street proof takes TWIN PEAKS (the blank placeholder place) and then Gough through the menu, each to
+        // its kept result and back to solo. The blank course has no rails, so it can't pass here.
+        [Fact]
+        public void TheStreetProofRidesEachChosenStreetThroughTheMenu()
+        {
+            string dir = PlayerRun.TempDir();
+            var run = PlayerRun.Start("-localStreetProof " + dir, 180);
+            string facts = File.ReadAllText(Path.Combine(dir, "facts.txt"));
+            Assert.Contains("[Place] riding TWIN PEAKS (filbert)", run.Output);
+            foreach (string id in new[] { "filbert", "gough" })
+            {
+                Assert.Contains("PASS " + id + " is the actual chosen street", facts);
+                Assert.Contains("PASS " + id + " street result kept", facts);
+                Assert.Contains("PASS " + id + " menu restores solo and hides HUD", facts);
+            }
+            Assert.Equal(facts.TrimEnd().EndsWith("RESULT PASS") ? 0 : 1, run.ExitCode);
+        }
+
         [Fact]
         public void AFinisherBeatsANonFinisherThenScoreThenTime()
         {

@@ -24,6 +24,9 @@ namespace NorvaLor.Feedback
         Bonk,
         Ratchet,
         Reset,
+        // The local proof asks for the board drawing its track; the model has no such shot, so
+        // nothing triggers it.
+        TrackDraw,
         // The local proof's names: the takeoff's pop and a solid landing.
         Jump = Pop,
         Plant = LandSolid,

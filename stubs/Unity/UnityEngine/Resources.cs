@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine.Resources: loads assets from the Resources folder beside the start's output
 // (copied from Assets/Resources). A path names a file without its extension. What each type reads:
 // TextAsset any file (text or bytes); a ScriptableObject type a JSON file of its serialized fields (read with
-// JsonUtility rules); other asset types through the loader their stand-in registers. A path that names no
+// JsonUtility rules); a GameObject a prefab (StandIn/World.cs); other asset types through the loader their stand-in registers. A path that names no
 // file answers null. Each asset is loaded once and handed out again.
 using System;
 using System.Collections.Generic;
@@ -11,7 +11,7 @@ namespace UnityEngine
 {
     public static class Resources
     {
-        internal static readonly Dictionary<Type, Func<string, string, Object>> loaders = new Dictionary<Type, Func<string, string, Object>> { [typeof(Font)] = Font.Load, [typeof(Material)] = Material.Load };
+        internal static readonly Dictionary<Type, Func<string, string, Object>> loaders = new Dictionary<Type, Func<string, string, Object>> { [typeof(Font)] = Font.Load, [typeof(Material)] = Material.Load, [typeof(GameObject)] = StandIn.World.Prefab };
         static readonly Dictionary<(string, Type), Object> loaded = new Dictionary<(string, Type), Object>();
 
         static string Root => Path.Combine(AppContext.BaseDirectory, "Resources");

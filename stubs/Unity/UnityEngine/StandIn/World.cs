@@ -24,6 +24,25 @@ namespace UnityEngine.StandIn
 
         internal static IEnumerable<GameObject> GameObjects() => gameObjects.ToArray();
 
+        // A prefab in Resources, in plain form: a .json file of {component type's full name: its serialized fields}.
+        // Like a prefab asset it stays out of the world (nothing finds, wakes or destroys it); Instantiate copies it in.
+        internal static Object Prefab(string file, string builtinPath)
+        {
+            if (file == null || !file.EndsWith(".json", StringComparison.Ordinal)) return null;
+            var go = new GameObject();
+            gameObjects.Remove(go);
+            using var doc = System.Text.Json.JsonDocument.Parse(System.IO.File.ReadAllText(file));
+            foreach (var part in doc.RootElement.EnumerateObject())
+            {
+                Type type = null;
+                foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies()) type ??= a.GetType(part.Name);
+                Component c = NewComponent(go, type);
+                go.m_Components.Add(c);
+                JsonUtility.FromJsonOverwrite(part.Value.GetRawText(), c);
+            }
+            return go;
+        }
+
         internal static Component NewComponent(GameObject go, Type type)
         {
             GameObject before = constructingOwner;
