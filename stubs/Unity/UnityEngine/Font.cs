@@ -8,9 +8,10 @@ namespace UnityEngine
 
         public Font() { }
         public Font(string name) { m_Name = name; }
+        // The glyph atlas: a blank texture, as no glyph is rasterised.
         public Material material
         {
-            get => m_Material ??= new Material(Shader.Find("UI/Default")) { mainTexture = new Texture2D(256, 256, TextureFormat.RGBA32, false) };
+            get => m_Material ??= new Material(Shader.Find("GUI/Text Shader")) { mainTexture = new Texture2D(256, 256, TextureFormat.RGBA32, false) };
             set => m_Material = value;
         }
         public int fontSize { get; set; } = 16;
@@ -18,12 +19,7 @@ namespace UnityEngine
         public static event System.Action<Font> textureRebuilt;
 
         public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => CreateDynamicFontFromOSFont(fontnames.Length > 0 ? fontnames[0] : "", size);
-        // A dynamic font's glyph atlas: a blank texture, as no glyph is rasterised.
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname)
-        {
-            fontSize = size,
-            material = new Material(Shader.Find("GUI/Text Shader")) { mainTexture = new Texture2D(256, 256, TextureFormat.RGBA32, false) },
-        };
+        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size };
 
         // Resources' loader: a font file (.ttf or .otf, as Unity imports them; no glyph is read) or the engine's own
         // font by name loads as a dynamic font of the plain metrics above.

@@ -1,8 +1,8 @@
 // Stand-in for UnityEngine.Resources: loads assets from the Resources folder beside the start's output
 // (copied from Assets/Resources). A path names a file without its extension. What each type reads:
 // TextAsset any file (text or bytes); a ScriptableObject type a JSON file of its serialized fields (read with
-// JsonUtility rules); a GameObject a prefab (StandIn/World.cs); other asset types through the loader their stand-in registers. A path that names no
-// file answers null. Each asset is loaded once and handed out again.
+// JsonUtility rules); a GameObject a prefab (StandIn/World.cs); other asset types through the loader their
+// stand-in registers. A path that names no file answers null. Each asset is loaded once and handed out again.
 using System;
 using System.Collections.Generic;
 using System.IO;
