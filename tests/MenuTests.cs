@@ -33,6 +33,9 @@ namespace NorvaLor.Tests
             Assert.True(run.ExitCode == 0, run.Output);
             var said = File.ReadAllLines(path + ".check.txt");
             Assert.Equal(new[] { "0 sponsors read, 0 spot contracts", "version 2, expected 1" }, said.Take(2));
+            File.WriteAllText(path, "not json");
+            run = PlayerRun.Start("-batchmode -sponsorsFile " + path, 60);
+            Assert.True(run.ExitCode == 2 && run.Output.Contains("[Career] sponsors: JSON parse error"), run.Output);
         }
 
         [Fact]

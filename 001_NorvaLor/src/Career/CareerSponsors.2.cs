@@ -216,13 +216,14 @@ namespace NorvaLor.Career
             Debug.Log("[Career] sponsors: " + yield);
         }
 
-        /// <summary>-sponsorsFile PATH: the check, then quit.</summary>
+        /// <summary>-sponsorsFile PATH: the check, then quit (2 when the file is not JSON or
+        /// its report can't be written).</summary>
         [RuntimeInitializeOnLoadMethod]
         static void Boot()
         {
             if (Array.IndexOf(Environment.GetCommandLineArgs(), "-sponsorsFile") < 0) return;
-            CheckFile();
-            Application.Quit();
+            try { CheckFile(); Application.Quit(); }
+            catch (Exception e) { Debug.LogError("[Career] sponsors: " + e.Message); Application.Quit(2); }
         }
 
         public SponsorData Find(string id)
