@@ -56,12 +56,14 @@ namespace NorvaLor.Tests
         {
             var core = new ServiceCore();
             bool changed;
-            var a = core.Submit("ann", Run("a1", 12000, 60000), 5, out changed);
+            var a1 = Run("a1", 12000, 60000);
+            a1.Finished = false;   // an unfinished accepted run still earns, but is not boarded
+            var a = core.Submit("ann", a1, 5, out changed);
             Assert.Equal((ReceiptStatus.Accepted, 1), (a.Status, a.RewardGrantIds.Count));
             Assert.Empty(core.Submit("ann", Run("a2", 15000, 60000), 6, out changed).RewardGrantIds);
             core.Submit("bob", Run("b1", 15000, 59000), 7, out changed);
             core.Submit("cy", Run("c1", 900, 1000), 8, out changed);
-            Assert.Equal(ReceiptStatus.Duplicate, core.Submit("ann", Run("a1", 12000, 60000), 9, out changed).Status);
+            Assert.Equal(ReceiptStatus.Duplicate, core.Submit("ann", a1, 9, out changed).Status);
 
             var rows = core.Board(core.BoardKey(Run("x", 0, 0)), 10).Rows;
             Assert.Equal(new[] { "bob", "ann", "cy" }, rows.ConvertAll(r => r.PlayerId));

@@ -6,7 +6,7 @@ namespace NorvaLor.Services
 {
     /// <summary>
     /// A reward the service grants for a run: the item, once per player and rule version, for a
-    /// finished run on its course that banks at least MinBankedScore.
+    /// run on its course that banks at least MinBankedScore.
     /// </summary>
     public sealed class RewardRule
     {
@@ -21,13 +21,13 @@ namespace NorvaLor.Services
         {
             return new List<RewardRule>
             {
-                new RewardRule { RuleId = "rule.bank-10000", ItemId = "board.ice", CourseId = course, MinBankedScore = 10000 },
+                new RewardRule { RuleId = "rule.bank-10000", ItemId = "board.ice", CourseId = course, MinBankedScore = NorvaLor.Menu.GearUnlocks.BankTarget },
             };
         }
 
         public bool Earned(RunReceipt r)
         {
-            return r != null && r.Finished && !r.Bailed && r.BankedScore >= MinBankedScore
+            return r != null && r.BankedScore >= MinBankedScore
                 && string.Equals(r.CourseId, CourseId, StringComparison.Ordinal);
         }
     }
