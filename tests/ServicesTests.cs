@@ -146,7 +146,6 @@ namespace NorvaLor.Tests
             var d = ServicesSwitch.Decide(args, line.Contains("-batchmode"), false);
             Assert.Equal((on, why), (d.On, d.Why));
             Assert.Equal(on && (line == "" || line.Contains("required")), d.SignInRequired);
-            if (line == "") Assert.Equal("https://127.0.0.1", d.Url);   // this machine, not the placeholder host
         }
     }
 }

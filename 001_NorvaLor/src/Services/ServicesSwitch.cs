@@ -15,7 +15,7 @@ namespace NorvaLor.Services
     /// </summary>
     public static class ServicesSwitch
     {
-        public static readonly string DefaultUrl = Environment.GetEnvironmentVariable("NORVALOR_SERVICES_URL") ?? "https://127.0.0.1";   // a setting: this machine unless it names the server
+        public static readonly string DefaultUrl = Environment.GetEnvironmentVariable("NORVALOR_SERVICES_URL") ?? "https://api.service.example";   // a setting: the code's own default unless it names the server
 
         public sealed class Decision
         {
