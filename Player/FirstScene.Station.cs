@@ -1,6 +1,6 @@
 // The station and shop part of the first scene: the blank placeholder stations (StationRoot, layouts
 // "today" and "civic") below the street and a blank placeholder shop (ShopRoot) behind its top, each a floor with its
-// stand, a few plain solids and one blank standing rider (no interior art, train, board or lights: art, blank).
+// stand, a few plain solids, a plain board material and one blank standing rider (no interior art, train or lights: art, blank).
 using NorvaLor.Shop;
 using NorvaLor.Station;
 using UnityEngine;
@@ -46,6 +46,7 @@ namespace NorvaLor.Player
             st.stand = at + layout.stand;
             st.standYaw = layout.standYaw;
             st.trainStopZ = at.z + layout.trainStopZ;
+            st.boardMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Station board" };
             st.interior = new GameObject("Interior");
             st.interior.transform.SetParent(go.transform, false);
             Box("Platform", LayerMask.NameToLayer("Ground"), at + new Vector3((layout.backX + layout.edgeX) / 2f, -0.5f, (layout.z0 + layout.z1) / 2f),

@@ -17,6 +17,8 @@ namespace NorvaLor.Tests
             Assert.True(run.ExitCode == 0, run.Output);
             Assert.Contains("[StationShots] summary:", In(shots, "station-check.txt"));
             Assert.Equal(2, In(shots, "records.json").Split("\"score\"").Length - 1);
+            // The board lists the house rows with the two runs in their places.
+            Assert.Contains("[Station] the board: 1 MOTH 9400; 2 DEE FROST 8150; 3 NOODLE 7300; 4 >RIDER 6800; 5 K. VARGA 6200; 6 SLUSHPUPPY 5050; 7 OKAFOR 4100; 8 >RIDER 3950", run.Output);
             Assert.True(PlayerRun.Start($"-batchmode -stationPlan {plan} -stationRecords {plan}/records.json").ExitCode == 0);
             Assert.StartsWith("plan.jpg", In(plan, "plan.txt"));
             Assert.True(File.Exists(Path.Combine(plan, "sightline.jpg")));
