@@ -40,6 +40,8 @@ namespace NorvaLor.Tests
             Assert.StartsWith("START ", log[0]);
             Assert.Equal("END", log[^1]);
             Assert.Contains("BIND number health=20 set, not yet ticked: picture unchanged True; Rive reads back 20", log);
+            // The six failure cases run, each refused, the game going on.
+            Assert.Equal(6, log.Count(l => l.StartsWith("FAIL ") && l.Contains(": loaded=False exception escaped=none ") && l.Contains(" game went on=True |")));
         }
     }
 }
