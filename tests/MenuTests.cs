@@ -125,13 +125,26 @@ namespace NorvaLor.Tests
         [Theory]
         [InlineData("-menuShots", "shots.txt")]
         [InlineData("-menuStoryboard", "sent.txt")]
-        [InlineData("-stationStills", "station-stills.txt")]
         public void TheStillsPassesWriteTheirFilesAndQuit(string flag, string file)
         {
             string dir = PlayerRun.TempDir();
             var run = PlayerRun.Start("-batchmode " + flag + " " + dir + " -stillSize 64x36", 240);
             Assert.True(run.ExitCode == 0, run.Output);
             Assert.True(File.Exists(Path.Combine(dir, "stills.csv")) && File.ReadAllText(Path.Combine(dir, file)).Length > 0, run.Output);
+        }
+
+        [Fact]
+        public void TheStationStillsFrameTheFrontAndTheShop()
+        {
+            // RESULT FAIL for want of art: the blank station has no board renderer or booth lamps to frame ("no box for").
+            string dir = PlayerRun.TempDir();
+            var run = PlayerRun.Start("-batchmode -stationStills " + dir + " -stillSize 64x36", 240);
+            Assert.True(run.ExitCode == 0, run.Output);
+            string said = File.ReadAllText(Path.Combine(dir, "station-stills.txt"));
+            Assert.Equal(8, said.Split("front PASS").Length - 1);
+            Assert.Contains("SHOP: PASS place MainMenu, shop inside True, station inside False", said);
+            Assert.Contains("the camera stood inside a solid of the station in 0 frames", said);
+            Assert.Equal(19, File.ReadLines(Path.Combine(dir, "stills.csv")).Skip(1).Count(l => File.Exists(Path.Combine(dir, l.Split(',')[0]))));
         }
 
         static string Plan(string dir, params string[] steps)

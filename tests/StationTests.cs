@@ -15,7 +15,12 @@ namespace NorvaLor.Tests
             string shots = PlayerRun.TempDir(), plan = PlayerRun.TempDir(), cost = PlayerRun.TempDir();
             var run = PlayerRun.Start("-batchmode -stationShots " + shots, 240);
             Assert.True(run.ExitCode == 0, run.Output);
-            Assert.Contains("[StationShots] summary:", In(shots, "station-check.txt"));
+            // The riders' checks FAIL for want of art (the blank rig has no vertices); the records, the street and the stills hold.
+            string check = In(shots, "station-check.txt");
+            Assert.Contains("records.json: ranks 4 and 8", check);
+            Assert.Contains("the street's settings after Leave: the same as before Enter", check);
+            Assert.Contains("the station switched off after Leave: True", check);
+            Assert.Equal(50, Directory.GetFiles(shots, "*.png").Length);
             Assert.Equal(2, In(shots, "records.json").Split("\"score\"").Length - 1);
             // The board lists the house rows with the two runs in their places.
             Assert.Contains("[Station] the board: 1 MOTH 9400; 2 DEE FROST 8150; 3 NOODLE 7300; 4 >RIDER 6800; 5 K. VARGA 6200; 6 SLUSHPUPPY 5050; 7 OKAFOR 4100; 8 >RIDER 3950", run.Output);
@@ -38,7 +43,10 @@ namespace NorvaLor.Tests
             Assert.True(File.Exists(Path.Combine(designs, "designwall_2.png")));
             run = PlayerRun.Start("-batchmode -shopShots " + shop, 300);
             Assert.True(run.ExitCode == 0, run.Output);
-            Assert.Contains("[ShopShots] summary:", In(shop, "shop-check.txt"));
+            // The rider's checks FAIL for want of art (the blank rig has no vertices); the street and the stills hold.
+            Assert.Contains("the street's settings after Leave: the same as before Enter", In(shop, "shop-check.txt"));
+            Assert.Contains(": within the noise floor", In(shop, "shop-check.txt"));
+            Assert.Equal(61, Directory.GetFiles(shop, "*.png").Length);
         }
 
         [Fact]
