@@ -161,6 +161,10 @@ namespace NorvaLor.Tests
             var pass = PlayerRun.Start("-batchmode -menuKeys " + Plan(dir, "0.5 press downArrow", "0.8 expect focus 1") + " " + dir);
             Assert.True(pass.ExitCode == 0, pass.Output);
             Assert.EndsWith("RESULT PASS 1 passed, 0 failed\n", File.ReadAllText(Path.Combine(dir, "result.txt")));
+            // The menu is a Rive view on menu.riv, with every contract name and every write landing in its view model.
+            Assert.Contains("StreamingAssets/Rive/menu.riv, artboard Menu 1600x900", pass.Output);
+            Assert.Contains("[Menu] the menu's file has 181 of 181 of the contract's names;", pass.Output);
+            Assert.DoesNotContain("the game's sets to it are dropped", pass.Output);
             Assert.Equal(1, PlayerRun.Start("-batchmode -menuKeys " + Plan(dir, "0.5 expect route Rider") + " " + dir).ExitCode);
             var run = PlayerRun.Start("-batchmode -menuKeys no-such-plan.txt");
             Assert.Equal(2, run.ExitCode);

@@ -19,18 +19,6 @@ namespace NorvaLor.Tests
         }
 
         [Fact]
-        public void TheMenuIsARiveViewOnMenuRivWithEveryContractName()
-        {
-            string plan = Path.Combine(PlayerRun.TempDir(), "plan.txt");
-            File.WriteAllLines(plan, new[] { "1 press downArrow", "1.5 expect focus 1", "2 end" });
-            var run = PlayerRun.Start("-batchmode -menuKeys " + plan);
-            Assert.True(run.ExitCode == 0, run.Output);
-            Assert.Contains("StreamingAssets/Rive/menu.riv, artboard Menu 1600x900", run.Output);
-            Assert.Contains("[Menu] the menu's file has 181 of 181 of the contract's names;", run.Output);
-            Assert.DoesNotContain("the game's sets to it are dropped", run.Output);   // every write the menu makes lands in the view model
-        }
-
-        [Fact]
         public void TheRiveProofLogsFromStartToEndAndReadsBackWhatItBound()
         {
             string dir = PlayerRun.TempDir();
