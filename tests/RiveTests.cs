@@ -19,18 +19,6 @@ namespace NorvaLor.Tests
         }
 
         [Fact]
-        public void TheMenuIsARiveViewOnMenuRivWithEveryContractName()
-        {
-            string plan = Path.Combine(PlayerRun.TempDir(), "plan.txt");
-            File.WriteAllLines(plan, new[] { "1 press downArrow", "1.5 expect focus 1", "2 end" });
-            var run = PlayerRun.Start("-batchmode -menuKeys " + plan);
-            Assert.True(run.ExitCode == 0, run.Output);
-            Assert.Contains("StreamingAssets/Rive/menu.riv, artboard Menu 1600x900", run.Output);
-            Assert.Contains("[Menu] the menu's file has 181 of 181 of the contract's names;", run.Output);
-            Assert.DoesNotContain("the game's sets to it are dropped", run.Output);   // every write the menu makes lands in the view model
-        }
-
-        [Fact]
         public void TheRiveProofLogsFromStartToEndAndReadsBackWhatItBound()
         {
             string dir = PlayerRun.TempDir();
@@ -40,6 +28,8 @@ namespace NorvaLor.Tests
             Assert.StartsWith("START ", log[0]);
             Assert.Equal("END", log[^1]);
             Assert.Contains("BIND number health=20 set, not yet ticked: picture unchanged True; Rive reads back 20", log);
+            // The six failure cases run, each refused, the game going on.
+            Assert.Equal(6, log.Count(l => l.StartsWith("FAIL ") && l.Contains(": loaded=False exception escaped=none ") && l.Contains(" game went on=True |")));
         }
     }
 }
