@@ -12,8 +12,7 @@ namespace NorvaLor.Tests
         [Fact]
         public void ARoundOnThisScreenEndsIsKeptRerunsAndLeaves()
         {
-            string dir = PlayerRun.TempDir();
-            File.WriteAllText(Path.Combine(dir, "rider.json"), "{\"version\":3,\"introSeen\":[\"gough\"]}");   // Gough's opening seen: the ride starts at once
+            string dir = PlayerRun.TempDir();   // a fresh save: Gough's opening never plays over a local round
             var run = PlayerRun.Start("-localResultKeys " + dir, 120, dir);
             Assert.True(run.ExitCode == 0, run.Output);
             Assert.Contains("[Local] FACT started two full riders", run.Output);
@@ -46,7 +45,8 @@ namespace NorvaLor.Tests
         public void TheSharedPauseHoldsBothRidersAndGivesTheSoloRideBack()
         {
             string dir = PlayerRun.TempDir();
-            var run = PlayerRun.Start("-localPauseProof " + dir + " -frontMenu off", 180);
+            File.WriteAllText(Path.Combine(dir, "rider.json"), "{\"version\":3,\"introSeen\":[\"gough\"]}");   // Gough's opening seen: the solo ride starts at once
+            var run = PlayerRun.Start("-localPauseProof " + dir + " -frontMenu off", 180, dir);
             Assert.True(run.ExitCode == 0, run.Output);
             string facts = File.ReadAllText(Path.Combine(dir, "facts.txt"));
             Assert.Contains("PASS pause-2 one shared panel fits", facts);

@@ -68,11 +68,12 @@ namespace NorvaLor.Local
             if (Current != null) return Current;
             if (RunManager.Instance == null || OnlineSession.Current != null) return null;
             GameFlow g = GameFlow.Instance;
-            if (g != null) { g.Model.Close(); g.Ride(); }
             var go = new GameObject("Two players on this screen");
             LocalSession s = go.AddComponent<LocalSession>();
-            // Current is set before Make runs, so a call during construction returns this session.
+            // Current is set before the ride and Make run, so the ride sees a local round and a call
+            // during construction returns this session.
             Current = s;
+            if (g != null) { g.Model.Close(); g.Ride(); }
             s.Test = test;
             s.StreetId = PlaceBoot.Current?.id ?? "gough";
             s.StreetTitle = PlaceBoot.Current?.title ?? "GOUGH ST.";

@@ -881,9 +881,9 @@ public sealed partial class GameFlow : MonoBehaviour {
   /// <summary>The menu enters a place when it goes to the street: Gough's own
   /// or a visited street's, falling back to Gough when the street has none.</summary>
   public void ApplyStreet() {
-    bool onlineStreet = LocalSession.Current != null || (OnlineSessionOn != null && OnlineSessionOn());
-    // Gough, street 0, and every local or online session ride the city street. A shared session
-    // never enters another street's place.
+    bool onlineStreet = OnlineSessionOn != null && OnlineSessionOn();
+    // Gough, street 0, and every online session ride the city street. An online session never
+    // enters another street's place; a local round rides the chosen street.
     bool cityStreet = Model.Street == 0 || onlineStreet;
     bool wantNight = cityStreet && Model.StreetNight;
     // Night comes off before the place changes and goes on only after, so the night passes never
