@@ -51,6 +51,7 @@ namespace NorvaLor.Tests
         public void LessonsCameraTraceAndFlatFilmAreWritten()
         {
             string dir = PlayerRun.TempDir();
+            File.WriteAllText(Path.Combine(dir, "lessons.json"), "{ not json");   // a broken save is written again
             var run = PlayerRun.Start("-batchmode -autopilot script " + Script("z 15 | end") + " -noShots -autopilotOut " + dir
                 + " -lessons on -lessonsSave " + Path.Combine(dir, "lessons.json") + " -camTrace " + Path.Combine(dir, "cam.csv")
                 + " -flatFilm " + Path.Combine(dir, "film") + " -flatFilmSize 64x36");

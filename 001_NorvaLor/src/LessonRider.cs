@@ -132,10 +132,10 @@ namespace NorvaLor
                 // the file back while it is being read.
                 Plan.Changed -= Save;
                 Plan.FromSaved(JsonUtility.FromJson<LessonPlan.Saved>(File.ReadAllText(path)));
-                Plan.Changed += Save;
                 Debug.Log($"[Lessons] read {path}: {Plan.NotLearned} to learn" + (Plan.Skipped ? ", skipped" : ""));
             }
             catch (Exception e) { Debug.LogWarning($"[Lessons] {path} not read ({e.Message}): from the start"); }
+            finally { Plan.Changed += Save; }
         }
 
         // save: written to a .tmp file, then moved over the old one.
