@@ -34,19 +34,19 @@ namespace NorvaLor.Tests
         public void DirectMatchRidesARoundAndAJoinWithNobodyThereSaysWhy()
         {
             string port = Path.Combine(PlayerRun.TempDir(), "port");
-            var host = Task.Run(() => PlayerRun.Start("-batchmode -host 0 -onlineRobot -onlinePortFile \"" + port + "\"", 240, until: "FACT other gone"));
+            var host = Task.Run(() => PlayerRun.Start("-host 0 -onlineRobot -onlinePortFile \"" + port + "\"", 240, until: "FACT other gone"));
             string at = "127.0.0.1:" + Written(port);
-            var guest = PlayerRun.Start("-batchmode -onlineRobot -onlineRobotLeaveAfter 30 -join " + at, 180);
+            var guest = PlayerRun.Start("-onlineRobot -onlineRobotLeaveAfter 60 -join " + at, 180);
             Assert.True(guest.ExitCode == 0, guest.Output);
             Assert.Contains("FACT my result: finished", guest.Output);
             Assert.Contains("FACT my result: finished", host.Result.Output);
-            Assert.Contains("the connection failed: ConnectRefused", PlayerRun.Start("-batchmode -onlineRobot -join " + at, 120).Output);
+            Assert.Contains("the connection failed: ConnectRefused", PlayerRun.Start("-onlineRobot -join " + at, 120).Output);
         }
 
         [Fact]
         public void CrewBotsJoinTheHostRideTheSeshAndEnd()
         {
-            var r = PlayerRun.Start("-batchmode -host 0 -onlineCrewBots 3 -onlineCrewMode ffa -onlineRobot -seshSeconds 10", 180);
+            var r = PlayerRun.Start("-host 0 -onlineCrewBots 3 -onlineCrewMode ffa -onlineRobot -seshSeconds 10", 180);
             Assert.True(r.ExitCode == 0, r.Output);
             Assert.Contains("CREW table 1 of 1 (FREE FOR ALL, 4 entries)", r.Output);
         }
@@ -60,7 +60,7 @@ namespace NorvaLor.Tests
             {
                 string tour = Path.Combine(dir, s + ".txt");
                 File.WriteAllText(tour, s == "b" && bSteps != null ? bSteps : steps);
-                return Task.Run(() => PlayerRun.Start("-batchmode " + args.Replace("DIR", dir) + " -menuKeys \"" + tour + "\" \"" + Path.Combine(dir, s) + "\"", 180));
+                return Task.Run(() => PlayerRun.Start(args.Replace("DIR", dir) + " -menuKeys \"" + tour + "\" \"" + Path.Combine(dir, s) + "\"", 180));
             }
             var a = Side("a");
             for (int i = 0; i < 1200 && bAfter != null && Directory.GetFiles(dir, bAfter, SearchOption.AllDirectories).Length == 0; i++) Thread.Sleep(100);
@@ -83,7 +83,8 @@ namespace NorvaLor.Tests
         {
             // The host stays until the guest, having seen the party of 2, has gone: the last to see it ends first.
             const string Tour = "1 wait online phase Station 60r\n2 press f\n3 wait online party 2 60r\n";
-            var r = Pair("-host 0 -party -lobbyDir \"DIR/lobbies\"", Tour + "4 wait online other none 60r\n5 end\n", "*.lobby", Tour + "4 end\n");
+            // -lobbyDir counts only in batch mode, where -menuKeys opens the menu.
+            var r = Pair("-batchmode -host 0 -party -lobbyDir \"DIR/lobbies\"", Tour + "4 wait online other none 60r\n5 end\n", "*.lobby", Tour + "4 end\n");
             Assert.True(r[0].ExitCode == 0 && r[1].ExitCode == 0, r[0].Output + r[1].Output);
             Assert.Contains("FACT find match: my lobby is listed (1 in, 7 free)", r[0].Output);
             Assert.Contains("FACT find match: a lobby with room (1 in, 7 free); the party follows", r[1].Output);
@@ -92,12 +93,12 @@ namespace NorvaLor.Tests
         [Fact]
         public void InviteLinkJoinsTheHostAndAMalformedOneIsRefused()
         {
-            string port = Path.Combine(PlayerRun.TempDir(), "port");
-            var host = Task.Run(() => PlayerRun.Start("-batchmode -host 0 -party -onlinePortFile \"" + port + "\"", 180, until: "FACT other gone"));   // once the guest, stopped, has gone
-            var guest = PlayerRun.Start("-batchmode -deepLink keeper://join/127.0.0.1:" + Written(port), 120, until: "FACT other joined");
-            Assert.Contains("FACT invite link: joining the party at this Mac's address", guest.Output);
+            string code = Path.Combine(PlayerRun.TempDir(), "code");
+            var host = Task.Run(() => PlayerRun.Start("-host relay -party -codeFile \"" + code + "\"", 180, until: "FACT other gone"));   // once the guest, stopped, has gone
+            var guest = PlayerRun.Start("-deepLink keeper://join/" + Written(code).Trim(), 120, until: "FACT other joined");
+            Assert.Contains("FACT invite link: joining the party by its code", guest.Output);
             Assert.Contains("(I am the host", host.Result.Output);
-            Assert.Contains("an invite link was refused: 16 characters", PlayerRun.Start("-batchmode -deepLink keeper://join/AB", 120, until: "invite link").Output);
+            Assert.Contains("an invite link was refused: 16 characters", PlayerRun.Start("-deepLink keeper://join/AB", 120, until: "invite link").Output);
         }
 
         [Fact]

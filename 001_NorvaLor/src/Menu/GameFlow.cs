@@ -607,7 +607,6 @@ public sealed partial class GameFlow : MonoBehaviour {
       if (Array.IndexOf(args, flag) >= 0) return "an automatic run (" + flag + ")";
     if (Array.IndexOf(args, "-noMenu") >= 0) return "-noMenu";
     if (Array.IndexOf(args, "-dress") >= 0) return "-dress (the dresser, W02)";
-    foreach (string flag in new[] { "-host", "-join", "-party", "-deepLink" }) if (Array.IndexOf(args, flag) >= 0) return null; // an online session starts from the menu
     if (batchMode) return "-batchmode";
     if (!fileExists) return "no menu file (StreamingAssets/Rive/menu.riv)";
     return null;
