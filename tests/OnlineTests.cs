@@ -71,11 +71,13 @@ namespace NorvaLor.Tests
         public void LanQuickMatchPairsTwoPlayersByTheirAdverts()
         {
             Environment.SetEnvironmentVariable("NORVALOR_LAN_BROADCAST", "127.255.255.255");
-            // The second looks once the first hosts (its port written); both ride, the guest ends there and the host once it has gone.
+            // The second looks once the first hosts (its port written), the menus at the wall clock's pace (-onlinePace), and joins the game it hears;
+            // both ride, the guest ends there and the host once it has gone.
             const string Quick = "2 press o\n2.3 press downArrow\n2.6 press downArrow\n2.9 press downArrow\n3.2 press enter\n4 wait online phase Riding 90r\n";
-            var r = Pair("-onlineRobot -onlinePortFile \"DIR/port\"", Quick + "5 wait online other none 90r\n6 end\n", "port", Quick + "5 end\n");
+            var r = Pair("-onlineRobot -onlinePace -onlinePortFile \"DIR/port\"", Quick + "5 wait online other none 90r\n6 end\n", "port", Quick + "5 end\n");
             Assert.True(r[0].ExitCode == 0 && r[1].ExitCode == 0, r[0].Output + r[1].Output);
-            Assert.Matches("quick match: found after [0-9]+ ms: joining 127.0.0.1:[0-9]+", r[0].Output + r[1].Output);
+            Assert.Matches("quick match: found after [0-9]+ ms: joining 127.0.0.1:[0-9]+", r[1].Output);
+            Assert.DoesNotContain("giving mine up", r[0].Output + r[1].Output);
         }
 
         [Fact]

@@ -54,6 +54,8 @@ namespace NorvaLor.Online.Matchmaking
             party = p; Mode = mode; Active = true; Hosting = false;
             Found = null; MatchedMs = -1; StartedMs = nowMs;
             Words = "LOOKING FOR RIDERS";
+            // The matchmaker sees the clock first, so its listen window starts now.
+            mm.Tick(nowMs);
             mm.Enqueue(p, mode);
             // A party that does not fit the mode fails inside Enqueue, and the flow stops at once;
             // OnFailed has already put the reason in Words.
