@@ -25,7 +25,8 @@ namespace NorvaLor.Tests
         public void AcceptProbeEndsWithItsCount()
         {
             string dir = PlayerRun.TempDir(), f = Path.Combine(dir, "accept.txt");
-            var r = PlayerRun.Start("-batchmode -onlineAcceptProbe long -acceptWaitS 1 -acceptIdleS 1 -acceptSoakS 1 -onlineAcceptOut \"" + f + "\"", 240, dir);
+            // The relay case: its silences end the link on both sides, and the next guest by the same code joins.
+            var r = PlayerRun.Start("-batchmode -onlineAcceptProbe -acceptRounds 4 -onlineAcceptOut \"" + f + "\"", 300, dir);
             Assert.True(r.ExitCode == 0, r.Output);
             Assert.Matches("DONE [1-9][0-9]* passed, 0 failed\n$", File.ReadAllText(f));
         }

@@ -1,4 +1,4 @@
-// Stand-in for Unity.Networking.Transport.NetworkDriver: a small working transport over UDP on the loopback. One socket per driver; a guest says hello until the host welcomes it (Connect event), the host Accepts; pipelines: plain, reliable sequenced (resent until acknowledged, delivered in order) and unreliable sequenced (older ones dropped); heartbeats keep a connection, silence past the disconnect timeout or a goodbye ends it (Disconnect event). Over the relay stand-in the host's port is published under its allocation. Everything moves in ScheduleUpdate.
+// Stand-in for Unity.Networking.Transport.NetworkDriver: a small working transport over UDP on the loopback. One socket per driver; a guest says hello until the host welcomes it (Connect event), the host Accepts; pipelines: plain, reliable sequenced (resent until acknowledged, delivered in order) and unreliable sequenced (older ones dropped); heartbeats keep a connection, silence past the disconnect timeout (the far end told with a goodbye) or a goodbye ends it (Disconnect event). Over the relay stand-in the host's port is published under its allocation. Everything moves in ScheduleUpdate.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -193,7 +193,7 @@ namespace Unity.Networking.Transport
 
             void Lost(Peer p)
             {
-                peers.Remove(p.id);
+                Disconnect(p.id);
                 events.Enqueue((NetworkEvent.Type.Disconnect, p.id, 0, null));
             }
 
