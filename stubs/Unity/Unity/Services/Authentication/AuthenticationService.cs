@@ -1,4 +1,4 @@
-// Stand-in for Unity.Services.Authentication.AuthenticationService: sign-in as a local player. A session (player id and identities) is kept per profile under persistentDataPath/UnityServices; an anonymous sign-in resumes a kept session or makes a new guest; a Unity account (the PlayerAccounts stand-in's token) is linked to one player on this machine (the accounts folder under the temp dir).
+// Stand-in for Unity.Services.Authentication.AuthenticationService: sign-in as a local player. A session (player id and identities) is kept per profile under persistentDataPath/UnityServices; an anonymous sign-in resumes a kept session or makes a new guest; a Unity account (the PlayerAccounts stand-in's token) is linked to one player on this machine (persistentDataPath/UnityServices/accounts).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -25,7 +25,7 @@ namespace Unity.Services.Authentication
         public PlayerInfo PlayerInfo => m_Info;
 
         static string SessionFile => Path.Combine(UnityEngine.Application.persistentDataPath, "UnityServices", s_Profile, "session.json");
-        static string AccountsDir => Path.Combine(Path.GetTempPath(), "unity-services-standin", "accounts");
+        static string AccountsDir => Path.Combine(UnityEngine.Application.persistentDataPath, "UnityServices", "accounts");
 
         sealed class Session { public string PlayerId { get; set; } public List<string> Identities { get; set; } = new List<string>(); }
 
