@@ -48,7 +48,7 @@ namespace Rive
                 if (customAssetLoaderCallback != null) foreach (EmbeddedAssetReference a in f.m_Assets) customAssetLoaderCallback(a);
                 return f;
             }
-            catch (FormatException e)
+            catch (Exception e) when (e is FormatException || e is ArgumentException)
             {
                 Utils.DebugLogger.Instance?.LogError("Failed to load the Rive file: " + e.Message);
                 return null;

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.RectTransform: a UI transform: anchors, offsets, pivot and its rect (size from offsets and the parent rect, 1920x1080 at the root).
+// Stand-in for UnityEngine.RectTransform: a UI transform: anchors, offsets, pivot and its rect (size from offsets and the parent rect, 1920x1080 at the root; a canvas's rect is the screen).
 namespace UnityEngine
 {
     public sealed class RectTransform : Transform
@@ -25,7 +25,7 @@ namespace UnityEngine
             get
             {
                 Vector2 ps = ParentSize;
-                Vector2 size = Vector2.Scale(anchorMax - anchorMin, ps) + sizeDelta;
+                Vector2 size = GetComponent<Canvas>() != null ? new Vector2(Screen.width, Screen.height) : Vector2.Scale(anchorMax - anchorMin, ps) + sizeDelta;
                 return new Rect(-Vector2.Scale(size, pivot), size);
             }
         }

@@ -8,32 +8,24 @@ namespace Rive.Components
         public enum PanelUpdateMode { Auto, Manual }
 
         RenderTexture m_Texture;
-        Vector2 m_Size = new Vector2(1920f, 1080f);
 
         public PanelUpdateMode UpdateMode { get; set; }
         public bool DisableEditorPreview { get; set; }
         public RenderTargetStrategy RenderTargetStrategy => GetComponent<RenderTargetStrategy>();
-        public RectTransform WidgetContainer
-        {
-            get
-            {
-                var rt = transform as RectTransform;
-                if (rt != null) rt.sizeDelta = m_Size;
-                return rt;
-            }
-        }
+        public RectTransform WidgetContainer => transform as RectTransform;
         public bool IsRendering { get; private set; }
         public RenderTexture RenderTexture
         {
             get
             {
-                int w = Mathf.Max(1, Mathf.RoundToInt(m_Size.x)), h = Mathf.Max(1, Mathf.RoundToInt(m_Size.y));
+                Vector2 size = WidgetContainer.rect.size;
+                int w = Mathf.Max(1, Mathf.RoundToInt(size.x)), h = Mathf.Max(1, Mathf.RoundToInt(size.y));
                 if (m_Texture == null || m_Texture.width != w || m_Texture.height != h) m_Texture = new RenderTexture(w, h, 0, RenderTextureFormat.ARGB32);
                 return m_Texture;
             }
         }
 
-        public void SetDimensions(Vector2 dimensions) { m_Size = dimensions; _ = WidgetContainer; }
+        public void SetDimensions(Vector2 dimensions) => WidgetContainer.sizeDelta = dimensions;
         public void StartRendering() => IsRendering = true;
         public void StopRendering() => IsRendering = false;
         public void Tick(float deltaTime)
