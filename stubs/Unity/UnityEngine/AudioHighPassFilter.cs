@@ -4,6 +4,5 @@ namespace UnityEngine
     public class AudioHighPassFilter : Behaviour
     {
         public float cutoffFrequency { get; set; } = 5000f;
-        public float highpassResonanceQ { get; set; } = 1f;
     }
 }

@@ -117,13 +117,5 @@ namespace UnityEngine
             Vector3 near = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane));
             return new Ray(near, near - transform.position);
         }
-        public Matrix4x4 projectionMatrix
-        {
-            get
-            {
-                float t = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad) * nearClipPlane;
-                return Matrix4x4.Frustum(-t * aspect, t * aspect, -t, t, nearClipPlane, farClipPlane);
-            }
-        }
     }
 }

@@ -5,12 +5,9 @@ namespace UnityEngine
     {
         internal Vector3 m_Point, m_Normal;
         internal float m_Separation;
-        internal Collider m_This, m_Other;
 
         public Vector3 point => m_Point;
         public Vector3 normal => m_Normal;
         public float separation => m_Separation;
-        public Collider thisCollider => m_This;
-        public Collider otherCollider => m_Other;
     }
 }

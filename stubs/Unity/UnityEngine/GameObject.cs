@@ -171,11 +171,6 @@ namespace UnityEngine
             }
             return null;
         }
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (GameObject go in World.GameObjects()) if (go.activeInHierarchy && go.m_Tag == tag) return go;
-            return null;
-        }
 
         // A primitive shape: its mesh (with bounds), a renderer, and the matching collider.
         public static GameObject CreatePrimitive(PrimitiveType type)

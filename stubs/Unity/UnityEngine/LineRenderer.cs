@@ -9,6 +9,5 @@ namespace UnityEngine
         public float widthMultiplier { get; set; } = 1f;
         public int numCapVertices { get; set; }
         public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
-        public Vector3 GetPosition(int index) => m_Positions[index];
     }
 }

@@ -12,7 +12,6 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
-        public bool enableInstancing { get; set; }
 
         public Material(Shader shader) { this.shader = shader; m_Name = shader != null ? shader.name : ""; }
         public Material(Material source)
@@ -48,7 +47,6 @@ namespace UnityEngine
         public Color GetColor(int nameID) => props.TryGetValue(nameID, out object v) ? v is Color c ? c : v is Vector4 q ? (Color)q : Color.white : Color.white;
         public void SetVector(string name, Vector4 value) => props[Shader.PropertyToID(name)] = value;
         public void SetVector(int nameID, Vector4 value) => props[nameID] = value;
-        public Vector4 GetVector(string name) => props.TryGetValue(Shader.PropertyToID(name), out object v) && v is Vector4 q ? q : Vector4.zero;
         public void SetVectorArray(string name, Vector4[] values) => props[Shader.PropertyToID(name)] = (Vector4[])values.Clone();
         public void SetVectorArray(int nameID, Vector4[] values) => props[nameID] = (Vector4[])values.Clone();
         public void SetVectorArray(int nameID, List<Vector4> values) => props[nameID] = values.ToArray();

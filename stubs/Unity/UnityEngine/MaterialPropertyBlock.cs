@@ -6,7 +6,6 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock
     {
         readonly Dictionary<int, object> props = new Dictionary<int, object>();
-        public bool isEmpty => props.Count == 0;
         public void Clear() => props.Clear();
         internal void CopyFrom(MaterialPropertyBlock other) { props.Clear(); if (other != null) foreach (var p in other.props) props[p.Key] = p.Value; }
         public void SetFloat(string name, float value) => props[Shader.PropertyToID(name)] = value;
@@ -21,6 +20,5 @@ namespace UnityEngine
         public void SetTexture(int nameID, Texture value) => props[nameID] = value;
         public void SetTexture(int nameID, UnityEngine.Rendering.RTHandle value) => props[nameID] = value?.rt;
         public float GetFloat(int nameID) => props.TryGetValue(nameID, out object v) && v is float f ? f : 0f;
-        public Vector4 GetVector(int nameID) => props.TryGetValue(nameID, out object v) && v is Vector4 f ? f : Vector4.zero;
     }
 }

@@ -22,7 +22,6 @@ namespace UnityEngine
 
         public Mesh() { }
 
-        public string nameForDebug => name;
         public IndexFormat indexFormat { get; set; }
         public Bounds bounds { get; set; }
         public bool isReadable => true;

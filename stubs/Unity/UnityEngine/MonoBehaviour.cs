@@ -13,8 +13,6 @@ namespace UnityEngine
 
         public Coroutine StartCoroutine(IEnumerator routine) => Coroutines.Start(this, routine);
         public Coroutine StartCoroutine(string methodName) => Coroutines.Start(this, (IEnumerator)Messages.Call(this, methodName));
-        public void StopCoroutine(Coroutine routine) => Coroutines.Stop(this, routine);
-        public void StopCoroutine(IEnumerator routine) => Coroutines.Stop(this, routine);
         public void StopAllCoroutines() => Coroutines.StopAll(this);
 
         public static void print(object message) => Debug.Log(message);

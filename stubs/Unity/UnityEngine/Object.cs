@@ -91,12 +91,6 @@ namespace UnityEngine
             foreach (Object o in World.Objects(typeof(T), findObjectsInactive == FindObjectsInactive.Include)) return (T)o;
             return null;
         }
-        public static T FindFirstObjectByType<T>() where T : Object => FindAnyObjectByType<T>(FindObjectsInactive.Exclude);
-        public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindAnyObjectByType<T>(findObjectsInactive);
-        public static T FindObjectOfType<T>() where T : Object => FindAnyObjectByType<T>(FindObjectsInactive.Exclude);
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindAnyObjectByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude);
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindObjectsByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude, FindObjectsSortMode.None);
         public static T[] FindObjectsByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
         public static Object[] FindObjectsByType(Type type, FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode = FindObjectsSortMode.None) =>
             new List<Object>(World.Objects(type, findObjectsInactive == FindObjectsInactive.Include)).ToArray();

@@ -176,20 +176,17 @@ namespace UnityEngine
             public MinMaxCurve startLifetime { get; set; } = 5f;
             public MinMaxCurve startSpeed { get; set; } = 5f;
             public MinMaxCurve startSize { get; set; } = 1f;
-            public MinMaxCurve startRotation { get; set; } = 0f;
             public MinMaxGradient startColor { get; set; } = Color.white;
             public MinMaxCurve gravityModifier { get; set; } = 0f;
             public ParticleSystemSimulationSpace simulationSpace { get; set; }
             public ParticleSystemScalingMode scalingMode { get; set; } = ParticleSystemScalingMode.Local;
             public ParticleSystemCullingMode cullingMode { get; set; }
-            public float simulationSpeed { get; set; } = 1f;
             public int maxParticles { get; set; } = 1000;
         }
         public class EmissionModule
         {
             public bool enabled { get; set; } = true;
             public MinMaxCurve rateOverTime { get; set; } = 10f;
-            public MinMaxCurve rateOverDistance { get; set; } = 0f;
         }
         public class ShapeModule
         {
@@ -231,7 +228,6 @@ namespace UnityEngine
             public bool enabled { get; set; }
             public MinMaxCurve limit { get; set; } = 1f;
             public MinMaxCurve drag { get; set; } = 0f;
-            public float dampen { get; set; }
             public bool multiplyDragByParticleSize { get; set; } = true;
             public bool multiplyDragByParticleVelocity { get; set; }
         }

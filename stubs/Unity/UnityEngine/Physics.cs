@@ -11,7 +11,6 @@ namespace UnityEngine
 {
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
 
@@ -295,7 +294,7 @@ namespace UnityEngine
                             float vn = Vector3.Dot(rel, n);
                             if (!contacts.TryGetValue((a, b), out Collision col))
                                 contacts[(a, b)] = col = new Collision { m_Collider = b, m_RelativeVelocity = rel };
-                            col.m_Contacts = new[] { new ContactPoint { m_Point = point, m_Normal = n, m_Separation = -depth, m_This = a, m_Other = b } };
+                            col.m_Contacts = new[] { new ContactPoint { m_Point = point, m_Normal = n, m_Separation = -depth } };
                             if (vn < 0f)
                             {
                                 PhysicsMaterial ma = a.sharedMaterial, mb = b.sharedMaterial;

@@ -10,7 +10,6 @@ namespace UnityEngine
         public int antiAliasing { get; set; } = 1;
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
-        public bool enableRandomWrite { get; set; }
         public bool sRGB { get; }
     public UnityEngine.Rendering.TextureDimension dimension { get; set; } = UnityEngine.Rendering.TextureDimension.Tex2D;
     public UnityEngine.Experimental.Rendering.GraphicsFormat graphicsFormat { get; set; }

@@ -69,7 +69,6 @@ namespace UnityEngine
         public void MovePosition(Vector3 position) => m_MovePosition = position;
         public void MoveRotation(Quaternion rot) => m_MoveRotation = rot;
         public void Sleep() { m_Sleeping = true; linearVelocity = Vector3.zero; angularVelocity = Vector3.zero; }
-        public void WakeUp() => m_Sleeping = false;
         public bool IsSleeping() => m_Sleeping;
 
         // One step of dt: forces and gravity into velocity, damping, constraints, then the pose moves.

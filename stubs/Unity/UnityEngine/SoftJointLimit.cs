@@ -5,6 +5,5 @@ namespace UnityEngine
     {
         public float limit { get; set; }
         public float bounciness { get; set; }
-        public float contactDistance { get; set; }
     }
 }

@@ -20,7 +20,6 @@ namespace UnityEngine
             }
         }
         public byte[] bytes => m_Bytes;
-        public long dataSize => m_Bytes.Length;
         public override string ToString() => text;
     }
 }

@@ -9,7 +9,6 @@ namespace UnityEngine
         public TextureWrapMode wrapMode { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
         public int mipmapCount => 1;
     }
 }

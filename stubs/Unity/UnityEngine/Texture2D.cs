@@ -30,9 +30,8 @@ namespace UnityEngine
             for (int y = 0; y < 4; y++) for (int x = 0; x < 4; x++) t.SetPixel(x, y, c);
             return t;
         }
-        static Texture2D s_White, s_Black;
+        static Texture2D s_White;
         public static Texture2D whiteTexture => s_White ??= Filled(Color.white);
-        public static Texture2D blackTexture => s_Black ??= Filled(new Color(0f, 0f, 0f, 0f));
 
         public bool Reinitialize(int width, int height) => Reinitialize(width, height, format, false);
         public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)

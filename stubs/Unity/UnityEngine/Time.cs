@@ -24,7 +24,6 @@ namespace UnityEngine
         public static float fixedTime => (float)m_FixedTime;
         public static double fixedTimeAsDouble => m_FixedTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float maximumDeltaTime { get; set; } = 0.33333334f;
         public static bool inFixedTimeStep => m_InFixedTimeStep;
         public static float timeSinceLevelLoad => (float)(m_Time - m_LevelLoadTime);
         public static int frameCount => m_FrameCount;

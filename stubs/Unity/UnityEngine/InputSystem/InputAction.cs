@@ -143,6 +143,5 @@ namespace UnityEngine.InputSystem
         public bool IsPressed() => Actuation(false) >= Controls.ButtonControl.pressPoint;
         public bool WasPressedThisFrame() => IsPressed() && Actuation(true) < Controls.ButtonControl.pressPoint;
         public bool WasReleasedThisFrame() => !IsPressed() && Actuation(true) >= Controls.ButtonControl.pressPoint;
-        public bool triggered => WasPressedThisFrame();
     }
 }

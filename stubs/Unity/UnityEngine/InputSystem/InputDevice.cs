@@ -13,7 +13,6 @@ namespace UnityEngine.InputSystem
         public bool native => false;
         public int deviceId { get; internal set; }
         public InputDeviceDescription description { get; internal set; }
-        public ReadOnlyArray<InputControl> allControls => m_Controls.ToArray();
         public double lastUpdateTime { get; internal set; }
 
         protected T Control<T>(string controlName) where T : InputControl, new()

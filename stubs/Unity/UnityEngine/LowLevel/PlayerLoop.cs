@@ -16,7 +16,6 @@ namespace UnityEngine.LowLevel
         static readonly Type[] phases = { typeof(Initialization), typeof(EarlyUpdate), typeof(FixedUpdate), typeof(PreUpdate), typeof(Update), typeof(PreLateUpdate), typeof(PostLateUpdate) };
         static PlayerLoopSystem s_Current = Default();
 
-        public static PlayerLoopSystem GetDefaultPlayerLoop() => Default();
         public static PlayerLoopSystem GetCurrentPlayerLoop() => s_Current;
         public static void SetPlayerLoop(PlayerLoopSystem loop) => s_Current = loop;
 

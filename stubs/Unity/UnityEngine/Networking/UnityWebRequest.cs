@@ -1,6 +1,5 @@
 // Stand-in for UnityEngine.Networking.UnityWebRequest: a web request handed on to HttpClient (file: addresses are read from disk); yield its SendWebRequest to wait for it.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
 using System.Threading;
@@ -13,7 +12,6 @@ namespace UnityEngine.Networking
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
         static readonly HttpClient s_Client = new HttpClient();
 
-        readonly Dictionary<string, string> m_Headers = new Dictionary<string, string>();
         public string url { get; set; }
         public string method { get; set; } = "GET";
         public int timeout { get; set; }
@@ -25,7 +23,6 @@ namespace UnityEngine.Networking
 
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, "GET");
-        public void SetRequestHeader(string name, string value) => m_Headers[name] = value;
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
@@ -49,7 +46,6 @@ namespace UnityEngine.Networking
                 else
                 {
                     using var msg = new HttpRequestMessage(new HttpMethod(method), uri);
-                    foreach (var h in m_Headers) msg.Headers.TryAddWithoutValidation(h.Key, h.Value);
                     using var cts = new CancellationTokenSource(timeout > 0 ? TimeSpan.FromSeconds(timeout) : Timeout.InfiniteTimeSpan);
                     using HttpResponseMessage response = await s_Client.SendAsync(msg, cts.Token);
                     responseCode = (long)response.StatusCode;

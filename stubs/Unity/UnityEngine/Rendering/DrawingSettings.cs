@@ -3,7 +3,5 @@ namespace UnityEngine.Rendering
 {
     public struct DrawingSettings
     {
-        public Material overrideMaterial { get; set; }
-        public int overrideMaterialPassIndex { get; set; }
     }
 }

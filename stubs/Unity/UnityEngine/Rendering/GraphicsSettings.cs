@@ -4,6 +4,5 @@ namespace UnityEngine.Rendering
     public static class GraphicsSettings
     {
         public static RenderPipelineAsset currentRenderPipeline { get; set; } = ScriptableObject.CreateInstance<Universal.UniversalRenderPipelineAsset>();
-        public static RenderPipelineAsset defaultRenderPipeline { get => currentRenderPipeline; set => currentRenderPipeline = value; }
     }
 }

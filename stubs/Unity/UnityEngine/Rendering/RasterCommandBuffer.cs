@@ -7,6 +7,5 @@ namespace UnityEngine.Rendering
         public void DrawProcedural(Matrix4x4 matrix, Material material, int shaderPass, MeshTopology topology, int vertexCount, int instanceCount = 1, MaterialPropertyBlock properties = null) { }
         public void DrawRendererList(RenderGraphModule.RendererListHandle rendererList) { }
         public void SetGlobalTexture(int nameID, RenderTargetIdentifier value) { }
-        public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor) { }
     }
 }

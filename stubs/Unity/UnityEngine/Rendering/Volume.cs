@@ -7,7 +7,6 @@ namespace UnityEngine.Rendering
         public bool isGlobal { get; set; } = true;
         public float priority { get; set; }
         public float weight { get; set; } = 1f;
-        public float blendDistance { get; set; }
         public VolumeProfile sharedProfile { get; set; }
         public VolumeProfile profile
         {

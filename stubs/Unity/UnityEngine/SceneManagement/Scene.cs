@@ -23,7 +23,6 @@ namespace UnityEngine.SceneManagement
             return roots.ToArray();
         }
         public PhysicsScene GetPhysicsScene() => new PhysicsScene { m_Handle = Physics.SceneOf(m_Handle) };
-        public int rootCount => GetRootGameObjects().Length;
 
         public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
         public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;

@@ -12,7 +12,6 @@ namespace UnityEngine.UI
         public void SetVerticesDirty() { }
         public virtual void SetMaterialDirty() { }
         protected static Texture2D s_WhiteTexture => Texture2D.whiteTexture;
-        public void SetAllDirty() { }
         protected virtual void OnPopulateMesh(VertexHelper vh) { }
     }
 }

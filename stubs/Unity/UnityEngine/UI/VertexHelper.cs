@@ -7,8 +7,6 @@ namespace UnityEngine.UI
     {
         readonly List<UIVertex> m_Verts = new List<UIVertex>();
         readonly List<int> m_Indices = new List<int>();
-        public int currentVertCount => m_Verts.Count;
-        public int currentIndexCount => m_Indices.Count;
         public void Clear() { m_Verts.Clear(); m_Indices.Clear(); }
         public void AddVert(UIVertex v) => m_Verts.Add(v);
         public void AddVert(Vector3 position, Color32 color, Vector4 uv0) => m_Verts.Add(new UIVertex { position = position, color = color, uv0 = uv0 });

@@ -8,6 +8,5 @@ namespace Unity.Services.Authentication
     {
         public string Id { get; set; }
         public List<Identity> Identities { get; set; } = new List<Identity>();
-        public DateTime? CreatedAt { get; set; }
     }
 }

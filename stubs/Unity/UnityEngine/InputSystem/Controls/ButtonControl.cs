@@ -6,6 +6,5 @@ namespace UnityEngine.InputSystem.Controls
         public const float pressPoint = 0.5f;
         public bool isPressed => m_Value >= pressPoint;
         public bool wasPressedThisFrame => m_Value >= pressPoint && m_Previous < pressPoint;
-        public bool wasReleasedThisFrame => m_Value < pressPoint && m_Previous >= pressPoint;
     }
 }

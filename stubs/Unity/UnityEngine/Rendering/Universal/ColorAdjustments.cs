@@ -6,7 +6,5 @@ namespace UnityEngine.Rendering.Universal
         public VolumeParameter<float> postExposure = new VolumeParameter<float>(0f);
         public VolumeParameter<float> contrast = new VolumeParameter<float>(0f);
         public VolumeParameter<float> saturation = new VolumeParameter<float>(0f);
-        public VolumeParameter<Color> colorFilter = new VolumeParameter<Color>(Color.white);
-        public VolumeParameter<float> hueShift = new VolumeParameter<float>(0f);
     }
 }

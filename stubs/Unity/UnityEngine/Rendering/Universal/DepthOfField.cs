@@ -13,6 +13,5 @@ namespace UnityEngine.Rendering.Universal
         public VolumeParameter<float> focalLength = new VolumeParameter<float>(50f);
         public VolumeParameter<int> bladeCount = new VolumeParameter<int>(5);
         public VolumeParameter<float> bladeCurvature = new VolumeParameter<float>(1f);
-        public VolumeParameter<float> bladeRotation = new VolumeParameter<float>(0f);
     }
 }

@@ -9,8 +9,6 @@ namespace UnityEngine.Rendering.Universal
         public VolumeParameter<float> secondaryFlareIntensity = new VolumeParameter<float>(1f);
         public VolumeParameter<float> warpedFlareIntensity = new VolumeParameter<float>(1f);
         public VolumeParameter<float> streaksIntensity = new VolumeParameter<float>(1f);
-        public VolumeParameter<float> streaksLength = new VolumeParameter<float>(0.5f);
-        public VolumeParameter<float> streaksThreshold = new VolumeParameter<float>(0.25f);
         public VolumeParameter<int> bloomMip = new VolumeParameter<int>(1);
         public VolumeParameter<float> chromaticAbberationIntensity = new VolumeParameter<float>(0.5f);
     }

@@ -5,7 +5,6 @@ namespace UnityEngine.Rendering.Universal
     {
         public RenderPassEvent renderPassEvent { get; set; } = RenderPassEvent.AfterRenderingOpaques;
         public ProfilingSampler profilingSampler { get; set; } = new ProfilingSampler("pass");
-        public bool requiresIntermediateTexture { get; set; }
         public void ConfigureInput(ScriptableRenderPassInput passInput) { }
         public virtual void RecordRenderGraph(RenderGraphModule.RenderGraph renderGraph, ContextContainer frameData) { }
     }

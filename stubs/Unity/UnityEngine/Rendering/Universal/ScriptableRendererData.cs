@@ -3,6 +3,5 @@ namespace UnityEngine.Rendering.Universal
 {
     public class ScriptableRendererData : ScriptableObject
     {
-        public System.Collections.Generic.List<ScriptableRendererFeature> rendererFeatures { get; } = new System.Collections.Generic.List<ScriptableRendererFeature>();
     }
 }

@@ -6,6 +6,5 @@ namespace UnityEngine.Rendering.Universal
         public bool isActive { get; private set; } = true;
         public void SetActive(bool active) => isActive = active;
         public abstract void Create();
-        public abstract void AddRenderPasses(ScriptableRenderer renderer, ref RenderingData renderingData);
     }
 }

@@ -3,7 +3,6 @@ namespace UnityEngine.Rendering.Universal
 {
     public class UniversalLightData : ContextItem
     {
-        public int mainLightIndex { get; set; } = -1;
         public override void Reset() { }
     }
 }

@@ -3,7 +3,6 @@ namespace UnityEngine.Rendering.Universal
 {
     public class UniversalPostProcessingData : ContextItem
     {
-        public bool isEnabled { get; set; }
         public ColorGradingMode gradingMode { get; set; }
         public int lutSize { get; set; } = 32;
         public override void Reset() { }

@@ -5,7 +5,6 @@ namespace UnityEngine.Rendering.Universal
     {
         public RenderGraphModule.TextureHandle activeColorTexture { get; set; }
         public RenderGraphModule.TextureHandle activeDepthTexture { get; set; }
-        public RenderGraphModule.TextureHandle cameraColor { get; set; }
         public RenderGraphModule.TextureHandle cameraDepthTexture { get; set; }
     public RenderGraphModule.TextureHandle internalColorLut { get; set; }
         public override void Reset() { }
