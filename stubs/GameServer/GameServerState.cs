@@ -33,9 +33,7 @@ namespace NorvaLor.Server
             {
                 if (keeper.TryGetValue(token, out KeeperLogin k)) return k.PlayerId;
             }
-            // The sign-in stand-in's token "local.PLAYER.FRESH" names its player in the middle; one account, one player.
-            string[] part = token.Split('.');
-            return "u-" + JsonWriter.Sha256Hex(Encoding.UTF8.GetBytes(part.Length == 3 && part[0] == "local" ? part[1] : token)).Substring(0, 24);
+            return "u-" + JsonWriter.Sha256Hex(Encoding.UTF8.GetBytes(token)).Substring(0, 24);
         }
 
         public (int, string) Receipt(string player, string body)

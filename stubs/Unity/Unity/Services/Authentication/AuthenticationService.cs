@@ -40,7 +40,7 @@ namespace Unity.Services.Authentication
             Directory.CreateDirectory(Path.GetDirectoryName(SessionFile));
             File.WriteAllText(SessionFile, JsonSerializer.Serialize(s));
             m_PlayerId = s.PlayerId;
-            m_Token = "local." + s.PlayerId + "." + Guid.NewGuid().ToString("N");
+            m_Token = "local." + s.PlayerId;   // one account, one token: the server names the same player at every start
             m_Info = null;
         }
 
