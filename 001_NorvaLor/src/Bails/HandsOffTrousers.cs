@@ -446,6 +446,8 @@ namespace NorvaLor.Bails
                     {
                         eased[i] = Quaternion.Slerp(eased[i], Quaternion.identity, ease);
                         bone.localRotation = rigLocal[i] * eased[i];
+                        // The eased offset already holds last frame's slide, so it is not applied again.
+                        slide[side] = Vector3.zero;
                     }
                 }
                 wasFree[side] = !holding;
