@@ -645,8 +645,8 @@ namespace NorvaLor.Brands
 
         private static Color ToColor(uint c)
         {
-            // The palette colours are authored in sRGB; convert them to linear.
-            return new Color((c >> 16 & 255) / 255f, (c >> 8 & 255) / 255f, (c & 255) / 255f).linear.WithAlpha(1f);
+            // The palette colours are authored in sRGB; the material colour setter converts them to linear.
+            return new Color((c >> 16 & 255) / 255f, (c >> 8 & 255) / 255f, (c & 255) / 255f).WithAlpha(1f);
         }
 
         private void Clear()
