@@ -314,7 +314,7 @@ namespace NorvaLor.Contracts
                 if (c < 0x20 || c == 0x7f) { p.Add(field, "must not hold control characters"); return; }
                 // A lone surrogate is not text anyone can read; rejecting it
                 // keeps every accepted string the same string after a round trip.
-                if (char.IsSurrogate(c))
+                if (char.IsHighSurrogate(c))
                 {
                     if (!char.IsHighSurrogate(c) || i + 1 >= v.Length || !char.IsLowSurrogate(v[i + 1]))
                     { p.Add(field, "holds a lone surrogate"); return; }
