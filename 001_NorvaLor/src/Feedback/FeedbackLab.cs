@@ -94,8 +94,15 @@ namespace NorvaLor.Feedback
                 Debug.LogException(e);
                 // Double quotes in the message become apostrophes so they cannot end the JSON
                 // string early.
-                File.WriteAllText(Path.Combine(outDir, "metrics.json"),
-                    "{\"error\": \"" + e.Message.Replace("\"", "'") + "\"}\n");
+                try
+                {
+                    File.WriteAllText(Path.Combine(outDir, "metrics.json"),
+                        "{\"error\": \"" + e.Message.Replace("\"", "'") + "\"}\n");
+                }
+                catch (Exception e2)
+                {
+                    Debug.LogException(e2);
+                }
             }
             Debug.Log("[FeedbackLab] done, exit " + code + ": " + outDir);
             Application.Quit(code);
