@@ -78,10 +78,10 @@ namespace NorvaLor.Feedback
         public bool Pump()
         {
             if (Ready || Failed) return false;
-            // threadWhy is checked before threadDone because the thread sets both on failure, and
-            // a failed decode must never be built into a clip.
-            if (threadWhy != null) { Fail(threadWhy); return false; }
+            // threadWhy is checked after threadDone because the thread sets it before threadDone on
+            // failure, and a failed decode must never be built into a clip.
             if (!threadDone) return true;
+            if (threadWhy != null) { Fail(threadWhy); return false; }
             Stopwatch w = Stopwatch.StartNew();
             // A streamed clip pulls its PCM through Read and SetPosition and does not hold the
             // samples itself.
