@@ -258,9 +258,10 @@ namespace NorvaLor.Feedback.Powder
                     if (riders[i].made != null) Destroy(riders[i].made);
                     riders.RemoveAt(i);
                 }
-            // Equal counts after the drop are taken to mean no new riders, and the feed search is
-            // skipped.
-            if (fresh.Length == riders.Count) return;
+            // When every active rider is already listed there are no new riders, and the feed
+            // search is skipped.
+            if (fresh.Length == riders.Count
+                && global::System.Array.TrueForAll(fresh, rc => riders.Exists(x => x.rider == rc))) return;
             var feeds = Object.FindObjectsByType<RideFeedbackSource>(FindObjectsInactive.Exclude);
             foreach (var rc in fresh)
             {
