@@ -86,7 +86,7 @@ namespace NorvaLor.FilmCamera {
                 // The ±0.03 x offset puts each text just outside a blade face at ±0.02; 2.985 is
                 // the blade's mid-height.
                 w.transform.localPosition=pole+new Vector3(f*0.03f,2.985f,f>0?Below:Below);
-                w.transform.localRotation=Quaternion.Euler(0,f>0?90:-90,0);
+                w.transform.localRotation=Quaternion.Euler(0,f>0?-90:90,0);
                 var tm=w.AddComponent<TextMesh>();tm.text="FILLMORE ST";tm.font=Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
                 tm.fontSize=64;tm.characterSize=0.03f;tm.anchor=TextAnchor.MiddleCenter;tm.color=Color.white;
                 // The renderer needs the font's material to draw the glyph texture.
