@@ -162,7 +162,8 @@ namespace NorvaLor.FilmCamera
             {
                 released = true;
                 // rolls on by itself, easing toward at least 9 m/s
-                Vector3 pos = lastPos + vel * dt;
+                vel.y = 0f;
+                Vector3 pos = Ground(lastPos + vel * dt);
                 // Closes 2% of the gap to 9 m/s each frame. At 5 m/s, the next frame gives 5.08
                 // m/s. A zero velocity stays zero.
                 vel = Vector3.Lerp(vel, vel.normalized * Mathf.Max(vel.magnitude, 9f), 0.02f);
