@@ -61,6 +61,20 @@ namespace NorvaLor.Look
                 WorkLamps.Refresh();
                 return;
             }
+            if (look != null && snapshot != null)
+            {
+                // A repeated ON starts again from the street's own values, not the night's.
+                JsonUtility.FromJsonOverwrite(snapshot, look.Tuning);
+                look.Apply();
+                snapshot = null;
+            }
+            // And from its own glints, so OFF writes back the ones from before the first ON.
+            if (glintsSet)
+            {
+                Shader.SetGlobalVector(LookPassSoftSnow.SoftId, softWas);
+                Shader.SetGlobalFloat(LookPassSoftSnow.GainId, gainWas);
+                glintsSet = false;
+            }
             // The street is kept from this context so OFF can restore it even when a later context
             // has none.
             look = c.Look;
