@@ -52,6 +52,7 @@ namespace NorvaLor.Online.Party
             int seats = s.Match.PlayerCount;
             Now = Step.Searching;
             Words = "";
+            left = false;
             // A synchronous throw from Find fails the search the same way a faulted task does.
             try { finding = dir.Find(seats); }
             catch (Exception e) { Fail(Why(e)); return; }
