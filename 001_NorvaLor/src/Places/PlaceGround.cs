@@ -205,7 +205,7 @@ namespace NorvaLor.Places
         static Mesh GridMesh(float[] h, Vector3[] nrm, Color32[] col, Vector2[] bake, int nx, float x0, float z0, float step,
                                      int pi, int pj, int ci, int cj, int st)
         {
-            int sx = ci / st + 1, sz = cj / st + 1;
+            int sx = (ci + st - 1) / st + 1, sz = (cj + st - 1) / st + 1;
             // The capacity covers the grid plus four skirts.
             List<Vector3> v = new List<Vector3>(sx * sz + (sx + sz) * 4),
                           n = new List<Vector3>(sx * sz + (sx + sz) * 4);
