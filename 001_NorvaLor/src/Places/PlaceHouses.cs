@@ -364,13 +364,13 @@ namespace NorvaLor.Places
             var peakA = c - along * (L - hip);
             var peakB = c + along * (L - hip);
 
-            m.Quad(X(A, yE), X(B, yE), X(peakB, yR), X(peakA, yR), snow, floorY, seed);
-            m.Quad(X(D, yE), X(E, yE), X(peakA, yR), X(peakB, yR), snow, floorY, seed);
+            m.Quad(X(A, yE), X(peakA, yR), X(peakB, yR), X(B, yE), snow, floorY, seed);
+            m.Quad(X(D, yE), X(peakB, yR), X(peakA, yR), X(E, yE), snow, floorY, seed);
 
             if (kind == Bay)
             {
-                m.Triangle(X(E, yE), X(A, yE), X(peakA, yR), snow, floorY, seed);
-                m.Triangle(X(B, yE), X(D, yE), X(peakB, yR), snow, floorY, seed);
+                m.Triangle(X(A, yE), X(E, yE), X(peakA, yR), snow, floorY, seed);
+                m.Triangle(X(D, yE), X(B, yE), X(peakB, yR), snow, floorY, seed);
             }
             else
             {
@@ -382,7 +382,7 @@ namespace NorvaLor.Places
             }
 
             // Dark underside at eave height, wound to face down.
-            m.Quad(X(B, yE), X(A, yE), X(E, yE), X(D, yE), new Color32(70, 66, 62, 128), floorY, seed);
+            m.Quad(X(B, yE), X(D, yE), X(E, yE), X(A, yE), new Color32(70, 66, 62, 128), floorY, seed);
         }
 
         /// <summary>
