@@ -863,11 +863,11 @@ namespace NorvaLor.Rig.Form
 
             // Built only while grinding; after the release the last build keeps feeding the follow
             // blend.
-            if (grinding) BuildTrickRail(t, toe);
+            if (grinding && slide != null) BuildTrickRail(t, toe);
 
             float followW = boostS.value * Mathf.Clamp01(t.e12LockBody);
             float appliedW = 0f;
-            if (gSlideB > Eps || followW > Eps)
+            if (slide != null && (gSlideB > Eps || followW > Eps))
             {
                 AddDelta(p, rail, slide, gSlideB);
                 float blend = 0f;
