@@ -313,6 +313,7 @@ namespace NorvaLor.Rig.Form
             if (a <= 1e-5f) return;
 
             RiderPose p = ctx.pose;
+            if (p == null) return;
             // Mirror about the sagittal plane: the sideways channels scale through zero to their negation.
             float s = 1f - 2f * a;
             p.pelvisShiftNose *= s;
