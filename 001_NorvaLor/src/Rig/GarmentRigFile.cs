@@ -114,6 +114,7 @@ namespace NorvaLor.Rig
                 case "lift":  return GarmentKind.Lift;
                 case "panel": return GarmentKind.Panel;
                 case "hang":  return GarmentKind.Hang;
+                case "hood":  return GarmentKind.Hood;
                 // Any other text, including an unknown kind, reads as Bell.
                 default:      return GarmentKind.Bell;
             }
