@@ -789,7 +789,8 @@ namespace NorvaLor.Station.Walk
                     LastDrift = f.driftWorst; DriftSum += f.driftWorst; f.driftWorst = 0f;
                 }
                 // The carry is added before it decays, so the release frame keeps the full offset.
-                bodyPoint += f.carry;
+                Vector3 carried = f.carry;
+                bodyPoint += carried;
                 // The carry decays with a 0.1 s time constant (IdleBelow's value). A zero dt
                 // clears it at once.
                 f.carry *= dt > 0f ? Mathf.Exp(-dt / IdleBelow) : 0f;
@@ -813,7 +814,8 @@ namespace NorvaLor.Station.Walk
                     if (!settled)
                     {
                         // Moving again: the step finishes where it is
-                        f.carry = f.ankle - bodyPoint;
+                        f.carry = f.ankle - (bodyPoint - carried);
+                        bodyPoint = f.ankle;
                         f.stepU = -1f;
                         f.held = false;
                     }
