@@ -686,7 +686,7 @@ namespace NorvaLor.Tapes
                 if (next < 0) break;
                 pick = next;
             }
-            if (candidates.Count > 1)
+            if (candidates.Count > 1 && !(candidates.Contains(pick) && FilmDirector.Clear(o[pick])))
             {
                 int win = -1; float kw = float.MaxValue;
                 foreach (int i in candidates)
