@@ -323,8 +323,8 @@ namespace NorvaLor.Tapes
             // With a sting, the music is cut at the end card and the sting, padded, follows it; without one, the music is padded to the whole length.
             string filter = stingPath != null
                 ? "[0:v]vflip,format=yuv420p[v];"
-                    + "[1:a]aformat=sample_rates=44100:channel_layouts=stereo,atrim=0:" + sec + ",asetpts=PTS-STARTPTS[r];"
-                    + "[2:a]aformat=sample_rates=44100:channel_layouts=stereo,apad,atrim=0:" + body + ",asetpts=PTS-STARTPTS[s];"
+                    + "[1:a]aformat=sample_rates=44100:channel_layouts=stereo,atrim=0:" + body + ",asetpts=PTS-STARTPTS[r];"
+                    + "[2:a]aformat=sample_rates=44100:channel_layouts=stereo,apad,atrim=0:" + sec + ",asetpts=PTS-STARTPTS[s];"
                     + "[r][s]concat=n=2:v=0:a=1[a]"
                 : "[0:v]vflip,format=yuv420p[v];"
                     + "[1:a]aformat=sample_rates=44100:channel_layouts=stereo,apad,atrim=0:" + total + ",asetpts=PTS-STARTPTS[a]";
