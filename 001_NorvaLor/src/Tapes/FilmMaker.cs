@@ -169,7 +169,7 @@ namespace NorvaLor.Tapes
             Progress(0, "starting");
 
             clock.Start();
-            if (player == null || player.Tape == null) yield break;
+            if (player == null || player.Tape == null) { Fail(3, "no tape loaded in the player"); yield break; }
             Tape tape = player.Tape;
 
             // For example, ride.wav is paired with ride.grid.json in the same folder.
