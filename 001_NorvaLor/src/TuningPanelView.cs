@@ -282,10 +282,12 @@ namespace NorvaLor
             string head = (s.Folded ? "►  " : "▼  ") + s.Title + (n > 0 ? "      " + n + " changed" : "");
             Color was = GUI.contentColor;
             if (n > 0) GUI.contentColor = Yellow;
+            // This pass keeps the fold state it was laid out with; the toggle shows from the next layout.
+            bool folded = s.Folded;
             if (GUILayout.Button(head, header)) s.Folded = !s.Folded;
             GUI.contentColor = was;
 
-            if (s.Folded)
+            if (folded)
             {
                 GUILayout.Space(4);
                 return;
