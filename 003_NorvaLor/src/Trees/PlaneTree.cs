@@ -62,7 +62,8 @@ namespace NorvaLor.Trees
                 shown.shadowCastingMode = ShadowCastingMode.On;
                 lods[lod] = new LOD(threshold[lod], new Renderer[] { shown });
             }
-            LODGroup group = gameObject.GetComponent<LODGroup>() ?? gameObject.AddComponent<LODGroup>();
+            LODGroup group = gameObject.GetComponent<LODGroup>();
+            if (group == null) group = gameObject.AddComponent<LODGroup>();
             group.SetLODs(lods);
             group.RecalculateBounds();
             // Only the first tree built in the session is logged.
@@ -610,8 +611,8 @@ namespace NorvaLor.Trees
                     for (int s = 0; s < sides; s++)
                     {
                         int a = first + k * (sides + 1) + s, b = a + sides + 1;
-                        tri.Add(a); tri.Add(b); tri.Add(a + 1);
-                        tri.Add(a + 1); tri.Add(b); tri.Add(b + 1);
+                        tri.Add(a); tri.Add(a + 1); tri.Add(b);
+                        tri.Add(a + 1); tri.Add(b + 1); tri.Add(b);
                     }
                 if (pointTip)
                 {
@@ -623,7 +624,7 @@ namespace NorvaLor.Trees
                     int ring = first + (m - 1) * (sides + 1);
                     for (int s = 0; s < sides; s++)
                     {
-                        tri.Add(ring + s); tri.Add(o); tri.Add(ring + s + 1);
+                        tri.Add(ring + s); tri.Add(ring + s + 1); tri.Add(o);
                     }
                 }
             }
