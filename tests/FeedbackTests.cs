@@ -134,8 +134,12 @@ namespace NorvaLor.Tests
         public void CarLinesDumpWritesJson()
         {
             string path = Path.Combine(PlayerRun.TempDir(), "cars.json");
-            PlayerRun.Start($"-batchmode -feedbackLab -labOnly none -labOut \"{PlayerRun.TempDir()}\" -carLinesDump \"{path}\"", 600);
+            // The lab's folder cannot be made (a file stands where its parent would): the lab still quits, as crashed.
+            string file = Path.Combine(PlayerRun.TempDir(), "lab");
+            File.WriteAllText(file, "");
+            var run = PlayerRun.Start($"-batchmode -feedbackLab -labOnly none -labOut \"{Path.Combine(file, "out")}\" -carLinesDump \"{path}\"", 600);
             Assert.StartsWith("{\"cars\": [", File.ReadAllText(path));
+            Assert.Equal(4, run.ExitCode);
         }
 
         [Fact]
