@@ -25,6 +25,9 @@ namespace NorvaLor.Tests
             Assert.Equal("clock", Assert.Throws<ContractException>(() => RunReceipt.Parse(Receipt.Replace("ticks", "Ticks"))).Field);
             Assert.Equal("checkpoints[0].atMs", Assert.Throws<ContractException>(() => RunReceipt.Parse(Receipt.Replace("4000", "61001"))).Field);
             Assert.Equal("extra", Assert.Throws<ContractException>(() => RunReceipt.Parse(Receipt.Replace("{\"bailed\"", "{\"extra\":1,\"bailed\""))).Field);
+            var named = new Problems();
+            Check.Text(named, "displayName", "Main Street \U0001F3C2", 1, 64);
+            Assert.Empty(named);
         }
 
         [Theory]
