@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace NorvaLor.Career
 {
     /// <summary>
-    /// The visible running of progress: ranks and XP (roadmap step 7).
+    /// The visible running of progress: ranks and XP.
     /// The pure maths lives here, away from Unity, so the economy and the
     /// tables can be checked with nothing but the compiler - the same rule
     /// as the rest of the career model.

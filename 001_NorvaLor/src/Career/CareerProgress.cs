@@ -14,7 +14,7 @@ namespace NorvaLor.Career
     }
 
     /// <summary>
-    /// The career's saves applied (roadmap step 7): challenge ticks into the
+    /// The career's saves applied: challenge ticks into the
     /// profile, and the gear a reached step carries, with what a run
     /// earned after the score. Pure - the stage takes the report and shows
     /// it; nothing here touches a scene.

@@ -3,7 +3,7 @@ using System;
 namespace NorvaLor.Career
 {
     /// <summary>
-    /// The season's pass (roadmap step 8): forty tiers at 1500 each, every
+    /// The season's pass: forty tiers at 1500 each, every
     /// run's XP moving it along, gear and stickers at the tiers. It lives
     /// here, away from Unity, so the maths can be checked on its own.
     /// </summary>

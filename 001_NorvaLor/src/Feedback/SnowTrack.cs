@@ -255,7 +255,7 @@ namespace NorvaLor.Feedback
                 // bracket. The real device frames only; the warm-up's scratch passes are not.
                 long t0 = FeedbackCost.Begin();
                 var input = source.Current;
-                // R9: the contact feed's own current reading, the late frame's fresher contact.
+                // The contact feed's own current reading, the late frame's fresher contact.
                 // Not while the warm-up is running the track's pass on the scratch model.
                 if (contactFeed != null && !warming) contactFeed.FillNow(ref input);
                 model.Step(in input);
@@ -273,7 +273,7 @@ namespace NorvaLor.Feedback
             else BoardCut.Clear();
         }
 
-        // Review correction R2: no leftover overrides when the track component is disabled or
+        // No leftover overrides when the track component is disabled or
         // destroyed.
         void OnDisable() { if (boardRoot != null) BoardCut.Clear(); }
 
