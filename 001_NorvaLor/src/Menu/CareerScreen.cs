@@ -31,7 +31,7 @@ namespace NorvaLor.Menu
         /// The results page (BASE_PURPOSE §6 / §11): when a run ends, its bill — the
         /// Bank, the balance, every drawn spot, and the offers — becomes the block the
         /// panel shows in place of the score eyebrow, with the prompts and the waiting
-        /// minute reading the SAME live keys (CR 49352CA8). Held from the end of the
+        /// minute reading the SAME live keys. Held from the end of the
         /// run to the moment the next one's clock starts.
         /// </summary>
         public readonly CareerValues Results = new CareerValues();
@@ -95,7 +95,7 @@ namespace NorvaLor.Menu
 
             // The page is written back here — the same frame the writer ran and the
             // same frame the panel lays it out. A signing lands whatever the route
-            // is, refusals too (BASE_PURPOSE §11–§13 / CR 63C4110B).
+            // is, refusals too (BASE_PURPOSE §11–§13).
             if (model.CareerSign.Take(ref seenSign) > 0) { Sign(model.CareerFocus - SpotRows); }
 
             if (model.Route != MenuRoute.Career) { return; }
@@ -112,7 +112,7 @@ namespace NorvaLor.Menu
         }
 
         /// <summary>
-        /// SIGN · THIS SPOT (BASE_PURPOSE §12/§13 / CR 63C4110B): a driver's offer
+        /// SIGN · THIS SPOT (BASE_PURPOSE §12/§13): a driver's offer
         /// milestone, your term, on yourself. The broker's commission is his own —
         /// from the announce room. A refusal names itself; the page is where it shows.
         /// </summary>
@@ -126,7 +126,7 @@ namespace NorvaLor.Menu
             var s = offer[i];
             if (!CareerSponsors.Game.Sign(Flow.Model.Save, s.id))
             {
-                Flow.Model.Refused.Raise();                       // the close from a refusal (BASE_PURPOSE §11 / CR 63C4110B)
+                Flow.Model.Refused.Raise();                       // the close from a refusal (BASE_PURPOSE §11)
                 return;
             }
             Debug.Log($"[Career] signed with {s.name}");
@@ -152,7 +152,7 @@ namespace NorvaLor.Menu
         }
 
         /// <summary>
-        /// The backer's page for a run (CR B3A33A10): the bill, the balance, every
+        /// The backer's page for a run: the bill, the balance, every
         /// drawn spot, the offers. It lays out when the run ENDS; `finalScore` is the
         /// one word the page has no other way to know. One layout serves the still
         /// and the live panel; `measured`'s box is where the painted prompts sit.
@@ -171,8 +171,8 @@ namespace NorvaLor.Menu
         }
 
         /// <summary>
-        /// The HUD the PLAYER chose — the same number the street's bin-glove reads
-        /// (CR 9E0023D6). The page and the thing it talks about are the one HUD.
+        /// The HUD the PLAYER chose — the same number the street's bin-glove reads.
+        /// The page and the thing it talks about are the one HUD.
         /// </summary>
         public static float HudSize => HudSettingsHook.GetSize != null ? HudSettingsHook.GetSize() : 120f;
 
@@ -180,7 +180,7 @@ namespace NorvaLor.Menu
         /// Where the hold's two lines sit on the panel: below the hold so their own
         /// text can't shift it, and below the prompt column wherever THOSE paint —
         /// beside a small bin, in the title's air on a big one — so the bill's own
-        /// prompts never draw on the words they belong to (CR 49352CA8). The HELD
+        /// prompts never draw on the words they belong to. The HELD
         /// measurement reads where the prompts REALLY are; the still (no box) keeps
         /// the hold's own defaults.
         /// </summary>
@@ -212,9 +212,9 @@ namespace NorvaLor.Menu
         /// The bill, over a bin's own still — the no-still-no-card rule, and the
         /// one frame a FRESH still exists: the world's key still registers on the
         /// frame AFTER the hold's own write, and a still caught before it would hold
-        /// the run's spot prompts under the page (CR 681E7407). One glass pane over
+        /// the run's spot prompts under the page. One glass pane over
         /// the picture; restart then lands through the Rain writer, which limits who
-        /// writes what (CR EA0CFAA4).
+        /// writes what.
         /// </summary>
         private bool DrawOnStill(Texture2D still)
         {

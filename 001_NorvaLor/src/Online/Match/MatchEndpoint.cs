@@ -5,7 +5,7 @@ using NorvaLor.Menu;
 namespace NorvaLor.Online.Match
 {
     /// <summary>
-    /// Shared machinery for both the host and the guest (PLAN-ONLINE-6): the inbox, the
+    /// Shared machinery for both the host and the guest: the inbox, the
     /// decode, the rate guard, dispatch, and the parts of the match that both sides mean
     /// exactly the same way. Subclasses supply who the peers are and the handful of genuinely
     /// different receptions.
@@ -30,7 +30,7 @@ namespace NorvaLor.Online.Match
         protected readonly OnlineMatch Owner;
         protected readonly ICompatibilitySource CompatSource;
 
-        /// <summary>The whole lineup, one slot per place (PLAN-ONLINE-7 §4.1). Members of the
+        /// <summary>The whole lineup, one slot per place. Members of the
         /// class, not of the host or the guest: the UI reads the lineup the same way whatever
         /// side the player is on.</summary>
         protected readonly Seat[] Seats = new Seat[8];
@@ -61,7 +61,7 @@ namespace NorvaLor.Online.Match
         public abstract bool ClockSynced { get; }
         public abstract long ClockOffsetMs { get; }
 
-        /// <summary>The first OTHER seat that is present, or -1 (PLAN-ONLINE-7 §8.3). The
+        /// <summary>The first OTHER seat that is present, or -1. The
         /// two-player path reads "the other rider" through this: FirstOther for the subject,
         /// and everything else keeps working without being told how many seats there are.</summary>
         public int FirstOther
@@ -140,11 +140,11 @@ namespace NorvaLor.Online.Match
         public RoundId Round { get; protected set; }
         public long StartHostMs { get; protected set; }
         public long DeadlineHostMs { get; protected set; }
-        /// <summary>Open-ended (PLAN-ONLINE-5 §2.1). Fixed when the round begins; there
+        /// <summary>Open-ended. Fixed when the round begins; there
         /// is no mode to turn it on mid-round, and a late rider inherits it with the rest.</summary>
         public bool IsSesh { get; protected set; }
         /// <summary>True while a Sesh round is being ridden: this rider has not finished and the
-        /// clock has not run out (PLAN-ONLINE-5 §1.1).</summary>
+        /// clock has not run out.</summary>
         public bool SeshOn { get { return IsSesh && Phase == MatchPhase.Riding && !MyResultGiven && HostNow < DeadlineHostMs; } }
         /// <summary>True once the clock has run out of a Sesh round.</summary>
         public bool SeshOver { get { return IsSesh && !Round.IsNone && HostNow >= DeadlineHostMs; } }
@@ -159,7 +159,7 @@ namespace NorvaLor.Online.Match
         public ResultsTable LastResults { get; protected set; }
         public bool MyResultGiven { get; protected set; }
 
-        // Wire accounting, readable by tests and the HUD (PLAN-ONLINE-6 §10). The instrumentation
+        // Wire accounting, readable by tests and the HUD. The instrumentation
         // is at the boundary, not in the engine.
         public readonly MatchStats Stats = new MatchStats();
         public string LastFault { get; private set; }
@@ -217,7 +217,7 @@ namespace NorvaLor.Online.Match
 
         private void OnBytes(int peer, MatchChannel channel, byte[] data, int offset, int count)
         {
-            // The transport owns its buffer (PLAN-ONLINE-3 §4), so the bytes must be copied out
+            // The transport owns its buffer, so the bytes must be copied out
             // here. Anything over 600 bytes is passed on empty and treated as too long.
             byte[] copy = null;
             // Null data, a count of zero, a bad offset or range, and anything over 600 bytes all
@@ -290,7 +290,7 @@ namespace NorvaLor.Online.Match
             Dispatch(p, m);
         }
 
-        /// <summary>The messages that are allowed to ride the unreliable channel (PLAN-ONLINE-3 §2.1).</summary>
+        /// <summary>The messages that are allowed to ride the unreliable channel.</summary>
         private static bool MayBeUnreliable(MsgKind k)
         {
             return k == MsgKind.Snapshot || k == MsgKind.ScorePreview || k == MsgKind.TimePing || k == MsgKind.TimePong;
@@ -303,7 +303,7 @@ namespace NorvaLor.Online.Match
             // When the subclass claims the error, the 50-strike removal check below is skipped.
             if (OnMalformed(p, err, kind)) return;
             // One mistake never gets the peer removed; a connection that keeps sending what
-            // cannot be decoded does (PLAN-ONLINE-6 §3.4).
+            // cannot be decoded does.
             if (p.Malformed >= 50) TooManyMalformed(p);
         }
 
@@ -327,7 +327,7 @@ namespace NorvaLor.Online.Match
             if (!MatchCodec.KeeperIdOk(id)) return false;
             // Setting the same ID again succeeds without sending anything.
             if (id == MyKeeperId) return true;
-            MyKeeperId = id;        // PLAN-ONLINE-7 §6: no pretence you ride with an empty ID
+            MyKeeperId = id;        // no pretence you ride with an empty ID
             SendKeeperId();
             return true;
         }
@@ -335,7 +335,7 @@ namespace NorvaLor.Online.Match
         public abstract bool SetReady(bool ready);
         public abstract bool SetCard(PlayerCard card);
 
-        /// <summary>PLAN-ONLINE-7 §8.2: a Sesh round reports each lap as it is completed. The lap
+        /// <summary>A Sesh round reports each lap as it is completed. The lap
         /// is the unit on the wire, not the whole run.</summary>
         public bool ReportLap(bool finished, bool clean, int score, int elapsedMs)
         {
@@ -356,7 +356,7 @@ namespace NorvaLor.Online.Match
             return true;
         }
 
-        /// <summary>Closes the run this rider is on (PLAN-ONLINE-7 §8.2). THIS rider's board entry
+        /// <summary>Closes the run this rider is on. THIS rider's board entry
         /// stands, and it is reported the way any finish is reported.</summary>
         public bool FinishSesh()
         {
@@ -382,14 +382,14 @@ namespace NorvaLor.Online.Match
             return true;
         }
 
-        /// <summary>Offers this rider's local result (PLAN-ONLINE-6 §3.5 calls it a submission).
+        /// <summary>Offers this rider's local result (a submission).
         /// Nobody may give more than one per round.</summary>
         public abstract bool ReportFinish(bool finished, bool clean, int score, int elapsedMs);
         public abstract bool AcknowledgeResults();
         public abstract void Leave();
 
         // A preview is a running score, not a result: it is sent about twice a second
-        // (PLAN-ONLINE-5 §5.1), over the unreliable channel, and a late one is dropped.
+        // over the unreliable channel, and a late one is dropped.
         private bool haveMyPreview;
         private int myPreviewScore;
         private int myPreviewElapsed;
@@ -399,7 +399,7 @@ namespace NorvaLor.Online.Match
         public int MyPreviewElapsedMs { get { return myPreviewElapsed; } }
 
         /// <summary>
-        /// Offers this rider's running score (PLAN-ONLINE-5 §5.1). It goes out on the next tick that is
+        /// Offers this rider's running score. It goes out on the next tick that is
         /// due, about twice a second, so a bad spot between two hits cannot flood anyone. Only while a
         /// round is being ridden and this rider has not finished.
         /// </summary>
@@ -414,7 +414,7 @@ namespace NorvaLor.Online.Match
         }
 
         /// <summary>
-        /// Gives this rider's turn up at once (PLAN-ONLINE-5 §4.2). It is reported
+        /// Gives this rider's turn up at once. It is reported
         /// as a result that did not finish, so it need not wait out the timer, and it goes
         /// through the same path a driven round does.
         /// </summary>
@@ -480,7 +480,7 @@ namespace NorvaLor.Online.Match
             seat.HaveSnap = true;
             seat.LastSnap = m.Seq;
             Stats.SnapshotsDelivered++;
-            // PLAN-ONLINE-7 §8.4: the snapshot goes to the seat it came from, and is flagged
+            // The snapshot goes to the seat it came from, and is flagged
             // when that seat is the first other rider.
             Owner.RaiseSnapshot(m.Place, m.Seq, m.Mode, m.Payload, m.Place == FirstOther);
             return true;
@@ -488,7 +488,7 @@ namespace NorvaLor.Online.Match
 
         protected void ResetSeat(int place) { Seats[place].Clear(); }
 
-        /// <summary>An older preview in the same round is discarded (PLAN-ONLINE-5 §5.1).</summary>
+        /// <summary>An older preview in the same round is discarded.</summary>
         protected bool TakePreview(MatchMessage m)
         {
             Seat p = Seats[m.Place];
@@ -510,7 +510,7 @@ namespace NorvaLor.Online.Match
 
         protected void ClearAllPreviews()
         {
-            // A previous round's board must not survive into the next one (PLAN-ONLINE-5 §2.4).
+            // A previous round's board must not survive into the next one.
             foreach (Seat s in Seats) s.ClearPreview();
         }
 
@@ -548,7 +548,7 @@ namespace NorvaLor.Online.Match
         }
 
         /// <summary>
-        /// Sends the local score when one is due (PLAN-ONLINE-5 §5.1: twice a second, not once a gate —
+        /// Sends the local score when one is due (twice a second, not once a gate —
         /// the whole point of it is to be seen before the rider has finished). Shared by both sides so
         /// the rate is one number, not two that could drift.
         /// </summary>

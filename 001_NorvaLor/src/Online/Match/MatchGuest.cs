@@ -3,7 +3,7 @@ using System;
 namespace NorvaLor.Online.Match
 {
     /// <summary>
-    /// The non-authoritative side (PLAN-ONLINE-6 §4.3). It connects to the one peer the transport
+    /// The non-authoritative side. It connects to the one peer the transport
     /// can offer, Welcomes in, adopts the table's ruleset, and from then on the host's word is what
     /// it reports.
     /// </summary>
@@ -23,7 +23,7 @@ namespace NorvaLor.Online.Match
         private bool acked;
         private bool roundMismatch;
         private bool resultsAcked;
-        private bool late;        // round already running when we arrived: no getting-ready wait (PLAN-ONLINE-5 §8.2)
+        private bool late;        // round already running when we arrived: no getting-ready wait
         private MatchMessage myResult;
         private long nextResultSend;
 
@@ -124,7 +124,7 @@ namespace NorvaLor.Online.Match
                 case MsgKind.PlayerInfo:
                     if (m.Place == MyPlace) { Stats.WrongSender++; return; }
                     // Outside the station a card is only taken while a Sesh round is being ridden,
-                    // and only for a seat this table does not know yet: a late rider (PLAN-ONLINE-7 §8.4).
+                    // and only for a seat this table does not know yet: a late rider.
                     if (Phase != MatchPhase.Station && !(IsSesh && Phase == MatchPhase.Riding && !Seats[m.Place].Present)) { Stats.WrongPhase++; return; }
                     if (!Seats[m.Place].Present) { Seats[m.Place].Clear(); Seats[m.Place].Present = true; }
                     Seats[m.Place].Card = CleanCard(m.Player);
@@ -150,7 +150,7 @@ namespace NorvaLor.Online.Match
                     break;
 
                 case MsgKind.Follow:
-                    // PLAN-ONLINE-7 §5.2: the host says where we are. Acted on from the
+                    // The host says where we are. Acted on from the
                     // station only; a host that asks while we are riding is wrong, not urgent.
                     if (Phase != MatchPhase.Station) { Stats.WrongPhase++; return; }
                     Owner.RaiseFollow(m.Target);
@@ -162,7 +162,7 @@ namespace NorvaLor.Online.Match
                     break;
 
                 case MsgKind.PlayerGone:
-                    // The host says who left (PLAN-ONLINE-7 §4.4); the seat goes back to FREE here too.
+                    // The host says who left; the seat goes back to FREE here too.
                     if (m.Place == MyPlace || m.Place == 0 || !Seats[m.Place].Present) { Stats.WrongSender++; return; }
                     ResetSeat(m.Place);
                     Owner.RaiseOtherChanged();
@@ -180,7 +180,7 @@ namespace NorvaLor.Online.Match
                     // match it.
                     roundMismatch = (m.CourseHash != b.CourseHash) || (m.RulesHash != b.RulesHash);
                     // A Sesh round does not wait for everyone: late joiners may only take
-                    // part in one that is already open-ended (PLAN-ONLINE-5 §8.2). Other
+                    // part in one that is already open-ended. Other
                     // rounds keep the getting-ready gate and never set Late.
                     late = m.Late && m.Sesh && !roundMismatch;
                     acked = late;   // skip the gate when there is nothing to gate (or nothing to happen at all)
@@ -209,7 +209,7 @@ namespace NorvaLor.Online.Match
                     break;
 
                 case MsgKind.Lap:
-                    // PLAN-ONLINE-7 §8.2: a lap is one arrival. New ones are mirrored; a
+                    // A lap is one arrival. New ones are mirrored; a
                     // duplicate is dropped.
                     if (m.Place == MyPlace || !Seats[m.Place].Present) { Stats.WrongSender++; return; }
                     if (!RoundIs(m.Round)) break;
@@ -247,7 +247,7 @@ namespace NorvaLor.Online.Match
                     break;
 
                 case MsgKind.Leave:
-                    // A removal is the host refusing us one-sidedly (PLAN-ONLINE-6 §5.5): the
+                    // A removal is the host refusing us one-sidedly: the
                     // socket stays up, so the reason has to come from the message rather than the link.
                     End(m.Leave == LeaveReason.Malformed ? DisconnectReason.Removed : DisconnectReason.HostLeft);
                     break;
@@ -259,7 +259,7 @@ namespace NorvaLor.Online.Match
         }
 
         /// <summary>
-        /// A message is only applied to the round it names (PLAN-ONLINE-4 §3); a late packet
+        /// A message is only applied to the round it names; a late packet
         /// from a round already closed is counted as stale.
         /// </summary>
         private bool RoundIs(RoundId r)
@@ -301,7 +301,7 @@ namespace NorvaLor.Online.Match
             // Past Connecting, the Welcome has arrived, so host is set.
             if (Now >= nextPing)
             {
-                // A quick burst at the front is what makes an immediate start possible (PLAN-ONLINE-4 §7).
+                // A quick burst at the front is what makes an immediate start possible.
                 Send(host.Peer, MatchChannel.Unreliable, new MatchMessage { Kind = MsgKind.TimePing, T0 = Now });
                 // The first 5 samples go out 100 ms apart, about half a second in all, and then
                 // one per second.
