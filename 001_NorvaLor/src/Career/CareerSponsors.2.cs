@@ -70,7 +70,7 @@ namespace NorvaLor.Career
         private static string Empty(string s) => string.IsNullOrEmpty(s) ? null : s;
 
         /// <summary>
-        /// Malformed text throws out of FromJson here; only Problems catches it.
+        /// Malformed text throws out of FromJson here; Problems reports it, and Boot quits 2 on it.
         /// </summary>
         public static CareerSponsors Parse(string json) =>
             new CareerSponsors(string.IsNullOrEmpty(json) ? null : JsonUtility.FromJson<SponsorFile>(json));

@@ -120,7 +120,7 @@ namespace NorvaLor.Menu
                 p.padOut = pa.buttonWest.wasPressedThisFrame;
             }
             p.vertical = vertical.Step(Mathf.Clamp(rawV, -1f, 1f), now);
-            // reversed
+            // NavRepeat steps opposite to the stick; turned back, right is positive
             p.horizontal = -horizontal.Step(Mathf.Clamp(rawH, -1f, 1f), now);
             // Typed text is handed out once and cleared, so the next read starts empty.
             if (typed.Length > 0)
