@@ -1237,8 +1237,8 @@ namespace NorvaLor.Rig
             // This must follow the write to bone 4, because the eye point is read from bone 5's
             // position.
             SolveHead(ref input, dt, snap, toeSign, gUC, fFwd, fUp);
-            WriteRot(RigSkeleton.SideBone(0, true), gUC);
-            WriteRot(RigSkeleton.SideBone(0, false), gUC);
+            WriteRot(RigSkeleton.SideBone(RigSkeleton.Shoulder, true), gUC);
+            WriteRot(RigSkeleton.SideBone(RigSkeleton.Shoulder, false), gUC);
 
             float tuckTarget = input.state == RigState.Airborne
                 ? t.spinArmTuck * Mathf.Clamp01(Mathf.Abs(input.airYawRate) / 360f) : 0f;
@@ -1262,7 +1262,7 @@ namespace NorvaLor.Rig
                 bool front = leg == 0;
                 bool left = StanceMap.IsLeft(stance, front);
                 int side = RigSkeleton.SideIndex(left);
-                Vector3 hip = bones[RigSkeleton.SideBone(4, left)].position;
+                Vector3 hip = bones[RigSkeleton.SideBone(RigSkeleton.UpperLeg, left)].position;
                 Vector3 toeDir = footTarget[side] * Vector3.forward;
                 Vector3 hipsFwd = gHips * Vector3.forward;
                 Vector3 spreadDir = front ? bodyFwd : -bodyFwd;
@@ -1274,11 +1274,11 @@ namespace NorvaLor.Rig
                 Quaternion upper = RigMath.SafeLookRotation(knee - hip, bend, skel.upperLegFrame[side]);
                 Quaternion lower = RigMath.SafeLookRotation(ankle - knee, bend, skel.lowerLegFrame[side]);
                 Quaternion foot = PoseMath.RestToPosed(footTarget[side], skel.footFrame[side]);
-                WriteRot(RigSkeleton.SideBone(4, left), PoseMath.RestToPosed(upper, skel.upperLegFrame[side]));
-                WriteRot(RigSkeleton.SideBone(5, left), PoseMath.RestToPosed(lower, skel.lowerLegFrame[side]));
+                WriteRot(RigSkeleton.SideBone(RigSkeleton.UpperLeg, left), PoseMath.RestToPosed(upper, skel.upperLegFrame[side]));
+                WriteRot(RigSkeleton.SideBone(RigSkeleton.LowerLeg, left), PoseMath.RestToPosed(lower, skel.lowerLegFrame[side]));
                 // Both foot bones get the same rotation.
-                WriteRot(RigSkeleton.SideBone(6, left), foot);
-                WriteRot(RigSkeleton.SideBone(7, left), foot);
+                WriteRot(RigSkeleton.SideBone(RigSkeleton.Foot, left), foot);
+                WriteRot(RigSkeleton.SideBone(RigSkeleton.Toes, left), foot);
             }
             if (formActive) form.Run(FormStage.AfterSolve, fctx);
         }
@@ -1472,7 +1472,7 @@ namespace NorvaLor.Rig
                 ctx.armFollow[i] = armFollow[i];
                 ctx.armOnLocator[i] = grabActive[i];
                 ctx.armLocatorPoint[i] = grabPoint[i];
-                ctx.shoulder[i] = skel.bones[RigSkeleton.SideBone(1, left)].position;
+                ctx.shoulder[i] = skel.bones[RigSkeleton.SideBone(RigSkeleton.UpperArm, left)].position;
                 ctx.armGrabW[i] = armLocW[i];
             }
             form.Run(FormStage.ArmGoals, ctx);
@@ -1499,7 +1499,7 @@ namespace NorvaLor.Rig
                 // This skips non-finite deltas and those within 1e-4° of identity.
                 if (RigMath.IsFinite(delta) && !(Quaternion.Angle(delta, Quaternion.identity) < 1e-4f))
                 {
-                    Transform shoulder = skel.bones[RigSkeleton.SideBone(0, StanceMap.IsLeft(stance, i == 0))];
+                    Transform shoulder = skel.bones[RigSkeleton.SideBone(RigSkeleton.Shoulder, StanceMap.IsLeft(stance, i == 0))];
                     shoulder.rotation = RigMath.Normalized(delta * shoulder.rotation);
                 }
             }
@@ -1626,8 +1626,8 @@ namespace NorvaLor.Rig
             bool left = StanceMap.IsLeft(stance, front);
             int side = RigSkeleton.SideIndex(left);
             float armLen = skel.armLengths[side];
-            Vector3 shoulder = bones[RigSkeleton.SideBone(1, left)].position;
-            Vector3 hip = bones[RigSkeleton.SideBone(4, left)].position;
+            Vector3 shoulder = bones[RigSkeleton.SideBone(RigSkeleton.UpperArm, left)].position;
+            Vector3 hip = bones[RigSkeleton.SideBone(RigSkeleton.UpperLeg, left)].position;
             Vector3 chestUp = gUC * Vector3.up;
             float total = 0f;
             float swivel = 0f;
@@ -1761,7 +1761,7 @@ namespace NorvaLor.Rig
             bool front = arm == 0;
             bool left = StanceMap.IsLeft(stance, front);
             int side = RigSkeleton.SideIndex(left);
-            Vector3 shoulder = bones[RigSkeleton.SideBone(1, left)].position;
+            Vector3 shoulder = bones[RigSkeleton.SideBone(RigSkeleton.UpperArm, left)].position;
             Vector3 chestFwd = gUC * Vector3.forward;
             Vector3 chestUp = gUC * Vector3.up;
             Vector3 noseward = gUC * new Vector3(-toeSign, 0f, 0f);
@@ -1920,8 +1920,8 @@ namespace NorvaLor.Rig
                 out Vector3 elbow, out Vector3 hand, out Vector3 bend, out float _);
             Quaternion upper = RigMath.SafeLookRotation(elbow - shoulder, bend, skel.upperArmFrame[side]);
             Quaternion lower = PoseMath.RestToPosed(RigMath.SafeLookRotation(hand - elbow, bend, skel.lowerArmFrame[side]), skel.lowerArmFrame[side]);
-            WriteRot(RigSkeleton.SideBone(1, left), PoseMath.RestToPosed(upper, skel.upperArmFrame[side]));
-            WriteRot(RigSkeleton.SideBone(2, left), lower);
+            WriteRot(RigSkeleton.SideBone(RigSkeleton.UpperArm, left), PoseMath.RestToPosed(upper, skel.upperArmFrame[side]));
+            WriteRot(RigSkeleton.SideBone(RigSkeleton.LowerArm, left), lower);
             Quaternion natural = lower * skel.handFrame[side] * Quaternion.Euler(natEuler);
             Quaternion handRot = natural;
             if (spaceW > 0.001f)
@@ -1933,7 +1933,7 @@ namespace NorvaLor.Rig
             }
             if (formActive && fctx.handFrameW[arm] > 1e-4f && RigMath.IsFinite(fctx.handFrame[arm]))
                 handRot = Quaternion.Slerp(handRot, RigMath.Normalized(fctx.handFrame[arm]), Mathf.Clamp01(fctx.handFrameW[arm]));
-            WriteRot(RigSkeleton.SideBone(3, left), PoseMath.RestToPosed(handRot, skel.handFrame[side]));
+            WriteRot(RigSkeleton.SideBone(RigSkeleton.Hand, left), PoseMath.RestToPosed(handRot, skel.handFrame[side]));
             WriteFingers(skel, left, curl);
         }
 
@@ -1998,14 +1998,14 @@ namespace NorvaLor.Rig
             for (int i = 0; i < 2; i++)
             {
                 bool left = i == 0;
-                Transform foot = bones[RigSkeleton.SideBone(6, left)];
-                Vector3 hip = bones[RigSkeleton.SideBone(4, left)].position;
-                Vector3 knee = bones[RigSkeleton.SideBone(5, left)].position;
+                Transform foot = bones[RigSkeleton.SideBone(RigSkeleton.Foot, left)];
+                Vector3 hip = bones[RigSkeleton.SideBone(RigSkeleton.UpperLeg, left)].position;
+                Vector3 knee = bones[RigSkeleton.SideBone(RigSkeleton.LowerLeg, left)].position;
                 Vector3 ankle = foot.position;
                 m.footPosError = Mathf.Max(m.footPosError, (ankle - ankleTarget[i]).magnitude);
                 // The rest rotation is removed and the foot frame reapplied, so the bone is
                 // compared in the same space as footTarget.
-                Quaternion footRot = foot.rotation * Quaternion.Inverse(skel.restRot[RigSkeleton.SideBone(6, left)]) * skel.footFrame[i];
+                Quaternion footRot = foot.rotation * Quaternion.Inverse(skel.restRot[RigSkeleton.SideBone(RigSkeleton.Foot, left)]) * skel.footFrame[i];
                 m.footRotError = Mathf.Max(m.footRotError, Quaternion.Angle(footRot, footTarget[i]));
                 m.minKneeFlex = Mathf.Min(m.minKneeFlex, RigMath.Flexion(hip, knee, ankle));
                 m.maxLegReach = Mathf.Max(m.maxLegReach, legReach[i]);
@@ -2016,7 +2016,7 @@ namespace NorvaLor.Rig
                 if (!grabActive[i]) continue;
                 bool left = StanceMap.IsLeft(stance, i == 0);
                 int side = RigSkeleton.SideIndex(left);
-                int handBone = RigSkeleton.SideBone(3, left);
+                int handBone = RigSkeleton.SideBone(RigSkeleton.Hand, left);
                 Transform hand = bones[handBone];
                 Quaternion handRot = hand.rotation * Quaternion.Inverse(skel.restRot[handBone]) * skel.handFrame[side];
                 Vector3 palm = hand.position + handRot * skel.palmOffset[side];
