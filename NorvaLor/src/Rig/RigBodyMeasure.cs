@@ -89,9 +89,9 @@ namespace NorvaLor.Rig
                 // side 0 fills kneeFront and side 1 fills kneeRear; the true/false argument to
                 // StanceMap.IsLeft picks which body side each one reads.
                 bool left = side == 0 ? StanceMap.IsLeft(stance, true) : StanceMap.IsLeft(stance, false);
-                Vector3 hip = b[RigSkeleton.SideBone(4, left)].position;
-                Vector3 knee = b[RigSkeleton.SideBone(5, left)].position;
-                Vector3 ankle = b[RigSkeleton.SideBone(6, left)].position;
+                Vector3 hip = b[RigSkeleton.SideBone(RigSkeleton.UpperLeg, left)].position;
+                Vector3 knee = b[RigSkeleton.SideBone(RigSkeleton.LowerLeg, left)].position;
+                Vector3 ankle = b[RigSkeleton.SideBone(RigSkeleton.Foot, left)].position;
                 // A straight leg reads 0 and the value grows with bend.
                 float f = RigMath.Flexion(hip, knee, ankle);
                 if (side == 0) s.kneeFront = f; else s.kneeRear = f;
@@ -103,13 +103,13 @@ namespace NorvaLor.Rig
             s.trunkLean = Vector3.Angle(chest - hips, Vector3.up);
 
             bool f0 = StanceMap.IsLeft(stance, true);
-            Vector3 vf = b[RigSkeleton.SideBone(1, f0)].position;
-            Vector3 vr = b[RigSkeleton.SideBone(1, !f0)].position;
-            Vector3 hf = b[RigSkeleton.SideBone(4, f0)].position;
-            Vector3 hr = b[RigSkeleton.SideBone(4, !f0)].position;
-            Vector3 handF = b[RigSkeleton.SideBone(3, f0)].position;
-            Vector3 handR = b[RigSkeleton.SideBone(3, !f0)].position;
-            // Hand heights are world-Y offsets from the same-side SideBone(1) position, not
+            Vector3 vf = b[RigSkeleton.SideBone(RigSkeleton.UpperArm, f0)].position;
+            Vector3 vr = b[RigSkeleton.SideBone(RigSkeleton.UpperArm, !f0)].position;
+            Vector3 hf = b[RigSkeleton.SideBone(RigSkeleton.UpperLeg, f0)].position;
+            Vector3 hr = b[RigSkeleton.SideBone(RigSkeleton.UpperLeg, !f0)].position;
+            Vector3 handF = b[RigSkeleton.SideBone(RigSkeleton.Hand, f0)].position;
+            Vector3 handR = b[RigSkeleton.SideBone(RigSkeleton.Hand, !f0)].position;
+            // Hand heights are world-Y offsets from the same-side SideBone(UpperArm) position, not
             // offsets along trunkUp.
             s.handFrontUp = handF.y - vf.y;
             s.handRearUp = handR.y - vr.y;
