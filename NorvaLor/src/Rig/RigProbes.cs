@@ -158,8 +158,8 @@ namespace NorvaLor.Rig
                 restRot[2] = sk.restRot[6];
                 int sF = RigSkeleton.SideIndex(lf), sR = RigSkeleton.SideIndex(!lf);
                 footFrameF = sk.footFrame[sF];                       footFrameR = sk.footFrame[sR];
-                footRestF  = sk.restRot[RigSkeleton.SideBone(6, lf)];
-                footRestR  = sk.restRot[RigSkeleton.SideBone(6, !lf)];
+                footRestF  = sk.restRot[RigSkeleton.SideBone(RigSkeleton.Foot, lf)];
+                footRestR  = sk.restRot[RigSkeleton.SideBone(RigSkeleton.Foot, !lf)];
                 haveFootFrames = true;
                 LegLength   = sk.legLength;
                 AnkleHeight = sk.ankleHeight;
