@@ -441,7 +441,7 @@ namespace NorvaLor.Rig.Form
                 bool pinToShoulder = shoulderReach != null && ctx.rig.Form.IsEnabled(t, shoulderReach);
                 if (pinToShoulder)
                 {
-                    Transform shoulderBone = sk.bones[RigSkeleton.SideBone(0, StanceMap.IsLeft(ctx.stance, side == 0))];
+                    Transform shoulderBone = sk.bones[RigSkeleton.SideBone(RigSkeleton.Shoulder, StanceMap.IsLeft(ctx.stance, side == 0))];
                     if (shoulderBone != null)
                     {
                         Vector3 shoulderRO = shoulderBone.position;

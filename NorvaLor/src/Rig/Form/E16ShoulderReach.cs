@@ -49,7 +49,7 @@ namespace NorvaLor.Rig.Form
             for (int si = 0; si < 2; si++)
             {
                 bool left = StanceMap.IsLeft(ctx.stance, si == 0);
-                Transform bone = sk.bones[RigSkeleton.SideBone(0, left)];
+                Transform bone = sk.bones[RigSkeleton.SideBone(RigSkeleton.Shoulder, left)];
                 if (bone == null) continue;
                 Vector3 target = TargetRotationVector(bone.position, ctx.shoulder[si], ctx.armGoal[si],
                     Mathf.Max(sk.armLengths[RigSkeleton.SideIndex(left)], 0.1f),

@@ -286,7 +286,7 @@ namespace NorvaLor.Rig.Form
                 // knee lift: the hand goes to its side's knee
                 if (knees > 0.0001f)
                 {
-                    Vector3 kneeP = sk.bones[RigSkeleton.SideBone(5, left)].position;
+                    Vector3 kneeP = sk.bones[RigSkeleton.SideBone(RigSkeleton.LowerLeg, left)].position;
                     // these offsets are in metres, not scaled by arm length.
                     goal = Vector3.Lerp(goal, kneeP + up * 0.06f + ffw * 0.05f, knees);
                 }

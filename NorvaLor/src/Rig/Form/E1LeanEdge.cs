@@ -275,8 +275,8 @@ namespace NorvaLor.Rig.Form
                     for (int gi = 0; gi < 2; gi++)
                     {
                         bool front = gi == 0;
-                        int bF = RigSkeleton.SideBone(6, front);
-                        int bT = RigSkeleton.SideBone(7, front);
+                        int bF = RigSkeleton.SideBone(RigSkeleton.Foot, front);
+                        int bT = RigSkeleton.SideBone(RigSkeleton.Toes, front);
                         if ((UnityEngine.Object)bones[i] == (UnityEngine.Object)sk.bones[bF]) { flat[i] = bF; side[i] = gi; }
                         else if ((UnityEngine.Object)bones[i] == (UnityEngine.Object)sk.bones[bT]) { flat[i] = bT; side[i] = gi; }
                     }
@@ -296,7 +296,7 @@ namespace NorvaLor.Rig.Form
                     // the foot bone. The result is rotated into the mounted boot frame.
                     Vector3 sb = binds[bi].MultiplyPoint3x4(v[vi]);
                     Vector3 post = sk.restPos[flat[bi]] + sk.restRot[flat[bi]] * sb;
-                    Vector3 hi = sk.restPos[RigSkeleton.SideBone(6, gi == 0)];
+                    Vector3 hi = sk.restPos[RigSkeleton.SideBone(RigSkeleton.Foot, gi == 0)];
                     float a = OverhangAngleDeg(F[gi] + U[gi] * (post - hi));
                     // the smallest angle over all meshes and both boots wins.
                     if (!float.IsNaN(a) && (float.IsNaN(worst) || a < worst)) worst = a;
