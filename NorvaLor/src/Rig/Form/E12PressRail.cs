@@ -581,7 +581,7 @@ namespace NorvaLor.Rig.Form
             if (!(aRail > Eps) && !(aButt > Eps)) return;
 
             // Goals are in body space: carry them by the pelvis' turn from rest.
-            Quaternion du = sk.bones[(int)RigSkeleton.Hips].rotation * Quaternion.Inverse(sk.restRot[(int)RigSkeleton.Hips]);
+            Quaternion du = sk.bones[RigSkeleton.Hips].rotation * Quaternion.Inverse(sk.restRot[RigSkeleton.Hips]);
 
             for (int si = 0; si < 2; si++)
             {
