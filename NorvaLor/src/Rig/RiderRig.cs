@@ -1173,7 +1173,7 @@ namespace NorvaLor.Rig
             // This places the hips bone so its mid-hip point lands on hipsMid.
             Vector3 hipsPos = hipsMid - gHips * skel.hipMidOffset;
             if (RigMath.IsFinite(hipsPos) && RigMath.IsFinite(gHips))
-                bones[1].SetPositionAndRotation(hipsPos, RigMath.Normalized(gHips * skel.restRot[1]));
+                bones[RigSkeleton.Hips].SetPositionAndRotation(hipsPos, RigMath.Normalized(gHips * skel.restRot[RigSkeleton.Hips]));
             else
                 badValue = true;
 
@@ -1526,9 +1526,9 @@ namespace NorvaLor.Rig
         {
             RigTuning t = tuning;
             Vector3 root = input.rootPosition;
-            // The eye point is bone 5 plus the chest-rotated rest offset to bone 6, so gaze is
-            // aimed before the head is written.
-            Vector3 eye = skel.bones[5].position + gUC * (skel.restPos[6] - skel.restPos[5]);
+            // The eye point is the neck bone plus the chest-rotated rest offset to the head bone, so
+            // gaze is aimed before the head is written.
+            Vector3 eye = skel.bones[RigSkeleton.Neck].position + gUC * (skel.restPos[RigSkeleton.Head] - skel.restPos[RigSkeleton.Neck]);
             Vector3 gaze;
             // The gaze source is the first match of: the form gaze point, the predicted landing
             // point in the air, the rail ahead when grinding, and the ground ahead otherwise.
@@ -2031,7 +2031,7 @@ namespace NorvaLor.Rig
                     m.maxBoneAngularSpeed = Mathf.Max(m.maxBoneAngularSpeed, Quaternion.Angle(prevLocal[i], local) / dt);
                 prevLocal[i] = local;
             }
-            if (!RigMath.IsFinite(bones[1].position)) badValue = true;
+            if (!RigMath.IsFinite(bones[RigSkeleton.Hips].position)) badValue = true;
             // hasNaN also covers non-unit rotations and any value flagged by WriteRot or the hips
             // write.
             m.hasNaN = badValue || !RigMath.IsFinite(m.footPosError) || !RigMath.IsFinite(m.maxBoneAngularSpeed);
