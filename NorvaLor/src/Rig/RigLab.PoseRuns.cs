@@ -685,7 +685,7 @@ namespace NorvaLor.Rig
             Vector3 headDir = along * 0.55f + across * 0.85f + up * 0.1f;
             if (head != null && rig is RiderRig riderRig && riderRig.Skeleton != null && riderRig.Skeleton.IsBound)
             {
-                Quaternion restWorld = rig.CharacterRoot.rotation * riderRig.Skeleton.restRot[6];
+                Quaternion restWorld = rig.CharacterRoot.rotation * riderRig.Skeleton.restRot[RigSkeleton.Head];
                 // Applies the head's turn away from its bound rest to the character's forward and
                 // flattens it to horizontal. The close-up then faces the way the head points.
                 headDir = Vector3.ProjectOnPlane(head.rotation * Quaternion.Inverse(restWorld) * rig.CharacterRoot.forward, up).normalized

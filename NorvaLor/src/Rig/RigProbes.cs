@@ -153,9 +153,9 @@ namespace NorvaLor.Rig
             {
                 // The slot order must stay hips, upper chest, head, because Measure reads
                 // restRot[0], [1] and [2] in that order.
-                restRot[0] = sk.restRot[1];
-                restRot[1] = sk.restRot[4];
-                restRot[2] = sk.restRot[6];
+                restRot[0] = sk.restRot[RigSkeleton.Hips];
+                restRot[1] = sk.restRot[RigSkeleton.UpperChest];
+                restRot[2] = sk.restRot[RigSkeleton.Head];
                 int sF = RigSkeleton.SideIndex(lf), sR = RigSkeleton.SideIndex(!lf);
                 footFrameF = sk.footFrame[sF];                       footFrameR = sk.footFrame[sR];
                 footRestF  = sk.restRot[RigSkeleton.SideBone(RigSkeleton.Foot, lf)];
