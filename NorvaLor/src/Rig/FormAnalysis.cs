@@ -295,12 +295,12 @@ namespace NorvaLor.Rig
                 case "carve_sweep_v2":
                     E1Carve(fb, r, sc, tuning);
                     E13(fb, r, T, null);
-                    int dummy;
+                    int stepCount;
                     // This reads channel 26 at fixed 3 s row changes, and the number of steps that
                     // qualified goes into the row's notes.
-                    float overshoot = RowStepOvershoot(r, 26, out dummy);
+                    float overshoot = RowStepOvershoot(r, 26, out stepCount);
                     fb.Add("E13.overshoot_step", "chest roll past its plateau after a row change (step response; D1C ground, recorded)",
-                        overshoot, "%", "recorded", -1, dummy.ToString() + " steps");
+                        overshoot, "%", "recorded", -1, stepCount.ToString() + " steps");
                     P1(fb, r, sc);
                     BootRule(fb, r);
                     Arms(fb, r, null, true);
@@ -860,9 +860,9 @@ namespace NorvaLor.Rig
                 osSum += Mathf.Max(0f, (peak - after) / plateau);
                 osN++;
             }
-            float rather = osN > 0 ? (float)(osSum / osN) * 100f : float.NaN;
-            fb.Add("E13.overshoot", "chest roll overshoot after a lean flip (mean)", rather, "%", "5 to 15",
-                InBand(rather, 5f, 15f), osN + " flips");
+            float overshoot = osN > 0 ? (float)(osSum / osN) * 100f : float.NaN;
+            fb.Add("E13.overshoot", "chest roll overshoot after a lean flip (mean)", overshoot, "%", "5 to 15",
+                InBand(overshoot, 5f, 15f), osN + " flips");
             // the same reading taken at the motor's own lean reversals
             float osLean = OvershootAtLeanFlips(r, 26, halfPeriod, out int leanFlips);
             fb.Add("E13.overshoot_lean", "chest roll overshoot after a lean flip, windows at the motor's own lean flips (D1C ground)",
@@ -999,13 +999,13 @@ namespace NorvaLor.Rig
             {
                 // Only carve_sweep_v2 calls with no script and turns set, so it gets the row-step
                 // reading. s_turns passes its script and gets the flip reading below.
-                int dummy;
-                float osRow = RowStepOvershoot(r, 67, out dummy);
+                int stepCount;
+                float osRow = RowStepOvershoot(r, 67, out stepCount);
                 // The row is written only when at least one step of 15 deg or more was found.
-                if (dummy > 0)
+                if (stepCount > 0)
                     fb.Add("ARM.overshoot", "the hands' lean past its new plateau after a row change of carve_sweep_v2 (step response, mean)",
                         osRow, "%", "10 to 20", InBand(osRow, 10f, 20f),
-                        dummy + " steps of 15 deg or more");
+                        stepCount + " steps of 15 deg or more");
             }
 
             // The lag is positive when channel 67 trails channel 1, searched up to 0.40 s.
