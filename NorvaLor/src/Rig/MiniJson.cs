@@ -81,8 +81,7 @@ namespace NorvaLor.Rig
             // The scan only collects characters, so forms like "1.2.3" or "--1" fail inside
             // double.Parse. A leading '+' is accepted. Invariant culture keeps '.' as the decimal
             // point.
-            double d = double.Parse(s.Substring(st, i - st), NumberStyles.Float | NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture);
-            return d;
+            return double.Parse(s.Substring(st, i - st), NumberStyles.Float | NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture);
         }
 
         private static string Str(string s, ref int i)
