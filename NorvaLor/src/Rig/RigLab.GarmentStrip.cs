@@ -378,9 +378,9 @@ namespace NorvaLor.Rig
             yield return null;
             LabStudio.MeasureBounds(rig.CharacterRoot, rig.BoardRoot, out Bounds bb);
             var proof = new StringBuilder("8-influence proof (12.4), s_turns at 1.50 s: ");
-            bool godAll = true;
+            bool allBuffered = true;
             int proofE = 0;
-            float godGpu = 0f, godCpu = 0f;
+            float gpuWorst = 0f, truncWorst = 0f;
             foreach (var r in rig.CharacterRoot.GetComponentsInChildren<SkinnedMeshRenderer>(true))
             {
                 if (r.name != "Rider_Anorak" && r.name != "Rider_Pants") continue;
@@ -394,7 +394,7 @@ namespace NorvaLor.Rig
                 if (gb == null)
                 {
                     proof.Append(r.name).Append(": no GPU vertex buffer (skinned on the CPU or not rendered); ");
-                    godAll = false;
+                    allBuffered = false;
                     continue;
                 }
                 int stride = gb.stride;
@@ -458,19 +458,19 @@ namespace NorvaLor.Rig
                     maxTruncated = Mathf.Max(maxTruncated, (q4 - sumB).magnitude);
                     proofE++;
                 }
-                godGpu = Mathf.Max(godGpu, maxErr);
-                godCpu = Mathf.Max(godCpu, maxTruncated);
+                gpuWorst = Mathf.Max(gpuWorst, maxErr);
+                truncWorst = Mathf.Max(truncWorst, maxTruncated);
                 proof.AppendFormat(Inv,
                     "{0}: {1} of {2} vertices with more than 4 influences checked, GPU vs 8-weight sum worst {3:0.000} mm ({4}); the same vertices skinned with only their first 4 weights would be off by up to {5:0.00} mm; ",
                     r.name, samples, pick.Count, maxErr * 1000f, bindSpace, maxTruncated * 1000f);
             }
             // Needs every checked garment to have had a GPU buffer, at least 20 vertices across
             // both garments, and a worst error of 0.0005 m (0.5 mm). A garment skipped for an
-            // unreadable mesh does not clear godAll.
-            bool godOk = godAll && proofE >= 20 && godGpu <= 0.0005f;
+            // unreadable mesh does not clear allBuffered.
+            bool skinOk = allBuffered && proofE >= 20 && gpuWorst <= 0.0005f;
             gGateLines.Add(string.Format(Inv,
                 "Skin8     {0}  {1} garment vertices: GPU skinning matches the weighted sum of their bone matrices within {2:0.000} mm (limit 0.5){3}",
-                PF(godOk), proofE, godGpu * 1000f, proofE < 20 ? " (fewer than 20 vertices with more than 4 influences)" : ""));
+                PF(skinOk), proofE, gpuWorst * 1000f, proofE < 20 ? " (fewer than 20 vertices with more than 4 influences)" : ""));
             gReport.AppendLine(proof.ToString().TrimEnd(' ', ';'));
         }
 
