@@ -735,7 +735,7 @@ namespace NorvaLor.Menu
             if (p.enter) KeepName();
         }
 
-        /// <summary>One letter moved. Only here, and only once each way (item08.md, Task 08).</summary>
+        /// <summary>One letter moved. Only here, and only once each way.</summary>
         void Letter(bool changed, bool inward)
         {
             // A letter that changed nothing is refused, so no LetterIn or LetterOut is raised.
@@ -745,7 +745,7 @@ namespace NorvaLor.Menu
         }
 
         /// <summary>Kept only if it reads: a name that is nothing but spaces would be kept and given
-        /// back as a blank, so the entry is not left for one (item08.md).</summary>
+        /// back as a blank, so the entry is not left for one.</summary>
         void KeepName()
         {
             // Name.Keep returning false leaves the name unsaved and refuses the press.
@@ -976,7 +976,7 @@ namespace NorvaLor.Menu
             }
         }
 
-        /// <summary>What the card above the menu is of today (item08.md, Task 09): which of the two
+        /// <summary>What the card above the menu is of today: which of the two
         /// cameras sits against it. The wearing rider does not move the card; only wearing a gear piece
         /// we do, and there a different piece of him. The body only changes over a whole session.</summary>
         object CardKey()
@@ -997,7 +997,7 @@ namespace NorvaLor.Menu
         /// </summary>
         public int OptionRowsShown(SlotDef s) => Math.Max(0, Math.Min(OptionRows, OptionCount(s) - OptOffset));
 
-        /// <summary>Keep the highlighted option among the four that are drawn (item08.md), the same as
+        /// <summary>Keep the highlighted option among the four that are drawn, the same as
         /// the slot list over in PromptView. Called wherever OptFocus moves or a new slot is opened.</summary>
         void FollowOptions()
         {
@@ -1058,7 +1058,7 @@ namespace NorvaLor.Menu
         public bool Dim => Route == MenuRoute.Tapes || Route == MenuRoute.Settings;
 
         /// <summary>Whether this slot wears something other than what it had when the menu opened — so
-        /// nothing is drawn against a change that was put back (item08.md, Task 07).</summary>
+        /// nothing is drawn against a change that was put back.</summary>
         public bool Changed(int slot) => !string.Equals(Worn[slot], OpenedWith[slot], StringComparison.Ordinal);
     }
 }
