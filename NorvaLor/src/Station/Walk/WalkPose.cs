@@ -115,14 +115,14 @@ namespace NorvaLor.Station.Walk
         }
         /// <summary>
         /// Lowest the PELVIS has ended, relative to where it stands
-        /// (fixproper item 11). A resting foot larger than the safety limit
+        /// A resting foot larger than the safety limit
         /// shows up here as a low end rather than as a missing ground.
         /// </summary>
         public float PelvisLow { get; private set; } = float.MaxValue;
         /// <summary>
         /// Highest the PELVIS has ended - the rise a steeper stance costs,
         /// set against the harness's fourteen-centimetre limit so a change
-        /// there can ask how much room it had (fixproper item 12).
+        /// there can ask how much room it had.
         /// </summary>
         public float PelvisHigh { get; private set; } = float.MinValue;
 
@@ -138,7 +138,7 @@ namespace NorvaLor.Station.Walk
         public float StanceReach = 0.7f;
 
         /// <summary>
-        /// Reusable staging for the each-facing gather (item 19): a frame's
+        /// Reusable staging for the each-facing gather: a frame's
         /// OFFSETS are a property of the facing, so the gathering rotates the
         /// scratch once per facing instead of carrying an array per clip per
         /// frame. Not thread-safe, and nothing of the engine is: the posing
@@ -177,10 +177,10 @@ namespace NorvaLor.Station.Walk
                 armRatio[s] = skel.armLengths[RigSkeleton.SideIndex(left)] / a;
             }
 
-            // How far a foot CAN sit while the other is set - the rung 4
+            // How far a foot CAN sit while the other is set - the
             // height the first pace's start covers - carried to the model's
             // own two legs and the height the body carries, past the
-            // constant clip length (fixprofloor item 6).
+            // constant clip length.
             StanceReach = Mathf.Clamp(
                 2f * Mathf.Sqrt(Mathf.Max(0.01f,
                     Mathf.Pow(0.5f * (skel.legLengths[0] + skel.legLengths[1]), 2) -
@@ -223,7 +223,7 @@ namespace NorvaLor.Station.Walk
         /// Finds each ankle's own lowest mesh points: the vertices weighted
         /// mostly to the ankle or toe bone, in the ankle bone's own
         /// coordinates, and the heel/toe line the foot rests along. Done
-        /// late, when the mesh is bound (rung 4 in fixproper).
+        /// late, when the mesh is bound.
         /// </summary>
         public void FindSoles(SkinnedMeshRenderer[] skins)
         {
@@ -311,7 +311,7 @@ namespace NorvaLor.Station.Walk
                 // long.
                 if (offsBuf.Length < kept.Count) offsBuf = new Vector3[kept.Count];
                 // The foot's own pitch at rest: the heel-to-toe line against
-                // the ground (fixproper.md item 11). A foot steeper than
+                // the ground. A foot steeper than
                 // fifteen degrees either way is held level instead.
                 Vector3 diff = toe - heel;
                 // Under 5 cm of horizontal heel-to-toe length, the pitch is taken as level.
@@ -344,7 +344,7 @@ namespace NorvaLor.Station.Walk
         public float MaxDrift { get; private set; }
         public float LastDrift { get; private set; }
         public int Steps { get; private set; }
-        /// <summary>Sum of the drift released with each finished step, for the test hold (item 11).</summary>
+        /// <summary>Sum of the drift released with each finished step, for the test hold.</summary>
         public float DriftSum { get; private set; }
         public string Worst = "";
 
@@ -463,8 +463,8 @@ namespace NorvaLor.Station.Walk
         /// The sole point of a foot in a given rotation that is lowest below
         /// the ankle - the point that meets the floor. `prefer` keeps a point
         /// that is within the noise of that minimum chosen, so the foot does
-        /// not flicker between two points as its angle moves (step.md, rung 4).
-        /// <paramref name="offs"/> is staging only (item 19): it is filled for
+        /// not flicker between two points as its angle moves.
+        /// <paramref name="offs"/> is staging only: it is filled for
         /// the caller while a facing's OFFSETS are rotated once - a pelvis fit
         /// and a planting are decided at the same facing and ask the same point
         /// - and never mistaken for a carried value, since every place overwrites
@@ -518,8 +518,8 @@ namespace NorvaLor.Station.Walk
             float tot = wIdle + wWalk + wJog;
             wIdle /= tot; wWalk /= tot; wJog /= tot;
 
-            // The pace's own cycle begins when it becomes the dominant pace
-            // (done-method.md item 24, attempt 2): a pace STARTS in its own
+            // The pace's own cycle begins when it becomes the dominant pace:
+            // a pace STARTS in its own
             // tempo. The phase is our own counter, so no animation of theirs
             // is below this, only the stride and the angle at which the
             // mixer draws from it.
@@ -553,7 +553,6 @@ namespace NorvaLor.Station.Walk
             clips.Add(2, phase, wJog, P, ref lowL, ref lowR);
 
             // ----- the upper body: upright against the forces acting now
-            //                       (fixsim.md item 24) -------------------
             // A gravity frame, not a heading: Frame() makes a rotation
             // carrying the direction chosen for up onto the direction given
             // for it, level at zero angle, so the tilt is the gravity
@@ -569,8 +568,7 @@ namespace NorvaLor.Station.Walk
             Quaternion shoulderRot = Frame(P[10] - P[9], P[4] - P[1]) * Quaternion.Inverse(Frame(T[10] - T[9], T[4] - T[1]));
 
             // The two planes differ rather a lot (a walk's and a jog's), so
-            // the head is O's plane in the model's head again (rung 6's test
-            // only -- fixproper item 19: the clips' twelve-degree head offset
+            // the head is O's plane in the model's head again (the clips' twelve-degree head offset
             // read as a head that wants to fall forward every time the model
             // breaks to a jog).
             Vector3 fwd = P[6] - P[5], fwdTPose = T[6] - T[5];
@@ -589,17 +587,16 @@ namespace NorvaLor.Station.Walk
             float[] rest = new float[2];
             // The clip's last-frame depth below the pelvis's natural height,
             // the distance the mixed basin reaches at each side (lowL, lowR)
-            // now carried with it (done-method.md item 17).
+            // now carried with it.
             float[] clipLow = { lowL * LegRatio, lowR * LegRatio };
             float[] lowPelvis = new float[2];
 
             // Where each foot wants to be and its pitch - each from its own
-            // step, before the gentle values settle it (done-method.md item
-            // 11), so the pelvis is found from the gentle angles and the
+            // step, before the gentle values settle it, so the pelvis is found from the gentle angles and the
             // ankles they need (2026-07-29). A step lefts only a shin, so a
             // foot's own angle must not drag its planting on the other leg: a
-            // foot with a step riding pays in ITS OWN rise (done-hybrid-point-1
-            // item 10). The ground catch can still miss, descending a few
+            // foot with a step riding pays in ITS OWN rise.
+            // The ground catch can still miss, descending a few
             // millimetres an axis late or sitting against the fields, and the
             // own-rise allowance in the harness (not a rise its figures
             // have) is the straight line of that.
@@ -611,7 +608,7 @@ namespace NorvaLor.Station.Walk
                 Vector3 o = P[ankle] - P[side];
                 Vector3 ot = T[ankle] - T[side];
 
-                // Which way the foot CARRIES, and when (done-method item 18).
+                // Which way the foot CARRIES, and when.
                 // The two-axis foot built the heading from the foot's extrapolated
                 // local forward, which swings toe-up at near-vertical before it is
                 // supposed to turn - a straight walk would turn a lost foot around
@@ -626,7 +623,7 @@ namespace NorvaLor.Station.Walk
                 // a lost foot still reads as lost); the sole's height guards
                 // drift that is not the foot's but the whole frame's. A step is
                 // part of the carry - the clip's own yaw between the steps is
-                // the body's, already counted once (item 22) - so a lost foot
+                // the body's, already counted once - so a lost foot
                 // comes home still.
                 Vector2 drift2 = new Vector2(o.x, o.z);
                 // The gate is 0 while the clip ankle sits within 5 cm horizontally of its upper
@@ -643,7 +640,7 @@ namespace NorvaLor.Station.Walk
                 float pitch = Elevation(o) - Elevation(ot);
 
                 // A foot starts its own per-axis change in the SAME frame the
-                // pitch moves in (fixsim.md item 24 closing pass): both now
+                // pitch moves in: both now
                 // follow the gravity frame directly, then get pulled up to the
                 // joint's actual start position where the two frames differ
                 // (the uprightness has to find the angle AND move where each
@@ -653,7 +650,7 @@ namespace NorvaLor.Station.Walk
                 // level axis (a planted foot faces like the model).
                 f.pitch = dt > 0f ? Mathf.MoveTowards(f.pitch, pitch, 360f * dt) : pitch;
 
-                // The sole's own state (fixproper rung 4). Very near the floor
+                // The sole's own state. Very near the floor
                 // the sole is in contact; lifted well clear the foot is off it;
                 // between the two it is settling. The sole's buried point above
                 // the floor gives the proportion. No fixed offset below the
@@ -662,8 +659,7 @@ namespace NorvaLor.Station.Walk
                 // wiggle being the foot settling on a place it cannot take
                 // exactly (its reach, the legs' fitting - made visible rather
                 // than put behind an offset), which a contact proportion in
-                // waiting dances on with the speed at impact
-                // (fixprofloor.md item 14, 2026-08-10).
+                // waiting dances on with the speed at impact.
                 float depth = Mathf.Max(0f, clipLow[s]);
                 // Contact is 1 while the clip's foot is within 6 mm of its floor and 0 beyond 28
                 // mm; 17 mm gives 0.5.
@@ -675,7 +671,7 @@ namespace NorvaLor.Station.Walk
                 {
                     // Letting go: the sole's yaw is carried from where it was
                     // held and then settles toward zero, so the sole stays
-                    // where it was (fixproper item 13).
+                    // where it was.
                     f.held = false; f.releasing = true;
                     // carryYaw keeps the held heading's offset from the current yaw, so the foot
                     // keeps its heading at release and then turns back as carryYaw decays (0.1 s
@@ -692,22 +688,22 @@ namespace NorvaLor.Station.Walk
                 footRot[s] = FootRot(s, placeYaw, f.pitch);
 
                 // The lowest point, whichever is lowest at the angle and the
-                // side to one side that has not gone (fixproper item 11).
+                // side to one side that has not gone.
                 int k = Lowest(s, footRot[s], f.held ? f.holdK : -1, out float lowOff, offsBuf);
                 // The ankle height that puts the lowest sole point SoleClear (1 mm) above the
                 // floor; lowOff is that point's offset below the ankle.
                 rest[s] = floorY + SoleClear - lowOff;
 
                 // Each foot's sense of the stance's height, under its own
-                // pitch (done-method.md item 11): on the ground the floor
+                // pitch: on the ground the floor
                 // rather than the down-tilted distance between the soles'
                 // edges.
                 lowPelvis[s] = rest[s] + Mathf.Max(0f, clipLow[s]) + (P[0].y - P[side].y) * LegRatio;
             }
             // The height the body is rested at, and where it stands:
             // whichever grounding has the floor deepest, the other needing
-            // the margin the first's foothold takes first (done-method.md
-            // item 11). Applied once the delayed start wants no rise, so a
+            // the margin the first's foothold takes first.
+            // Applied once the delayed start wants no rise, so a
             // hip standing level with the floor is not pushed past it.
             float gnd0 = Mathf.Exp(-Mathf.Max(0f, clipLow[0]) / 0.01f);
             // Each side's weight is exp(-depth / 1 cm): 0 cm gives 1, 1 cm gives 0.37, 3 cm gives
@@ -719,8 +715,8 @@ namespace NorvaLor.Station.Walk
             Vector3 place = new Vector3(bodyPos.x, maxPelvis - drop, bodyPos.z);
             b[1].SetPositionAndRotation(place, bodyRot);
 
-            // The spine near-plants where it stands between its two ways
-            // (done-method.md item 16): the nearer the hips, the more of the
+            // The spine near-plants where it stands between its two ways:
+            // the nearer the hips, the more of the
             // posture they carry, with the shoulders holding to the builder's
             // own upright.
             Transform tN = b[2], mN = b[3], hN = b[4];
@@ -732,7 +728,7 @@ namespace NorvaLor.Station.Walk
             if (b[6] != null) b[6].rotation = facing * shoulderTwist * skel.restRot[6];
 
             // The pelvis's end, relative to where it stands: the measure the
-            // harness holds against its rise limit (fixproper item 12). Our
+            // harness holds against its rise limit. Our
             // own - the reference merely keeps no account of it.
             float pelvisNow = place.y - (floorY + pelvisRest.y);
             // Low and high are kept across calls until ResetPelvis.
@@ -745,17 +741,17 @@ namespace NorvaLor.Station.Walk
             float worstDrop = 0f;
 
             // A foot that finished a step has left its spot marked held; the
-            // ground is never moved until then (item 13), and the part of the
+            // ground is never moved until then, and the part of the
             // foothold's own pitch change the ground cannot catch rides the
             // pelvis's own drop too, so the foothold later goes back exactly
             // as it is held rather than a fraction of a millimetre high
-            // beneath the ground (fixsim.md item 24, attempt 2, 2026-07-29).
+            // beneath the ground.
             for (int s = 0; s < 2; s++)
             {
                 Foot f = foot[s];
 
                 // Where the skeleton will end this frame, in the model's
-                // terms (fixproper rung 8): the body's place relative to the
+                // terms: the body's place relative to the
                 // root, and the width the body earns.
                 Vector3 pelvisAfter = skel.bones[RigSkeleton.SideBone(4, s == 0)].position;
                 // The hip's position is read here, after the pelvis was placed this frame, so the
@@ -765,8 +761,8 @@ namespace NorvaLor.Station.Walk
                 // The width is the stance's: the feet it plants stand under
                 // the body's own line, so the hips spring out from under the
                 // body, a stance wide at rest standing at least that wide, and
-                // the gait escapes to jogging if it would need to go narrower
-                // (done-method.md item 11; fixproper rung 8). The toe-up
+                // the gait escapes to jogging if it would need to go narrower.
+                // The toe-up
                 // settling is applied after the ground offset is taken.
                 int side = WalkClips.Side(21, s);
                 int bside = WalkClips.Side(17, s);
@@ -778,7 +774,7 @@ namespace NorvaLor.Station.Walk
 
                 // Releasing keeps the contact; the carry decays against
                 // where the pelvis stands now, not where it stood while the
-                // feet were moving (fixproper item 13).
+                // feet were moving.
                 if (f.releasing)
                 {
                     // On release, the carry takes the offset from the body point to where the
@@ -800,11 +796,11 @@ namespace NorvaLor.Station.Walk
                 int low = Lowest(s, rot, f.held ? f.holdK : -1, out float lowOff, offsBuf);
                 float gentleRest = floorY + SoleClear - lowOff;
 
-                // The lift comes with the position RATIO's step (bob-steps.md
-                // item 2): forward.z's position swings three millimetres and
+                // The lift comes with the position RATIO's step:
+                // forward.z's position swings three millimetres and
                 // only 55% matches the reference, so the lift tracks each
                 // foot's position span - its own step, independent of the
-                // other - and a foot's lift comes with its rise too (done-hybrid-point-1 item 6).
+                // other - and a foot's lift comes with its rise too.
                 Vector3 holdTo;
                 if (f.stepU >= 0f)
                 {
@@ -843,7 +839,6 @@ namespace NorvaLor.Station.Walk
                             // this frame keeps the gentle height it landed at; the
                             // ground is moved from next frame, where it is part of
                             // the placement rather than an overwrite of it
-                            // (fixproper item 13)
                             bodyPoint = new Vector3(f.stepTo.x, gentleRest, f.stepTo.z);
                         }
                     }
@@ -889,8 +884,8 @@ namespace NorvaLor.Station.Walk
                 steadyTarget[s] = bodyPoint;
 
                 // How far the hip stands above each held foot, beyond what the
-                // leg reaches, is what the pelvis must come down by
-                // (fixproper.md item 11). Only a FOOTHOLD places the pelvis:
+                // leg reaches, is what the pelvis must come down by.
+                // Only a FOOTHOLD places the pelvis:
                 // a foot off the floor - in a step, or letting go - cannot be
                 // asked to reach it.
                 Vector2 off = new Vector2(ankleP.x - pelvisAfter.x, ankleP.z - pelvisAfter.z);
@@ -907,11 +902,10 @@ namespace NorvaLor.Station.Walk
             }
 
             // The pelvis's own need this frame, EASED in so the last of the
-            // standing height is not lost at once (done-method.md item 14).
-            // Only a foot held UNDER THE BODY pulls the pelvis down
-            // (done-method.md item 11).
+            // standing height is not lost at once.
+            // Only a foot held UNDER THE BODY pulls the pelvis down.
             //
-            // fixsim item 24: when the pelvis has to sink this frame and a
+            // When the pelvis has to sink this frame and a
             // foot was already planted, the sink is taken at once and wound
             // back over the following frames, so the foothold is finally
             // where it's held rather than a fraction of a millimetre high
@@ -921,7 +915,7 @@ namespace NorvaLor.Station.Walk
             // How long both feet have been planted together.
             bothDown = Planted(0) && Planted(1) ? bothDown + dt : 0f;
 
-            // ----- steps (rung 9, redone) ---------------------------------
+            // ----- steps ---------------------------------
             if (settled && !pushing && foot[0].stepU < 0f && foot[1].stepU < 0f && bothDown > 0.12f)
             {
                 // Grip is how far the ankles' horizontal separation differs from the separation
@@ -965,7 +959,7 @@ namespace NorvaLor.Station.Walk
 
             // The legs carry each foot (position ratio, every axis): slightly
             // under-reach at full build, the knee bending the way the clip's
-            // knee points (step.md, step 4/5). The hips already sit at the
+            // knee points. The hips already sit at the
             // build's own place, so only the feet are carried.
             for (int s = 0; s < 2; s++)
             {
@@ -1032,7 +1026,7 @@ namespace NorvaLor.Station.Walk
                 Vector3 arm = (P[side] - P[p]) * armRatio[s];
                 Vector3 localHand = Quaternion.Inverse(facing) * (shoulder.position - body) + arm;
                 // Never raid the spine: keep the hand outside the torso on its
-                // own side (fixproper rung 1), whatever the clip says. The arm
+                // own side, whatever the clip says. The arm
                 // is built for the sizing dummy; keep a safety margin outside
                 // that make-safe-by-gate line.
                 float side_ = left ? -1f : 1f;
