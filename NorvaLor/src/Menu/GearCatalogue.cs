@@ -227,7 +227,7 @@ namespace NorvaLor.Menu
         static GearCatalogue MakeFirstBuild(bool brands, bool gloves, bool beanie)
         {
             // Goggles and jacket sit ahead of the board.
-            var googles = new SlotDef(SlotKind.Goggles, "GOGGLES", "", 1, new[]
+            var goggles = new SlotDef(SlotKind.Goggles, "GOGGLES", "", 1, new[]
             {
                 new ItemDef("goggles.sunset-mirror", SlotKind.Goggles, "SUNSET MIRROR",   ItemSource.CameWith,      Unlock.None,        true,  lens: new uint[] { 0xFFFF8A00U, 0xFFB43CFFU }),
                 new ItemDef("goggles.smoke",         SlotKind.Goggles, "SMOKE",           ItemSource.StarterKit,    Unlock.None,        false, lens: new uint[] { 0xFF5D5D66U, 0xFF3B3B42U }),
@@ -250,7 +250,7 @@ namespace NorvaLor.Menu
             });
             // Loadout indexes slots by this order, so reordering it shifts which id belongs to
             // which slot.
-            var slots = new List<SlotDef> { googles, jacket, board };
+            var slots = new List<SlotDef> { goggles, jacket, board };
             if (brands) slots.AddRange(BrandData.WearSlots(gloves, beanie));
             // One rider, the renamable default.
             return new GearCatalogue(slots.ToArray(),
