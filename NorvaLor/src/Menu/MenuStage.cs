@@ -222,16 +222,15 @@ namespace NorvaLor.Menu
             { b = station.boardRenderer.bounds; return true; }
             if (kind == StationShotKind.Booth && station.boothLamps.Length > 0)
             {
-                // This flag means "a lamp has been found", not "the first lamp". Null lamps are
-                // skipped, and if every lamp is null, no box is made.
-                bool first = false;
+                // Null lamps are skipped, and if every lamp is null, no box is made.
+                bool found = false;
                 foreach (var lamp in station.boothLamps)
                 {
                     if (lamp == null) continue;
-                    if (!first) { b = new Bounds(lamp.transform.position, Vector3.zero); first = true; }
+                    if (!found) { b = new Bounds(lamp.transform.position, Vector3.zero); found = true; }
                     else b.Encapsulate(lamp.transform.position);
                 }
-                if (first)
+                if (found)
                 {
                     // Only the lamps' spread on the floor is kept. The height is replaced by a 1.8
                     // m box whose centre is 0.9 m up, so it runs from the floor to 1.8 m.
@@ -556,7 +555,7 @@ namespace NorvaLor.Menu
                     if (dd > deep) { deep = dd; deepAgainst = sn; }
                 }
             }
-            string riderVein = "";
+            string riderNote = "";
             if (walkScene != null)
                 foreach (var rd in walkScene.riders)
                     foreach (Vector3 v in pts)
@@ -565,7 +564,7 @@ namespace NorvaLor.Menu
                         // A negative distance from a rider means the point is inside him. Its
                         // depth competes with the solids' deepest.
                         if (dist < -deep) { deep = -dist; deepAgainst = "a rider"; }
-                        if (dist < 0.15f) riderVein = " (a rider " + dist.ToString("0.00", inv) + " m from it)";
+                        if (dist < 0.15f) riderNote = " (a rider " + dist.ToString("0.00", inv) + " m from it)";
                     }
             // A pass needs the tail within 2 mm of the floor, an edge within 5 mm of a solid, no
             // more than 1 mm inside anything, and a lean of 8 to 15 degrees. If every point is
@@ -575,7 +574,7 @@ namespace NorvaLor.Menu
             said = string.Format(inv,
                 "the board by the stair: tail {0:0.0} mm over the floor (within 2), edge {1:0.0} mm from {2} (at most 5), through nothing: deepest {3:0.0} mm{4}{5} (at most 1), leaning {6:0.0} degrees (8 to 15){7}",
                 over * 1000f, near * 1000f, inside, deep * 1000f,
-                deep > 0.001f ? " in " + deepAgainst : "", "", lean, riderVein);
+                deep > 0.001f ? " in " + deepAgainst : "", "", lean, riderNote);
             return ok;
         }
         public bool ClearanceNow(out float crowd, out string crowdName, out float other)
