@@ -693,16 +693,16 @@ namespace NorvaLor.Shop
                     yield return null;
                     yield return end;
                     Color32[] streetAfter = StreetStill(wide, "street_after");
-                    Diff(streetBefore, streetAfter, out int werDiffer, out int werWorst, out double werMean);
+                    Diff(streetBefore, streetAfter, out int afterDiffer, out int afterWorst, out double afterMean);
                     // The street counts as unchanged when both totals stay within a quarter over
                     // the noise floor plus a fixed slack. With a floor of 2000 pixels and 0.050
                     // mean, up to 2600 pixels and 0.0725 pass; with no noise at all, up to 100
                     // pixels and 0.01.
-                    bool same = werDiffer <= noiseDiffer * 1.25f + 100 && werMean <= noiseMean * 1.25 + 0.01;
+                    bool same = afterDiffer <= noiseDiffer * 1.25f + 100 && afterMean <= noiseMean * 1.25 + 0.01;
                     Log(string.Format(CultureInfo.InvariantCulture,
                         "[ShopShots] the street before Enter and after Leave (the falling snow hidden): " +
                         "{0} of {1} pixels differ, by {3:0.000} of 255 on average, the largest by {2}: {4}",
-                        werDiffer, streetBefore.Length, werWorst, werMean, same ? "within the noise floor" : "MORE than the noise floor"));
+                        afterDiffer, streetBefore.Length, afterWorst, afterMean, same ? "within the noise floor" : "MORE than the noise floor"));
                     if (!same)
                     {
                         allPass = false;
