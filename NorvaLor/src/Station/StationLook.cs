@@ -389,14 +389,14 @@ namespace NorvaLor.Station {
 
             // ----- the booth lamps: the footage's own blue blink -----
             float pulse = StationClock.Pulse(beats, tuning.stationBoothPulse, tuning.stationBoothDecay);
-            int boothesT = (int)Math.Floor(beats / 4.0); // one lamp leads per four beats
+            int bars = (int)Math.Floor(beats / 4.0); // one lamp leads per four beats
             for (int i = 0; i < root.boothLamps.Length; i++) {
                 var l = root.boothLamps[i];
                 if (l == null) { continue; }
                 // The leading lamp is floor(beats / 4) modulo the lamp count. At beat 13 with
                 // three lamps, lamp 0 leads at 1.25 and the others run at 0.85. With no lamps the
                 // loop body never runs.
-                float phase = boothesT % root.boothLamps.Length == i ? 1.25f : 0.85f;
+                float phase = bars % root.boothLamps.Length == i ? 1.25f : 0.85f;
                 l.intensity = Mathf.Max(0f, tuning.stationBoothIntensity) * pulse * phase;
                 if (i < root.boothColours.Length) { l.color = root.boothColours[i]; }
             }
