@@ -1407,7 +1407,7 @@ public sealed partial class GameFlow : MonoBehaviour {
   /// at each asked time, the layout check, the wipe measure and what the
   /// binder sent, then quit.</summary>
   IEnumerator Storyboard() {
-    Time.captureFramerate = 60;
+    Time.captureFramerate = MenuStoryboard.Rate;
     Application.runInBackground = true;
     OffscreenCapture capture = null;
     var csv = new StringBuilder("still,shot,what\n");
@@ -1421,7 +1421,7 @@ public sealed partial class GameFlow : MonoBehaviour {
         CultureInfo.InvariantCulture, out float asked) ? asked : 2.7f;
     int checkFrame = MenuStoryboard.FrameOf(checkAt);
     // At 38.4 s, a shop session whose run is still going is sent back to the main menu.
-    int shopFrame = MenuStoryboard.FrameOf(38.4f);
+    int shopFrame = MenuStoryboard.FrameOf(MenuStoryboard.BackToMenu);
     var wipe = new WipeMeasure(shotsDir, Arg("-menuStoryboardFrames"));
     var lines = new StringBuilder("# still shot: the free region it keeps its subject in, the subject's box and the face (chin to hairline) in artboard units; the blocks it keeps off\n");
     try {
@@ -1432,7 +1432,7 @@ public sealed partial class GameFlow : MonoBehaviour {
       clockZero = UiClock.Now;
       frameZero = Time.frameCount;
       storyWaiting = false;
-      const float length = 40.6f;
+      const float length = MenuStoryboard.Length;
       Debug.Log("[Menu] storyboard: " + MenuStoryboard.Script.Length + " presses over " + length
           + " s, " + times.Count + " stills into " + shotsDir
           + (drawn ? ", the menu's file over them" : ", no menu file: the game's pictures only"));
