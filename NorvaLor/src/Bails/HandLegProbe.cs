@@ -73,55 +73,55 @@ namespace NorvaLor.Bails
         {
             ready = true;
             RigSkeleton skeleton = rig.Skeleton;
-            Dictionary<Transform, int> dictionary = new Dictionary<Transform, int>();
+            Dictionary<Transform, int> partOfBone = new Dictionary<Transform, int>();
             for (int i = 0; i < 2; i++)
             {
                 bool left = i == 0;
                 // Part index is 2 * side + 0 or 1, matching the order of Parts and the segments
                 // built in Measure.
-                dictionary[skeleton.bones[RigSkeleton.SideBone(4, left)]] = 2 * i;
-                dictionary[skeleton.bones[RigSkeleton.SideBone(5, left)]] = 2 * i + 1;
+                partOfBone[skeleton.bones[RigSkeleton.SideBone(4, left)]] = 2 * i;
+                partOfBone[skeleton.bones[RigSkeleton.SideBone(5, left)]] = 2 * i + 1;
             }
 
             SkinnedMeshRenderer[] componentsInChildren = ((Component)rider).GetComponentsInChildren<SkinnedMeshRenderer>();
-            foreach (SkinnedMeshRenderer val in componentsInChildren)
+            foreach (SkinnedMeshRenderer skin in componentsInChildren)
             {
                 // Vertices must be readable on the CPU. LOD1 to LOD9 copies are skipped so the
                 // same legs are not measured more than once.
-                if (val.sharedMesh == null || !val.sharedMesh.isReadable || Regex.IsMatch(((Object)val).name, "_LOD[1-9]"))
+                if (skin.sharedMesh == null || !skin.sharedMesh.isReadable || Regex.IsMatch(((Object)skin).name, "_LOD[1-9]"))
                 {
                     continue;
                 }
 
-                Transform[] bones = val.bones;
-                BoneWeight[] boneWeights = val.sharedMesh.boneWeights;
-                if (boneWeights == null || boneWeights.Length != val.sharedMesh.vertexCount)
+                Transform[] bones = skin.bones;
+                BoneWeight[] boneWeights = skin.sharedMesh.boneWeights;
+                if (boneWeights == null || boneWeights.Length != skin.sharedMesh.vertexCount)
                 {
                     continue;
                 }
 
-                int[] array = new int[boneWeights.Length];
-                int num = 0;
+                int[] partOfVertex = new int[boneWeights.Length];
+                int legVertices = 0;
                 for (int j = 0; j < boneWeights.Length; j++)
                 {
                     // Only the first bone influence decides which leg part a vertex belongs to.
                     // Vertices weighted mainly to other bones are ignored.
                     int boneIndex = boneWeights[j].boneIndex0;
-                    array[j] = ((boneIndex >= 0 && boneIndex < bones.Length && bones[boneIndex] != null && dictionary.TryGetValue(bones[boneIndex], out var value)) ? value : (-1));
-                    if (array[j] >= 0)
+                    partOfVertex[j] = ((boneIndex >= 0 && boneIndex < bones.Length && bones[boneIndex] != null && partOfBone.TryGetValue(bones[boneIndex], out var value)) ? value : (-1));
+                    if (partOfVertex[j] >= 0)
                     {
-                        num++;
+                        legVertices++;
                     }
                 }
 
                 // skins, legOf and baked are parallel lists and must stay the same length and
                 // order.
-                if (num != 0)
+                if (legVertices != 0)
                 {
-                    skins.Add(val);
-                    legOf.Add(array);
+                    skins.Add(skin);
+                    legOf.Add(partOfVertex);
                     baked.Add(new Mesh());
-                    Debug.Log($"[HandLeg] {((Object)val).name}: {num} of {boneWeights.Length} vertices on the legs");
+                    Debug.Log($"[HandLeg] {((Object)skin).name}: {legVertices} of {boneWeights.Length} vertices on the legs");
                 }
             }
 
@@ -142,13 +142,13 @@ namespace NorvaLor.Bails
                     Prepare();
                 }
 
-                bool flag = rider.State == RideState.Airborne;
+                bool airborne = rider.State == RideState.Airborne;
                 var formState = rig.FormState;
-                float num = formState != null ? Mathf.Clamp01(formState.grabWeight) : 0f;
+                float grabWeight = formState != null ? Mathf.Clamp01(formState.grabWeight) : 0f;
                 float deltaTime = Time.deltaTime;
                 // A new takeoff inside the post-landing window resets the counters before the
                 // earlier air is reported, so that air gets no summary row.
-                if (flag && !inAir)
+                if (airborne && !inAir)
                 {
                     air++;
                     airT = 0f;
@@ -162,33 +162,33 @@ namespace NorvaLor.Bails
 
                 // Measuring goes on for 0.3 s after landing, and the summary is written when that
                 // window ends.
-                if (!flag && inAir)
+                if (!airborne && inAir)
                 {
                     after = 0.3f;
                     pending = true;
                     frameTo = RideSeconds();
                 }
 
-                inAir = flag;
-                if (flag)
+                inAir = airborne;
+                if (airborne)
                 {
                     airT += deltaTime;
-                    grabMax = Mathf.Max(grabMax, num);
+                    grabMax = Mathf.Max(grabMax, grabWeight);
                     if (formState != null && formState.input.grab)
                     {
                         grabIdNow = formState.input.grabId;
                     }
                 }
 
-                if (flag || after > 0f)
+                if (airborne || after > 0f)
                 {
                     if (skins.Count > 0)
                     {
-                        Measure(num);
+                        Measure(grabWeight);
                     }
                 }
 
-                if (!flag && after > 0f)
+                if (!airborne && after > 0f)
                 {
                     after -= deltaTime;
                     if (after <= 0f && pending)
@@ -249,130 +249,130 @@ namespace NorvaLor.Bails
         private void Measure(float grab)
         {
             Transform[] bones = rig.Skeleton.bones;
-            Vector3[] array = new Vector3[4];
-            Vector3[] array2 = new Vector3[4];
+            Vector3[] segFrom = new Vector3[4];
+            Vector3[] segTo = new Vector3[4];
             for (int i = 0; i < 2; i++)
             {
                 bool left = i == 0;
-                array[2 * i] = bones[RigSkeleton.SideBone(4, left)].position;
-                array2[2 * i] = bones[RigSkeleton.SideBone(5, left)].position;
+                segFrom[2 * i] = bones[RigSkeleton.SideBone(4, left)].position;
+                segTo[2 * i] = bones[RigSkeleton.SideBone(5, left)].position;
                 // The shin segment starts where the thigh segment ends.
-                array[2 * i + 1] = array2[2 * i];
-                array2[2 * i + 1] = bones[RigSkeleton.SideBone(6, left)].position;
+                segFrom[2 * i + 1] = segTo[2 * i];
+                segTo[2 * i + 1] = bones[RigSkeleton.SideBone(6, left)].position;
             }
 
-            List<(Vector3, string, string)> list = new List<(Vector3, string, string)>();
+            List<(Vector3, string, string)> handPoints = new List<(Vector3, string, string)>();
             for (int j = 0; j < 2; j++)
             {
-                bool left2 = j == 0;
-                Transform transform = bones[RigSkeleton.SideBone(3, left2)];
-                Transform transform2 = bones[RigSkeleton.FingerBone(2, 1, left2)];
-                Transform transform3 = bones[RigSkeleton.FingerBone(2, 3, left2)];
+                bool left = j == 0;
+                Transform wrist = bones[RigSkeleton.SideBone(3, left)];
+                Transform knuckle = bones[RigSkeleton.FingerBone(2, 1, left)];
+                Transform distal = bones[RigSkeleton.FingerBone(2, 3, left)];
                 // Without a wrist bone, that hand contributes no points.
-                if (!(transform == null))
+                if (!(wrist == null))
                 {
-                    string item = (left2 ? "L" : "R");
-                    list.Add((transform.position, item, "wrist"));
-                    if (transform2 != null)
+                    string hand = (left ? "L" : "R");
+                    handPoints.Add((wrist.position, hand, "wrist"));
+                    if (knuckle != null)
                     {
                         // The palm point is the midpoint of the wrist and that finger bone.
-                        list.Add(((transform.position + transform2.position) * 0.5f, item, "palm"));
+                        handPoints.Add(((wrist.position + knuckle.position) * 0.5f, hand, "palm"));
                     }
 
-                    if (transform3 != null)
+                    if (distal != null)
                     {
-                        list.Add((transform3.position, item, "finger"));
+                        handPoints.Add((distal.position, hand, "finger"));
                     }
                 }
             }
 
-            bool flag = false;
-            foreach ((Vector3, string, string) item2 in list)
+            bool near = false;
+            foreach ((Vector3, string, string) point in handPoints)
             {
                 for (int k = 0; k < 4; k++)
                 {
                     // This is a cheap check before baking: the skinned meshes are baked only on
                     // frames where some hand point is within 0.4 m of some leg segment.
-                    if (ToSegment(item2.Item1, array[k], array2[k], out _) < 0.4f)
+                    if (ToSegment(point.Item1, segFrom[k], segTo[k], out _) < 0.4f)
                     {
-                        flag = true;
+                        near = true;
                     }
                 }
             }
 
-            if (!flag)
+            if (!near)
             {
                 return;
             }
 
-            List<(Vector3, int)> list2 = new List<(Vector3, int)>();
+            List<(Vector3, int)> legVerts = new List<(Vector3, int)>();
             for (int l = 0; l < skins.Count; l++)
             {
-                SkinnedMeshRenderer val = skins[l];
-                val.BakeMesh(baked[l], true);
+                SkinnedMeshRenderer skin = skins[l];
+                skin.BakeMesh(baked[l], true);
                 baked[l].GetVertices(verts);
-                Matrix4x4 localToWorldMatrix = ((Component)val).transform.localToWorldMatrix;
-                int[] array3 = legOf[l];
+                Matrix4x4 localToWorldMatrix = ((Component)skin).transform.localToWorldMatrix;
+                int[] partOf = legOf[l];
                 // Both counts bound the loop, so a baked mesh whose vertex count differs from the
                 // weight table cannot overrun either array.
-                for (int m = 0; m < verts.Count && m < array3.Length; m++)
+                for (int m = 0; m < verts.Count && m < partOf.Length; m++)
                 {
-                    if (array3[m] >= 0)
+                    if (partOf[m] >= 0)
                     {
-                        list2.Add((localToWorldMatrix.MultiplyPoint3x4(verts[m]), array3[m]));
+                        legVerts.Add((localToWorldMatrix.MultiplyPoint3x4(verts[m]), partOf[m]));
                     }
                 }
             }
 
-            foreach ((Vector3, string, string) item3 in list)
+            foreach ((Vector3, string, string) point in handPoints)
             {
                 for (int n = 0; n < 4; n++)
                 {
-                    float num = ToSegment(item3.Item1, array[n], array2[n], out var t);
-                    if (num > 0.4f)
+                    float toLine = ToSegment(point.Item1, segFrom[n], segTo[n], out var t);
+                    if (toLine > 0.4f)
                     {
                         continue;
                     }
 
-                    Vector3 vector = array2[n] - array[n];
-                    float magnitude = vector.magnitude;
+                    Vector3 axis = segTo[n] - segFrom[n];
+                    float magnitude = axis.magnitude;
                     if (magnitude < 0.0001f)
                     {
                         continue;
                     }
 
-                    vector /= magnitude;
-                    Vector3 value = array[n] + vector * (t * magnitude);
-                    Vector3 vector2 = item3.Item1 - value;
+                    axis /= magnitude;
+                    Vector3 footPoint = segFrom[n] + axis * (t * magnitude);
+                    Vector3 toHand = point.Item1 - footPoint;
                     // Removing the along-bone component leaves the direction from the bone to the
                     // hand, even when t is clamped at a segment end.
-                    vector2 -= Vector3.Dot(vector2, vector) * vector;
-                    float num2 = 0f;
-                    if (vector2.sqrMagnitude > 1E-08f)
+                    toHand -= Vector3.Dot(toHand, axis) * axis;
+                    float surface = 0f;
+                    if (toHand.sqrMagnitude > 1E-08f)
                     {
-                        vector2.Normalize();
-                        float num3 = Mathf.Cos(Mathf.Deg2Rad * ConeDeg);
-                        foreach (var item4 in list2)
+                        toHand.Normalize();
+                        float coneCos = Mathf.Cos(Mathf.Deg2Rad * ConeDeg);
+                        foreach (var vert in legVerts)
                         {
-                            if (item4.Item2 != n)
+                            if (vert.Item2 != n)
                             {
                                 continue;
                             }
 
-                            Vector3 rhs = item4.Item1 - array[n];
-                            float num4 = Vector3.Dot(rhs, vector);
+                            Vector3 rhs = vert.Item1 - segFrom[n];
+                            float along = Vector3.Dot(rhs, axis);
                             // Only vertices within 4 cm along the bone of the hand's foot point
                             // are considered, so the local thickness of the leg is used.
-                            if (!(Mathf.Abs(num4 - t * magnitude) > 0.04f))
+                            if (!(Mathf.Abs(along - t * magnitude) > 0.04f))
                             {
-                                Vector3 vector3 = rhs - num4 * vector;
-                                float magnitude2 = vector3.magnitude;
+                                Vector3 radial = rhs - along * axis;
+                                float radius = radial.magnitude;
                                 // A vertex counts only if it lies within ConeDeg (25°, cos ≈
                                 // 0.906) of the hand's direction around the bone. The farthest
                                 // such vertex is taken as the surface radius on the hand's side.
-                                if (!(magnitude2 < 0.0001f) && !(Vector3.Dot(vector3 / magnitude2, vector2) < num3))
+                                if (!(radius < 0.0001f) && !(Vector3.Dot(radial / radius, toHand) < coneCos))
                                 {
-                                    num2 = Mathf.Max(num2, magnitude2);
+                                    surface = Mathf.Max(surface, radius);
                                 }
                             }
                         }
@@ -381,47 +381,47 @@ namespace NorvaLor.Bails
                     {
                         // When the hand sits on the bone line there is no direction to aim the
                         // cone, so a 10 cm surface radius is assumed.
-                        num2 = 0.1f;
+                        surface = 0.1f;
                     }
 
                     // Clearance is the hand's distance to the bone line, minus the leg surface's
                     // radius toward the hand, minus a 2 cm glove allowance. For example, 0.12 m to
                     // the line with the surface at 0.08 m gives 0.02 m (2 cm), which is not
                     // logged. Negative values mean the hand is inside the leg.
-                    float num5 = num - num2 - 0.02f;
-                    if (num5 < 0.01f)
+                    float clear = toLine - surface - 0.02f;
+                    if (clear < 0.01f)
                     {
                         RiderAir component = ((Component)rig).GetComponent<RiderAir>();
                         // 9 m stands in when no clearance model is available.
-                        float value2 = (((Object)(object)component != (Object)null && component.Clear != null) ? component.Clear.Clearance(item3.Item1, out _) : 9f);
-                        var value3 = (((Object)(object)component != (Object)null && component.Clear != null) ? component.Clear.Moved : -1);
+                        float modelClear = (((Object)(object)component != (Object)null && component.Clear != null) ? component.Clear.Clearance(point.Item1, out _) : 9f);
+                        var moved = (((Object)(object)component != (Object)null && component.Clear != null) ? component.Clear.Moved : -1);
                         frames.Append(string.Format(CultureInfo.InvariantCulture, "{0:0.000},{1},{2},{3},{4},{5:0.0},{6:0.00},{7},{8:0.0},{9},{10:0.00},{11:0.0},{12:0.0},{13}\n",
                             Time.time,
                             air,
-                            item3.Item2,
-                            item3.Item3,
+                            point.Item2,
+                            point.Item3,
                             Parts[n],
-                            num5 * 100f,
+                            clear * 100f,
                             grab,
                             grabIdNow,
-                            value2 * 100f,
-                            value3,
+                            modelClear * 100f,
+                            moved,
                             t,
-                            num * 100f,
-                            num2 * 100f,
-                            ((Object)(object)component != (Object)null && component.Clear != null) ? component.Clear.Explain(item3.Item1) : ""));
+                            toLine * 100f,
+                            surface * 100f,
+                            ((Object)(object)component != (Object)null && component.Clear != null) ? component.Clear.Explain(point.Item1) : ""));
                     }
 
-                    if (num5 < worst)
+                    if (clear < worst)
                     {
-                        worst = num5;
-                        worstHand = item3.Item2;
-                        worstPoint = item3.Item3;
+                        worst = clear;
+                        worstHand = point.Item2;
+                        worstPoint = point.Item3;
                         worstPart = Parts[n];
                         worstGrabW = grab;
                         worstT = airT;
-                        worstLine = num;
-                        worstSurf = num2;
+                        worstLine = toLine;
+                        worstSurf = surface;
                     }
                 }
             }
