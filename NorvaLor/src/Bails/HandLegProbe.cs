@@ -59,12 +59,12 @@ namespace NorvaLor.Bails
         public static void Attach(RiderRig rig, RiderController rider)
         {
             // At most one probe per rig.
-            if (Path == null || ((Component)rig).GetComponent<HandLegProbe>() != null)
+            if (Path == null || rig.GetComponent<HandLegProbe>() != null)
             {
                 return;
             }
 
-            HandLegProbe handLegProbe = ((Component)rig).gameObject.AddComponent<HandLegProbe>();
+            HandLegProbe handLegProbe = rig.gameObject.AddComponent<HandLegProbe>();
             handLegProbe.rig = rig;
             handLegProbe.rider = rider;
         }
@@ -83,12 +83,12 @@ namespace NorvaLor.Bails
                 partOfBone[skeleton.bones[RigSkeleton.SideBone(5, left)]] = 2 * i + 1;
             }
 
-            SkinnedMeshRenderer[] componentsInChildren = ((Component)rider).GetComponentsInChildren<SkinnedMeshRenderer>();
+            SkinnedMeshRenderer[] componentsInChildren = rider.GetComponentsInChildren<SkinnedMeshRenderer>();
             foreach (SkinnedMeshRenderer skin in componentsInChildren)
             {
                 // Vertices must be readable on the CPU. LOD1 to LOD9 copies are skipped so the
                 // same legs are not measured more than once.
-                if (skin.sharedMesh == null || !skin.sharedMesh.isReadable || Regex.IsMatch(((Object)skin).name, "_LOD[1-9]"))
+                if (skin.sharedMesh == null || !skin.sharedMesh.isReadable || Regex.IsMatch(skin.name, "_LOD[1-9]"))
                 {
                     continue;
                 }
@@ -121,7 +121,7 @@ namespace NorvaLor.Bails
                     skins.Add(skin);
                     legOf.Add(partOfVertex);
                     baked.Add(new Mesh());
-                    Debug.Log($"[HandLeg] {((Object)skin).name}: {legVertices} of {boneWeights.Length} vertices on the legs");
+                    Debug.Log($"[HandLeg] {skin.name}: {legVertices} of {boneWeights.Length} vertices on the legs");
                 }
             }
 
@@ -207,12 +207,12 @@ namespace NorvaLor.Bails
 
         private void Report()
         {
-            RiderAir component = ((Component)rig).GetComponent<RiderAir>();
+            RiderAir component = rig.GetComponent<RiderAir>();
             // grabId is reported only if the grab weight exceeded 0.05 during the air. kind is -1
             // without a RiderAir. Distances are written in centimetres.
             airs.Append(string.Format(CultureInfo.InvariantCulture, "{0},{1},{2:0.00},{3},{4:0.00},{5:0.0},{6},{7},{8},{9:0.00},{10:0.00},{11:0.0},{12:0.0},{13:0.00},{14:0.00}\n",
                 air,
-                ((Object)(object)component != (Object)null) ? component.LastKind : (-1),
+                (component != null) ? component.LastKind : (-1),
                 airT,
                 grabMax > 0.05f ? grabIdNow : -1,
                 grabMax,
@@ -311,7 +311,7 @@ namespace NorvaLor.Bails
                 SkinnedMeshRenderer skin = skins[l];
                 skin.BakeMesh(baked[l], true);
                 baked[l].GetVertices(verts);
-                Matrix4x4 localToWorldMatrix = ((Component)skin).transform.localToWorldMatrix;
+                Matrix4x4 localToWorldMatrix = skin.transform.localToWorldMatrix;
                 int[] partOf = legOf[l];
                 // Both counts bound the loop, so a baked mesh whose vertex count differs from the
                 // weight table cannot overrun either array.
@@ -391,10 +391,10 @@ namespace NorvaLor.Bails
                     float clear = toLine - surface - 0.02f;
                     if (clear < 0.01f)
                     {
-                        RiderAir component = ((Component)rig).GetComponent<RiderAir>();
+                        RiderAir component = rig.GetComponent<RiderAir>();
                         // 9 m stands in when no clearance model is available.
-                        float modelClear = (((Object)(object)component != (Object)null && component.Clear != null) ? component.Clear.Clearance(point.Item1, out _) : 9f);
-                        var moved = (((Object)(object)component != (Object)null && component.Clear != null) ? component.Clear.Moved : -1);
+                        float modelClear = ((component != null && component.Clear != null) ? component.Clear.Clearance(point.Item1, out _) : 9f);
+                        var moved = ((component != null && component.Clear != null) ? component.Clear.Moved : -1);
                         frames.Append(string.Format(CultureInfo.InvariantCulture, "{0:0.000},{1},{2},{3},{4},{5:0.0},{6:0.00},{7},{8:0.0},{9},{10:0.00},{11:0.0},{12:0.0},{13}\n",
                             Time.time,
                             air,
@@ -409,7 +409,7 @@ namespace NorvaLor.Bails
                             t,
                             toLine * 100f,
                             surface * 100f,
-                            ((Object)(object)component != (Object)null && component.Clear != null) ? component.Clear.Explain(point.Item1) : ""));
+                            (component != null && component.Clear != null) ? component.Clear.Explain(point.Item1) : ""));
                     }
 
                     if (clear < worst)
