@@ -30,9 +30,9 @@ namespace NorvaLor.Bails
         /// Parts watched while the rider is at rest: three body parts and four
         /// side bones. The board is checked after them.
         private static readonly int[] Watched = {
-            1, 4, 6,
-            RigSkeleton.SideBone(3, true), RigSkeleton.SideBone(3, false),
-            RigSkeleton.SideBone(6, true), RigSkeleton.SideBone(6, false),
+            RigSkeleton.Hips, RigSkeleton.UpperChest, RigSkeleton.Head,
+            RigSkeleton.SideBone(RigSkeleton.Hand, true), RigSkeleton.SideBone(RigSkeleton.Hand, false),
+            RigSkeleton.SideBone(RigSkeleton.Foot, true), RigSkeleton.SideBone(RigSkeleton.Foot, false),
         };
 
         private BailRagdoll r;

@@ -79,8 +79,8 @@ namespace NorvaLor.Bails
                 bool left = i == 0;
                 // Part index is 2 * side + 0 or 1, matching the order of Parts and the segments
                 // built in Measure.
-                partOfBone[skeleton.bones[RigSkeleton.SideBone(4, left)]] = 2 * i;
-                partOfBone[skeleton.bones[RigSkeleton.SideBone(5, left)]] = 2 * i + 1;
+                partOfBone[skeleton.bones[RigSkeleton.SideBone(RigSkeleton.UpperLeg, left)]] = 2 * i;
+                partOfBone[skeleton.bones[RigSkeleton.SideBone(RigSkeleton.LowerLeg, left)]] = 2 * i + 1;
             }
 
             SkinnedMeshRenderer[] componentsInChildren = rider.GetComponentsInChildren<SkinnedMeshRenderer>();
@@ -254,18 +254,18 @@ namespace NorvaLor.Bails
             for (int i = 0; i < 2; i++)
             {
                 bool left = i == 0;
-                segFrom[2 * i] = bones[RigSkeleton.SideBone(4, left)].position;
-                segTo[2 * i] = bones[RigSkeleton.SideBone(5, left)].position;
+                segFrom[2 * i] = bones[RigSkeleton.SideBone(RigSkeleton.UpperLeg, left)].position;
+                segTo[2 * i] = bones[RigSkeleton.SideBone(RigSkeleton.LowerLeg, left)].position;
                 // The shin segment starts where the thigh segment ends.
                 segFrom[2 * i + 1] = segTo[2 * i];
-                segTo[2 * i + 1] = bones[RigSkeleton.SideBone(6, left)].position;
+                segTo[2 * i + 1] = bones[RigSkeleton.SideBone(RigSkeleton.Foot, left)].position;
             }
 
             List<(Vector3, string, string)> handPoints = new List<(Vector3, string, string)>();
             for (int j = 0; j < 2; j++)
             {
                 bool left = j == 0;
-                Transform wrist = bones[RigSkeleton.SideBone(3, left)];
+                Transform wrist = bones[RigSkeleton.SideBone(RigSkeleton.Hand, left)];
                 Transform knuckle = bones[RigSkeleton.FingerBone(2, 1, left)];
                 Transform distal = bones[RigSkeleton.FingerBone(2, 3, left)];
                 // Without a wrist bone, that hand contributes no points.

@@ -391,7 +391,7 @@ namespace NorvaLor.Bails
         void HandPoints(RigSkeleton skel, bool left, List<Vector3> into)
         {
             into.Clear();
-            Transform hand = skel.bones[RigSkeleton.SideBone(3, left)];
+            Transform hand = skel.bones[RigSkeleton.SideBone(RigSkeleton.Hand, left)];
             Transform index = skel.bones[RigSkeleton.FingerBone(2, 1, left)];
             Transform little = skel.bones[RigSkeleton.FingerBone(2, 3, left)];
             if (hand == null) return;
@@ -483,7 +483,7 @@ namespace NorvaLor.Bails
         /// <summary>
         /// Shoulder, elbow and hand for the left side, then the right, indexed as side·3 + limb.
         /// </summary>
-        static readonly int[] Smoothed = { RigSkeleton.SideBone(1, true), RigSkeleton.SideBone(2, true), RigSkeleton.SideBone(3, true), RigSkeleton.SideBone(1, false), RigSkeleton.SideBone(2, false), RigSkeleton.SideBone(3, false) };
+        static readonly int[] Smoothed = { RigSkeleton.SideBone(RigSkeleton.UpperArm, true), RigSkeleton.SideBone(RigSkeleton.LowerArm, true), RigSkeleton.SideBone(RigSkeleton.Hand, true), RigSkeleton.SideBone(RigSkeleton.UpperArm, false), RigSkeleton.SideBone(RigSkeleton.LowerArm, false), RigSkeleton.SideBone(RigSkeleton.Hand, false) };
 
         bool Step(float dt)
         {
@@ -535,9 +535,9 @@ namespace NorvaLor.Bails
                 bool left = side == 0;
                 // Shoulder, elbow, wrist. The whole arm turns about the
                 // shoulder; nothing but the hand is free.
-                Transform ua = skel.bones[RigSkeleton.SideBone(1, left)];
-                Transform la = skel.bones[RigSkeleton.SideBone(2, left)];
-                Transform hand = skel.bones[RigSkeleton.SideBone(3, left)];
+                Transform ua = skel.bones[RigSkeleton.SideBone(RigSkeleton.UpperArm, left)];
+                Transform la = skel.bones[RigSkeleton.SideBone(RigSkeleton.LowerArm, left)];
+                Transform hand = skel.bones[RigSkeleton.SideBone(RigSkeleton.Hand, left)];
                 if (ua == null || la == null || hand == null) continue;
 
                 // How much of this hand's hold is the arms themselves.
@@ -740,9 +740,9 @@ namespace NorvaLor.Bails
                 slide[side] = Vector3.Lerp(slide[side], Vector3.zero, k);
                 if (slide[side].sqrMagnitude < 1e-8f) continue;
                 bool left = side == 0;
-                Transform ua = skel.bones[RigSkeleton.SideBone(1, left)];
-                Transform la = skel.bones[RigSkeleton.SideBone(2, left)];
-                Transform hand = skel.bones[RigSkeleton.SideBone(3, left)];
+                Transform ua = skel.bones[RigSkeleton.SideBone(RigSkeleton.UpperArm, left)];
+                Transform la = skel.bones[RigSkeleton.SideBone(RigSkeleton.LowerArm, left)];
+                Transform hand = skel.bones[RigSkeleton.SideBone(RigSkeleton.Hand, left)];
                 // What is left of the slide is still applied, so the hand returns smoothly rather
                 // than snapping back.
                 if (ua != null && la != null && hand != null) MoveHand(ua, la, hand, slide[side]);
