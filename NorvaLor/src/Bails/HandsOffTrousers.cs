@@ -94,7 +94,7 @@ namespace NorvaLor.Bails
             return g.ToArray();
         }
 
-        const int Thigh = 4, Shin = 5, Fnr = 6;
+        const int Thigh = 4, Shin = 5, Foot = 6;
 
         public HandsOffTrousers(RiderRig rig, RiderController rider)
         { this.rig = rig; Build(rider); }
@@ -129,7 +129,7 @@ namespace NorvaLor.Bails
                 bool left = side == 0;
                 Transform thigh = skel.bones[RigSkeleton.SideBone(Thigh, left)];
                 Transform shin = skel.bones[RigSkeleton.SideBone(Shin, left)];
-                Transform foot = skel.bones[RigSkeleton.SideBone(Fnr, left)];
+                Transform foot = skel.bones[RigSkeleton.SideBone(Foot, left)];
                 // A missing leg bone leaves Built false, so Apply does nothing for this rig.
                 if (thigh == null || shin == null || foot == null) return;
                 parts[2 * side] = new Part { bone = thigh, child = shin };
@@ -361,7 +361,7 @@ namespace NorvaLor.Bails
             if (Mathf.Abs(deg) < 1e-3f) return;
             bool left = side == 0;
             Transform thigh = skel.bones[RigSkeleton.SideBone(Thigh, left)];
-            Transform foot = skel.bones[RigSkeleton.SideBone(Fnr, left)];
+            Transform foot = skel.bones[RigSkeleton.SideBone(Foot, left)];
             if (thigh == null || foot == null) return;
             Vector3 ax = (foot.position - thigh.position).normalized;
             // The foot lies on the turning axis, so its position stays put. Its rotation is saved
