@@ -232,7 +232,7 @@ namespace NorvaLor
             // Nothing to say and no chain running means no panel at all.
             if (ta <= 0f && ra <= 0f && !ch && !chaining) return;
 
-            string name = "", spot = "", ppts = "", chain = "", pend = "", prot = "";
+            string name = "", spot = "", points = "", chain = "", pend = "", mult = "";
             bool link = false, first = false;
             Color c = Color.white;
             float alpha = 1f;
@@ -243,7 +243,7 @@ namespace NorvaLor
                 var (nm, sp) = TrickCallout.SplitTag(callout.Name, callout.Tag);
                 name = nm;
                 spot = sp;
-                ppts = TrickCallout.PointsText(callout.Points);
+                points = TrickCallout.PointsText(callout.Points);
                 link = callout.Link;
                 first = callout.NewSpot;
                 alpha = ta;
@@ -266,16 +266,16 @@ namespace NorvaLor
             {
                 chain = TrickCallout.ChainText(sc.Labels, 4);
                 pend = sc.PendingTotal.ToString("N0");
-                prot = TrickCallout.MultiplierText(sc.Multiplier);
+                mult = TrickCallout.MultiplierText(sc.Multiplier);
             }
 
             float nw = name.Length > 0 ? calloutName.CalcSize(new GUIContent(name)).x : 0f;
             float sw = spot.Length > 0 ? calloutSpot.CalcSize(new GUIContent(spot)).x : 0f;
-            float pw = ppts.Length > 0 ? calloutPoints.CalcSize(new GUIContent(ppts)).x : 0f;
+            float pw = points.Length > 0 ? calloutPoints.CalcSize(new GUIContent(points)).x : 0f;
             float line1 = nw + sw + (pw > 0f ? 16f + pw : 0f)
                         + (link ? 98f : 0f) + (first ? 134f : 0f);
             float pendW = chaining ? (calloutPending.CalcSize(new GUIContent(pend)).x + 10f
-                                      + calloutPending.CalcSize(new GUIContent(prot)).x) : 0f;
+                                      + calloutPending.CalcSize(new GUIContent(mult)).x) : 0f;
             float chainW = chain.Length > 0 ? calloutChain.CalcSize(new GUIContent(chain)).x : 0f;
             float line2 = chaining ? (chainW + 36f + pendW) : 0f;
 
@@ -306,7 +306,7 @@ namespace NorvaLor
             if (pw > 0f)
             {
                 startX += 16f;
-                Text(new Rect(startX, 700f, pw + 4f, 48f), ppts, calloutPoints, Fade(Accent, alpha * (chaining ? 1f : alpha)), false);
+                Text(new Rect(startX, 700f, pw + 4f, 48f), points, calloutPoints, Fade(Accent, alpha * (chaining ? 1f : alpha)), false);
                 startX += pw;
             }
             if (link)
@@ -335,7 +335,7 @@ namespace NorvaLor
                 Text(new Rect(x + 28f, y, Mathf.Max(0f, px - (x + 28f) - 36f), 34f), chain, calloutChain, Dim, false);
                 float pMult = calloutPending.CalcSize(new GUIContent(pend)).x;
                 Text(new Rect(px, y, pMult + 4f, 34f), pend, calloutPending, Color.white, false);
-                Text(new Rect(px + pMult + 10f, y, pendW - pMult, 34f), prot, calloutPending, Accent, false);
+                Text(new Rect(px + pMult + 10f, y, pendW - pMult, 34f), mult, calloutPending, Accent, false);
 
                 // The chain's hold: a bar that runs down while the next trick must still come.
                 float g = sc.Suspended ? 1f : sc.Grace01;
