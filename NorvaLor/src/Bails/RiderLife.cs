@@ -203,7 +203,7 @@ namespace NorvaLor.Bails
             // head, even after a very hard kick.
             settle = Mathf.Clamp(settle + settleV * dt, -1.2f, 1.2f);
             float chestKick = -Mathf.Lerp(chestRest, chestHard, effort) * drawn + landChest * settle;
-            float sholdKick = Mathf.Lerp(shoulderRest, shoulderHard, effort) * drawn - landShoulders * settle;
+            float shoulderKick = Mathf.Lerp(shoulderRest, shoulderHard, effort) * drawn - landShoulders * settle;
 
             // The head and neck are set in world space from these captured values, so the chest's
             // breathing tilt never changes where the head points.
@@ -213,15 +213,15 @@ namespace NorvaLor.Bails
             for (int s = 0; s < 2; s++)
             {
                 bool left = s == 0;
-                Transform sh = b[Side(0, left)], up2 = b[Side(1, left)];
-                if (sh == null || up2 == null) continue;
+                Transform sh = b[Side(0, left)], upperArm = b[Side(1, left)];
+                if (sh == null || upperArm == null) continue;
                 // The upper arm's world rotation is put back after the shoulder moves, so the
                 // shrug lifts the shoulder without swinging the arm.
-                Quaternion arm = up2.rotation;
+                Quaternion arm = upperArm.rotation;
                 // The left side is negated so the two shoulders move as a mirror pair about the
                 // same axis.
-                sh.rotation = Quaternion.AngleAxis(sholdKick * (left ? -1f : 1f), turnAxis) * sh.rotation;
-                up2.rotation = arm;
+                sh.rotation = Quaternion.AngleAxis(shoulderKick * (left ? -1f : 1f), turnAxis) * sh.rotation;
+                upperArm.rotation = arm;
             }
 
             // The per-rider seed offsets the noise phase so nearby riders don't wander in step.
