@@ -213,7 +213,7 @@ namespace NorvaLor.Bails
             for (int s = 0; s < 2; s++)
             {
                 bool left = s == 0;
-                Transform sh = b[Side(0, left)], upperArm = b[Side(1, left)];
+                Transform sh = b[Side(RigSkeleton.Shoulder, left)], upperArm = b[Side(RigSkeleton.UpperArm, left)];
                 if (sh == null || upperArm == null) continue;
                 // The upper arm's world rotation is put back after the shoulder moves, so the
                 // shrug lifts the shoulder without swinging the arm.
