@@ -43,11 +43,11 @@ namespace NorvaLor.Feedback
         /// <summary>ms of main-thread CPU the over frame spent, or -1 where the clock read failed;
         /// a failed read stops the counter for the rest of the run (the flag below).</summary>
         static readonly float[] overCpuMs = new float[MaxOver];
-        static readonly int[] overCount2 = new int[MaxOver];
+        static readonly int[] overEmits = new int[MaxOver];
         static int depth;
         static long cpu0;
         static long frameCpuNs;
-        static int frameCountNote;
+        static int frameEmits;
         static bool cpuClockFailed;
         const int ClockThreadCpu = 16; // CLOCK_THREAD_CPUTIME_ID: CPU this thread spent, not wall time.
         [DllImport("/usr/lib/libSystem.B.dylib")]
@@ -76,7 +76,7 @@ namespace NorvaLor.Feedback
             return Stopwatch.GetTimestamp();
         }
 
-        public static void Note(int n) { if (!Suspended) frameCountNote += n; }
+        public static void Note(int n) { if (!Suspended) frameEmits += n; }
 
         public static void End(long t0, Part part)
         {
@@ -108,14 +108,14 @@ namespace NorvaLor.Feedback
                     // This is -1 only once the flag is set; a frame recorded before that keeps its
                     // value.
                     overCpuMs[overCount] = cpuClockFailed ? -1f : (float)(frameCpuNs * 1e-6);
-                    overCount2[overCount] = frameCountNote;
+                    overEmits[overCount] = frameEmits;
                     overCount++;
                 }
                 perFrame[count++] = ms;
             }
             ticks = 0;
             frameCpuNs = 0;
-            frameCountNote = 0;
+            frameEmits = 0;
             for (int i = 0; i < PartCount; i++) partTicks[i] = 0;
         }
 
@@ -154,7 +154,7 @@ namespace NorvaLor.Feedback
                     overFrame[i], overIndex[i], overIndex[i] < skip ? ", in the first " + skip + ", not in the figures above" : "",
                     overMs[at] + overMs[at + 1] + overMs[at + 2] + overMs[at + 3] + overMs[at + 4],
                     overMs[at], overMs[at + 1], overMs[at + 2], overMs[at + 3], overMs[at + 4],
-                    overCpuMs[i] < 0 ? "n/a" : overCpuMs[i].ToString("0.000", inv), overCount2[i]);
+                    overCpuMs[i] < 0 ? "n/a" : overCpuMs[i].ToString("0.000", inv), overEmits[i]);
             }
             return s.ToString();
         }
