@@ -86,23 +86,23 @@ public sealed class SnowSprayModel
         t = tuning ?? new SnowFeedbackTuning();
         rng = new SnowRandom(t.seed);
         // Negative budgets count as zero, and an emitter with zero budget drops every request.
-        int num = Mathf.Max(0, t.budgetFlakes);
-        int num2 = Mathf.Max(0, t.budgetPowder);
-        int num3 = Mathf.Max(0, t.budgetSparks);
-        int num4 = num + num2 + num3;
+        int flakes = Mathf.Max(0, t.budgetFlakes);
+        int powder = Mathf.Max(0, t.budgetPowder);
+        int sparks = Mathf.Max(0, t.budgetSparks);
+        int total = flakes + powder + sparks;
         // Budgets are scaled down together so the total stays within 1500. Example: 1000/800/200
         // scales by 0.75 to 750/600/150. Truncation can leave the sum slightly under 1500.
-        if (num4 > 1500)
+        if (total > 1500)
         {
-            float num5 = 1500f / (float)num4;
-            num = (int)((float)num * num5);
-            num2 = (int)((float)num2 * num5);
-            num3 = (int)((float)num3 * num5);
+            float scale = 1500f / (float)total;
+            flakes = (int)((float)flakes * scale);
+            powder = (int)((float)powder * scale);
+            sparks = (int)((float)sparks * scale);
         }
 
-        expiry[0] = new float[num];
-        expiry[1] = new float[num2];
-        expiry[2] = new float[num3];
+        expiry[0] = new float[flakes];
+        expiry[1] = new float[powder];
+        expiry[2] = new float[sparks];
     }
 
     public int Budget(SprayEmitter e)
@@ -115,17 +115,17 @@ public sealed class SnowSprayModel
     /// </summary>
     public int Alive(SprayEmitter e)
     {
-        float[] array = expiry[(int)e];
-        int num = 0;
-        for (int i = 0; i < array.Length; i++)
+        float[] slots = expiry[(int)e];
+        int held = 0;
+        for (int i = 0; i < slots.Length; i++)
         {
-            if (array[i] > Time)
+            if (slots[i] > Time)
             {
-                num++;
+                held++;
             }
         }
 
-        return num;
+        return held;
     }
 
     public int AliveTotal()
@@ -180,8 +180,8 @@ public sealed class SnowSprayModel
         }
 
         // Large frame times are capped at maxStep so one long frame can't burst a huge count.
-        float num = Mathf.Min(inp.dt, t.maxStep);
-        if (inp.paused || num <= 0f)
+        float dt = Mathf.Min(inp.dt, t.maxStep);
+        if (inp.paused || dt <= 0f)
         {
             // While paused, Time does not advance, but the anchor follows the rider. Spray after
             // the pause then doesn't smear across the distance moved.
@@ -190,14 +190,14 @@ public sealed class SnowSprayModel
             return;
         }
 
-        Time += num;
-        lastDt = num;
+        Time += dt;
+        lastDt = dt;
         SnowFrame fr = SnowFrame.From(inp, t.useGapAnchor != 0, t.gapSpreadMax);
         Vector3 ground = fr.ground;
-        float magnitude = (ground - prevPos).magnitude;
+        float moved = (ground - prevPos).magnitude;
         // A jump well beyond what speed allows drops the path anchor, so PathPoint does not spread
         // spray along the jump. Example: speed 10 and dt 0.02 allow teleportDistance + 0.6.
-        if (havePrev && magnitude > t.teleportDistance + 2f * (fr.speed * num + 0.1f))
+        if (havePrev && moved > t.teleportDistance + 2f * (fr.speed * dt + 0.1f))
         {
             havePrev = false;
         }
@@ -210,26 +210,26 @@ public sealed class SnowSprayModel
         signalsView.contactAir = inp.signals.contactState == RideContactState.Air;
         signalsView.brake = Mathf.Clamp01(inp.brake);
         SignalsView s = signalsView;
-        bool num2 = (inp.state == RideState.Normal || inp.state == RideState.Buttering) && !s.contactAir;
-        bool flag = num2 && fr.Hovering(t.hoverGap, t.gapSpreadMax);
+        bool onSnow = (inp.state == RideState.Normal || inp.state == RideState.Buttering) && !s.contactAir;
+        bool hovering = onSnow && fr.Hovering(t.hoverGap, t.gapSpreadMax);
         // Contact must run before every emitter, since AtContact reads cw, cPoint and cAxis set
         // here.
         Contact(inp, fr);
         if (inp.Has(RideFeedbackEvents.Landed))
         {
-            LandingBurst(inp, fr, num);
+            LandingBurst(inp, fr, dt);
         }
 
         // A pop counts only from snow: on snow this step or the last, or landing this step. Pops
         // at a rail end make no puff.
-        if (inp.Has(RideFeedbackEvents.Popped) && !inp.Has(RideFeedbackEvents.RailEnd) && (prevOnSnow || num2 || inp.Has(RideFeedbackEvents.Landed)))
+        if (inp.Has(RideFeedbackEvents.Popped) && !inp.Has(RideFeedbackEvents.RailEnd) && (prevOnSnow || onSnow || inp.Has(RideFeedbackEvents.Landed)))
         {
-            PopPuff(inp, fr, num);
+            PopPuff(inp, fr, dt);
         }
 
         if (inp.Has(RideFeedbackEvents.Pushed))
         {
-            PushScrape(inp, fr, num);
+            PushScrape(inp, fr, dt);
         }
 
         if (inp.Has(RideFeedbackEvents.Bonked))
@@ -251,9 +251,9 @@ public sealed class SnowSprayModel
             pendingBail = false;
         }
 
-        if (num2 && !flag && fr.speed >= t.sprayMinSpeed)
+        if (onSnow && !hovering && fr.speed >= t.sprayMinSpeed)
         {
-            EdgeSpray(inp, fr, s, num);
+            EdgeSpray(inp, fr, s, dt);
         }
         else
         {
@@ -262,7 +262,7 @@ public sealed class SnowSprayModel
             accSheet = (accPlume = (accBrake = (accTrail = (accDust = 0f))));
         }
 
-        if (!num2 || s.skid != RideSkidState.Brake)
+        if (!onSnow || s.skid != RideSkidState.Brake)
         {
             // Toe/heel brake memory is kept only while braking on snow. After that the hysteresis
             // starts over.
@@ -271,7 +271,7 @@ public sealed class SnowSprayModel
 
         if (inp.state == RideState.Bailed && !s.contactAir && fr.speed >= t.bailDragMinSpeed)
         {
-            BailDrag(inp, fr, num);
+            BailDrag(inp, fr, dt);
         }
         else
         {
@@ -284,11 +284,11 @@ public sealed class SnowSprayModel
         {
             if (inp.grindSnow)
             {
-                GrindSnow(inp, fr, num);
+                GrindSnow(inp, fr, dt);
             }
             else
             {
-                RailSparks(inp, fr, num);
+                RailSparks(inp, fr, dt);
             }
         }
         else
@@ -298,7 +298,7 @@ public sealed class SnowSprayModel
 
         prevPos = ground;
         havePrev = true;
-        prevOnSnow = num2;
+        prevOnSnow = onSnow;
         // The contact point is interpolated next step only if it was valid this step.
         havePrevC = cw > 0f;
         prevCPoint = cPoint;
@@ -317,14 +317,14 @@ public sealed class SnowSprayModel
         cPoint = inp.contactPoint;
         // contactAlong is projected onto the ground plane. If it is nearly along the normal, the
         // frame's forward axis is used instead.
-        Vector3 vector = inp.contactAlong - Vector3.Dot(inp.contactAlong, fr.n) * fr.n;
-        float magnitude = vector.magnitude;
-        cAxis = ((magnitude > 0.0001f) ? (vector / magnitude) : fr.f);
-        float num = Mathf.Abs(Vector3.Dot(cAxis, fr.t));
-        float num2 = Mathf.Sqrt(Mathf.Max(0f, 1f - num * num));
-        // Extent of the patch across the r axis. An axis along travel (num = 1) gives
-        // butterPatchWidth, and an axis across travel (num = 0) gives butterPatchLength.
-        cAcross = t.butterPatchLength * num2 + t.butterPatchWidth * num;
+        Vector3 flat = inp.contactAlong - Vector3.Dot(inp.contactAlong, fr.n) * fr.n;
+        float magnitude = flat.magnitude;
+        cAxis = ((magnitude > 0.0001f) ? (flat / magnitude) : fr.f);
+        float cosTravel = Mathf.Abs(Vector3.Dot(cAxis, fr.t));
+        float sinTravel = Mathf.Sqrt(Mathf.Max(0f, 1f - cosTravel * cosTravel));
+        // Extent of the patch across the r axis. An axis along travel (cosTravel = 1) gives
+        // butterPatchWidth, and an axis across travel (cosTravel = 0) gives butterPatchLength.
+        cAcross = t.butterPatchLength * sinTravel + t.butterPatchWidth * cosTravel;
     }
 
     private Vector3 AtContact(Vector3 p, float lat, in SnowFrame fr)
@@ -380,39 +380,39 @@ public sealed class SnowSprayModel
 
     private void EdgeSpray(in RideFeedbackInput inp, in SnowFrame fr, in SignalsView s, float dt)
     {
-        bool flag = s.skid == RideSkidState.Brake;
+        bool braking = s.skid == RideSkidState.Brake;
         // BrakeSide is used only when braking with little side slip. Real sliding follows
         // SpraySide.
-        float num = ((flag && Mathf.Abs(fr.vr) <= t.slideSideSpeed) ? BrakeSide(s.incl) : SpraySide(fr.vr, s.edge, t.slideSideSpeed, t.edgeSideDeadband));
+        float side = ((braking && Mathf.Abs(fr.vr) <= t.slideSideSpeed) ? BrakeSide(s.incl) : SpraySide(fr.vr, s.edge, t.slideSideSpeed, t.edgeSideDeadband));
         float load = s.load;
-        float num2 = Mathf.Abs(fr.vr);
-        float num3 = 0.5f * t.boardLength;
+        float slip = Mathf.Abs(fr.vr);
+        float halfLength = 0.5f * t.boardLength;
         // Braking with little lean makes no edge sheet.
-        float num4 = ((flag && Mathf.Abs(s.incl) < t.brakeSheetMinLean) ? 0f : Mathf.Abs(s.edge));
+        float edge = ((braking && Mathf.Abs(s.incl) < t.brakeSheetMinLean) ? 0f : Mathf.Abs(s.edge));
         // Grows with edge beyond the deadband, speed and load, capped at maxEdgeRate. Example:
         // rate 2, edge 30, deadband 10, speed 10 and load 1 give 400 before the cap.
-        float num5 = Mathf.Min(t.maxEdgeRate, t.carveRate * Mathf.Max(0f, num4 - t.carveEdgeDeadband) * fr.speed * load);
-        int num6 = Take(ref accSheet, num5, dt);
-        for (int i = 0; i < num6; i++)
+        float sheetRate = Mathf.Min(t.maxEdgeRate, t.carveRate * Mathf.Max(0f, edge - t.carveEdgeDeadband) * fr.speed * load);
+        int count = Take(ref accSheet, sheetRate, dt);
+        for (int i = 0; i < count; i++)
         {
-            float num7 = ((num != 0f) ? num : rng.Sign());
-            Vector3 vector = PathPoint(fr.ground) + fr.r * (num7 * 0.5f * t.boardWidth) + fr.f * (rng.Range(0f - t.carveAlongShare, t.carveAlongShare) * num3) + fr.n * t.sprayLift;
-            vector = AtContact(vector, num7, in fr);
-            float num8 = t.carveJitter;
-            float num9 = (t.carveSideSpeed + t.carveSideSpeedPerMs * fr.speed) * (1f + num8 * (2f * rng.Value() - 1f));
-            float num10 = t.carveUpSpeed * (1f + num8 * (2f * rng.Value() - 1f));
-            Vector3 vel = (t.inheritVelocity - t.backShare) * fr.speed * fr.t + fr.r * (num7 * num9) + fr.n * num10;
-            Add(SprayEmitter.Flakes, SprayKind.EdgeSheet, vector, vel, rng.Range(t.carveSizeMin, t.carveSizeMax), rng.Range(t.carveLifeMin, t.carveLifeMax), 1f, fr);
-            Mist(vector, vel, in fr);
+            float lat = ((side != 0f) ? side : rng.Sign());
+            Vector3 p = PathPoint(fr.ground) + fr.r * (lat * 0.5f * t.boardWidth) + fr.f * (rng.Range(0f - t.carveAlongShare, t.carveAlongShare) * halfLength) + fr.n * t.sprayLift;
+            p = AtContact(p, lat, in fr);
+            float jitter = t.carveJitter;
+            float sideSpeed = (t.carveSideSpeed + t.carveSideSpeedPerMs * fr.speed) * (1f + jitter * (2f * rng.Value() - 1f));
+            float upSpeed = t.carveUpSpeed * (1f + jitter * (2f * rng.Value() - 1f));
+            Vector3 vel = (t.inheritVelocity - t.backShare) * fr.speed * fr.t + fr.r * (lat * sideSpeed) + fr.n * upSpeed;
+            Add(SprayEmitter.Flakes, SprayKind.EdgeSheet, p, vel, rng.Range(t.carveSizeMin, t.carveSizeMax), rng.Range(t.carveLifeMin, t.carveLifeMax), 1f, fr);
+            Mist(p, vel, in fr);
         }
 
-        if (num2 >= t.slideSideSpeed)
+        if (slip >= t.slideSideSpeed)
         {
-            float num11 = Mathf.Min(t.maxEdgeRate, t.skidRate * num2 * load);
-            num6 = Take(ref accPlume, num11, dt);
-            for (int j = 0; j < num6; j++)
+            float plumeRate = Mathf.Min(t.maxEdgeRate, t.skidRate * slip * load);
+            count = Take(ref accPlume, plumeRate, dt);
+            for (int j = 0; j < count; j++)
             {
-                Plume(inp, fr, num, num2, SprayKind.EdgePlume);
+                Plume(inp, fr, side, slip, SprayKind.EdgePlume);
             }
         }
         else
@@ -422,13 +422,13 @@ public sealed class SnowSprayModel
 
         if (s.brake > 0.05f)
         {
-            float num12 = Mathf.Min(t.maxEdgeRate, t.brakeRate * s.brake * fr.speed * load);
-            num6 = Take(ref accBrake, num12, dt);
-            for (int k = 0; k < num6; k++)
+            float ploughRate = Mathf.Min(t.maxEdgeRate, t.brakeRate * s.brake * fr.speed * load);
+            count = Take(ref accBrake, ploughRate, dt);
+            for (int k = 0; k < count; k++)
             {
                 // Brake plough slip is at least half the speed scaled by brake, so it sprays even
                 // without side slip.
-                Plume(inp, fr, num, Mathf.Max(num2, 0.5f * fr.speed * s.brake), SprayKind.BrakePlough);
+                Plume(inp, fr, side, Mathf.Max(slip, 0.5f * fr.speed * s.brake), SprayKind.BrakePlough);
             }
         }
         else
@@ -441,8 +441,8 @@ public sealed class SnowSprayModel
         {
             // The trail rate rises from zero at trailMinSpeed, so it doesn't jump on when that
             // speed is crossed.
-            num6 = Take(ref accTrail, t.trailRate * (fr.speed - t.trailMinSpeed) * load, dt);
-            for (int l = 0; l < num6; l++)
+            count = Take(ref accTrail, t.trailRate * (fr.speed - t.trailMinSpeed) * load, dt);
+            for (int l = 0; l < count; l++)
             {
                 TailFlake(inp, fr, endSign, SprayKind.Trail, 0.3f, 0.9f);
             }
@@ -454,8 +454,8 @@ public sealed class SnowSprayModel
 
         if (fr.speed > t.dustMinSpeed)
         {
-            num6 = Take(ref accDust, t.dustRate * fr.speed * load, dt);
-            for (int m = 0; m < num6; m++)
+            count = Take(ref accDust, t.dustRate * fr.speed * load, dt);
+            for (int m = 0; m < count; m++)
             {
                 TailFlake(inp, fr, endSign, SprayKind.Dust, 0.15f, 0.5f);
             }
@@ -468,18 +468,18 @@ public sealed class SnowSprayModel
 
     private void Plume(in RideFeedbackInput inp, in SnowFrame fr, float side, float slip, SprayKind kind)
     {
-        float num = ((side != 0f) ? side : rng.Sign());
-        float num2 = 0.5f * t.boardLength;
-        Vector3 vector = PathPoint(fr.ground) + fr.r * (num * 0.5f * t.boardWidth) + fr.f * (rng.Range(-1f, 1f) * num2) + fr.n * t.sprayLift;
-        vector = AtContact(vector, num, in fr);
-        float num3 = rng.Range(0f - t.skidSpreadDeg, t.skidSpreadDeg) * (MathF.PI / 180f);
-        Vector3 vector2 = fr.r * num;
-        Vector3 direction = vector2 * Mathf.Cos(num3) + Vector3.Cross(fr.n, vector2) * Mathf.Sin(num3);
-        float num4 = (t.skidSideSpeed + t.skidSideSpeedPerSlip * slip) * rng.Range(0.6f, 1.4f);
-        float num5 = (t.skidUpSpeed + t.skidUpPerSlip * slip) * rng.Range(0.5f, 1.3f);
-        Vector3 vel = t.inheritVelocity * fr.speed * fr.t + direction * num4 + fr.n * num5;
-        Add(SprayEmitter.Flakes, kind, vector, vel, rng.Range(t.skidSizeMin, t.skidSizeMax), rng.Range(t.skidLifeMin, t.skidLifeMax), 1f, fr);
-        Mist(vector, vel, in fr);
+        float lat = ((side != 0f) ? side : rng.Sign());
+        float halfLength = 0.5f * t.boardLength;
+        Vector3 p = PathPoint(fr.ground) + fr.r * (lat * 0.5f * t.boardWidth) + fr.f * (rng.Range(-1f, 1f) * halfLength) + fr.n * t.sprayLift;
+        p = AtContact(p, lat, in fr);
+        float spread = rng.Range(0f - t.skidSpreadDeg, t.skidSpreadDeg) * (MathF.PI / 180f);
+        Vector3 sideDir = fr.r * lat;
+        Vector3 direction = sideDir * Mathf.Cos(spread) + Vector3.Cross(fr.n, sideDir) * Mathf.Sin(spread);
+        float sideSpeed = (t.skidSideSpeed + t.skidSideSpeedPerSlip * slip) * rng.Range(0.6f, 1.4f);
+        float upSpeed = (t.skidUpSpeed + t.skidUpPerSlip * slip) * rng.Range(0.5f, 1.3f);
+        Vector3 vel = t.inheritVelocity * fr.speed * fr.t + direction * sideSpeed + fr.n * upSpeed;
+        Add(SprayEmitter.Flakes, kind, p, vel, rng.Range(t.skidSizeMin, t.skidSizeMax), rng.Range(t.skidLifeMin, t.skidLifeMax), 1f, fr);
+        Mist(p, vel, in fr);
     }
 
     private void Mist(Vector3 p, Vector3 vel, in SnowFrame fr)
@@ -495,14 +495,14 @@ public sealed class SnowSprayModel
 
     private void TailFlake(in RideFeedbackInput inp, in SnowFrame fr, float endSign, SprayKind kind, float upMin, float upMax)
     {
-        Vector3 vector = PathPoint(fr.ground) + fr.f * (endSign * 0.45f * t.boardLength) + fr.r * (rng.Range(-0.5f, 0.5f) * t.boardWidth) + fr.n * t.sprayLift;
+        Vector3 p = PathPoint(fr.ground) + fr.f * (endSign * 0.45f * t.boardLength) + fr.r * (rng.Range(-0.5f, 0.5f) * t.boardWidth) + fr.n * t.sprayLift;
         if (cw > 0f)
         {
-            vector = AtContact(vector, rng.Range(-1f, 1f), in fr);
+            p = AtContact(p, rng.Range(-1f, 1f), in fr);
         }
 
         Vector3 vel = 0.5f * t.inheritVelocity * fr.speed * fr.t + fr.n * rng.Range(upMin, upMax) + fr.r * rng.Range(-0.4f, 0.4f);
-        Add(SprayEmitter.Flakes, kind, vector, vel, rng.Range(t.trailSizeMin, t.trailSizeMax), rng.Range(t.trailLifeMin, t.trailLifeMax), 1f, fr);
+        Add(SprayEmitter.Flakes, kind, p, vel, rng.Range(t.trailSizeMin, t.trailSizeMax), rng.Range(t.trailLifeMin, t.trailLifeMax), 1f, fr);
     }
 
     private void LandingBurst(in RideFeedbackInput inp, in SnowFrame fr, float dt)
@@ -513,45 +513,45 @@ public sealed class SnowSprayModel
             return;
         }
 
-        float num = ((inp.landingQuality == LandingQuality.Sketchy) ? t.sketchyBoost : 1f);
+        float boost = ((inp.landingQuality == LandingQuality.Sketchy) ? t.sketchyBoost : 1f);
         // Counts round to nearest (+0.5). Sketchy landings multiply by sketchyBoost after the
         // fanMax cap, so they can exceed it.
-        int num2 = (int)(Mathf.Min(t.fanMax, t.fanBase + t.fanPerSpeed * landingSpeed) * num * t.sprayAmount + 0.5f);
-        int num3 = (int)(Mathf.Min(t.cloudMax, t.cloudBase + t.cloudPerSpeed * landingSpeed) * num * t.sprayAmount + 0.5f);
-        float num4 = 0.5f * t.boardLength;
-        float num5 = t.fanHalfAngleDeg * (MathF.PI / 180f);
-        for (int i = 0; i < num2; i++)
+        int fanCount = (int)(Mathf.Min(t.fanMax, t.fanBase + t.fanPerSpeed * landingSpeed) * boost * t.sprayAmount + 0.5f);
+        int cloudCount = (int)(Mathf.Min(t.cloudMax, t.cloudBase + t.cloudPerSpeed * landingSpeed) * boost * t.sprayAmount + 0.5f);
+        float halfLength = 0.5f * t.boardLength;
+        float halfAngle = t.fanHalfAngleDeg * (MathF.PI / 180f);
+        for (int i = 0; i < fanCount; i++)
         {
-            float num6 = rng.Range(0f - num5, num5);
-            Vector3 vector = fr.t * Mathf.Cos(num6) + fr.r * Mathf.Sin(num6);
+            float angle = rng.Range(0f - halfAngle, halfAngle);
+            Vector3 dir = fr.t * Mathf.Cos(angle) + fr.r * Mathf.Sin(angle);
             // The side offset takes the sign of the fan angle, so each flake starts on the side it
             // flies toward.
-            Vector3 vector2 = fr.ground + fr.f * (rng.Range(-1f, 1f) * num4) + fr.r * (Mathf.Sign(num6) * rng.Value() * 0.5f * t.boardWidth) + fr.n * t.sprayLift;
-            float num7 = (t.fanOutBase + t.fanOutPerSpeed * landingSpeed) * rng.Range(0.5f, 1.2f);
-            float num8 = (t.fanUpBase + t.fanUpPerSpeed * landingSpeed) * rng.Range(0.4f, 1.1f);
-            Vector3 vel = 0.75f * t.inheritVelocity * fr.speed * fr.t + vector * num7 + fr.n * num8;
-            Add(SprayEmitter.Flakes, SprayKind.LandingFan, vector2, vel, rng.Range(t.fanSizeMin, t.fanSizeMax), rng.Range(t.fanLifeMin, t.fanLifeMax), 1f, fr);
+            Vector3 p = fr.ground + fr.f * (rng.Range(-1f, 1f) * halfLength) + fr.r * (Mathf.Sign(angle) * rng.Value() * 0.5f * t.boardWidth) + fr.n * t.sprayLift;
+            float outSpeed = (t.fanOutBase + t.fanOutPerSpeed * landingSpeed) * rng.Range(0.5f, 1.2f);
+            float upSpeed = (t.fanUpBase + t.fanUpPerSpeed * landingSpeed) * rng.Range(0.4f, 1.1f);
+            Vector3 vel = 0.75f * t.inheritVelocity * fr.speed * fr.t + dir * outSpeed + fr.n * upSpeed;
+            Add(SprayEmitter.Flakes, SprayKind.LandingFan, p, vel, rng.Range(t.fanSizeMin, t.fanSizeMax), rng.Range(t.fanLifeMin, t.fanLifeMax), 1f, fr);
         }
 
-        for (int j = 0; j < num3; j++)
+        for (int j = 0; j < cloudCount; j++)
         {
-            float num9 = rng.Range(0f, MathF.PI * 2f);
-            Vector3 vector3 = fr.f * Mathf.Cos(num9) + fr.r * Mathf.Sin(num9);
-            Vector3 vector4 = fr.ground + fr.f * rng.Range(-0.7f, 0.7f) + fr.r * rng.Range(-0.35f, 0.35f) + fr.n * 0.05f;
-            Vector3 vel = 0.5f * t.inheritVelocity * fr.speed * fr.t + vector3 * rng.Range(t.cloudSpeedMin, t.cloudSpeedMax) + fr.n * rng.Range(t.cloudUpMin, t.cloudUpMax);
-            Add(SprayEmitter.Powder, SprayKind.LandingCloud, vector4, vel, rng.Range(t.cloudSizeMin, t.cloudSizeMax), rng.Range(t.cloudLifeMin, t.cloudLifeMax), rng.Range(t.cloudAlphaMin, t.cloudAlphaMax), fr);
+            float angle = rng.Range(0f, MathF.PI * 2f);
+            Vector3 dir = fr.f * Mathf.Cos(angle) + fr.r * Mathf.Sin(angle);
+            Vector3 p = fr.ground + fr.f * rng.Range(-0.7f, 0.7f) + fr.r * rng.Range(-0.35f, 0.35f) + fr.n * 0.05f;
+            Vector3 vel = 0.5f * t.inheritVelocity * fr.speed * fr.t + dir * rng.Range(t.cloudSpeedMin, t.cloudSpeedMax) + fr.n * rng.Range(t.cloudUpMin, t.cloudUpMax);
+            Add(SprayEmitter.Powder, SprayKind.LandingCloud, p, vel, rng.Range(t.cloudSizeMin, t.cloudSizeMax), rng.Range(t.cloudLifeMin, t.cloudLifeMax), rng.Range(t.cloudAlphaMin, t.cloudAlphaMax), fr);
         }
     }
 
     private void PopPuff(in RideFeedbackInput inp, in SnowFrame fr, float dt)
     {
-        int num = (int)((t.popBase + t.popPerStrength * Mathf.Clamp01(inp.popStrength)) * t.sprayAmount + 0.5f);
-        for (int i = 0; i < num; i++)
+        int count = (int)((t.popBase + t.popPerStrength * Mathf.Clamp01(inp.popStrength)) * t.sprayAmount + 0.5f);
+        for (int i = 0; i < count; i++)
         {
             // Puffs start behind the board and drift back against travel.
-            Vector3 vector = fr.ground + fr.back * (0.35f * t.boardLength) + fr.r * (rng.Range(-0.5f, 0.5f) * t.boardWidth) + fr.n * 0.05f;
+            Vector3 p = fr.ground + fr.back * (0.35f * t.boardLength) + fr.r * (rng.Range(-0.5f, 0.5f) * t.boardWidth) + fr.n * 0.05f;
             Vector3 vel = 0.3f * t.inheritVelocity * fr.speed * fr.t - fr.t * rng.Range(0.5f, 1.5f) + fr.n * rng.Range(t.popUpMin, t.popUpMax) + fr.r * rng.Range(-0.4f, 0.4f);
-            Add(SprayEmitter.Powder, SprayKind.Puff, vector, vel, rng.Range(t.popSizeMin, t.popSizeMax), rng.Range(t.popLifeMin, t.popLifeMax), rng.Range(t.cloudAlphaMin, t.cloudAlphaMax), fr);
+            Add(SprayEmitter.Powder, SprayKind.Puff, p, vel, rng.Range(t.popSizeMin, t.popSizeMax), rng.Range(t.popLifeMin, t.popLifeMax), rng.Range(t.cloudAlphaMin, t.cloudAlphaMax), fr);
         }
     }
 
@@ -560,21 +560,21 @@ public sealed class SnowSprayModel
         Vector3 bonkPoint = inp.bonkPoint;
         // For objects, the fall reference is the bonk point's height above ground, at least 0.3.
         // For trees it is the fixed BonkPointHeight.
-        float num = ((!inp.bonkTree) ? Mathf.Max(0.3f, bonkPoint.y - fr.ground.y) : BonkPointHeight);
-        float num2 = bonkPoint.y - num;
+        float height = ((!inp.bonkTree) ? Mathf.Max(0.3f, bonkPoint.y - fr.ground.y) : BonkPointHeight);
+        float floorY = bonkPoint.y - height;
         // These counts equal BonkFlakes and BonkPuffs scaled by sprayAmount.
-        int num3 = (int)(16f * t.sprayAmount + 0.5f);
-        int num4 = (int)(6f * t.sprayAmount + 0.5f);
-        for (int i = 0; i < num3; i++)
+        int flakes = (int)(16f * t.sprayAmount + 0.5f);
+        int puffs = (int)(6f * t.sprayAmount + 0.5f);
+        for (int i = 0; i < flakes; i++)
         {
-            float num5 = rng.Range(0f, MathF.PI * 2f);
-            Vector3 vector = new Vector3(Mathf.Cos(num5), 0f, Mathf.Sin(num5));
-            Vector3 p = bonkPoint + vector * rng.Range(0f, 0.12f) + Vector3.up * rng.Range(0f, 0.05f);
-            Vector3 vel = 0.25f * inp.velocity + vector * rng.Range(0.5f, 1.8f) + Vector3.up * rng.Range(0.6f, 2f);
-            Add(SprayEmitter.Flakes, SprayKind.Bonk, p, vel, rng.Range(t.trailSizeMin, t.trailSizeMax) * 1.2f, rng.Range(0.5f, BonkPointHeight), 1f, fr, p.y - num2);
+            float angle = rng.Range(0f, MathF.PI * 2f);
+            Vector3 dir = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
+            Vector3 p = bonkPoint + dir * rng.Range(0f, 0.12f) + Vector3.up * rng.Range(0f, 0.05f);
+            Vector3 vel = 0.25f * inp.velocity + dir * rng.Range(0.5f, 1.8f) + Vector3.up * rng.Range(0.6f, 2f);
+            Add(SprayEmitter.Flakes, SprayKind.Bonk, p, vel, rng.Range(t.trailSizeMin, t.trailSizeMax) * 1.2f, rng.Range(0.5f, BonkPointHeight), 1f, fr, p.y - floorY);
         }
 
-        for (int j = 0; j < num4; j++)
+        for (int j = 0; j < puffs; j++)
         {
             Vector3 p2 = bonkPoint + new Vector3(rng.Range(-0.15f, 0.15f), rng.Range(-0.05f, 0.1f), rng.Range(-0.15f, 0.15f));
             Vector3 vel2 = 0.15f * inp.velocity + new Vector3(rng.Range(-0.4f, 0.4f), rng.Range(0.1f, 0.5f), rng.Range(-0.4f, 0.4f));
@@ -586,26 +586,26 @@ public sealed class SnowSprayModel
             return;
         }
 
-        int num6 = (int)(60f * t.sprayAmount + 0.5f);
-        int num7 = (int)(12f * t.sprayAmount + 0.5f);
-        for (int k = 0; k < num6; k++)
+        int treeFlakes = (int)(60f * t.sprayAmount + 0.5f);
+        int treePuffs = (int)(12f * t.sprayAmount + 0.5f);
+        for (int k = 0; k < treeFlakes; k++)
         {
-            float num8 = rng.Range(0f, MathF.PI * 2f);
+            float angle = rng.Range(0f, MathF.PI * 2f);
             // The square root of a uniform value spreads points evenly over the disc of radius
             // TreeSnowRadius instead of bunching at the centre.
-            float num9 = 1.4f * Mathf.Sqrt(rng.Value());
+            float radius = 1.4f * Mathf.Sqrt(rng.Value());
             // Tree snow starts between TreeSnowLow and TreeSnowHigh above the bonk point and falls
             // downward.
-            Vector3 p3 = bonkPoint + new Vector3(Mathf.Cos(num8) * num9, rng.Range(1.1f, 3.4f), Mathf.Sin(num8) * num9);
+            Vector3 p3 = bonkPoint + new Vector3(Mathf.Cos(angle) * radius, rng.Range(1.1f, 3.4f), Mathf.Sin(angle) * radius);
             Vector3 vel3 = new Vector3(rng.Range(-0.3f, 0.3f), rng.Range(-1.2f, -0.2f), rng.Range(-0.3f, 0.3f));
-            Add(SprayEmitter.Flakes, SprayKind.TreeShake, p3, vel3, rng.Range(t.trailSizeMin, t.trailSizeMax) * 1.4f, rng.Range(1f, 1.8f), 1f, fr, p3.y - num2);
+            Add(SprayEmitter.Flakes, SprayKind.TreeShake, p3, vel3, rng.Range(t.trailSizeMin, t.trailSizeMax) * 1.4f, rng.Range(1f, 1.8f), 1f, fr, p3.y - floorY);
         }
 
-        for (int l = 0; l < num7; l++)
+        for (int l = 0; l < treePuffs; l++)
         {
-            float num10 = rng.Range(0f, MathF.PI * 2f);
-            float num11 = 1.4f * Mathf.Sqrt(rng.Value());
-            Vector3 p4 = bonkPoint + new Vector3(Mathf.Cos(num10) * num11, rng.Range(1.1f, 3.4f), Mathf.Sin(num10) * num11);
+            float angle = rng.Range(0f, MathF.PI * 2f);
+            float radius = 1.4f * Mathf.Sqrt(rng.Value());
+            Vector3 p4 = bonkPoint + new Vector3(Mathf.Cos(angle) * radius, rng.Range(1.1f, 3.4f), Mathf.Sin(angle) * radius);
             Vector3 vel4 = new Vector3(rng.Range(-0.25f, 0.25f), rng.Range(-1.1f, -0.5f), rng.Range(-0.25f, 0.25f));
             Add(SprayEmitter.Powder, SprayKind.TreeShake, p4, vel4, rng.Range(0.35f, 0.7f), rng.Range(1.2f, 2f), rng.Range(0.22f, 0.38f), fr);
         }
@@ -613,8 +613,8 @@ public sealed class SnowSprayModel
 
     private void PushScrape(in RideFeedbackInput inp, in SnowFrame fr, float dt)
     {
-        int num = (int)(t.pushCount * t.sprayAmount + 0.5f);
-        for (int i = 0; i < num; i++)
+        int count = (int)(t.pushCount * t.sprayAmount + 0.5f);
+        for (int i = 0; i < count; i++)
         {
             Vector3 p = fr.ground + fr.r * (t.pushSide + rng.Range(-0.08f, 0.08f)) + fr.back * (t.pushBack + rng.Range(-0.15f, 0.15f)) + fr.n * t.sprayLift;
             Vector3 vel = fr.back * rng.Range(1.5f, 3.5f) + fr.n * rng.Range(0.8f, 2f) + fr.r * rng.Range(-0.5f, 1f);
@@ -624,48 +624,48 @@ public sealed class SnowSprayModel
 
     private void BailBurst(in RideFeedbackInput inp, in SnowFrame fr, float speed)
     {
-        int num = (int)(Mathf.Min(t.bailMax, t.bailBase + t.bailPerSpeed * speed) * t.sprayAmount + 0.5f);
-        for (int i = 0; i < num; i++)
+        int count = (int)(Mathf.Min(t.bailMax, t.bailBase + t.bailPerSpeed * speed) * t.sprayAmount + 0.5f);
+        for (int i = 0; i < count; i++)
         {
-            float num2 = rng.Range(-140f, 140f) * (MathF.PI / 180f);
-            Vector3 vector = fr.t * Mathf.Cos(num2) + fr.r * Mathf.Sin(num2);
-            Vector3 vector2 = fr.ground + fr.n * 0.15f + fr.f * rng.Range(-0.4f, 0.4f) + fr.r * rng.Range(-0.3f, 0.3f);
-            float num3 = (t.bailOut + t.bailOutPerSpeed * speed) * rng.Range(0.3f, 1.1f);
-            float num4 = (t.bailUp + t.bailUpPerSpeed * speed) * rng.Range(0.3f, 1.1f);
-            Vector3 vel = t.inheritVelocity * speed * fr.t + vector * num3 + fr.n * num4;
+            float angle = rng.Range(-140f, 140f) * (MathF.PI / 180f);
+            Vector3 dir = fr.t * Mathf.Cos(angle) + fr.r * Mathf.Sin(angle);
+            Vector3 p = fr.ground + fr.n * 0.15f + fr.f * rng.Range(-0.4f, 0.4f) + fr.r * rng.Range(-0.3f, 0.3f);
+            float outSpeed = (t.bailOut + t.bailOutPerSpeed * speed) * rng.Range(0.3f, 1.1f);
+            float upSpeed = (t.bailUp + t.bailUpPerSpeed * speed) * rng.Range(0.3f, 1.1f);
+            Vector3 vel = t.inheritVelocity * speed * fr.t + dir * outSpeed + fr.n * upSpeed;
             if (rng.Value() < t.bailPowderShare)
             {
-                Add(SprayEmitter.Powder, SprayKind.Crash, vector2, vel * 0.5f, rng.Range(t.cloudSizeMin, t.cloudSizeMax) * 0.8f, rng.Range(t.cloudLifeMin, t.cloudLifeMax), rng.Range(t.cloudAlphaMin, t.cloudAlphaMax), fr);
+                Add(SprayEmitter.Powder, SprayKind.Crash, p, vel * 0.5f, rng.Range(t.cloudSizeMin, t.cloudSizeMax) * 0.8f, rng.Range(t.cloudLifeMin, t.cloudLifeMax), rng.Range(t.cloudAlphaMin, t.cloudAlphaMax), fr);
             }
             else
             {
-                Add(SprayEmitter.Flakes, SprayKind.Crash, vector2, vel, rng.Range(t.fanSizeMin, t.fanSizeMax * 1.2f), rng.Range(t.fanLifeMin, t.fanLifeMax), 1f, fr);
+                Add(SprayEmitter.Flakes, SprayKind.Crash, p, vel, rng.Range(t.fanSizeMin, t.fanSizeMax * 1.2f), rng.Range(t.fanLifeMin, t.fanLifeMax), 1f, fr);
             }
         }
     }
 
     private void BailDrag(in RideFeedbackInput inp, in SnowFrame fr, float dt)
     {
-        int num = Take(ref accBailDrag, t.bailDragRate * fr.speed, dt);
-        for (int i = 0; i < num; i++)
+        int count = Take(ref accBailDrag, t.bailDragRate * fr.speed, dt);
+        for (int i = 0; i < count; i++)
         {
-            Vector3 vector = PathPoint(fr.ground) + fr.r * rng.Range(0f - t.bailDragHalfWidth, t.bailDragHalfWidth) + fr.f * rng.Range(-0.4f, 0.4f) + fr.n * 0.05f;
+            Vector3 p = PathPoint(fr.ground) + fr.r * rng.Range(0f - t.bailDragHalfWidth, t.bailDragHalfWidth) + fr.f * rng.Range(-0.4f, 0.4f) + fr.n * 0.05f;
             Vector3 vel = 0.5f * t.inheritVelocity * fr.speed * fr.t + fr.r * rng.Range(-1.2f, 1.2f) + fr.n * rng.Range(0.6f, 1.8f);
             if (rng.Value() < 0.4f)
             {
-                Add(SprayEmitter.Powder, SprayKind.BailDrag, vector, vel * 0.6f, rng.Range(t.cloudSizeMin, t.cloudSizeMax) * 0.6f, rng.Range(t.cloudLifeMin, t.cloudLifeMax) * 0.8f, rng.Range(t.cloudAlphaMin, t.cloudAlphaMax) * 0.8f, fr);
+                Add(SprayEmitter.Powder, SprayKind.BailDrag, p, vel * 0.6f, rng.Range(t.cloudSizeMin, t.cloudSizeMax) * 0.6f, rng.Range(t.cloudLifeMin, t.cloudLifeMax) * 0.8f, rng.Range(t.cloudAlphaMin, t.cloudAlphaMax) * 0.8f, fr);
             }
             else
             {
-                Add(SprayEmitter.Flakes, SprayKind.BailDrag, vector, vel, rng.Range(t.skidSizeMin, t.skidSizeMax), rng.Range(t.skidLifeMin, t.skidLifeMax), 1f, fr);
+                Add(SprayEmitter.Flakes, SprayKind.BailDrag, p, vel, rng.Range(t.skidSizeMin, t.skidSizeMax), rng.Range(t.skidLifeMin, t.skidLifeMax), 1f, fr);
             }
         }
     }
 
     private void RailSparks(in RideFeedbackInput inp, in SnowFrame fr, float dt)
     {
-        int num = Take(ref accSpark, t.sparkRate * inp.railSpeed, dt);
-        for (int i = 0; i < num; i++)
+        int count = Take(ref accSpark, t.sparkRate * inp.railSpeed, dt);
+        for (int i = 0; i < count; i++)
         {
             Vector3 p = PathPoint(fr.ground) - fr.t * (0.45f * t.boardLength) + fr.n * 0.03f;
             Vector3 vel = -fr.t * (t.sparkBack * inp.railSpeed * rng.Range(0.5f, 1.2f)) + fr.n * (t.sparkUp * rng.Range(0.4f, 1f)) + fr.r * (t.sparkSide * rng.Range(-1f, 1f));
@@ -675,8 +675,8 @@ public sealed class SnowSprayModel
 
     private void GrindSnow(in RideFeedbackInput inp, in SnowFrame fr, float dt)
     {
-        int num = Take(ref accSpark, t.sparkRate * inp.railSpeed, dt);
-        for (int i = 0; i < num; i++)
+        int count = Take(ref accSpark, t.sparkRate * inp.railSpeed, dt);
+        for (int i = 0; i < count; i++)
         {
             Vector3 p = PathPoint(fr.ground) + fr.t * rng.Range(-0.4f, 0.2f) * t.boardLength + fr.n * 0.04f;
             Vector3 vel = -fr.t * (t.sparkBack * inp.railSpeed * rng.Range(0.3f, 0.9f)) + fr.n * (t.sparkUp * rng.Range(0.3f, 0.9f)) + fr.r * (1.6f * t.sparkSide * rng.Range(-1f, 1f));
@@ -699,9 +699,9 @@ public sealed class SnowSprayModel
     private int Take(ref float acc, float rate, float dt)
     {
         acc += Mathf.Max(0f, rate * t.sprayAmount) * dt;
-        int num = (int)acc;
-        acc -= num;
-        return num;
+        int whole = (int)acc;
+        acc -= whole;
+        return whole;
     }
 
     private Vector3 PathPoint(Vector3 now)
@@ -722,33 +722,33 @@ public sealed class SnowSprayModel
     /// </summary>
     private void Add(SprayEmitter e, SprayKind kind, Vector3 pos, Vector3 vel, float size, float life, float alpha, in SnowFrame fr, float drop)
     {
-        float num = life * t.sprayLife;
+        float scaledLife = life * t.sprayLife;
         if (e == SprayEmitter.Flakes)
         {
             // Only flakes get their life clipped to the time they take to fall back. Gravity is
             // scaled by how level the ground is (n.y, floored at 0.3), and is never below 0.5.
-            float num2 = Mathf.Max(0.5f, t.flakeGravity * Mathf.Max(0.3f, fr.n.y));
-            float num3 = Vector3.Dot(vel, fr.n);
+            float gravity = Mathf.Max(0.5f, t.flakeGravity * Mathf.Max(0.3f, fr.n.y));
+            float vn = Vector3.Dot(vel, fr.n);
             // Positive root of drop + v*t - g*t*t/2 = 0. Example: v = 2, g = 10, drop = 0.1 gives
             // (2 + sqrt(4 + 2)) / 10, about 0.45 s.
-            float num4 = (num3 + Mathf.Sqrt(num3 * num3 + 2f * num2 * Mathf.Max(0f, drop))) / num2;
+            float fallTime = (vn + Mathf.Sqrt(vn * vn + 2f * gravity * Mathf.Max(0f, drop))) / gravity;
             // The result is never shorter than 0.08 s, even when the flake starts moving into the
             // ground.
-            num = Mathf.Max(0.08f, Mathf.Min(num, num4 * t.lifeGroundClamp));
+            scaledLife = Mathf.Max(0.08f, Mathf.Min(scaledLife, fallTime * t.lifeGroundClamp));
         }
 
-        if (Acquire((int)e, num))
+        if (Acquire((int)e, scaledLife))
         {
             // RequestCount is checked against Requests.Length in Acquire before this write, so the
             // index stays in range.
-            ref SnowEmitRequest reference = ref Requests[RequestCount++];
-            reference.emitter = e;
-            reference.kind = kind;
-            reference.position = pos;
-            reference.velocity = vel;
-            reference.size = size * t.spraySize;
-            reference.life = num;
-            reference.alpha = alpha;
+            ref SnowEmitRequest req = ref Requests[RequestCount++];
+            req.emitter = e;
+            req.kind = kind;
+            req.position = pos;
+            req.velocity = vel;
+            req.size = size * t.spraySize;
+            req.life = scaledLife;
+            req.alpha = alpha;
         }
     }
 
@@ -759,9 +759,9 @@ public sealed class SnowSprayModel
     /// </summary>
     private bool Acquire(int e, float life)
     {
-        float[] array = expiry[e];
-        int num = array.Length;
-        if (num == 0 || RequestCount >= Requests.Length)
+        float[] slots = expiry[e];
+        int n = slots.Length;
+        if (n == 0 || RequestCount >= Requests.Length)
         {
             dropped[e]++;
             return false;
@@ -775,38 +775,38 @@ public sealed class SnowSprayModel
             return false;
         }
 
-        int num2 = cursor[e];
-        float num3 = float.MaxValue;
-        for (int i = 0; i < num; i++)
+        int start = cursor[e];
+        float earliest = float.MaxValue;
+        for (int i = 0; i < n; i++)
         {
-            int num4 = num2 + i;
-            if (num4 >= num)
+            int slot = start + i;
+            if (slot >= n)
             {
-                num4 -= num;
+                slot -= n;
             }
 
-            float num5 = array[num4];
-            if (num5 <= Time)
+            float expires = slots[slot];
+            if (expires <= Time)
             {
                 // The slot stays held one frame past the particle's life (at least 0.0167 s). This
                 // keeps a slot from being reused while the particle may still be drawn.
-                array[num4] = Time + life + Mathf.Max(lastDt, 0.0167f);
+                slots[slot] = Time + life + Mathf.Max(lastDt, 0.0167f);
                 // The next search starts just after the slot taken, wrapping to 0, so slots are
                 // used round-robin.
-                cursor[e] = ((num4 + 1 >= num) ? 0 : (num4 + 1));
+                cursor[e] = ((slot + 1 >= n) ? 0 : (slot + 1));
                 emitted[e]++;
                 return true;
             }
 
-            if (num5 < num3)
+            if (expires < earliest)
             {
-                num3 = num5;
+                earliest = expires;
             }
         }
 
         // No free slot, so remember when the earliest one frees. Example: expiries 3.2, 2.9 and
         // 3.5 at Time 2.5 set saturatedUntil to 2.9.
-        saturatedUntil[e] = num3;
+        saturatedUntil[e] = earliest;
         dropped[e]++;
         return false;
     }
