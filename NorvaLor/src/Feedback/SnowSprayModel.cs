@@ -94,10 +94,10 @@ public sealed class SnowSprayModel
         // scales by 0.75 to 750/600/150. Truncation can leave the sum slightly under 1500.
         if (total > 1500)
         {
-            float scale = 1500f / (float)total;
-            flakes = (int)((float)flakes * scale);
-            powder = (int)((float)powder * scale);
-            sparks = (int)((float)sparks * scale);
+            float scale = 1500f / total;
+            flakes = (int)(flakes * scale);
+            powder = (int)(powder * scale);
+            sparks = (int)(sparks * scale);
         }
 
         expiry[0] = new float[flakes];
