@@ -563,8 +563,8 @@ public sealed class SnowSprayModel
         float height = ((!inp.bonkTree) ? Mathf.Max(0.3f, bonkPoint.y - fr.ground.y) : BonkPointHeight);
         float floorY = bonkPoint.y - height;
         // These counts equal BonkFlakes and BonkPuffs scaled by sprayAmount.
-        int flakes = (int)(16f * t.sprayAmount + 0.5f);
-        int puffs = (int)(6f * t.sprayAmount + 0.5f);
+        int flakes = (int)(BonkFlakes * t.sprayAmount + 0.5f);
+        int puffs = (int)(BonkPuffs * t.sprayAmount + 0.5f);
         for (int i = 0; i < flakes; i++)
         {
             float angle = rng.Range(0f, MathF.PI * 2f);
@@ -586,17 +586,17 @@ public sealed class SnowSprayModel
             return;
         }
 
-        int treeFlakes = (int)(60f * t.sprayAmount + 0.5f);
-        int treePuffs = (int)(12f * t.sprayAmount + 0.5f);
+        int treeFlakes = (int)(TreeFlakes * t.sprayAmount + 0.5f);
+        int treePuffs = (int)(TreePuffs * t.sprayAmount + 0.5f);
         for (int k = 0; k < treeFlakes; k++)
         {
             float angle = rng.Range(0f, MathF.PI * 2f);
             // The square root of a uniform value spreads points evenly over the disc of radius
             // TreeSnowRadius instead of bunching at the centre.
-            float radius = 1.4f * Mathf.Sqrt(rng.Value());
+            float radius = TreeSnowRadius * Mathf.Sqrt(rng.Value());
             // Tree snow starts between TreeSnowLow and TreeSnowHigh above the bonk point and falls
             // downward.
-            Vector3 p3 = bonkPoint + new Vector3(Mathf.Cos(angle) * radius, rng.Range(1.1f, 3.4f), Mathf.Sin(angle) * radius);
+            Vector3 p3 = bonkPoint + new Vector3(Mathf.Cos(angle) * radius, rng.Range(TreeSnowLow, TreeSnowHigh), Mathf.Sin(angle) * radius);
             Vector3 vel3 = new Vector3(rng.Range(-0.3f, 0.3f), rng.Range(-1.2f, -0.2f), rng.Range(-0.3f, 0.3f));
             Add(SprayEmitter.Flakes, SprayKind.TreeShake, p3, vel3, rng.Range(t.trailSizeMin, t.trailSizeMax) * 1.4f, rng.Range(1f, 1.8f), 1f, fr, p3.y - floorY);
         }
@@ -604,8 +604,8 @@ public sealed class SnowSprayModel
         for (int l = 0; l < treePuffs; l++)
         {
             float angle = rng.Range(0f, MathF.PI * 2f);
-            float radius = 1.4f * Mathf.Sqrt(rng.Value());
-            Vector3 p4 = bonkPoint + new Vector3(Mathf.Cos(angle) * radius, rng.Range(1.1f, 3.4f), Mathf.Sin(angle) * radius);
+            float radius = TreeSnowRadius * Mathf.Sqrt(rng.Value());
+            Vector3 p4 = bonkPoint + new Vector3(Mathf.Cos(angle) * radius, rng.Range(TreeSnowLow, TreeSnowHigh), Mathf.Sin(angle) * radius);
             Vector3 vel4 = new Vector3(rng.Range(-0.25f, 0.25f), rng.Range(-1.1f, -0.5f), rng.Range(-0.25f, 0.25f));
             Add(SprayEmitter.Powder, SprayKind.TreeShake, p4, vel4, rng.Range(0.35f, 0.7f), rng.Range(1.2f, 2f), rng.Range(0.22f, 0.38f), fr);
         }
