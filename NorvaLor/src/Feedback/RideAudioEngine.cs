@@ -382,62 +382,62 @@ namespace NorvaLor.Feedback
             bool metering = Metering;
             float bL = 0f, bR = 0f;   // the bus: summed, then scaled ONCE
 
-            float gin = gGlide.Step(Gain(f.glideGain));
+            float glideGain = gGlide.Step(Gain(f.glideGain));
             // Only the sides that are on get ticked. Both tick and cross-fade only partway through
             // a fade.
-            float coin = gin * (!recOn ? glide.Tick() : !synOn ? sHiss.Tick() : wSyn * glide.Tick() + wRec * sHiss.Tick());
-            if (metering) Meter(RideAudioLayer.Glide, coin, coin, gin);
-            if ((mask & 1) != 0) { bL += coin; bR += coin; }
+            float glideOut = glideGain * (!recOn ? glide.Tick() : !synOn ? sHiss.Tick() : wSyn * glide.Tick() + wRec * sHiss.Tick());
+            if (metering) Meter(RideAudioLayer.Glide, glideOut, glideOut, glideGain);
+            if ((mask & 1) != 0) { bL += glideOut; bR += glideOut; }
 
-            float ceins = gCarve.Step(Gain(f.carveGain));
-            float cein = ceins * (!recOn ? carve.Tick() : !synOn ? sCarve.Tick() : wSyn * carve.Tick() + wRec * sCarve.Tick());
-            float ceL = cein * panL, ceR = cein * panR;
-            if (metering) Meter(RideAudioLayer.Carve, ceL, ceR, ceins);
+            float carveGain = gCarve.Step(Gain(f.carveGain));
+            float carveOut = carveGain * (!recOn ? carve.Tick() : !synOn ? sCarve.Tick() : wSyn * carve.Tick() + wRec * sCarve.Tick());
+            float ceL = carveOut * panL, ceR = carveOut * panR;
+            if (metering) Meter(RideAudioLayer.Carve, ceL, ceR, carveGain);
             if ((mask & 2) != 0) { bL += ceL; bR += ceR; }
 
             // Scrape and plough share the asphalt bank: they sum as one layer.
-            float scrin = gScrape.Step(Gain(f.scrapeGain));
-            float plin = gPlough.Step(Gain(f.ploughGain));
+            float scrapeGain = gScrape.Step(Gain(f.scrapeGain));
+            float ploughGain = gPlough.Step(Gain(f.ploughGain));
             float scr;
             if (!recOn) {
-                scr = scrin * scrape.TickScrape() + plin * scrape.TickPlough();
+                scr = scrapeGain * scrape.TickScrape() + ploughGain * scrape.TickPlough();
             } else if (!synOn) {
-                scr = scrin * sScrape.TickScrape() + plin * sScrape.TickPlough();
+                scr = scrapeGain * sScrape.TickScrape() + ploughGain * sScrape.TickPlough();
             } else {
                 float sc = wSyn * scrape.TickScrape() + wRec * sScrape.TickScrape();
-                scr = scrin * sc + plin * (wSyn * scrape.TickPlough() + wRec * sScrape.TickPlough());
+                scr = scrapeGain * sc + ploughGain * (wSyn * scrape.TickPlough() + wRec * sScrape.TickPlough());
             }
             // This layer's gain meter is the sum of the scrape and plough gains.
-            if (metering) Meter(RideAudioLayer.Scrape, scr, scr, scrin + plin);
+            if (metering) Meter(RideAudioLayer.Scrape, scr, scr, scrapeGain + ploughGain);
             if ((mask & 4) != 0) { bL += scr; bR += scr; }
 
-            float winds = gWind.Step(Gain(f.windGain));
+            float windGain = gWind.Step(Gain(f.windGain));
             float wL, wR;
             wind.Tick(out wL, out wR);
-            wL *= winds; wR *= winds;
-            if (metering) Meter(RideAudioLayer.Wind, wL, wR, winds);
+            wL *= windGain; wR *= windGain;
+            if (metering) Meter(RideAudioLayer.Wind, wL, wR, windGain);
             if ((mask & 8) != 0) { bL += wL; bR += wR; }
 
-            float clins = gCloth.Step(Gain(f.clothGain));
-            float clin = clins * cloth.Tick();
-            if (metering) Meter(RideAudioLayer.Cloth, clin, clin, clins);
-            if ((mask & 16) != 0) { bL += clin; bR += clin; }
+            float clothGain = gCloth.Step(Gain(f.clothGain));
+            float clothOut = clothGain * cloth.Tick();
+            if (metering) Meter(RideAudioLayer.Cloth, clothOut, clothOut, clothGain);
+            if ((mask & 16) != 0) { bL += clothOut; bR += clothOut; }
 
-            float rlins = gRail.Step(Gain(f.railGain));
-            float rlin = rlins * rail.Tick();
-            if (metering) Meter(RideAudioLayer.Rail, rlin, rlin, rlins);
-            if ((mask & 32) != 0) { bL += rlin; bR += rlin; }
+            float railGain = gRail.Step(Gain(f.railGain));
+            float railOut = railGain * rail.Tick();
+            if (metering) Meter(RideAudioLayer.Rail, railOut, railOut, railGain);
+            if ((mask & 32) != 0) { bL += railOut; bR += railOut; }
 
-            float prins = gPress.Step(Gain(f.pressGain));
-            float prin = prins * press.Tick();
-            if (metering) Meter(RideAudioLayer.Press, prin, prin, prins);
-            if ((mask & 64) != 0) { bL += prin; bR += prin; }
+            float pressGain = gPress.Step(Gain(f.pressGain));
+            float pressOut = pressGain * press.Tick();
+            if (metering) Meter(RideAudioLayer.Press, pressOut, pressOut, pressGain);
+            if ((mask & 64) != 0) { bL += pressOut; bR += pressOut; }
 
-            float stins = gStreet.Step(Gain(f.streetGain));
+            float streetGain = gStreet.Step(Gain(f.streetGain));
             float stL, stR;
             street.Tick(out stL, out stR);
-            stL *= stins; stR *= stins;
-            if (metering) Meter(RideAudioLayer.Street, stL, stR, stins);
+            stL *= streetGain; stR *= streetGain;
+            if (metering) Meter(RideAudioLayer.Street, stL, stR, streetGain);
             if ((mask & 128) != 0) { bL += stL; bR += stR; }
 
             // THE SHOT BUS: linear-interpolated cursors over the bank's buffers,
