@@ -273,7 +273,7 @@ namespace NorvaLor.Look
             int tinted = 0;
             int rubberkept = 0;
             bool keepRubber = c.Number(K_Rubber, 1f) > 0.5f;
-            var tinteds = new Dictionary<Material, Material>();
+            var copies = new Dictionary<Material, Material>();
             if (paint > 0f)
                 foreach (var r in cars)
                 {
@@ -287,12 +287,12 @@ namespace NorvaLor.Look
                         if (!IsCarPaint(m)) continue;
                         // Materials shared across cars get one copy each. Every copy goes into
                         // made so switching off destroys it.
-                        if (!tinteds.TryGetValue(m, out Material tinted_))
+                        if (!copies.TryGetValue(m, out Material copy))
                         {
                             // one copy per material: the smoothness set to the
                             // paint dial, and, where wanted, a roughness mask
                             // that keeps the shine on the coloured pixels
-                            tinted_ = new Material(m)
+                            copy = new Material(m)
                             {
                                 name = m.name + " (look light)",
                             };
@@ -304,15 +304,15 @@ namespace NorvaLor.Look
                             if (rough != null)
                             {
                                 made.Add(rough);
-                                tinted_.SetTexture(RoughMapId, rough);
+                                copy.SetTexture(RoughMapId, rough);
                                 rubberkept++;
                             }
-                            tinted_.SetFloat(SmoothnessId, paint);
-                            tinteds[m] = tinted_;
-                            made.Add(tinted_);
+                            copy.SetFloat(SmoothnessId, paint);
+                            copies[m] = copy;
+                            made.Add(copy);
                             tinted++;
                         }
-                        want[j] = tinted_;
+                        want[j] = copy;
                         swapped = true;
                     }
                     if (swapped)
