@@ -3,7 +3,7 @@ using UnityEngine;
 namespace NorvaLor.Feedback
 {
     /// <summary>
-    /// Where the board is, measured from the board's own renderers (plan section 5.7), and
+    /// Where the board is, measured from the board's own renderers, and
     /// published as shader globals so every shader that paints the body cuts the same footprint.
     ///
     /// A footprint, not a plane: the strip is cut along the board's own outline out to the rails
