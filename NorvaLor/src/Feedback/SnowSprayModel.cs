@@ -202,14 +202,13 @@ public sealed class SnowSprayModel
             havePrev = false;
         }
 
-        SignalsView signalsView = default(SignalsView);
-        signalsView.edge = inp.signals.edgeAngle;
-        signalsView.incl = inp.signals.inclination;
-        signalsView.skid = inp.signals.skidState;
-        signalsView.load = Mathf.Clamp(inp.signals.loadFactor, 0f, t.loadCap);
-        signalsView.contactAir = inp.signals.contactState == RideContactState.Air;
-        signalsView.brake = Mathf.Clamp01(inp.brake);
-        SignalsView s = signalsView;
+        SignalsView s = default(SignalsView);
+        s.edge = inp.signals.edgeAngle;
+        s.incl = inp.signals.inclination;
+        s.skid = inp.signals.skidState;
+        s.load = Mathf.Clamp(inp.signals.loadFactor, 0f, t.loadCap);
+        s.contactAir = inp.signals.contactState == RideContactState.Air;
+        s.brake = Mathf.Clamp01(inp.brake);
         bool onSnow = (inp.state == RideState.Normal || inp.state == RideState.Buttering) && !s.contactAir;
         bool hovering = onSnow && fr.Hovering(t.hoverGap, t.gapSpreadMax);
         // Contact must run before every emitter, since AtContact reads cw, cPoint and cAxis set
