@@ -164,7 +164,7 @@ namespace NorvaLor.Feedback
                     if (frames < 1) { threadWhy = "no sound in it"; return; }
                     // The cap also keeps frames * ch inside an int: at 192000 Hz and 8 channels,
                     // 138,240,000 frames * 8 = 1,105,920,000 samples.
-                    long maxFrames = (long)(720 * rate);   // 12 minutes
+                    long maxFrames = 720 * rate;   // 12 minutes
                     if (frames > maxFrames) { threadWhy = "longer than " + (720 / 60) + " minutes"; return; }
 
                     Rate = rate; Channels = ch; Frames = frames;
@@ -279,7 +279,7 @@ namespace NorvaLor.Feedback
                     // A size of 0xFFFFFFFF, or 0 with bytes after the header, takes the data to
                     // the end of the file.
                     if (size == 0xFFFFFFFFu || (size == 0 && rest > 0)) dataLen = rest;
-                    else if ((ulong)size > (ulong)rest) return "cut short (the data chunk says " + size + " bytes, the file has " + rest + ")";
+                    else if (size > (ulong)rest) return "cut short (the data chunk says " + size + " bytes, the file has " + rest + ")";
                     else dataLen = size;
                     break;
                 }
