@@ -53,7 +53,7 @@ public sealed class LookPassSoftSnow : LookPass
         // The handle records the global only on the first Set with this id, so off returns to the
         // value from before the first turn-on.
         Undo.Set("glints", () => Shader.GetGlobalVector(SoftId),
-            v => Shader.SetGlobalVector(SoftId, (Vector4)v!),
+            v => Shader.SetGlobalVector(SoftId, v),
             glints);
         float gain = Mathf.Clamp(c.Number("softsnow.gain", 3.5f), 0f, 10f);
         Undo.Set("gain", () => Shader.GetGlobalFloat(GainId), v => Shader.SetGlobalFloat(GainId, (float)v!), gain);
@@ -71,7 +71,7 @@ public sealed class LookPassSoftSnow : LookPass
                 // The puff texture goes in only if the shader has _BaseMap; the copy is swapped in
                 // either way.
                 if (m.HasProperty(BaseMapId)) m.SetTexture(BaseMapId, Puff());
-                Undo.Set("puff", () => r.sharedMaterial, x => r.sharedMaterial = (Material)x!, m);
+                Undo.Set("puff", () => r.sharedMaterial, x => r.sharedMaterial = x, m);
             }
         }
 
@@ -85,7 +85,7 @@ public sealed class LookPassSoftSnow : LookPass
                 // by their alpha.
                 m.SetFloat(SrcBlendId, 5);
                 m.SetFloat(DstBlendId, 1);
-                Undo.Set("sprayflakes", () => r.sharedMaterial, x => r.sharedMaterial = (Material)x!, m);
+                Undo.Set("sprayflakes", () => r.sharedMaterial, x => r.sharedMaterial = x, m);
             }
         }
 
@@ -111,8 +111,8 @@ public sealed class LookPassSoftSnow : LookPass
             Undo.Set("flake.src", () => m.GetFloat(SrcBlendId), v => m.SetFloat(SrcBlendId, (float)v!), 5f);
             Undo.Set("flake.dst", () => m.GetFloat(DstBlendId), v => m.SetFloat(DstBlendId, (float)v!), 1f);
             // Only alpha is scaled: an alpha of 1 with flake 0.45 becomes 0.45.
-            Undo.Set("flake.base", () => m.GetColor(BaseColorId), v => m.SetColor(BaseColorId, (Color)v!), FlakeBase(m.GetColor(BaseColorId)));
-            Undo.Set("flake.glow", () => m.GetColor(EmissionId), v => m.SetColor(EmissionId, (Color)v!), FlakeGlow());
+            Undo.Set("flake.base", () => m.GetColor(BaseColorId), v => m.SetColor(BaseColorId, v), FlakeBase(m.GetColor(BaseColorId)));
+            Undo.Set("flake.glow", () => m.GetColor(EmissionId), v => m.SetColor(EmissionId, v), FlakeGlow());
             // The look refresh is followed only when a snowfall material was found.
             StreetLook.Applied += OnLookApplied;
         }

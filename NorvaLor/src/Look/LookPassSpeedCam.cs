@@ -32,11 +32,11 @@ public sealed class LookPassSpeedCam : LookPass
         float distance = c.Number("speedcam.distance", -0.35f);
 
         var r = rig;
-        Undo.Set("trick", () => r.trick, v => r.trick = (TrickCamTuning)v!, LookSpeedCamMath.Retune(r.trick, from, to, fov, distance, smooth));
+        Undo.Set("trick", () => r.trick, v => r.trick = v, LookSpeedCamMath.Retune(r.trick, from, to, fov, distance, smooth));
         baseHeight = r.height;
         // Sets the height to itself only to record the original; Tick then moves it directly, and
         // off puts back the recorded value.
-        Undo.Set("height", () => r.height, v => r.height = (float)v!, r.height);
+        Undo.Set("height", () => r.height, v => r.height = v, r.height);
 
         // Start at the current target, so turning on at speed does not ease up from zero.
         w = LookLensMath.SpeedWeight(c.Speed, from, to);
