@@ -105,12 +105,12 @@ namespace NorvaLor.Online {
         }
       }
       // keys go in last so they lie over the rows
-      StreetHudBinder hos = StreetHudBinder.Current;
+      StreetHudBinder hud = StreetHudBinder.Current;
       bool shown = StreetHudBinder.FileShown != null && StreetHudBinder.FileShown ();
       float hs = StreetHudBinder.LayoutScale > 0f ? StreetHudBinder.LayoutScale : 1.2f;
       MenuBinder mb = flow != null ? flow.Binder : null;
       bool cards = mb != null && mb.KeysShowing;
-      KeyPlaces.AddAll (list, hos, shown, hs, mb, cards,
+      KeyPlaces.AddAll (list, hud, shown, hs, mb, cards,
         mb != null ? flow.ViewUnits () : Vector2.zero, size, font);
       return list.Items.Count > 0 ? list : null;
     }
