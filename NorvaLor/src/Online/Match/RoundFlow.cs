@@ -318,7 +318,7 @@ namespace NorvaLor.Online.Match
                         // The item list shrinks from three to two when Riding turns into Watching
                         // while the menu is open. Focus 2 then picks index 1 (LEAVE) instead of
                         // running off the end.
-                        return k == FlowKey.Confirm && Do(items[Math.Min(PauseFocus, items.Length - 1)]);
+                        return k == FlowKey.Confirm && PickPauseItem(items[Math.Min(PauseFocus, items.Length - 1)]);
                     }
                     // The menu always opens on RESUME.
                     if (k == FlowKey.Pause) { PauseOpen = true; PauseFocus = 0; return true; }
@@ -353,7 +353,7 @@ namespace NorvaLor.Online.Match
 
         /// <summary>A pause item, from the highlighted row. Resume closes the menu; GiveUp gives up the run;
         /// Leave asks to leave the session.</summary>
-        private bool Do(PauseItem i)
+        private bool PickPauseItem(PauseItem i)
         {
             switch (i)
             {
