@@ -83,7 +83,7 @@ namespace NorvaLor.Online
                 var f = default(MarkerInput);
                 // One marker per other rider who is present.
                 if (session != null && session.Match != null && p != session.Match.MyPlace && session.Match.PlayerPresent(p))
-                    Gather(session, session.Primary.Place == p ? (OnlineSession.Remote)session.Primary : RemoteAt(session, p), ref f);
+                    Gather(session, session.Primary.Place == p ? session.Primary : RemoteAt(session, p), ref f);
                 outs[p] = markers[p].Step(f, Time.unscaledTimeAsDouble);
                 // The first visible place is kept unless the watched place is also visible, in
                 // which case the watched place wins.
@@ -169,8 +169,8 @@ namespace NorvaLor.Online
             f.toFriendCam = cam.transform.InverseTransformDirection(flat);
             // Only the z gap counts, so a rider 3 m aside and 40 m ahead reads 40.
             f.metres = Mathf.Abs(his.z - mine.z);
-            names[(int)rm.Place] = match.PlayerName(rm.Place);
-            f.name = names[(int)rm.Place];
+            names[rm.Place] = match.PlayerName(rm.Place);
+            f.name = names[rm.Place];
         }
 
         // Whether the exposed marker is showing.
