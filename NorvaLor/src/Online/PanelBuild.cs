@@ -191,7 +191,7 @@ namespace NorvaLor.Online
             // The cap ratio is sampled from the font at DerivedPx. A ratio of 0.1 or less is set
             // aside and FontDerivedCap used instead. With LabelCap 12.9, scale 2 and a ratio of
             // 0.7, the size is 12.9 × 2 / 0.7 ≈ 36.9, so 37 px. It is never under 1.
-            var derived = m.Cap(DerivedPx) / (float)DerivedPx;
+            var derived = m.Cap(DerivedPx) / DerivedPx;
             if (derived <= 0.1f) derived = FontDerivedCap;
             return Mathf.Max(1, Mathf.RoundToInt(capUnits * u / derived));
         }
