@@ -62,7 +62,7 @@ namespace NorvaLor.Online
             }
             else
             {
-                float slack = 5f * u;
+                float slack = ChipSlack * u;
                 bool grounded = HasGround(p);
                 // A tab's ground block fills its box
                 if (grounded)
