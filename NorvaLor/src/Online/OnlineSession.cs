@@ -1935,11 +1935,11 @@ namespace NorvaLor.Online
             // With two riders or fewer, place 0 goes left of the line and any other place goes
             // right.
             if (match.PlayerCount <= 2) return place != 0 ? Lateral : -Lateral;
-            int lane = place % 4;
+            int lane = place % StartRowRiders;
             // With more than two riders, lanes 0 to 3 sit at -1.1, -0.37, 0.37 and 1.1 m. Places 4
             // to 7 shift right by 0.37 m, to -0.73, 0, 0.73 and 1.47 m.
             float x = Lateral * (-1f + 2f * lane / 3f);
-            if (place >= 4) x += Lateral / 3f;
+            if (place >= StartRowRiders) x += Lateral / 3f;
             return x;
         }
 
