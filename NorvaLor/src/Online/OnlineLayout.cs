@@ -87,12 +87,12 @@ namespace NorvaLor.Online
             }
             // Height is fixed at 900 units and width follows the aspect: 1920x1080 gives 1600,
             // 1024x768 gives 1200.
-            return screen.x / screen.y * 900f;
+            return screen.x / screen.y * OnlineLayout.UnitsHigh;
         }
 
         public static float Scale(Vector2 screen)
         {
-            return screen.y / 900f;
+            return screen.y / OnlineLayout.UnitsHigh;
         }
 
         public static Rect Place(OnlineLayout.Slot s, Vector2 screen)
@@ -119,13 +119,13 @@ namespace NorvaLor.Online
                     // Right-anchored at W - 556, so it clears the main-menu column ending at x 820
                     // only when W is at least 1376 units, about a 1.53 aspect. Check reports
                     // narrower screens.
-                    return new Rect(W - 96f - 460f, 54f, 460f, 732f);
+                    return new Rect(W - OnlineLayout.Side - 460f, OnlineLayout.Top, 460f, 732f);
                 case OnlineLayout.Slot.Station:
                     // Clears the station title block ending at x 720 only when W - 656 is at least
                     // 720, the same 1376-unit threshold.
-                    return new Rect(W - 96f - 560f, 54f, 560f, 572f);
+                    return new Rect(W - OnlineLayout.Side - 560f, OnlineLayout.Top, 560f, 572f);
                 case OnlineLayout.Slot.Words:
-                    return new Rect(W - 96f - 560f, 656f, 560f, 130f);
+                    return new Rect(W - OnlineLayout.Side - 560f, 656f, 560f, 130f);
                 case OnlineLayout.Slot.ReadyUp:
                     return new Rect(mid - 330f, 694f, 660f, 92f);
                 case OnlineLayout.Slot.Count:
@@ -135,14 +135,14 @@ namespace NorvaLor.Online
                 case OnlineLayout.Slot.Versus:
                     return new Rect(mid - 330f, 458f, 660f, 50f);
                 case OnlineLayout.Slot.Round:
-                    return new Rect(W - 96f - 470f, 294f, 470f, 330f);
+                    return new Rect(W - OnlineLayout.Side - 470f, 294f, 470f, 330f);
                 case OnlineLayout.Slot.Table:
                     {
                         // Left edge never goes below 744, 24 units right of the stack block's edge
                         // at 720, so the table clears it. At 1600 units wide, left is 864 and
                         // width 640; at 1200 wide, left is 744 and width only 360.
-                        float left = Mathf.Max(W - 96f - 640f, 744f);
-                        return new Rect(left, 294f, W - 96f - left, 492f);
+                        float left = Mathf.Max(W - OnlineLayout.Side - 640f, 744f);
+                        return new Rect(left, 294f, W - OnlineLayout.Side - left, 492f);
                     }
                 default:
                     return default(Rect);
@@ -152,7 +152,7 @@ namespace NorvaLor.Online
         private static float StackTop(float H)
         {
             // Top of the bottom-left stack block: 900 - 54 - 330 = 516.
-            return H - 54f - 330f;
+            return H - OnlineLayout.Bottom - OnlineLayout.StackHigh;
         }
 
         public static Rect[] Reserved(OnlineLayout.Over o, Vector2 screen)
@@ -161,32 +161,32 @@ namespace NorvaLor.Online
             float high = OnlineLayout.UnitsHigh;
             // Every view keeps this right-aligned band free, 520 wide and running from y 810 to
             // 846.
-            Rect prompts = Rect.MinMaxRect(wide - 96f - 520f, high - 54f - 36f, wide - 96f, high - 54f);
+            Rect prompts = Rect.MinMaxRect(wide - OnlineLayout.Side - OnlineLayout.PromptsWide, high - OnlineLayout.Bottom - OnlineLayout.PromptsHigh, wide - OnlineLayout.Side, high - OnlineLayout.Bottom);
             Rect[] units;
             switch (o)
             {
                 case OnlineLayout.Over.MainMenu:
                     units = new Rect[]
                     {
-                        Rect.MinMaxRect(96f, 54f, 820f, high - 54f),
+                        Rect.MinMaxRect(OnlineLayout.Side, OnlineLayout.Top, OnlineLayout.MainColumnRight, high - OnlineLayout.Bottom),
                         prompts
                     };
                     break;
                 case OnlineLayout.Over.Station:
                     units = new Rect[]
                     {
-                        Rect.MinMaxRect(96f, 54f, 720f, 300f),
+                        Rect.MinMaxRect(OnlineLayout.Side, OnlineLayout.Top, OnlineLayout.StationTitleRight, OnlineLayout.StationTitleFoot),
                         prompts
                     };
                     break;
                 default:
                     units = new Rect[]
                     {
-                        Rect.MinMaxRect(96f, 54f, 480f, 205f),
-                        Rect.MinMaxRect(wide - 96f - 340f, 54f, wide - 96f, 215f),
-                        Rect.MinMaxRect(96f, OnlineLayout.StackTop(high), 720f, high - 54f),
+                        Rect.MinMaxRect(OnlineLayout.Side, OnlineLayout.Top, OnlineLayout.PlaceRight, OnlineLayout.HudTopFoot),
+                        Rect.MinMaxRect(wide - OnlineLayout.Side - OnlineLayout.ScoreWide, OnlineLayout.Top, wide - OnlineLayout.Side, OnlineLayout.ScoreFoot),
+                        Rect.MinMaxRect(OnlineLayout.Side, OnlineLayout.StackTop(high), OnlineLayout.StackRight, high - OnlineLayout.Bottom),
                         prompts,
-                        Rect.MinMaxRect(0f, 150f, wide, 270f)
+                        Rect.MinMaxRect(0f, OnlineLayout.BriefTop, wide, OnlineLayout.BriefFoot)
                     };
                     break;
             }
