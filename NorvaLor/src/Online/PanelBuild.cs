@@ -905,8 +905,8 @@ namespace NorvaLor.Online
                 // continuation row takes the chip seam as its gap, and each row keeps at least one
                 // chip even when that chip alone is too wide.
                 bool prompts = row.Chips.TrueForAll(c => c.Kind == ChipKind.Key);
-                bool waters = slot == OnlineLayout.Slot.Round && row.Chips.TrueForAll(c => c.Kind == ChipKind.Text || c.Kind == ChipKind.Value);
-                if (row.Chips.Count > 1 && (prompts || waters) && RowWidth(row, u, m) > region.width)
+                bool words = slot == OnlineLayout.Slot.Round && row.Chips.TrueForAll(c => c.Kind == ChipKind.Text || c.Kind == ChipKind.Value);
+                if (row.Chips.Count > 1 && (prompts || words) && RowWidth(row, u, m) > region.width)
                 {
                     var wrapped = new Row { GapBefore = row.GapBefore };
                     foreach (var c in row.Chips)
