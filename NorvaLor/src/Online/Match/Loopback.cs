@@ -292,8 +292,8 @@ namespace NorvaLor.Online.Match
         public double NextDouble() => (Next() >> 11) * (1.0 / (1UL << 53));
     }
 
-    /// <summary>Fork-owned smoothing over the median of up to nine samples
-    /// (plan line 938): one spike can neither set nor delay an estimate.</summary>
+    /// <summary>Fork-owned smoothing over the median of up to nine samples:
+    /// one spike can neither set nor delay an estimate.</summary>
     public sealed class TimeSync
     {
         private readonly long[] offsets = new long[9];
@@ -334,7 +334,7 @@ namespace NorvaLor.Online.Match
     }
 
     /// <summary>Token bucket of 1000ths per message class; lifecycle edges are
-    /// never admitted once their bucket is dry (plan line 919).</summary>
+    /// never admitted once their bucket is dry.</summary>
     public sealed class RateLimiter
     {
         /// <summary>

@@ -1,8 +1,8 @@
 namespace NorvaLor.Online.Match
 {
-    /// <summary>The fork's one message record: the binding fields of plan lines
-    /// 701-724 for every kind the code speaks, plus Leave/Bye (949), Ack, and
-    /// the bounded Text/Invite/Pk channel messages (845-847). One flat record so
+    /// <summary>The fork's one message record: the binding fields of
+    /// every kind the code speaks, plus Leave/Bye, Ack, and
+    /// the bounded Text/Invite/Pk channel messages. One flat record so
     /// the codec, the hub reducer, and the tests share one shape.</summary>
     public sealed class MatchMessage
     {

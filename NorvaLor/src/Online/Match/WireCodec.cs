@@ -3,8 +3,8 @@ using System;
 namespace NorvaLor.Online.Match
 {
     /// <summary>Allocation-light little-endian append writer over one reusable
-    /// region (plan line 696). Wire INTEGERS are little-endian here, as plan line
-    /// 909 already fixed for the datagram; every struct field is still written
+    /// region. Wire INTEGERS are little-endian here, as they already are
+    /// for the datagram; every struct field is still written
     /// through the codec, never by copying host layout. Overflow sets a sticky
     /// flag rather than throwing into game code.</summary>
     public sealed class WireWriter
