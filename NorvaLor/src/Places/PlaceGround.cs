@@ -344,8 +344,8 @@ namespace NorvaLor.Places
             for (int k = 0; k < n; ++k)
             {
                 Vector3 pos = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
-                // h16 is used as an angle in radians. r17, sped and alt become Box's w, d and h.
-                float h16 = r.ReadSingle(), r17 = r.ReadSingle(), sped = r.ReadSingle(), alt = r.ReadSingle();
+                // yaw is used as an angle in radians. width, depth and height become Box's w, d and h.
+                float yaw = r.ReadSingle(), width = r.ReadSingle(), depth = r.ReadSingle(), height = r.ReadSingle();
                 Color32 wall = new Color32(r.ReadByte(), r.ReadByte(), r.ReadByte(), 255);
                 // Walls carry alpha 255 and roofs alpha 0.
                 Color32 rf = new Color32(r.ReadByte(), r.ReadByte(), r.ReadByte(), 0);
@@ -356,33 +356,33 @@ namespace NorvaLor.Places
                 Tile tm;
                 if (!tiles.TryGetValue(key, out tm)) tiles[key] = tm = new Tile();
 
-                Box(tm, pos, new Vector2(Mathf.Cos(h16), Mathf.Sin(h16)), r17, sped, alt, wall, rf);
+                Box(tm, pos, new Vector2(Mathf.Cos(yaw), Mathf.Sin(yaw)), width, depth, height, wall, rf);
 
                 // The ground's shade under the building, halved for tall ones, and a
                 // per-building hash in the second coordinate, raised by 2 for tall ones.
-                float shade = ShadeAt(pos.x, pos.z) * (alt > 30f ? 0.5f : 1f);
+                float shade = ShadeAt(pos.x, pos.z) * (height > 30f ? 0.5f : 1f);
                 // The int multiplication wraps when unchecked and the cast to uint keeps its bits.
                 // The top 24 bits over 16777216 then give a value in [0, 1), and building 0 always
                 // gets 0.
                 float hash = ((uint)(k * -1640531535) >> 8) / 16777216f;
                 // Buildings up to 30 m get a value in [0, 1), and those over 30 m a value in [2,
                 // 3).
-                float warn = hash + (alt > 30f ? 2f : 0f);
+                float warn = hash + (height > 30f ? 2f : 0f);
                 // Box adds no UVs, so this pads u up to v's count for the vertices just added. The
                 // lists must be the same length again before the next building, or every later UV
                 // falls out of step.
                 for (int lt = tm.u.Count; lt < tm.v.Count; lt++) tm.u.Add(new Vector2(shade, warn));
                 // Two pulsing red roof lights on every building over 45 m, at night.
-                if (alt > 45f && PlaceBoot.Night)
+                if (height > 45f && PlaceBoot.Night)
                 {
                     // PlaceBoot.Night is read once, while the scene is built. The two lights sit
-                    // 1.5 m above the top, 0.4 * r17 to either side of the centre along the
+                    // 1.5 m above the top, 0.4 * width to either side of the centre along the
                     // facing. Both use the building's hash as phase, so they blink together.
-                    Vector3 facing = new Vector3(Mathf.Cos(h16), 0, Mathf.Sin(h16));
+                    Vector3 facing = new Vector3(Mathf.Cos(yaw), 0, Mathf.Sin(yaw));
                     for (int side = -1; side <= 1; side += 2)
                         roofLights.Add(new PlaceLights.Light
                         {
-                            pos = pos + Vector3.up * (alt + 1.5f) + facing * (side * 0.4f * r17),
+                            pos = pos + Vector3.up * (height + 1.5f) + facing * (side * 0.4f * width),
                             color = new Color(1f, 0.06f, 0.02f), pulse = true, radius = 1.2f, phase = hash
                         });
                 }
