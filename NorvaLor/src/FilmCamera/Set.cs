@@ -54,16 +54,16 @@ namespace NorvaLor.FilmCamera
             var canvasMat = FilmSets.Glow(glow, new Color(0.2f, 0.33f, 0.34f), new Color(0.015f, 0.02f, 0.02f), 0.3f, 0f);
             var snow = FilmSets.Tint(lit, new Color(0.9f, 0.92f, 0.96f), 0.3f, 0f);
 
-            var ploaf = new SolidMesh();
+            var pframe = new SolidMesh();
             // The frame's top is DeckY - 0.02, exactly the underside of the boards, so the two
             // boxes meet without overlap.
-            ploaf.Box(new Vector3(0f, DeckY - 0.6f, -HalfWidth), new Vector3(Length, DeckY - 0.02f, HalfWidth));
+            pframe.Box(new Vector3(0f, DeckY - 0.6f, -HalfWidth), new Vector3(Length, DeckY - 0.02f, HalfWidth));
             // Piles every 8 from 4 to 252, in four rows across the deck, each reaching from below
             // the water up to the frame.
             for (var j = 4f; j < Length; j += 8f)
                 foreach (var z in new[] { -(HalfWidth - 0.5f), -HalfWidth / 3f, HalfWidth / 3f, HalfWidth - 0.5f })
-                    ploaf.Tube(new[] { new Vector3(j, -1f, z), new Vector3(j, DeckY - 0.6f, z) }, 0.32f, 8);
-            FilmSets.Part(root, "deck frame", ploaf.ToMesh("Pier deck frame"), wood, true);
+                    pframe.Tube(new[] { new Vector3(j, -1f, z), new Vector3(j, DeckY - 0.6f, z) }, 0.32f, 8);
+            FilmSets.Part(root, "deck frame", pframe.ToMesh("Pier deck frame"), wood, true);
             var pdeck = new SolidMesh();
             pdeck.Box(new Vector3(0f, DeckY - 0.02f, -HalfWidth),
                 new Vector3(Length, DeckY, HalfWidth));
@@ -91,7 +91,7 @@ namespace NorvaLor.FilmCamera
             var pAWNING = new SolidMesh();
             var pSIGNS = new[] { new SolidMesh(), new SolidMesh(), new SolidMesh() };
             var psnow = new SolidMesh();
-            var pIVIS = new LightMesh();
+            var plamps = new LightMesh();
             var pMIRROR = new LightMesh();
             for (var i = 0; i < 7; i++)
             {
@@ -198,9 +198,9 @@ namespace NorvaLor.FilmCamera
                             new Vector3(cox2 + 0.08f, DeckY + 4.62f, Mathf.Max(a, a + s * 0.16f)));
                         var coiz = (cox + cox2) * 0.5f;
                         ptrim.Beam(new Vector3(coiz, DeckY + 4.9f, a), new Vector3(coiz, DeckY + 5f, a + s * 0.6f), 0.04f);
-                        var coiap = new Vector3(coiz, DeckY + 4.88f, a + s * 0.6f);
-                        pIVIS.Add(coiap, new Color(6f, 4f, 1.8f), 0.18f);
-                        pMIRROR.Add(coiap, new Color(6f, 4f, 1.8f), 0.3f, 0f, 0f, 0, true);
+                        var signLamp = new Vector3(coiz, DeckY + 4.88f, a + s * 0.6f);
+                        plamps.Add(signLamp, new Color(6f, 4f, 1.8f), 0.18f);
+                        pMIRROR.Add(signLamp, new Color(6f, 4f, 1.8f), 0.3f, 0f, 0f, 0, true);
                         pMIRROR.Add(new Vector3((odx + odx2) * 0.5f, DeckY + 1.8f, a + s * 0.1f), new Color(1.8f, 1.1f, 0.5f), 0.9f, 0f, 0f, 0, true);
                         psnow.Frustum(new Vector3(sx0 - 0.4f, DeckY, Mathf.Min(a, a - s * 0.6f)),
                             new Vector3(odx - 0.1f > sx0 ? sx0 + 0.9f : sx0 + 0.3f, DeckY + 0.3f, Mathf.Max(a, a - s * 0.6f)),
@@ -217,7 +217,7 @@ namespace NorvaLor.FilmCamera
                         var wave = 1.1f * Mathf.Sin(t2 * Mathf.PI);
                         var lx = x0 + 5f + rb * 10f + 2f * (t2 - 0.5f);
                         var lamp = new Vector3(lx, DeckY + 5.4f - wave, lz);
-                        pIVIS.Add(lamp, new Color(7f, 4.6f, 2f), 0.16f, t2);
+                        plamps.Add(lamp, new Color(7f, 4.6f, 2f), 0.16f, t2);
                         // Only the even bulbs, 8 of 15, get a wet-deck reflection.
                         if (v2 % 2 == 0) pMIRROR.Add(lamp, new Color(7f, 4.6f, 2f), 0.25f, 0f, 0f, 0, true);
                     }
@@ -262,14 +262,14 @@ namespace NorvaLor.FilmCamera
             // HalfWidth doubles as the spacing here: lamps at 6, 24, ... 240, fourteen per side.
             for (float d = 6; d < Length; d += HalfWidth)
                 foreach (var z in new[] { -(HalfWidth - 0.6f), HalfWidth - 0.6f })
-                    pIVIS.Add(new Vector3(d, DeckY + 4.2f, z), new Color(8f, 5f, 2.2f), 0.4f);
+                    plamps.Add(new Vector3(d, DeckY + 4.2f, z), new Color(8f, 5f, 2.2f), 0.4f);
             // Adds mirrored copies of the railing lamps just above into this same lamp mesh.
             // AddMirror repeats that loop, so both must change together.
-            AddMirror(pIVIS);
+            AddMirror(plamps);
             var dlamps = new Material(lights);
             // Read once at build; moving root afterwards leaves this height behind.
             dlamps.SetFloat("_WaterY", root.position.y);
-            FilmSets.Part(root, "lamps", pIVIS.ToMesh("Pier lamps", 40f), dlamps, false);
+            FilmSets.Part(root, "lamps", plamps.ToMesh("Pier lamps", 40f), dlamps, false);
             // Must match the bay loop's count and x0 formula. The two centre lamps sit under the
             // light strings at x0 + 5 and x0 + 15.
             for (var d = 0; d < 7; d++)
@@ -293,10 +293,10 @@ namespace NorvaLor.FilmCamera
             FilmSets.Part(root, "wet deck", pMIRROR.ToMesh("Pier wet deck", 40f), dmirror, false);
 
             var west = new Vector3(WheelX, DeckY + WheelHub, 0);
-            var weel = new GameObject("wheel base").transform;
-            weel.SetParent(root, false);
-            weel.localPosition = west;
-            weel.localRotation = Quaternion.Euler(0, 90, 0);
+            var wheelBase = new GameObject("wheel base").transform;
+            wheelBase.SetParent(root, false);
+            wheelBase.localPosition = west;
+            wheelBase.localRotation = Quaternion.Euler(0, 90, 0);
 
             var wlegsM = new SolidMesh();
             foreach (var s in new[] { -3f, 3f })
@@ -308,14 +308,14 @@ namespace NorvaLor.FilmCamera
                 wlegsM.Beam(new Vector3(12, -26, s * 2.2f), new Vector3(0, 0, s), 1f);
             }
             wlegsM.Box(new Vector3(-1.2f, -1.2f, -3.2f), new Vector3(1.2f, 1.2f, 3.2f));
-            FilmSets.Part(weel, "wheel legs", wlegsM.ToMesh("Wheel legs"), awning, true);
+            FilmSets.Part(wheelBase, "wheel legs", wlegsM.ToMesh("Wheel legs"), awning, true);
 
             var ring = new GameObject("wheel").transform;
-            ring.SetParent(weel, false);
+            ring.SetParent(wheelBase, false);
 
             var wringM = new SolidMesh();
             var wcarsM = new SolidMesh();
-            var wIVIS = new LightMesh();
+            var wlamps = new LightMesh();
             foreach (var s in new[] { -1.6f, 1.6f })
             {
                 var rim = new System.Collections.Generic.List<Vector3>();
@@ -337,13 +337,13 @@ namespace NorvaLor.FilmCamera
                 var car = dir * (WheelR + 0.2f);
                 wcarsM.Box(car - new Vector3(1.1f, 1f, 1.3f), car + new Vector3(1.1f, 1f, 1.3f));
                 for (var k = 1; k <= 14; k++)
-                    wIVIS.Add(dir * (WheelR * k / 14f) + new Vector3(0, 0, 1.75f), new Color(6f, 6f, 6f), 0.22f, j / Spokes, k / 14f, 3, false);
+                    wlamps.Add(dir * (WheelR * k / 14f) + new Vector3(0, 0, 1.75f), new Color(6f, 6f, 6f), 0.22f, j / Spokes, k / 14f, 3, false);
                 for (var k = 0; k < 4; k++)
                 {
                     // Four bulbs per spoke gap, 2.5 degrees apart, give 144 evenly spaced rim
                     // bulbs.
                     var ang = a + k * Mathf.PI * 2 / Spokes / 4;
-                    wIVIS.Add(new Vector3(Mathf.Cos(ang) * WheelR, Mathf.Sin(ang) * WheelR, 1.9f), new Color(3f, 3f, 3f), 0.26f, (j + k / 4f) / Spokes, 1f, 3, false);
+                    wlamps.Add(new Vector3(Mathf.Cos(ang) * WheelR, Mathf.Sin(ang) * WheelR, 1.9f), new Color(3f, 3f, 3f), 0.26f, (j + k / 4f) / Spokes, 1f, 3, false);
                 }
             }
             FilmSets.Part(ring, "ring", wringM.ToMesh("Wheel ring"), awning, true);
@@ -351,7 +351,7 @@ namespace NorvaLor.FilmCamera
             var rl = new Material(lights);
             // Unlike the other lamp materials, this one is not given the sea height.
             rl.SetFloat("_WaterY", -1000f);
-            FilmSets.Part(ring, "wheel lights", wIVIS.ToMesh("Wheel lights", 40f), rl, false);
+            FilmSets.Part(ring, "wheel lights", wlamps.ToMesh("Wheel lights", 40f), rl, false);
             var wMIRROR = new LightMesh();
             for (var j = 0; j < 72f; j++)
             {
