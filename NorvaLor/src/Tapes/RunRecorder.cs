@@ -38,7 +38,7 @@ namespace NorvaLor.Tapes
         /// stored.
         /// </summary>
         int n, nc;  // ticks then, checks
-        RideInputFrame[] inputs = new RideInputFrame[12000];
+        RideInputFrame[] inputs = new RideInputFrame[StartTicks];
         TapeCheck[] checks = new TapeCheck[1202];
         Tape head;
         const int StartTicks = 12000;
