@@ -301,11 +301,11 @@ namespace NorvaLor.FilmCamera
             var wlegsM = new SolidMesh();
             foreach (var s in new[] { -3f, 3f })
             {
-                // The feet sit at local Y -26, which equals WheelHub, so they land on the deck;
-                // change both together. The legs end at Z ±3, outside the rims at ±1.6, so the
+                // The feet sit at local Y -WheelHub, so they land on the deck.
+                // The legs end at Z ±3, outside the rims at ±1.6, so the
                 // turning ring clears them.
-                wlegsM.Beam(new Vector3(-12, -26, s * 2.2f), new Vector3(0, 0, s), 1f);
-                wlegsM.Beam(new Vector3(12, -26, s * 2.2f), new Vector3(0, 0, s), 1f);
+                wlegsM.Beam(new Vector3(-12, -WheelHub, s * 2.2f), new Vector3(0, 0, s), 1f);
+                wlegsM.Beam(new Vector3(12, -WheelHub, s * 2.2f), new Vector3(0, 0, s), 1f);
             }
             wlegsM.Box(new Vector3(-1.2f, -1.2f, -3.2f), new Vector3(1.2f, 1.2f, 3.2f));
             FilmSets.Part(wheelBase, "wheel legs", wlegsM.ToMesh("Wheel legs"), awning, true);
