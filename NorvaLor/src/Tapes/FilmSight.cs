@@ -23,12 +23,12 @@ namespace NorvaLor.Tapes
             eye.allowHDR = false;
             eye.allowMSAA = false;
             eye.aspect = 54f / 96f;
-            var xra = host.AddComponent<UniversalAdditionalCameraData>();
-            xra.renderPostProcessing = false;
-            xra.renderShadows = false;
-            xra.requiresDepthTexture = false;
-            xra.requiresColorTexture = false;
-            xra.antialiasing = AntialiasingMode.None;
+            var cameraData = host.AddComponent<UniversalAdditionalCameraData>();
+            cameraData.renderPostProcessing = false;
+            cameraData.renderShadows = false;
+            cameraData.requiresDepthTexture = false;
+            cameraData.requiresColorTexture = false;
+            cameraData.antialiasing = AntialiasingMode.None;
             host.SetActive(true);
             // This is repeated after activation so the camera stays off once the host is live.
             eye.enabled = false;
