@@ -172,8 +172,8 @@ public sealed class FilmSuv : MonoBehaviour
 			amber.Add(Point(root, "hazard", new Vector3(s * (half + 0.30f), roof + 0.9f, nose - 0.30f), new Color(1.0f, 0.55f, 0.1f), 3.5f, 6f));
 			amber.Add(Point(root, "hazard", new Vector3(s * (half + 0.30f), roof + 1.0f, tail + 0.20f), new Color(1.0f, 0.55f, 0.1f), 3.5f, 6f));
 		}
-		var tgl = Point(root, "tail glow", new Vector3(0f, roof + 0.8f, tail - 0.6f), new Color(1.0f, 0.08f, 0.05f), 1.6f, 5f);
-		tgl.shadows = LightShadows.None;
+		var tailGlow = Point(root, "tail glow", new Vector3(0f, roof + 0.8f, tail - 0.6f), new Color(1.0f, 0.08f, 0.05f), 1.6f, 5f);
+		tailGlow.shadows = LightShadows.None;
 		if (lightsMat != null)
 		{
 			var m2 = new Material(lightsMat);
