@@ -169,6 +169,9 @@ namespace NorvaLor.Tests
             Assert.Contains("[Menu] the menu's file has 181 of 181 of the contract's names;", pass.Output);
             Assert.DoesNotContain("the game's sets to it are dropped", pass.Output);
             Assert.Equal(1, PlayerRun.Start("-batchmode -menuKeys " + Plan(dir, "0.5 expect route Rider") + " " + dir).ExitCode);
+            // A still's verb without its name can't start: the tour says so instead of stopping mid-plan.
+            Assert.Equal(2, PlayerRun.Start("-batchmode -menuKeys " + Plan(dir, "0.5 soles") + " " + dir).ExitCode);
+            Assert.Contains("\"soles\" needs words after it", File.ReadAllText(Path.Combine(dir, "result.txt")));
             var run = PlayerRun.Start("-batchmode -menuKeys no-such-plan.txt");
             Assert.Equal(2, run.ExitCode);
             Assert.EndsWith("RESULT FAIL\n", File.ReadAllText(Path.Combine(run.DataPath, "menukeys", "result.txt")));

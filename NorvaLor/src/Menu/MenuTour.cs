@@ -233,6 +233,9 @@ namespace NorvaLor.Menu
                     case "family":
                     case "ridelane":
                     case "expect":
+                    case "soles":
+                    case "stride":
+                    case "solephases":
                         if (args.Length == 0)
                         { error = "line " + (l + 1) + ": \"" + verb + "\" needs words after it"; return null; }
                         break;
@@ -241,9 +244,6 @@ namespace NorvaLor.Menu
                     case "walkto":
                     case "capture":
                     case "turn":
-                    case "soles":
-                    case "stride":
-                    case "solephases":
                     case "layout":
                     case "bail":
                     case "end": break;
