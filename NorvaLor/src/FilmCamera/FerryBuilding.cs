@@ -273,8 +273,8 @@ namespace NorvaLor.FilmCamera
                 for (int i = 0; i < 48; i++)
                 {
                     ct.Add(v0);
-                    ct.Add(v0 + 1 + (i + 1) % 48);
                     ct.Add(v0 + 1 + i);
+                    ct.Add(v0 + 1 + (i + 1) % 48);
                 }
 
                 // surround ring (a stone frame just beyond the disc) and the hands
