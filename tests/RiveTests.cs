@@ -22,7 +22,7 @@ namespace NorvaLor.Tests
         public void TheRiveProofLogsFromStartToEndAndReadsBackWhatItBound()
         {
             string dir = PlayerRun.TempDir();
-            var run = PlayerRun.Start("-batchmode -riveProof " + dir);
+            var run = PlayerRun.Start("-batchmode -riveProof " + dir, 300);
             Assert.True(run.ExitCode == 0, run.Output);
             var log = File.ReadAllLines(Path.Combine(dir, "riveproof.log"));
             Assert.StartsWith("START ", log[0]);
